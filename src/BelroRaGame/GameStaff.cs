@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using Oxide.Plugins.BelroRaCore;
+
+namespace Oxide.Plugins.BelroRaGame
+{
+    /// <summary>
+    /// IStaffGame 的适配器（调用 ServerUsers）——仅适配不变，原理见 IStaffGame。
+    /// </summary>
+    public sealed class GameStaff : IStaffGame
+    {
+        /// <summary>
+        /// Owners are appended before moderators, so when max is reached moderators are dropped
+        /// first; a max of zero or less yields an empty list.
+        /// </summary>
+        public List<StaffUser> ReadStaff(int max)
+        {
+            List<StaffUser> staff = new List<StaffUser>();
+            Append(staff, ServerUsers.GetAll(ServerUsers.UserGroup.Owner), qa.vg.KE(), max);
+            Append(staff, ServerUsers.GetAll(ServerUsers.UserGroup.Moderator), qa.vg.Kk(), max);
+            return staff;
+        }
+
+        private static void Append(List<StaffUser> staff, IEnumerable<ServerUsers.User> users, string role, int max)
+        {
+            foreach (ServerUsers.User u in users)
+            {
+                if (staff.Count >= max) return;
+                // Null entries and a zero steam id are skipped without counting toward max.
+                if (u == null || u.steamid == 0) continue;
+                staff.Add(new StaffUser { steamId = u.steamid.ToString(), name = u.username, role = role });
+            }
+        }
+    }
+}
