@@ -4,15 +4,6 @@ using System.Globalization;
 using System.Net.WebSockets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oxide.Core;
-using Oxide.Core.Plugins;
-using Oxide.Core.Libraries;
-using Oxide.Game.Rust;
-using Oxide.Game.Rust.Cui;
-using Oxide.Game.Rust.Libraries;
-using ConVar;
-using Rust;
-using UnityEngine;
 
 namespace Oxide.Plugins.BelroRaCore
 {
@@ -23,6 +14,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         /// <summary>The public host EvlatiaOps uses with <c>pair host</c> and <c>pair open --code</c>.</summary>
         public const string HostedUrl = "wss://pair.relay.example";
+        public const string ServerDirect = "direct", RelayTunnel = "tunnel", RelayProxy = "proxy";
         public bool enabled;
 
         public void Normalize()

@@ -15,6 +15,9 @@ namespace Oxide.Plugins.BelroRaCore
         public static readonly string[] All = { Open, Working, Fixed, WontFix, Closed };
         public static bool IsValid(string s) { return s != null && Array.IndexOf(All, s) >= 0; }
         public static bool IsActive(string s) { return s == Open || s == Working; }
+        /// <summary>List filters: Any is every active report, Founded the new ones.</summary>
+        public const string Any = "any", Founded = Open;
+        public static bool HasEvent(string status, string wanted) { return status == wanted; }
 
         // Operator vocabulary — the word they read off the list.
         public static string Label(string s)
@@ -76,6 +79,7 @@ public sealed class BugMessage
 
         /// <summary>Thread[0].text or "" — the ticket's description.</summary>
         public string FirstText() { return thread.Count > 0 ? thread[0].text ?? string.Empty : string.Empty; }
+        public bool IsOpen() { return BugStatuses.IsActive(status); }
 
         /// <summary>Whether this ticket has a notice or an undelivered admin reply.</summary>
         public bool HasNews()

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UnityEngine;
 
 namespace Oxide.Plugins.BelroRaCore
 {
@@ -24,6 +23,7 @@ namespace Oxide.Plugins.BelroRaCore
         public const string ClassDestructive = "destructive";
 
         public static readonly string[] Roles = { "owner", "moderator", "admin" };
+        public const string Owner = "owner", Observer = "observer", DefaultRole = Owner, EvlatiaPrefix = "Evlatia|";
 
         public static readonly string[] Read =
         {
@@ -548,6 +548,7 @@ namespace Oxide.Plugins.BelroRaCore
 
     public static class RelayIds
     {
+        public const string DevicesFile = DeviceBook.FileName;
         public static bool IsId(string s)
         {
             // An identifier is exactly 16 bytes in canonical unpadded base64url form.

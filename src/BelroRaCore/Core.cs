@@ -139,9 +139,9 @@ namespace Oxide.Plugins.BelroRaCore
     // ---- EvlatiaDataStore: owns the data directory and every known EVLATIA file -------------------
     public sealed class EvlatiaDataStore
     {
-        private static readonly string[] Names = { "server.json", "players.json", "fleet.json", "chat.json", "events.json", "names.json", "playerstats.json", "report.json", "bans.json", "catch.json", "state.json" };
+        private static readonly string[] Names = { "state.json", "players.json", "report.json", "bans.json", "events.json", "fleet.json", "playerstats.json", "names.json", "chat.json", "server.json", "catch.json" };
         // Minimum seconds between two writes of the same file.
-        private static readonly int[] MinInterval = { 10, 60, 10, 10, 30, 300, 10, 60, 120, 10, 30 };
+        private static readonly int[] MinInterval = { 30, 60, 60, 120, 30, 10, 10, 300, 10, 10, 10 };
         // Read retries for a file that is briefly locked.
         public const int ReadAttempts = 5;
         public const int ReadRetryMs = 200;

@@ -156,6 +156,17 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         /// <summary>
+        /// Reads the old ReportBug file, savedreports/BugReports.json under the server root. A
+        /// server without the file has nothing to import.
+        /// </summary>
+        public static List<BugRecord> ImportReportBug(string root)
+        {
+            var path = System.IO.Path.Combine(root, "savedreports", "BugReports.json");
+            if (!System.IO.File.Exists(path)) return new List<BugRecord>();
+            return ParseReportBug(System.IO.File.ReadAllText(path), DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ReportBugZone());
+        }
+
+        /// <summary>
         /// Imports the array from the old file, skipping entries whose steam id is invalid or whose
         /// comment is empty after cleaning.
         /// </summary>
@@ -192,14 +203,14 @@ namespace Oxide.Plugins.BelroRaCore
                         createdAt = created,
                         updatedAt = created,
                         grid = grid.Length > 0 ? grid : null,
-                        status = now - created <= 30 * 24 * 3600 ? BugRecord.New : BugRecord.Closed,
+                        status = now - created <= 30 * 24 * 3600 ? BugStatuses.Open : BugStatuses.Closed,
                     };
                     if (rec.category.Length == 0) rec.category = "Import";
                     // nextMsg increments per message, so the player message gets the first id and
                     // the system note the next.
-                    rec.thread.Add(new BugMessage { id = rec.nextMsg++, at = created, from = BugMessage.Player, who = name, text = message });
-                    rec.thread.Add(new BugMessage { id = rec.nextMsg++, at = created, from = BugMessage.System, who = "migration", text = "Imported from BugReports.json." });
-                    rec.unread = rec.status == BugRecord.New ? 1 : 0;
+                    rec.thread.Add(new BugMessage { id = rec.nextMsg++, at = created, from = BugMessageKind.Player, who = name, text = message });
+                    rec.thread.Add(new BugMessage { id = rec.nextMsg++, at = created, from = BugMessageKind.Evlatia, who = "migration", text = "Imported from BugReports.json." });
+                    rec.unread = rec.status == BugStatuses.Open ? 1 : 0;
 
                     result.Add(rec);
                 }

@@ -19,13 +19,13 @@ namespace Oxide.Plugins.BelroRaCore
                 retries.Remove(due);
                 // A due retry is queued again only while its endpoint is still subscribed; retries
                 // for removed endpoints are just dropped.
-                if (push.subs.Any(s => s.endpoint == due.Value.endpoint)) pushWorker.Enqueue(due.Value);
+                if (push.subs.Any(s => s.endpoint == due.Value.Endpoint)) pushWorker.Enqueue(due.Value);
             }
         }
 
-        private void SendToOne(PushPayload payload, string endpoint, int attempt)
+        private int SendToOne(PushPayload payload, string endpoint, int attempt)
         {
-            Send(payload, null, false, endpoint, attempt);
+            return Send(payload, endpoint, false, null, attempt);
         }
 
         private static void ValidateIosFields(JObject o, out string backendBase, out string serverId)
@@ -421,7 +421,7 @@ namespace Oxide.Plugins.BelroRaCore
                     var steam = PlayerId(Optional(args, 0));
                     string text = Clip(Required(args, 1, Vocab.AnyChatMessage), Vocab.AnyChatMessage);
                     string name = Clip(Required(args, 2, E.Text), E.Text);
-                    return EvlatiaJson.Write(new { success = true, ts = HandleChat(steam, text, 0, name, null) });
+                    return EvlatiaJson.Write(new { success = true, ts = HandleChat(steam, name, 0, text, null) });
                 }
             }
             // This line is reached only when the switch hit no case or a debug case broke out;
@@ -457,7 +457,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 SteamId = steamId,
                 ApiKey = key,
-                Done = r => ReceiveSteam(r, key)
+                Done = r => steamDone.Enqueue(() => ReceiveSteam(r, key))
             });
             return E.Pending;
         }

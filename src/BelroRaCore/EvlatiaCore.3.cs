@@ -83,8 +83,8 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				audit.entries.RemoveRange(0, audit.entries.Count - 10000);
 			}
-			B(DataFile.Audit);
-			A(qa.vg.HD(), new AuditData
+			MarkDirty(DataFile.Audit);
+			EmitEvent(qa.vg.HD(), new AuditData
 			{
 				id = auditRecord.id,
 				who = auditRecord.who,
@@ -202,7 +202,7 @@ namespace Oxide.Plugins.BelroRaCore
 				{
 					steam.entries.Remove(steamId);
 				}
-				B(DataFile.Steam);
+				MarkDirty(DataFile.Steam);
 			}
 			// The new config takes effect even if saving fails. A failed save only logs a warning,
 			// so memory and disk can differ until the next successful save.
@@ -309,7 +309,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 			string baseUrl;
 			string server;
-			A(body, out baseUrl, out server);
+			ValidateIosFields(body, out baseUrl, out server);
 			PushSubscriptionRecord existing = System.Linq.Enumerable.FirstOrDefault(push.subs, (PushSubscriptionRecord record) => record.endpoint == endpoint);
 			// The 50-subscription cap only applies to new endpoints. Re-subscribing an existing
 			// endpoint replaces it and keeps its original createdAt.
@@ -332,9 +332,9 @@ namespace Oxide.Plugins.BelroRaCore
 				server = server,
 				createdAt = ((existing != null) ? existing.createdAt : now)
 			});
-			B(DataFile.Push);
+			MarkDirty(DataFile.Push);
 			AddAudit(label, qa.vg.Hw() + EndpointHost(endpoint), string.Empty, qa.vg.DQ(), null);
-			return EvlatiaJson.Write(new qz<bool, int>(true, push.subs.Count));
+			return EvlatiaJson.Write(new { success = true, subscriptions = push.subs.Count });
 		}
 
 		private static string EndpointHost(string endpoint)
@@ -381,7 +381,7 @@ namespace Oxide.Plugins.BelroRaCore
 			// id back and is expected to poll again.
 			if (blob == null)
 			{
-				return EvlatiaJson.Write(new ra<string, string>(qa.vg.HY(), export.Id));
+				return EvlatiaJson.Write(new { status = qa.vg.HY(), id = export.Id });
 			}
 			// Chunks are 180000 bytes, rounded up, with at least one chunk so an empty blob still
 			// answers index 0. Example: a 400000-byte blob gives (400000 + 179999) / 180000 = 3
@@ -393,12 +393,12 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 			int offset = index * 180000;
 			int count = Math.Min(180000, blob.Length - offset);
-			return EvlatiaJson.Write(new rb<int, int, string, string>(index, chunkCount, export.Id, B64Url.Encode(Bytes.Slice(blob, offset, count))));
+			return EvlatiaJson.Write(new { offset = index, chunks = chunkCount, id = export.Id, data = B64Url.Encode(Bytes.Slice(blob, offset, count)) });
 		}
 
-		private tv StartExport(long now)
+		private ReadTask StartExport(long now)
 		{
-			tv job = new tv
+			ReadTask job = new ReadTask
 			{
 				Id = B64Url.Encode(Bytes.Random(6)),
 				At = now
@@ -415,7 +415,7 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				// The blob is assigned only when Build returns, and the null check in ExportChunk
 				// depends on that.
-				job.Blob = ExportContainer.Build(head, playerParts, reportsJson, auditJson, eventJsons, subsJson, push.vapidPrivateRaw);
+				try { job.Blob = ExportContainer.Build(head, playerParts, reportsJson, auditJson, eventJsons, subsJson, push.vapidPrivateRaw); } catch (Exception ex) { job.Error = ex.Message; }
 			});
 			return job;
 		}
@@ -575,7 +575,7 @@ namespace Oxide.Plugins.BelroRaCore
 					{
 						chatMod.mutes.Remove(item);
 						ReleaseNativeMute(item);
-						A(qa.vg.hi(), new EvlatiaCore.MutedData
+						EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
 						{
 							userId = item.steamId,
 							name = item.name,
@@ -586,14 +586,14 @@ namespace Oxide.Plugins.BelroRaCore
 						});
 						AddAudit(qa.vg.hJ(), qa.vg.hK() + item.steamId, qa.vg.hk() + (string.IsNullOrEmpty(item.reason) ? qa.vg.hL() : item.reason) + qa.vg.EP(), qa.vg.hJ(), null);
 					}
-					B(DataFile.ChatMod);
+					MarkDirty(DataFile.ChatMod);
 				}
 				// Mute-notice timestamps are pruned at most every 10 seconds, using the same
 				// 30-second window as the notice throttle.
 				if (now >= chatModNextPruneAt)
 				{
 					chatModNextPruneAt = now + 10;
-					A(muteNoticeAt, now, 30L);
+					PruneTimestamps(muteNoticeAt, now, 30L);
 				}
 			}
 		}
@@ -654,7 +654,7 @@ namespace Oxide.Plugins.BelroRaCore
 					if (chatHost.SetChatMute(mute.steamId, true) && !mute.native)
 					{
 						mute.native = true;
-						B(DataFile.ChatMod);
+						MarkDirty(DataFile.ChatMod);
 					}
 				}
 				catch (Exception ex)
@@ -664,7 +664,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private void RestoreNativeMute(string steamId)
+		private void SyncCompanion(string steamId)
 		{
 			try
 			{
@@ -775,13 +775,13 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				// Only active mutes are listed: non-native ones first, then soonest expiry, with
 				// permanent mutes sorted last as long.MaxValue, then by creation time.
-				return EvlatiaJson.Write(new rc<List<EvlatiaCore.ChatMute>>(System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(chatMod.mutes, (EvlatiaCore.ChatMute m) => !m.expiresAt.HasValue || m.expiresAt.Value > now), (EvlatiaCore.ChatMute m) => (m.native ? 1 : 0)), (EvlatiaCore.ChatMute m) => m.expiresAt ?? 9223372036854775807L), (EvlatiaCore.ChatMute m) => m.ts))));
+				return EvlatiaJson.Write(new { mutes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(chatMod.mutes, (EvlatiaCore.ChatMute m) => !m.expiresAt.HasValue || m.expiresAt.Value > now), (EvlatiaCore.ChatMute m) => (m.native ? 1 : 0)), (EvlatiaCore.ChatMute m) => m.expiresAt ?? 9223372036854775807L), (EvlatiaCore.ChatMute m) => m.ts)) });
 			}
 			if (command == qa.vg.hp())
 			{
 				string steamId = RequireSteamId(Arg(args, 0));
 				int limit = ParseInt(Arg(args, 1), qa.vg.GY(), 50, 1, 200);
-				return EvlatiaJson.Write(new rd<string, List<EvlatiaCore.ChatLine>>(steamId, chatHistory.Get(steamId, limit)));
+				return EvlatiaJson.Write(new { steamId, lines = chatHistory.Get(steamId, limit) });
 			}
 			if (command == qa.vg.hQ())
 			{
@@ -802,8 +802,8 @@ namespace Oxide.Plugins.BelroRaCore
 				{
 					chatMod.mutes.Remove(chatMute);
 					ReleaseNativeMute(chatMute);
-					B(DataFile.ChatMod);
-					A(qa.vg.hi(), new EvlatiaCore.MutedData
+					MarkDirty(DataFile.ChatMod);
+					EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
 					{
 						userId = chatMute.steamId,
 						name = chatMute.name,
@@ -813,7 +813,7 @@ namespace Oxide.Plugins.BelroRaCore
 						change = qa.vg.hs()
 					});
 				}
-				return EvlatiaJson.Write(new qs<bool, bool>(true, chatMute != null));
+				return EvlatiaJson.Write(new { success = true, removed = chatMute != null });
 			}
 			if (command == qa.vg.hR())
 			{
@@ -840,9 +840,9 @@ namespace Oxide.Plugins.BelroRaCore
 					{
 						orCreate.pending.RemoveAt(0);
 					}
-					B(DataFile.Players);
+					MarkDirty(DataFile.Players);
 				}
-				return EvlatiaJson.Write(new rf<bool, bool>(true, delivered));
+				return EvlatiaJson.Write(new { success = true, delivered });
 			}
 			return null;
 		}
@@ -888,7 +888,7 @@ namespace Oxide.Plugins.BelroRaCore
 			long? expiresAt = null;
 			if (durationToken.Type != JTokenType.Null)
 			{
-				long seconds = A(durationToken, qa.vg.hw());
+				long seconds = ReadLong(durationToken, qa.vg.hw());
 				if (seconds < 60 || seconds > 31622400)
 				{
 					throw new CommandError(qa.vg.Bi(), qa.vg.hx() + 60.ToString() + qa.vg.aM() + 31622400.ToString() + qa.vg.hY());
@@ -921,8 +921,8 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 			chatMod.mutes.Add(chatMute);
 			ApplyNativeMute(chatMute);
-			B(DataFile.ChatMod);
-			A(qa.vg.hi(), new EvlatiaCore.MutedData
+			MarkDirty(DataFile.ChatMod);
+			EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
 			{
 				userId = id,
 				name = chatMute.name,
@@ -931,7 +931,7 @@ namespace Oxide.Plugins.BelroRaCore
 				expiresAt = expiresAt,
 				change = qa.vg.hZ()
 			});
-			return EvlatiaJson.Write(new rg<bool, EvlatiaCore.ChatMute>(true, chatMute));
+			return EvlatiaJson.Write(new { success = true, mute = chatMute });
 		}
 	}
 }

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using UnityEngine;
 
 namespace Oxide.Plugins.BelroRaCore
 {
@@ -38,7 +37,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             shop = store.Load(DataFile.Shop, EvlatiaJson.Read<ShopFile>, () => new ShopFile());
             if (shop.Repair(this))
-                this.B(DataFile.Shop);
+                this.MarkDirty(DataFile.Shop);
             if (shop.entries.Count > 0) shopVersion = string.IsNullOrEmpty(shop.version) ? qa.vg.bm() : shop.version;
         }
 
@@ -80,7 +79,7 @@ namespace Oxide.Plugins.BelroRaCore
             // The offsets are copied because the background scan must not read shop.files while
             // the main thread replaces it.
             var offsets = new Dictionary<string, long>(shop.files);
-            RunInBackground(delegate() { ApplyShopScan(ScanShop(root, offsets, now)); });
+            RunInBackground(delegate() { ShopScan scan = ScanShop(root, offsets, now); A(delegate() { ApplyShopScan(scan); }); });
         }
 
         public static string MeventShopVersion(string path)
@@ -193,12 +192,12 @@ namespace Oxide.Plugins.BelroRaCore
             Interlocked.Exchange(ref shopBusy, 0);
             if (unloaded || result == null) return;
             var now = host.Now;
-            A(shopSeen, now, 300);
+            PruneTimestamps(shopSeen, now, 300);
             bool answering = result.version != null;
             if (answering && result.version != shop.version)
             {
                 shop.version = result.version;
-                this.B(DataFile.Shop);
+                this.MarkDirty(DataFile.Shop);
             }
             if (answering) shopVersion = result.version;
             // When the shop first appears, the next scan is pulled forward rather than waiting for
@@ -216,7 +215,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Line times are capped at now, so a file with a future write time cannot produce
             // entries dated in the future.
             foreach (var line in result.lines) ShopAdd(line.Value, Math.Min(now, line.Key));
-            if (changed) this.B(DataFile.Shop);
+            if (changed) this.MarkDirty(DataFile.Shop);
         }
 
         public bool ShopAdd(string raw, long at)
@@ -232,7 +231,7 @@ namespace Oxide.Plugins.BelroRaCore
             shop.entries.Add(entry);
             // History keeps the newest 5000 entries and drops the oldest first.
             if (shop.entries.Count > 5000) shop.entries.RemoveRange(0, shop.entries.Count - 5000);
-            this.B(DataFile.Shop);
+            this.MarkDirty(DataFile.Shop);
             return true;
         }
 
@@ -373,13 +372,13 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Requested counts are clamped to the range 1..200 and default to
                 // HistoryPerPlayer.
-                var count = A(A(seg, 0), qa.vg.GY(), HistoryPerPlayer, 1, 200);
+                var count = ParseInt(Arg(seg, 0), qa.vg.GY(), HistoryPerPlayer, 1, 200);
                 return EvlatiaJson.Write(new { list = this.ShopHistory(null, count) });
             }
             if (path == qa.vg.Iq())
             {
-                string id = this.d(A(seg, 0));
-                var limit = A(A(seg, 1), qa.vg.GY(), HistoryPerPlayer, 1, 200);
+                string id = RequireSteamId(Arg(seg, 0));
+                var limit = ParseInt(Arg(seg, 1), qa.vg.GY(), HistoryPerPlayer, 1, 200);
                 return EvlatiaJson.Write(new { steamId = id, list = this.ShopHistory(id, limit) });
             }
             return null;

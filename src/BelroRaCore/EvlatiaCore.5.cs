@@ -267,9 +267,9 @@ namespace Oxide.Plugins.BelroRaCore
                     // When the writer is synchronous, the map's background work runs inline on the
                     // caller's thread.
                     Action<Action> background = writer.Synchronous ? (Action<Action>)(a => a()) : RunInBackground;
-                    // The map is created lazily on first access and stored in a folder next to the
+                    // The map is created lazily on first access and cached in a file next to the
                     // state file.
-                    map = new EvlatiaMap(CurrentTime, RunOnGameThread, background, LogInfo, LogWarn, Path.Combine(Path.GetDirectoryName(store.PathOf(DataFile.State)), "map"), writer);
+                    map = new EvlatiaMap(h, A, background, H, h, Path.Combine(Path.GetDirectoryName(store.PathOf(DataFile.State)), EvlatiaMap.FileName), writer);
                 }
                 return map;
             }
@@ -341,7 +341,7 @@ namespace Oxide.Plugins.BelroRaCore
                 signBook = new SignBook();
                 signBook.Adopt(loaded ?? new SignIndexFile());
                 signBook.WriteFile = WriteImage;
-                signBook.DeleteFile = DeleteImage;
+                signBook.DeleteFile = b;
                 // Pruning and the total cap run before the boot task captures "wanted", so dropped
                 // records' files are swept.
                 signBook.Prune(now);

@@ -116,7 +116,7 @@ namespace Oxide.Plugins.BelroRaCore
                 string error = null;
                 try { found = EvlatiaBugs.ImportReportBug(root); }
                 catch (Exception ex) { error = ex.Message; }
-                ThreadQueue(delegate { FinishReportImport(found, root, error); });
+                a(delegate { FinishReportImport(found, root, error); });
             });
         }
 
@@ -167,7 +167,7 @@ namespace Oxide.Plugins.BelroRaCore
                 if (i < 0) i = 0;
                 BugRecord gone = bugs.reports[i];
                 bugs.reports.RemoveAt(i);
-                Unregister(gone);
+                IndexRemove(gone);
             }
         }
 
@@ -266,7 +266,7 @@ namespace Oxide.Plugins.BelroRaCore
         public BugRecord BugOfPlayer(string steamId, int id)
         {
             if (bugs == null) return null;
-            BugRecord record = Find(id);
+            BugRecord record = BugById(id);
             if (record == null || record.steamId != steamId) return null;
             return record;
         }
@@ -368,7 +368,7 @@ namespace Oxide.Plugins.BelroRaCore
             string who = EvlatiaBugs.Sanitize(name, 64);
             // The stored name changes only when the cleaned name is not empty.
             if (who.Length > 0) record.name = who;
-            AppendMessage(record, BugFromPlayer, record.name, text, now);
+            ThreadAdd(record, BugFromPlayer, record.name, text, now);
 			// One more message the admin has not read yet
             record.unread++;
             Push(record, "Player reply", text);

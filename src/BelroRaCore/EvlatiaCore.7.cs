@@ -26,7 +26,7 @@ namespace Oxide.Plugins.BelroRaCore
         };
         public static readonly string[] DeviceCommands =
         {
-            "device-session","device-ping","device-pair","device-doc","device-unlink","device-result"
+            "evlatia.relay.pair","evlatia.relay.unpair","evlatia.relay.device.list","evlatia.relay.device.setRole","evlatia.relay.device.revoke","evlatia.relay.device.approve"
         };
         public static readonly string[] DebugCommands = { "reset-connection", "reconnect", "net-stats" };
         /// <summary>
@@ -95,7 +95,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private void I()
         {
-            this.B(DataFile.Avatars);
+            this.MarkDirty(DataFile.Avatars);
         }
 
         /// <summary>
@@ -135,12 +135,12 @@ namespace Oxide.Plugins.BelroRaCore
 
         private object a(KeyValuePair<string, RaidsPlayer> ak)
         {
-            return this.A(ak.Key, ak.Value, 0d, false);
+            return this.RaidsPlayerView(ak.Key, ak.Value, 0d, false);
         }
 
         private object A(KeyValuePair<string, double> ak)
         {
-            return this.A(ak.Key, ak.Value);
+            return this.BalanceView(ak.Key, ak.Value);
         }
 
         /// <summary>
@@ -298,9 +298,9 @@ namespace Oxide.Plugins.BelroRaCore
             return new KeyValuePair<int, string>(ak.id, Path.Combine(signDir, ak.id.ToString(CultureInfo.InvariantCulture) + ak.Ext));
         }
 
-        private BugSummaryDto C(BugRecord ak)
+        private BugSummaryDto SummaryOf(BugRecord ak)
         {
-            return this.A(ak, null);
+            return Summary(ak, null);
         }
 
         private sealed class ReadTask

@@ -175,7 +175,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // The ticket is removed from the list and from the per-player index before saving,
                 // so player history stops listing it.
                 bugs.reports.Remove(ticket);
-                Deindex(ticket);
+                IndexRemove(ticket);
                 Save(DataFile.Bugs);
                 // The audit entry and notice are written after removal, using fields still held on
                 // the removed record.
@@ -200,10 +200,10 @@ namespace Oxide.Plugins.BelroRaCore
                 int rewardedId = ticket.id;
                 // The console command is queued to run on the main thread, not run here; the
                 // returned command text is what will run.
-                mainQueue.Enqueue(delegate { host.RunConsole(cmd); });
+                mainQueue.Enqueue(delegate { host.RunServerCommand(cmd); });
                 AddAudit(ActorName(), EvlatiaText.Clip(cmd, 512), qa.vg.jT() + ticket.id + qa.vg.jx(), qa.vg.jU(), null);
                 AddMessage(ticket, qa.vg.jR(), ActorName(), qa.vg.jY(), now);
-                Note(ticket, qa.vg.jy());
+                SendBug(ticket, qa.vg.jy());
                 Notify(ticket, qa.vg.jZ(), ticket.FirstText());
                 FanOut(ticket);
                 return EvlatiaJson.Write(new { ok = true, command = cmd });
@@ -314,7 +314,7 @@ namespace Oxide.Plugins.BelroRaCore
             (writer.Synchronous ? (Action<Action>)(w => w()) : RunInBackground)(delegate { WriteFile(path, () => SessionLog.FileJson(sessions.FileParts())); });
         }
 
-        private void SessionJoin(string steamId, long now, bool flag)
+        private void TrackSession(string steamId, long now, bool flag)
         {
             // A failure in the session log is only warned about, so a player join or leave is
             // never stopped by it.
@@ -322,7 +322,7 @@ namespace Oxide.Plugins.BelroRaCore
             catch (Exception e) { host.Warn(qa.vg.KH() + e.Message); }
         }
 
-        private void SessionLeave(string steamId, long now)
+        private void EndSession(string steamId, long now)
         {
             try { sessions.Leave(steamId, now); }
             catch (Exception e) { host.Warn(qa.vg.KH() + e.Message); }
@@ -519,7 +519,7 @@ namespace Oxide.Plugins.BelroRaCore
                 if (e.command.StartsWith(qa.vg.KL(), StringComparison.Ordinal)) { latestSelf = Math.Max(latestSelf, e.ts); }
                 items.Add(new HistoryItemDto { k = qa.vg.Km(), at = e.ts, who = e.who ?? string.Empty, command = e.command, reason = e.reason ?? string.Empty, source = e.source ?? string.Empty });
             }
-            var mute = chatMod != null ? chatMod.mutes.FirstOrDefault(x => string.Equals(x.id, steamId, StringComparison.OrdinalIgnoreCase)) : null;
+            var mute = chatMod != null ? chatMod.mutes.FirstOrDefault(x => string.Equals(x.steamId, steamId, StringComparison.OrdinalIgnoreCase)) : null;
             if (mute != null && (!mute.expiresAt.HasValue || mute.expiresAt.Value > now))
             {
                 // A mute is listed only when it is still active and not within 5 seconds of the
@@ -543,7 +543,7 @@ namespace Oxide.Plugins.BelroRaCore
                     items.Add(new HistoryItemDto { k = qa.vg.bV(), at = ticket.createdAt, id = ticket.id, category = view.category ?? string.Empty, status = view.status ?? string.Empty, preview = view.preview ?? string.Empty });
                 }
             }
-            foreach (var shop in ShopEntries(steamId, 200))
+            foreach (var shop in ShopHistory(steamId, 200))
             {
                 items.Add(new HistoryItemDto { k = qa.vg.Ic(), at = shop.at, entry = shop });
             }

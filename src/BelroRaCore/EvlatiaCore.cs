@@ -21,9 +21,9 @@ namespace Oxide.Plugins.BelroRaCore
                 case DataFile.Push: return EvlatiaJson.Write(push);
                 case DataFile.Steam: return EvlatiaJson.Write(steam);
                 case DataFile.Avatars: return EvlatiaJson.Write(avatars.File);
-                case DataFile.ChatMod: return BuildChatModJson();
+                case DataFile.ChatMod: return ChatModJson();
                 case DataFile.Shop: return EvlatiaJson.Write(shop);
-                case DataFile.Bugs: return BugsSnapshot()();
+                case DataFile.Bugs: return BugFeed()();
                 default: throw new ArgumentOutOfRangeException("file");
             }
         }
@@ -39,7 +39,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (now - dataBytesAt >= 30 && Interlocked.CompareExchange(ref dataBytesBusy, 1, 0) == 0)
             {
                 dataBytesAt = now;
-                RunInBackground(Measure);
+                RunInBackground(i);
             }
             // Interlocked.Read keeps the 64-bit read whole while the background measurement writes
             // it.
@@ -106,8 +106,8 @@ namespace Oxide.Plugins.BelroRaCore
             }
             DrainDetectedLogs(now);
             DrainSteam(now);
-            DrainBugs(now);
-            AttemptScheduledPushRetries(now);
+            PruneBugState(now);
+            Expire(now);
 
             try { avatars.Tick(now, config.steamApiKey); }
             catch (Exception e) { host.Warn("avatar tick failed: " + e.Message); }
@@ -120,7 +120,7 @@ namespace Oxide.Plugins.BelroRaCore
                 SampleAndAlert(now);
             }
 
-            ReconcileAccessPeriod(now);
+            TickChatMod(now);
 
             try { collapser.Tick(now, PushJobs); }
             catch (Exception e) { host.Warn("collapser drain failed: " + e.Message); }
@@ -159,12 +159,12 @@ namespace Oxide.Plugins.BelroRaCore
             try { relay.Tick(); }
             catch (Exception e) { host.Warn("relay tick failed: " + e.Message); }
 
-            DrainCompanionMutations(now);
-            DrainCompanionServerMutations(now);
-            DrainInventoryScan(now);
-            ReconcileBugs(now);
-            ReconcilePushReleases(now);
-            DrainKeyword(now);
+            TickRaids(now);
+            TickEconomy(now);
+            TickShop(now);
+            TickSigns(now);
+            TickMap(now);
+            WriteSessionsIfDue(now);
             PruneReplyGuards(now);
 
             EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
@@ -540,12 +540,12 @@ namespace Oxide.Plugins.BelroRaCore
         public bool HasPendingMessages(string id)
         {
             PlayerRecord record = players != null ? players.Get(id) : null;
-            return record != null && record.pending.Count > 0 || HasCompanionPending(id);
+            return record != null && record.pending.Count > 0 || NoticesWaiting(id);
         }
 
         public int DeliverPending(string id)
         {
-            int delivered = DeliverCompanionPending(id);
+            int delivered = TrySendNotices(id);
             PlayerRecord record = players != null ? players.Get(id) : null;
             if (record == null || record.pending.Count == 0) return delivered;
 

@@ -112,6 +112,52 @@ namespace Oxide.Plugins.BelroRaCore
             // Hours are not folded into days: 3725 s gives "1h2m" and 90000 s gives "25h0m".
             return (minutes / 60) + "h" + (minutes % 60) + "m";
         }
+
+        // Relay settings and identity (RelayConfig, RelayIdentity).
+        public const string RelayUrlProblem = "relay url ";
+        public const string RelayNeedsServerId = "relay serverId must be a 22-character base64url id";
+        public const string RelayNeedsToken = "relay token is missing or malformed";
+        public const string RelayTransportUnknown = "relay transport must be " + RelayConfig.ServerDirect + ", " + RelayConfig.RelayTunnel + " or " + RelayConfig.RelayProxy;
+        public const string RelayBadUrl = "is not an absolute URL of at most 256 characters";
+        public const string RelayNeedsWss = "must use wss:// (ws:// only for 127.0.0.1, localhost or relay)";
+        public const string RelayUrlPlain = "must be host, port and path only, with no user info, query or fragment";
+        public const string RelayUrlNoHost = "has no host";
+        public const string RelayIdentityMalformed = "the private key is missing or not 32 bytes";
+        public const string RelayIdentityMismatch = "relay identity: the stored public key does not match the private key; the private key is used";
+        public const string RelayIdentityUnreadable = "relay identity unreadable (";
+        public const string RelayIdentityFresh = "); a new one was made and the old file moved to ";
+        public const string RelayIdentityReset = ". Paired phones must pair again.";
+
+        // Devices and pairing slots (RelayCore): two error codes, then messages.
+        public const string CodeNotFound = "not_found";
+        public const string CodeSlotBusy = "slot_busy";
+        public const string TokensNotObject = "the devices file has no devices list";
+        public const string DeviceBadName = "device name is empty, too long or not printable";
+        public const string DeviceBadRole = "unknown device role";
+        public const string DeviceUnknownRole = "unknown role; the roles are owner, moderator and admin";
+        public const string DeviceNotFound = "no device ";
+        public const string DeviceLastOwner = "the last approved owner cannot be demoted";
+        public const string DeviceLastOwnerRevoke = "the last approved owner cannot be revoked";
+        public const string PairingSlotsFull = "too many pairing codes are open; wait for one to expire";
+
+        // Game hooks: what failed (Host.Fail's where, or the prefix of a platform error).
+        public const string StartupFailedPrefix = "start failed: ";
+        public const string UnloadFailedPrefix = "unload failed: ";
+        public const string ServerInitializedFailed = "server initialized";
+        public const string ReportSubmitted = "report submitted";
+        public const string ListenerFailed = "chat listener";
+        public const string CommandFailed = "chat command";
+        public const string ChatQueued = "offline chat";
+        public const string PlayerJoined = "player joined";
+        public const string PlayerLeft = "player left";
+        public const string PlayerDied = "player died";
+        public const string PlayerBanned = "player banned";
+        public const string ServerSaved = "server saved";
+        public const string ServerShuttingDown = "server shutting down";
+        public const string SignSubmitFailed = "sign submit";
+        public const string PluginLoaded = "plugin loaded";
+        public const string PluginUnloaded = "plugin unloaded";
+        public const string PluginErrorReport = "plugin error report";
     }
 
     // base64url without padding.

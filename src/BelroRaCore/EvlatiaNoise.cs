@@ -3,13 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using ConVar;
 using Newtonsoft.Json;
-using Oxide.Core;
-using Oxide.Core.Plugins;
-using Oxide.Plugins;
-using UnityEngine;
-using Color32LE = UnityEngine.Color32;
 
 namespace Oxide.Plugins.BelroRaCore
 {

@@ -38,11 +38,11 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         public static readonly string[] Names = new string[]
         {
-            "hook.OnPlayerConnected", "hook.OnPlayerDisconnected", "hook.OnPlayerDeath", "hook.OnPlayerChat",
-            "hook.OnUserBanned", "hook.OnUserUnbanned", "hook.OnUserKicked", "hook.OnUserMuted", "hook.OnUserUnmuted",
-            "hook.OnEntitySpawned", "hook.OnEntityKill", "hook.OnEntityDeath", "hook.OnNewSave", "hook.OnServerSave",
-            "hook.OnServerCommand", "hook.OnUserApprove", "hook.OnUserBan", "report",
-            "ban", "hook.OnUserGroupRemoved", "hook.OnUserGroupAdded"
+            "runner", "timers", "tick", "tick.store",
+            "relay.pump", "relay.command", "hook.OnServerCommand", "hook.OnLog", "hook.OnLog.offThread",
+            "hook.OnPlayerChat", "hook.OnPlayerCommand", "hook.OnPlayerDeath", "hook.OnEntityKill", "hook.OnSignUpdated",
+            "sign.drain", "hook.OnPlayerConnected", "hook.OnPlayerDisconnected", "report",
+            "ban", "hook.OnServerSave", "bug.ui"
         };
 
         private static readonly long[] calls = new long[Names.Length];

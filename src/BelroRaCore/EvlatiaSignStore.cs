@@ -308,6 +308,23 @@ namespace Oxide.Plugins.BelroRaCore
             }
         }
 
+        /// <summary>
+        /// Deletes the files of sign ids not in keep, and the .tmp files an interrupted write left
+        /// behind. Only names that start with an id and a dot are touched, so the index stays. Runs
+        /// on the calling thread; LoadSigns calls it from inside Run, before any write of this run.
+        /// </summary>
+        public void Sweep(string dir, HashSet<int> keep)
+        {
+            foreach (string file in Directory.GetFiles(dir))
+            {
+                string name = Path.GetFileName(file);
+                int dot = name.IndexOf('.');
+                int id;
+                if (dot <= 0 || !int.TryParse(name.Substring(0, dot), NumberStyles.None, CultureInfo.InvariantCulture, out id)) continue;
+                if (!keep.Contains(id) || name.EndsWith(".tmp", StringComparison.Ordinal)) File.Delete(file);
+            }
+        }
+
         /// <summary>Blocks until the queue is drained (or the timeout passes).</summary>
         public bool WaitIdle(int timeoutMs)
         {

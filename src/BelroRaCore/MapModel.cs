@@ -162,6 +162,7 @@ namespace Oxide.Plugins.BelroRaCore
     // In-memory map image.
     public sealed class MapImage
     {
+        public const string PngMime = "image/png", JpegMime = "image/jpeg";
         public byte[] Bytes;
         public string Hash;
         public string Mime;

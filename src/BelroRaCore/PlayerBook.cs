@@ -290,7 +290,7 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         // The wire row: id, display name, online, last seen, country.
-        object Row(string id, PlayerRecord r) => new qb<string, string, bool, long, string>(id, r.LastName(), IsOnline(id), r.lastSeen, r.country);
+        object Row(string id, PlayerRecord r) => new { steamId = id, name = r.LastName(), online = IsOnline(id), lastSeen = r.lastSeen, country = r.country };
 
         // Online accounts first, then most recently seen, up to limit.
         public List<object> Recent(int limit) =>

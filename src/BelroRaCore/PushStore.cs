@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace Oxide.Plugins.BelroRaCore
 {
@@ -20,6 +21,10 @@ namespace Oxide.Plugins.BelroRaCore
         public string server;
         public long lastFailAt;
         public int refused;
+        /// <summary>
+        /// The subscription carries both keys a VAPID push is encrypted to. Derived, never stored.
+        /// </summary>
+        [JsonIgnore] public bool vapidConfigured => !string.IsNullOrEmpty(p256dh) && !string.IsNullOrEmpty(auth);
     }
 
     /// <summary>A held signal: the newest payload and how many were held.</summary>
@@ -36,6 +41,12 @@ namespace Oxide.Plugins.BelroRaCore
         public List<PushSubscriptionRecord> subs = new List<PushSubscriptionRecord>();
 
         public Dictionary<string, HeldPush> held = new Dictionary<string, HeldPush>();
+
+        /// <summary>
+        /// The raw VAPID private key (the state file's vapidPrivate, decoded), set when the state is
+        /// loaded so the export can carry it. It lives in the state file and is not written here.
+        /// </summary>
+        [JsonIgnore] public byte[] vapidPrivateRaw;
 
         /// <summary>
         /// Validate a freshly loaded file.

@@ -6,16 +6,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
-using Facepunch;
-using Network;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oxide.Core;
-using Oxide.Core.Plugins;
-using Oxide.Core.Libraries;
-using Oxide.Game.Rust.Cui;
-using ConVar;
-using UnityEngine;
 
 namespace Oxide.Plugins.BelroRaCore
 {
@@ -311,6 +303,7 @@ namespace Oxide.Plugins.BelroRaCore
         public string Code;
         public string PairId;
         public byte[] Psk;
+        public string PskB64 => B64Url.Encode(Psk);
         public string Role;
         public string Label;
         public bool Bootstrap;

@@ -12,6 +12,8 @@ namespace Oxide.Plugins.BelroRaGame
 {
 public sealed class GameHost : IEvlatiaHost, IChatModHost
 {
+    // Passed as the chat colour of an admin's line: the game's admin name colour.
+    public const string StaffGroup = "#af5";
     readonly EvlatiaGame game;
     readonly List<string> outbox = new List<string>();
     bool flushScheduled;
@@ -278,7 +280,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
                 core.EnqueueLog(message, type == LogType.Exception ? stackTrace : null);
         }
         catch (Exception) { /* never break the log sink */ }
-        finally { EvlatiaPerf.End(_perf.Main ? PerfArea.ConsoleLog : PerfArea.ConsoleLogBg, _perf); }
+        finally { EvlatiaPerf.End(_perf.Main ? PerfArea.LogHook : PerfArea.LogHookOffThread, _perf); }
     }
 
     public WorldInfo ReadWorld()
@@ -685,6 +687,18 @@ public sealed class CuiBuilder
 {
     public const string Bold = "robotocondensed-bold.ttf";
     public const string Regular = "robotocondensed-regular.ttf";
+    // Client RPCs that add a CUI JSON list and destroy a named element.
+    public const string AddUiRpc = "AddUI";
+    public const string DestroyUiRpc = "DestroyUI";
+    public const string ScrimMaterial = "assets/content/ui/uibackgroundblur-ingamemenu.mat";
+    // The RectTransform keys Rect() and Fill() write, and the anchor of the screen centre.
+    public const string AnchorMinKey = "anchormin";
+    public const string AnchorMaxKey = "anchormax";
+    public const string OffsetMinKey = "offsetmin";
+    public const string OffsetMaxKey = "offsetmax";
+    public const string Centre = "0.5 0.5";
+    // Prefix of element names generated outside the builder.
+    public const string NamePrefix = "evlatia.bug.n";
 
     readonly JArray list = new JArray();
     int counter;

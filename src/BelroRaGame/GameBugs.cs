@@ -362,7 +362,7 @@ namespace Oxide.Plugins.BelroRaGame
         /// Gives throwaway elements unique names across all players, so destroying a named pane
         /// never hits a sibling. The counter is static and only grows.
         /// </summary>
-        private static string NextName() { return CuiBuilder.Name + (++nameSerial).ToString(CultureInfo.InvariantCulture); }
+        private static string NextName() { return CuiBuilder.NamePrefix + (++nameSerial).ToString(CultureInfo.InvariantCulture); }
 
         private void PaintTabs(BasePlayer b, View v)
         {
