@@ -16,8 +16,8 @@ namespace BelroRa.Tests
         [Fact]
         public void ModLoadsPatchesAnswersAndUnloadsWithItsData()
         {
-            Assert.Contains(server.LogLines(), l => l.Contains("[BelroRa] Harmony Host OnLoaded ok"));
-            Assert.DoesNotContain(server.LogLines(), l => l.Contains("failed"));
+            Assert.Contains(server.StartLog, l => l.Contains("[BelroRa] Harmony Host OnLoaded ok"));
+            Assert.DoesNotContain(server.StartLog, l => l.Contains("failed"));
             Assert.True(ConsoleSystem.Index.Server.Dict.ContainsKey((Facepunch.StringView)"evlatia.status"));
 
             JObject status = JObject.Parse(server.Run("evlatia.status"));

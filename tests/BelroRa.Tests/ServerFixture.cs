@@ -14,12 +14,15 @@ namespace BelroRa.Tests
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "belrora-tests-" + Guid.NewGuid().ToString("N"));
         public readonly List<string> Log = new List<string>();
+        // The log of the first load and server start, before any test ran.
+        public readonly string[] StartLog;
 
         public ServerFixture()
         {
             ServerHost.SetRoot(Root);
             UnityEngine.Application.logMessageReceivedThreaded += (message, stack, type) => { lock (Log) Log.Add(type + " " + message); };
             Load();
+            StartLog = LogLines();
         }
 
         public void Load()
