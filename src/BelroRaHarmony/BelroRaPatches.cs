@@ -112,7 +112,7 @@ namespace Oxide.Plugins.BelroRaHarmony
                 if (!ulong.TryParse(prop("UserId"), out ulong reported)) { return; }
                 BasePlayer player = BasePlayer.FindByID(reported);
                 if (player == null) { return; }
-                game.OnPlayerReported(player, prop("Subject"), prop("Type"), prop("Message"), prop("Weapon"), prop("Steamid"));
+                game.OnPlayerReported(player, prop("TargetName"), prop("TargetId"), prop("Subject"), prop("Message"), prop("Type"));
             }
             catch (Exception e)
             {
