@@ -36,7 +36,7 @@ namespace Oxide.Plugins.BelroRaCore
         private static readonly Regex FlagPattern = new Regex(@"^-([A-Za-z][A-Za-z0-9_-]{0,48})(?:=(.*))?$");
         private static readonly string[] ConfigKeys =
         {
-            "ServerID","ApiUrl","ServerToken","SocketVerifyTls","SocketVerifyHost","LogDebug","MetricsInterval"
+            "push","quietHours","keywords","thresholds","replyToReporter","vapidSubject","steamApiKey","relay"
         };
         public static readonly string[] ReportKinds =
         {
