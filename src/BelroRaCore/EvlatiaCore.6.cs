@@ -72,7 +72,8 @@ namespace Oxide.Plugins.BelroRaCore
             // cannot grow between prunes.
             if (bugWebhookErrors.TryDequeue(out lastError))
             {
-                while (bugWebhookErrors.TryDequeue(out lastError)) { }
+                string next;
+                while (bugWebhookErrors.TryDequeue(out next)) lastError = next;
                 // Warns at most once per 3600 seconds. Errors that arrive while the warning is
                 // suppressed are still drained and dropped.
                 if (now - bugWebhookWarnAt >= 3600L)

@@ -32,6 +32,12 @@ namespace RustServer
 
         internal static void Register()
         {
+            // The game's server.tags convar (sv_tags): "server.tags modded" sets it, "server.tags" shows it.
+            ConsoleSystem.Index.Server.Dict[(Facepunch.StringView)"server.tags"] = new ConsoleSystem.Command
+            {
+                Name = "tags", Parent = "server", FullName = "server.tags", ServerAdmin = true, Variable = true, Description = "stand-in convar",
+                Call = a => { if (a.Args.Length > 0) ConVar.Server.tags = a.RestFrom(0); a.ReplyWith("server.tags: \"" + ConVar.Server.tags + "\""); }
+            };
             Add("connect", Connect);
             Add("admin", a =>
             {
