@@ -171,6 +171,8 @@ namespace ConVar
         public static ValueTask<bool> BroadcastChatMessage(ChatChannel targetChannel, ulong userId, string username, string message, BasePlayer player)
         {
             if (!enabled || string.IsNullOrEmpty(message)) return new ValueTask<bool>(false);
+            // The game drops the line of a player who has its chat-mute flag.
+            if (player != null && player.HasPlayerFlag(BasePlayer.PlayerFlags.ChatMute)) return new ValueTask<bool>(false);
             string line = "[" + targetChannel + "] " + username + ": " + message;
             History.Add(line);
             UnityEngine.Debug.Log("[chat] " + line);
