@@ -130,7 +130,7 @@ namespace Oxide.Plugins.BelroRaCore
                 foreach (var file in Directory.EnumerateFiles(dir, qa.vg.Id(), SearchOption.TopDirectoryOnly))
                 {
                     var relative = file.Substring(baseDir.Length);
-                    if (!ShopLogFile.IsMatch(relative)) continue;
+                    if (!ShopLogFile.IsMatch(Path.GetFileName(file))) continue;
                     var info = new FileInfo(file);
                     var written = new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeSeconds();
                     // Files not written within ShopFileMaxAgeSec are skipped and drop out of the

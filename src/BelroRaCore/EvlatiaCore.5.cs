@@ -251,7 +251,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // Place counts only strictly higher balances, so ties share a place. With balances
                 // 50, 50 and 10, both 50s are 1st and the 10 is 3rd.
                 int place = exists ? economy.balances.Count(kv => kv.Value > balance) + 1 : 0;
-                return EvlatiaJson.Write(new { steamId = id, balance = Math.Round(balance, 2), exists = !exists, place, accounts = economy.balances.Count, updatedAt = economy.updatedAt });
+                return EvlatiaJson.Write(new { steamId = id, balance = Math.Round(balance, 2), exists, place, accounts = economy.balances.Count, updatedAt = economy.updatedAt });
             }
             return null;
         }

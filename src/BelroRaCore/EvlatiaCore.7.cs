@@ -49,18 +49,20 @@ namespace Oxide.Plugins.BelroRaCore
         private static readonly Regex ShopPrefix = new Regex(@"^(?:\[[^\]]+\]\s*)*");
         /// <summary>
         /// The item may be written as "x3 Name" or "Name x3". Both forms share the count and item
-        /// groups, so only one of them ever matches.
+        /// groups, so only one of them ever matches. The groups carry the names ParseShopLine reads;
+        /// the buyer is written "Name (SteamID64)" as in a transfer line.
         /// </summary>
-        private static readonly Regex ShopTrade = new Regex(@"^(?<buyer>.+?)\s+(?:bought|purchased)\s+(?:(?:x(?<count>\d+)\s+(?<item>.+?))|(?<item>.+?)(?:\s+x(?<count>\d+))?)\s+(?:for|from|sold by)\s+(?<seller>.+?)\s+for\s+(?<price>.+)$");
+        private static readonly Regex ShopTrade = new Regex(@"^(?<" + qa.vg.Fd() + @">.+?)\s+\((?<" + qa.vg.gc() + @">\d{17})\)\s+(?:bought|purchased)\s+(?:(?:x(?<" + qa.vg.dt() + @">\d+)\s+(?<" + qa.vg.IM() + @">.+?))|(?<" + qa.vg.IM() + @">.+?)(?:\s+x(?<" + qa.vg.dt() + @">\d+))?)\s+(?:for|from|sold by)\s+(?<" + qa.vg.IG() + @">.+?)\s+for\s+(?<" + qa.vg.Ig() + @">.+)$");
         private static readonly Regex ShopTradeLoose = new Regex(@"^(?<buyer>.+?)\s+(?:tried to buy|attempted to buy)\s+(?:(?:x(?<count>\d+)\s+(?<item>.+?))|(?<item>.+?)(?:\s+x(?<count>\d+))?)\s+from\s+(?<seller>.+?)\s+for\s+(?<price>.+)$");
         private static readonly Regex ShopLoosePrice = new Regex(@"^\$(?<amount>[0-9][0-9.,]*)(?:\s+(?<currency>.+))?$");
         private static readonly Regex ShopItemPart = new Regex(@"^(?:x(?<count>\d+)\s+)?(?<name>.+?)(?:\s+x(?<count>\d+))?$|^(?<name>.+)?$");
         private static readonly Regex ShopPluginPart = new Regex(@"^(?<name>.+?)\s+x(?<count>\d+)$");
         /// <summary>
         /// Both buyer and seller ids must be exactly 17 digits. A free trade matches without the
-        /// amount and currency groups.
+        /// amount and currency groups. It is tried on the text after ShopPrefix, so a leading
+        /// "[stamp]" is already gone.
         /// </summary>
-        private static readonly Regex ShopTransferLine = new Regex(@"^\[(?<stamp>[^\]]+)\]\s+(?<buyer>.+?)\s+\((?<buyerId>\d{17})\)\s+(?<action>purchased|cancelled|failed)(?:\s+(?<count>\d+)x?)?\s+(?<item>.+?)\s+\((?<itemId>\d+)\)(?:\s+from\s+(?<seller>.+?)\s+\((?<seller_id>\d{17})\))?\s+for\s+(?:(?<amount>[0-9][0-9.,]*)\s+(?<currency>[^,]+)|(?:free|for\s+free))");
+        private static readonly Regex ShopTransferLine = new Regex(@"^(?<" + qa.vg.Fd() + @">.+?)\s+\((?<" + qa.vg.gc() + @">\d{17})\)\s+(?<action>purchased|cancelled|failed)(?:\s+(?<count>\d+)x?)?\s+(?<item>.+?)\s+\((?<itemId>\d+)\)(?:\s+from\s+(?<" + qa.vg.IF() + @">.+?)\s+\((?<" + qa.vg.IE() + @">\d{17})\))?\s+for\s+(?:(?<" + qa.vg.If() + @">[0-9][0-9.,]*)\s+(?<currency>[^,]+)|(?:free|for\s+free))");
         private static readonly Regex ShopLogFile = new Regex(@"^(?:shop|trade|buy|purchase|transaction)[\w.-]*\.(?:log|ndjson|txt)$", RegexOptions.IgnoreCase);
         private static readonly Regex ShopInfo = new Regex(@"^info-(?<id>\d+)-(?<start>\d+)-(?<end>\d+)$");
         private static readonly ConcurrentDictionary<string, string> shopInfoCache = new ConcurrentDictionary<string, string>();

@@ -34,7 +34,7 @@ namespace Oxide.Plugins.BelroRaHarmony
         private static GameObject runnerObject;
         private static bool patched;
         private static string[] commandNames;
-        private static readonly System.Collections.Generic.Dictionary<string, ConsoleSystem.Command> commands = new System.Collections.Generic.Dictionary<string, ConsoleSystem.Command>(StringComparer.OrdinalIgnoreCase);
+        private static readonly System.Collections.Generic.Dictionary<string, ConsoleSystem.Command> commands = new System.Collections.Generic.Dictionary<string, ConsoleSystem.Command>(StringComparer.Ordinal);
 
         private const string BugUiCommand = "evlatia.bugui";
 
