@@ -49,10 +49,9 @@ namespace Oxide.Plugins.BelroRaCore
         private static readonly Regex ShopPrefix = new Regex(@"^(?:\[[^\]]+\]\s*)*");
         /// <summary>
         /// The item may be written as "x3 Name" or "Name x3". Both forms share the count and item
-        /// groups, so only one of them ever matches. The groups carry the names ParseShopLine reads;
-        /// the buyer is written "Name (SteamID64)" as in a transfer line.
+        /// groups, so only one of them ever matches. The groups carry the names ParseShopLine reads.
         /// </summary>
-        private static readonly Regex ShopTrade = new Regex(@"^(?<" + qa.vg.Fd() + @">.+?)\s+\((?<" + qa.vg.gc() + @">\d{17})\)\s+(?:bought|purchased)\s+(?:(?:x(?<" + qa.vg.dt() + @">\d+)\s+(?<" + qa.vg.IM() + @">.+?))|(?<" + qa.vg.IM() + @">.+?)(?:\s+x(?<" + qa.vg.dt() + @">\d+))?)\s+(?:for|from|sold by)\s+(?<" + qa.vg.IG() + @">.+?)\s+for\s+(?<" + qa.vg.Ig() + @">.+)$");
+        private static readonly Regex ShopTrade = new Regex(@"^(?<" + qa.vg.Fd() + @">.+?)\s+(?:bought|purchased)\s+(?:(?:x(?<" + qa.vg.dt() + @">\d+)\s+(?<" + qa.vg.IM() + @">.+?))|(?<" + qa.vg.IM() + @">.+?)(?:\s+x(?<" + qa.vg.dt() + @">\d+))?)\s+(?:for|from|sold by)\s+(?<" + qa.vg.IG() + @">.+?)\s+for\s+(?<" + qa.vg.Ig() + @">.+)$");
         private static readonly Regex ShopTradeLoose = new Regex(@"^(?<buyer>.+?)\s+(?:tried to buy|attempted to buy)\s+(?:(?:x(?<count>\d+)\s+(?<item>.+?))|(?<item>.+?)(?:\s+x(?<count>\d+))?)\s+from\s+(?<seller>.+?)\s+for\s+(?<price>.+)$");
         private static readonly Regex ShopLoosePrice = new Regex(@"^\$(?<amount>[0-9][0-9.,]*)(?:\s+(?<currency>.+))?$");
         private static readonly Regex ShopItemPart = new Regex(@"^(?:x(?<count>\d+)\s+)?(?<name>.+?)(?:\s+x(?<count>\d+))?$|^(?<name>.+)?$");

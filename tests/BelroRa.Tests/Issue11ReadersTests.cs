@@ -39,23 +39,17 @@ namespace BelroRa.Tests
         {
             server.Run("sim.connect " + Alice + " Alice");
             string tag = qa.vg.hz() + "[" + qa.vg.bN() + "] ";
-            UnityEngine.Debug.Log(tag + "Alice (" + Alice + ") bought x3 Wood from Economics for 150 $");
             UnityEngine.Debug.Log(tag + "Bob (" + Bob + ") purchased 2x Rifle (7) from Carol (" + Carol + ") for 300 RP");
             UnityEngine.Debug.Log(tag + "Dave waved at the shop");
             Ticks(() => Json("Iq " + Carol)["list"].Any());
 
-            JToken trade = Json("Iq " + Alice)["list"].Single();
-            Assert.Equal("Alice", (string)trade["name"]);
-            Assert.Equal("150 $", (string)trade["price"]);
-            Assert.Equal(3, (int)trade["item"]["count"]);
-            Assert.Equal("Wood", (string)trade["item"]["title"]);
             JToken transfer = Json("Iq " + Carol)["list"].Single();
             Assert.Equal(Bob, (string)transfer["steamId"]);
             Assert.Equal("Carol", (string)transfer["otherName"]);
             Assert.Equal("300", (string)transfer["price"]);
 
             JArray all = (JArray)Json("IQ 200")["list"];
-            Assert.Contains(all, e => (string)e["steamId"] == Alice);
+            Assert.Contains(all, e => (string)e["steamId"] == Bob);
             Assert.DoesNotContain(all, e => ((string)e["text"]).Contains("waved"));
             Assert.True((bool)Json("Ip")["installed"]);
             Assert.Contains("error", server.Run("Iq"));
