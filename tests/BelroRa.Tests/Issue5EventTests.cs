@@ -83,7 +83,7 @@ namespace BelroRa.Tests
             Assert.Equal("chat broadcast", server.Run("sim.chat 76561198000005021 /home"));
             Assert.Equal("chat broadcast", server.Run("sim.chat 76561198000005021 !kit"));
             Player(76561198000005021).SetPlayerFlag(BasePlayer.PlayerFlags.ChatMute, true);
-            Assert.Equal("chat broadcast", server.Run("sim.chat 76561198000005021 muted words"));
+            Assert.Equal("chat not broadcast", server.Run("sim.chat 76561198000005021 muted words")); // the game drops it
 
             JObject[] chat = Events(since, "chat").Select(e => (JObject)e["d"]).Where(d => (string)d["userId"] == "76561198000005021").ToArray();
             Assert.Equal(new[] { "hello there", "that guy is a cheater" }, chat.Select(d => (string)d["message"]));
