@@ -247,7 +247,7 @@ namespace Oxide.Plugins.BelroRaCore
             // before Unload.
             long seq = EmitEvent("server.shutdown", new EmptyData());
             string serverName = host.ServerName;
-            Notify("shutdown", "Server shutting down",
+            Notify(PushKinds.Down, "Server shutting down",
                 (string.IsNullOrEmpty(serverName) ? "The server" : EvlatiaText.Clip(serverName, 64)) + " is going offline.",
                 "/server", seq, null, true);
             pushWorker.WaitIdle(3000);
@@ -635,7 +635,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (!errors.Allow(plugin, message, host.Now)) return;
 
             long seq = EmitEvent("plugin.error", new PluginErrorData { plugin = plugin, message = message });
-            Notify("plugin.error", "Plugin error: " + plugin, message, "/plugins", seq, plugin, true);
+            Notify(PushKinds.PluginError, "Plugin error: " + plugin, message, "/plugins", seq, plugin, true);
         }
 
         public void EnqueueLog(string condition, string stack)
@@ -704,7 +704,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Shutdown and plugin-error pushes skip quiet hours. Other kinds are held per kind,
             // keeping only a count and the latest payload, and are sent as one digest once quiet
             // hours end.
-            if (kind != "shutdown" && kind != "plugin.error" && QuietClock.IsQuiet(config.quietHours, UtcNow()))
+            if (kind != PushKinds.Down && kind != PushKinds.PluginError && QuietClock.IsQuiet(config.quietHours, UtcNow()))
             {
                 HeldPush held;
                 if (!push.held.TryGetValue(kind, out held))
@@ -828,7 +828,7 @@ namespace Oxide.Plugins.BelroRaCore
                 Auth = auth,
                 Payload = payload,
                 Topic = kind,
-                Urgency = kind == "report" || kind == "shutdown" ? "high" : "normal",
+                Urgency = kind == "report" || kind == PushKinds.Down ? "high" : "normal",
                 Ttl = 3600,
                 Vapid = vapid,
                 Subject = config.vapidSubject

@@ -462,8 +462,8 @@ namespace Oxide.Plugins.BelroRaCore
     {
         public const string DefaultTz = "Europe/London";
         public bool enabled;
-        public string from = "2026-08-17T23:00";
-        public string to = "2026-08-17T07:00";
+        public string from = "23:00";
+        public string to = "07:00";
         public string tz = DefaultTz;
 
         private static readonly System.Text.RegularExpressions.Regex TzPattern =
@@ -525,8 +525,8 @@ namespace Oxide.Plugins.BelroRaCore
 
             if (quietHours == null) quietHours = new QuietHoursConfig();
             int ignored;
-            if (!QuietClock.TryParseHm(quietHours.from, out ignored)) { notes.Add("quietHours.from is not YYYY-MM-DDTHH:MM; reset"); quietHours.from = "2026-08-17T23:00"; }
-            if (!QuietClock.TryParseHm(quietHours.to, out ignored)) { notes.Add("quietHours.to is not YYYY-MM-DDTHH:MM; reset"); quietHours.to = "2026-08-17T07:00"; }
+            if (!QuietClock.TryParseHm(quietHours.from, out ignored)) { notes.Add("quietHours.from is not HH:MM; reset"); quietHours.from = "23:00"; }
+            if (!QuietClock.TryParseHm(quietHours.to, out ignored)) { notes.Add("quietHours.to is not HH:MM; reset"); quietHours.to = "07:00"; }
             if (!QuietHoursConfig.IsZoneName(quietHours.tz)) { notes.Add("quietHours.tz is not a valid timezone id; reset"); quietHours.tz = QuietHoursConfig.DefaultTz; }
 
             if (keywords == null)
