@@ -130,8 +130,8 @@ namespace Oxide.Plugins.BelroRaHarmony
                 throw new InvalidDataException("manifest signature is invalid");
             }
 
-            // The manifest name is compared as a dotted version against ModName.
-            int cmp = CompareVersions(name, BelroRaHost.ModName);
+            // The manifest name is compared as a dotted version against the mod's version.
+            int cmp = CompareVersions(name, EvlatiaInfo.Version);
             if (check)
             {
                 Inform(cmp > 0 ? ("update available: " + name) : "already up to date", false);
