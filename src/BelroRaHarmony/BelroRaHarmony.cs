@@ -38,7 +38,7 @@ namespace Oxide.Plugins.BelroRaHarmony
 
         private const string BugUiCommand = "evlatia.bugui";
 
-        public static string ServerRoot => Path.GetFullPath(Path.Combine(Application.dataPath, "..\\..\\.."));
+        public static string ServerRoot => Path.GetFullPath(Path.Combine(Application.dataPath, ".."));
 
         // called from BelroRaMod.OnLoaded
         // initializes the mod, creates the runner, starts the Game instance and registers the console commands
@@ -61,7 +61,7 @@ namespace Oxide.Plugins.BelroRaHarmony
             runnerObject.AddComponent<ModRunner>();
 
             string root = ServerRoot;
-            string cfgPath = Path.Combine(root, "harmony\\mod_config");
+            string cfgPath = Path.Combine(root, "harmony", "mod_config");
             Directory.CreateDirectory(cfgPath); 
             Game = new EvlatiaGame(new EvlatiaGamePlatform());
             bool ok = Game.Start(Path.Combine(cfgPath, "BelroRaStatusCommand.json"), Path.Combine(root, "harmony", "BelroRa"));
