@@ -347,15 +347,22 @@ namespace Oxide.Plugins.BelroRaCore
                 signBook.Prune(now);
                 signBook.EnforceTotal();
 
-                // The boot task sweeps leftover image files and rewrites the ones this run still needs.
+                // The boot task sweeps leftover image files, reads the stored images back (ApplyLoaded on the main
+                // thread) and rewrites the ones this run still needs.
                 List<KeyValuePair<int, string>> wanted = signBook.Records.Where(r => r.Data != null)
                     .Select(r => new KeyValuePair<int, string>(r.id, r.Ext)).ToList();
-                HashSet<int> keep = new HashSet<int>(wanted.Select(w => w.Key));
+                List<KeyValuePair<int, string>> stored = signBook.Records.Where(r => r.OnDisk).Select(B).ToList();
+                HashSet<int> keep = new HashSet<int>(wanted.Select(w => w.Key).Concat(stored.Select(s => s.Key)));
                 // The folder is copied to a local for the background task.
                 string dir = signDir;
                 signDisk.Run(() =>
                 {
                     signDisk.Sweep(dir, keep);
+                    foreach (var s in stored)
+                    {
+                        byte[] data = File.Exists(s.Value) ? File.ReadAllBytes(s.Value) : null;
+                        a(() => signBook.ApplyLoaded(s.Key, data));
+                    }
                     foreach (var w in wanted)
                     {
                         // An image file is named by record id plus extension, so the same record

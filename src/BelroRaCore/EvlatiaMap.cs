@@ -284,7 +284,7 @@ namespace Oxide.Plugins.BelroRaCore
                     });
                     // The image becomes serveable only after the cache write succeeds. A write
                     // failure reports an error and keeps the previous image.
-                    writer.Write(path, json);
+                    writer.WriteNow(path, json);
                     post(() => FinishOk(img, ms));
                 }
                 catch (Exception e)
@@ -389,7 +389,7 @@ namespace Oxide.Plugins.BelroRaCore
                     monuments = null;   // not cached - retry next request
                 }
             }
-            // Cell size 146.28571428571428 matches SignGrid. For example, a 4500 world gives 30
+            // Cell size 146.28571428571428 matches SignGrid. For example, a 4500 world gives 31
             // cells.
             int cells = MapGrid.Size(w.worldSize);
             var dto = new MapInfoDto

@@ -183,10 +183,9 @@ namespace Oxide.Plugins.BelroRaCore
         {
             if (!(worldSize > 0) || double.IsNaN(x) || double.IsInfinity(x) ||
                 double.IsNaN(z) || double.IsInfinity(z)) return string.Empty;
-            // The +0.001 absorbs floating error, so an exact multiple of the cell size does not
-            // lose a cell.
-            int cells = Math.Max(1, (int)Math.Floor(worldSize / 146.28571428571428 + 0.001));
-            double cell = worldSize / cells;
+            // The map's grid (MapGrid): fixed cells, the last one partial.
+            int cells = MapGrid.Size(worldSize);
+            double cell = MapGrid.CellM;
             double half = worldSize / 2.0;
             // Positions outside the map return empty. The Min calls keep the far edge (x == half)
             // inside the last cell.

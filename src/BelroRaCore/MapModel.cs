@@ -60,14 +60,13 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static string ColumnLetters(int col)
         {
-            // Converts to 1-based n; e.g. col 26 gives n=27, hi≈1.04, lo=1, so "AA".
+            // Converts to 1-based n; e.g. col 26 gives n=27, hi=1, lo=1, so "AA".
             int n = Math.Max(0, col) + 1;
-            double hi = n / 26.0;
-            int lo = n % 26;
-            // Multiples of 26 map to Z; col 51 gives n=52, hi=2.0, lo=26, so "BZ".
-            if (lo == 0) { lo = 26; }
+            int hi = (n - 1) / 26;
+            int lo = (n - 1) % 26 + 1;
+            // Multiples of 26 map to Z; col 51 gives n=52, hi=1, lo=26, so "AZ".
             // Only one leading letter is produced, so columns past ZZ do not get longer labels.
-            return (hi > 1.0 ? ((char)(64 + (int)Math.Floor(hi))).ToString() : string.Empty) + ((char)(64 + lo)).ToString();
+            return (hi > 0 ? ((char)(64 + hi)).ToString() : string.Empty) + ((char)(64 + lo)).ToString();
         }
 
         public static void Cell(double x, double z, double worldSize, out int col, out int row)
