@@ -79,7 +79,6 @@ namespace Oxide.Plugins.BelroRaCore
         private List<string> flight;
         private long flightAt, nextBatchAt;
         private int flightToken;
-        private string baseUrl;
 
         public AvatarFile File { get; private set; }
 
@@ -93,13 +92,6 @@ namespace Oxide.Plugins.BelroRaCore
             File.Repair();
             this.http = http ?? new AvatarHttp();
             this.onChange = onChange;
-        }
-
-        /// <summary>Base address of the Steam Web API for avatar batches; null means SteamApi.BaseUrl.</summary>
-        public string BaseUrl
-        {
-            get { return baseUrl ?? SteamApi.BaseUrl; }
-            set { baseUrl = value; }
         }
 
         /// <summary>Ids waiting for a batch or in the batch in flight.</summary>
@@ -166,7 +158,7 @@ namespace Oxide.Plugins.BelroRaCore
             int token = ++flightToken;
             try
             {
-                http.Get(SteamApi.SummariesUrl(BaseUrl, apiKey, ids), (status, body) => replies.Enqueue(new Reply { Token = token, Ids = ids, Status = status, Body = body }));
+                http.Get(SteamApi.SummariesUrl(SteamApi.BaseUrl, apiKey, ids), (status, body) => replies.Enqueue(new Reply { Token = token, Ids = ids, Status = status, Body = body }));
             }
             catch (Exception)
             {

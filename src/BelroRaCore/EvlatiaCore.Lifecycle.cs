@@ -25,8 +25,8 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>
         /// Runs work off the game thread: inline when the core is synchronous, otherwise on the
         /// thread pool. Several callers run bodies without a try/catch, and an exception escaping a
-        /// pool thread ends the process, so every failure is caught here and warned about on the
-        /// game thread.
+        /// pool thread ends the process, so every failure on the pool is caught here and warned
+        /// about on the game thread.
         /// </summary>
         private readonly Action<Action> RunInBackground;
 
@@ -309,11 +309,11 @@ namespace Oxide.Plugins.BelroRaCore
             FlushSessions();
         }
 
-        // Server save: the sign index and the session log, when they have changes.
+        // Server save: the sign index and the session log.
         private void SaveMap(long now)
         {
             SaveSigns(now);
-            WriteSessionsIfDue(now);
+            if (sessionsLoaded) SaveSessions();
         }
 
         // ---- Players -----------------------------------------------------------------------------------------------

@@ -307,11 +307,12 @@ namespace Oxide.Plugins.BelroRaCore
         private string SessionsPath { get { return Path.Combine(Path.GetDirectoryName(store.PathOf(DataFile.State)), qa.vg.Kg()); } }
 
         // Writes the session log in the background, or inline when the writer is
-        // synchronous.
+        // synchronous. The parts are taken here, on the game thread.
         private void SaveSessions()
         {
             string path = SessionsPath;
-            (writer.Synchronous ? (Action<Action>)(w => w()) : RunInBackground)(delegate { WriteFile(path, () => SessionLog.FileJson(sessions.FileParts())); });
+            string[] parts = sessions.FileParts();
+            (writer.Synchronous ? (Action<Action>)(w => w()) : RunInBackground)(delegate { WriteFile(path, () => SessionLog.FileJson(parts)); });
         }
 
         private void TrackSession(string steamId, long now, bool flag)

@@ -222,18 +222,6 @@ namespace Oxide.Plugins.BelroRaCore
     {
         public const int MaxParallel = 4;
         private readonly SemaphoreSlim slots = new SemaphoreSlim(MaxParallel);
-        private string baseUrl;
-
-        public SteamWorker() { }
-
-        public SteamWorker(string baseUrl) { this.baseUrl = baseUrl; }
-
-        /// <summary>Base address of the Steam Web API for this worker; null means SteamApi.BaseUrl.</summary>
-        public string BaseUrl
-        {
-            get { return baseUrl ?? SteamApi.BaseUrl; }
-            set { baseUrl = value; }
-        }
 
         public void Enqueue(SteamJob job)
         {
@@ -264,7 +252,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private async Task<SteamIntelDto> Lookup(string steamId, string key)
         {
-            string root = BaseUrl;
+            string root = SteamApi.BaseUrl;
             JObject summaries = await SteamApi.GetJson(SteamApi.SummariesUrl(root, key, new[] { steamId })).ConfigureAwait(false);
             JObject bans = await SteamApi.GetJson(SteamApi.BansUrl(root, key, steamId)).ConfigureAwait(false);
             JObject games = await SteamApi.GetJson(SteamApi.OwnedGamesUrl(root, key, steamId)).ConfigureAwait(false);
