@@ -229,7 +229,7 @@ namespace Oxide.Plugins.BelroRaCore
                         string who = m.from == BugFromPlayer ? "You" : (m.from == BugFromServer ? "Admin" : "System");
                         lines.Add(who + ": " + EvlatiaBugs.Escape(EvlatiaText.Clip(m.text, 200)));
                     }
-                    if (existing.status != BugStatuses.Fixed) lines.Add("Reply: /bug " + existing.id.ToString(CultureInfo.InvariantCulture) + " <text>");
+                    if (existing.status != BugStatuses.Fixed) lines.Add(ReplyHint(existing.id));
                     // Opening the details counts as reading them, so pending notices for this
                     // report are cleared.
                     BugSeen(steamId, existing.id);

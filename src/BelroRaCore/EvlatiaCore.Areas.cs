@@ -145,7 +145,7 @@ namespace Oxide.Plugins.BelroRaCore
         private bool signsDirty;
         private long signsWrittenAt, nextSignPruneAt;
         // The same chunk size as EvlatiaMap.ChunkBytes and SignLimits: a multiple of 3, so chunks encode without padding.
-        private const int ExportChunkBytes = 180000;
+        private const int ExportChunkBytes = EvlatiaMap.ChunkBytes;
 
         // ---- Map ---------------------------------------------------------------------------------------------------
 
