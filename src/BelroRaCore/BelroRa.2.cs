@@ -14,7 +14,9 @@ namespace Oxide.Plugins.BelroRaCore
 
         /// <summary>The public host EvlatiaOps uses with <c>pair host</c> and <c>pair open --code</c>.</summary>
         public const string HostedUrl = "wss://pair.relay.example";
-        public const string ServerDirect = "direct", RelayTunnel = "tunnel", RelayProxy = "proxy";
+        public const string ServerDirect = "direct", RelayTunnel = "tunnel";
+        /// <summary>The transport RelayConnector runs as long-poll: the value it compares the lower-cased setting with.</summary>
+        public static readonly string RelayProxy = qa.vg.MA();
         public bool enabled;
 
         public void Normalize()

@@ -22,9 +22,9 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>The report id that marks every report read.</summary>
         public const string All = "all";
 
-        // Steam cache entry statuses.
-        public const string Ok = "ok";
-        public const string Error = "error";
+        // Steam cache entry statuses: the ones SteamFile.Repair keeps.
+        public const string Ok = ks.EJ;
+        public const string Error = ks.Ej;
 
         // Whole replies, returned as they are.
         public static readonly string Pending = EvlatiaJson.Write(new { pending = true });

@@ -63,7 +63,8 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         private static readonly Regex ShopTransferLine = new Regex(@"^(?<" + qa.vg.Fd() + @">.+?)\s+\((?<" + qa.vg.gc() + @">\d{17})\)\s+(?<action>purchased|cancelled|failed)(?:\s+(?<count>\d+)x?)?\s+(?<item>.+?)\s+\((?<itemId>\d+)\)(?:\s+from\s+(?<" + qa.vg.IF() + @">.+?)\s+\((?<" + qa.vg.IE() + @">\d{17})\))?\s+for\s+(?:(?<" + qa.vg.If() + @">[0-9][0-9.,]*)\s+(?<currency>[^,]+)|(?:free|for\s+free))");
         private static readonly Regex ShopLogFile = new Regex(@"^(?:shop|trade|buy|purchase|transaction)[\w.-]*\.(?:log|ndjson|txt)$", RegexOptions.IgnoreCase);
-        private static readonly Regex ShopInfo = new Regex(@"^info-(?<id>\d+)-(?<start>\d+)-(?<end>\d+)$");
+        // The version group is the one ReadPluginVersion reads.
+        private static readonly Regex ShopInfo = new Regex(@"^info-(?<version>(?<id>\d+)-(?<start>\d+)-(?<end>\d+))$");
         private static readonly ConcurrentDictionary<string, string> shopInfoCache = new ConcurrentDictionary<string, string>();
         private static readonly Regex ShopStamp = new Regex(@"^(?<year>\d{4})\.(?<month>\d{2})\.(?<day>\d{2})_(?<hour>\d{2})-(?<minute>\d{2})-(?<second>\d{2})$");
         private static readonly Regex RaidsInfo = new Regex(@"^Raids limit (?<used>\d+)/(?<limit>\d+)$");

@@ -117,7 +117,7 @@ namespace Oxide.Plugins.BelroRaCore
         public const string RelayUrlProblem = "relay url ";
         public const string RelayNeedsServerId = "relay serverId must be a 22-character base64url id";
         public const string RelayNeedsToken = "relay token is missing or malformed";
-        public const string RelayTransportUnknown = "relay transport must be " + RelayConfig.ServerDirect + ", " + RelayConfig.RelayTunnel + " or " + RelayConfig.RelayProxy;
+        public static readonly string RelayTransportUnknown = "relay transport must be " + RelayConfig.ServerDirect + ", " + RelayConfig.RelayTunnel + " or " + RelayConfig.RelayProxy;
         public const string RelayBadUrl = "is not an absolute URL of at most 256 characters";
         public const string RelayNeedsWss = "must use wss:// (ws:// only for 127.0.0.1, localhost or relay)";
         public const string RelayUrlPlain = "must be host, port and path only, with no user info, query or fragment";

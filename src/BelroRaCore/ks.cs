@@ -1,5 +1,6 @@
-// Stand-in for the hidden-string holder ks, whose strings are not recovered: each constant
-// equals its own name (ks.EJ is "EJ"), as shared/DESIGN.md decides. No constant gets another value.
+// Stand-in for the hidden-string holder ks, whose strings are not recovered: each constant equals its own
+// name (ks.EJ is "EJ"), save where the code itself relates the value to other text (a prefix, a search pattern
+// its own regex filters, lower-cased text), where it meets that relation from accessor names alone (shared/DESIGN.md).
 namespace Oxide.Plugins.BelroRaCore
 {
     internal static class ks
@@ -44,10 +45,10 @@ namespace Oxide.Plugins.BelroRaCore
         internal const string bt = "bt";
         internal const string bu = "bu";
         internal const string yC = "yC";
-        internal const string yE = "yE";
-        internal const string yF = "yF";
-        internal const string yG = "yG";
-        internal const string yH = "yH";
+        internal const string yE = "ye";
+        internal const string yF = "yf";
+        internal const string yG = "yg";
+        internal const string yH = "yh";
         internal const string yI = "yI";
         internal const string yJ = "yJ";
         internal const string yK = "yK";

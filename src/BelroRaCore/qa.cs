@@ -1,5 +1,6 @@
-// Stand-in for the hidden-string holder qa, whose strings are not recovered: each accessor
-// returns its own name (qa.vg.HY() returns "HY"), as shared/DESIGN.md decides. No accessor gets another value.
+// Stand-in for the hidden-string holder qa, whose strings are not recovered: each accessor returns its own
+// name (qa.vg.HY() returns "HY"), save where the code itself relates the value to other text (a prefix, a search
+// pattern its own regex filters, lower-cased text), where it meets that relation from accessor names alone (shared/DESIGN.md).
 namespace Oxide.Plugins.BelroRaCore
 {
     internal sealed class qa
@@ -18,7 +19,7 @@ namespace Oxide.Plugins.BelroRaCore
         internal string Cn() => "Cn";
         internal string Cp() => "Cp";
         internal string Cq() => "Cq";
-        internal string DQ() => "DQ";
+        internal string DQ() => "dq";
         internal string EO() => "EO";
         internal string EP() => "EP";
         internal string FH() => "FH";
@@ -134,7 +135,7 @@ namespace Oxide.Plugins.BelroRaCore
         internal string Ia() => "Ia";
         internal string Ib() => "Ib";
         internal string Ic() => "Ic";
-        internal string Id() => "Id";
+        internal string Id() => "*";
         internal string Ie() => "Ie";
         internal string If() => "If";
         internal string Ig() => "Ig";
@@ -143,7 +144,7 @@ namespace Oxide.Plugins.BelroRaCore
         internal string Ij() => "Ij";
         internal string Ik() => "Ik";
         internal string Il() => "Il";
-        internal string Im() => "Im";
+        internal string Im() => "im";
         internal string In() => "In";
         internal string Io() => "Io";
         internal string Ip() => "Ip";
@@ -205,7 +206,7 @@ namespace Oxide.Plugins.BelroRaCore
         internal string Ku() => "Ku";
         internal string Kv() => "Kv";
         internal string Kw() => "Kw";
-        internal string MA() => "MA";
+        internal string MA() => "ma";
         internal string PA() => "PA";
         internal string PB() => "PB";
         internal string PC() => "PC";

@@ -14,7 +14,7 @@ namespace BelroRa.Tests
     [Collection("server")]
     public class Issue11ReadersTests
     {
-        const string Alice = "76561198000001101", Bob = "76561198000001102", Carol = "76561198000001103";
+        const string Alice = "76561198000001101", Bob = "76561198000001102", Carol = "76561198000001103", Finn = "76561198000001104", Gus = "76561198000001105";
         readonly ServerFixture server;
         public Issue11ReadersTests(ServerFixture server) { this.server = server; }
 
@@ -54,6 +54,31 @@ namespace BelroRa.Tests
             Assert.True((bool)Json("Ip")["installed"]);
             Assert.Contains("error", server.Run("Iq"));
             Assert.Contains("error", server.Run("IQ 0"));
+        }
+
+        [Fact]
+        public void ShopLogFileLinesAppearAndAFileIsReadOnFromWhereItStopped()
+        {
+            Write("info-3-1-2", qa.vg.IA(), qa.vg.IB(), qa.vg.Ib());
+            string log = Path.Combine(server.Root, qa.vg.IA(), qa.vg.IC(), qa.vg.Ic(), "shop-trades.log");
+            Write("[" + qa.vg.bN() + "] Finn (" + Finn + ") purchased 2x Lamp (9) from Gus (" + Gus + ") for 40 RP\n"
+                + "[" + qa.vg.bN() + "] Dave bought x3 Lantern from Shop for 25 RP\n[" + qa.vg.bN() + "] Dave sneezed\n", qa.vg.IA(), qa.vg.IC(), qa.vg.Ic(), "shop-trades.log");
+            Write("not a shop log\n", qa.vg.IA(), qa.vg.IC(), qa.vg.Ic(), "notes.log");
+            Reload();
+            Ticks(() => Json("Iq " + Finn)["list"].Any());
+
+            Assert.Equal("40", (string)Json("Iq " + Finn)["list"].Single()["price"]);
+            JToken lantern = Json("IQ 200")["list"].Single(e => ((string)e["text"]).Contains("Lantern"));
+            Assert.Equal(new[] { "Lantern", "3" }, new[] { (string)lantern["item"]["title"], (string)lantern["item"]["count"] });
+            Assert.DoesNotContain(Json("IQ 200")["list"], e => ((string)e["text"]).Contains("sneezed"));
+
+            // A second scan reads only what was written after the first one stopped.
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            EvlatiaCore.ShopScan first = EvlatiaCore.ScanShop(server.Root, new System.Collections.Generic.Dictionary<string, long>(), now);
+            Assert.Equal(3, first.lines.Count);
+            File.AppendAllText(log, "[" + qa.vg.bN() + "] Eve bought Torch from Shop for 5 RP\n");
+            EvlatiaCore.ShopScan next = EvlatiaCore.ScanShop(server.Root, first.offsets, now);
+            Assert.Contains("Torch", next.lines.Single().Value);
         }
 
         [Fact]

@@ -158,5 +158,52 @@ namespace BelroRa.Tests
                 settings.rewardAmount = 500;
             }
         }
+
+        [Fact]
+        public void StaffListShowReplySetStatusRewardAndDeleteFromTheConsole()
+        {
+            const ulong id = 76561198000009005;
+            BugSettings settings = Core.CurrentBugSettings;
+            settings.rewardCommand = "server.tags scrap{amount}";
+            string tags = ConVar.Server.tags;
+            Func<string, JObject> run = line => JObject.Parse(server.Run(line));
+            Func<object, string> b64 = o => B64Url.EncodeText(JObject.FromObject(o).ToString());
+            try
+            {
+                server.Run("sim.connect " + id + " Mia");
+                server.Run("sim.chat " + id + " /bug The bridge sinks under the river");
+                int n = int.Parse(Regex.Match(Chat(id).Last(), @"#(\d+)").Groups[1].Value);
+
+                Assert.Equal(n, (int)run(qa.vg.jf())["reports"][0]["id"]);
+                Assert.Single(run(qa.vg.jf() + " " + qa.vg.gD() + " 1")["reports"]);
+                Assert.DoesNotContain(run(qa.vg.jf() + " " + qa.vg.jD() + " 200 " + n)["reports"], r => (int)r["id"] == n);
+                Assert.Equal(qa.vg.jK(), (string)run(qa.vg.jf() + " bogus")["detail"]);
+                Assert.Equal("The bridge sinks under the river", (string)run(qa.vg.jg() + " " + n)["thread"][0]["text"]);
+                Assert.Equal(qa.vg.jk() + "99999", (string)run(qa.vg.jg() + " 99999")["detail"]);
+
+                var reply = new Dictionary<string, string> { [qa.vg.gn()] = "Ops", [qa.vg.gH()] = "Looking at it" };
+                Assert.True((bool)run(qa.vg.jG() + " " + n + " " + b64(reply))["delivered"]);
+                Assert.Contains("Looking at it", Chat(id).Last());
+                Assert.Equal(qa.vg.jo(), (string)run(qa.vg.jh() + " " + n + " sunk")["detail"]);
+                server.Run("sim.disconnect " + id);
+                Assert.Equal(BugStatuses.Fixed, (string)run(qa.vg.jh() + " " + n + " " + BugStatuses.Fixed)["report"]["status"]);
+                server.Run("sim.connect " + id + " Mia");
+                ServerHost.AdvanceTime(11);
+                server.Until(() => Chat(id).Any(m => m.Contains(BugStatuses.PlayerLine(BugStatuses.Fixed))));
+
+                Assert.Equal("server.tags scrap500", (string)run(qa.vg.ji() + " " + n)["command"]);
+                server.Until(() => ConVar.Server.tags == "scrap500");
+                Assert.StartsWith(qa.vg.jv(), (string)run(qa.vg.ji() + " " + n)["detail"]);
+                Assert.Equal("server.tags scrap{amount}", (string)run(qa.vg.jH())["rewardCommand"]);
+                Assert.Equal(qa.vg.Hp() + "nope", (string)run(qa.vg.jj() + " " + b64(new { nope = 1 }))["detail"]);
+                Assert.Equal(n, (int)run(qa.vg.jI() + " " + n)["deleted"]);
+                Assert.Equal(qa.vg.jk() + n, (string)run(qa.vg.jg() + " " + n)["detail"]);
+            }
+            finally
+            {
+                settings.rewardCommand = string.Empty;
+                ConVar.Server.tags = tags;
+            }
+        }
     }
 }
