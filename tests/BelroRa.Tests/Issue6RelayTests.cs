@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Oxide.Plugins.BelroRaCore;
@@ -33,10 +32,10 @@ namespace BelroRa.Tests
             server.Load();
         }
 
-        StandInRelay StartRelay()
+        StandInRelay StartRelay(string transport = null)
         {
             var relay = new StandInRelay(RelayIds.NewId(), B64Url.Encode(Bytes.Random(32)));
-            Restart(new JObject { ["enabled"] = true, ["url"] = relay.Url, ["serverId"] = relay.ServerId, ["token"] = relay.Token });
+            Restart(new JObject { ["enabled"] = true, ["url"] = relay.Url, ["serverId"] = relay.ServerId, ["token"] = relay.Token, ["transport"] = transport });
             server.Until(() => relay.HashFrames > 0);
             return relay;
         }
@@ -126,20 +125,11 @@ namespace BelroRa.Tests
         [Fact]
         public void PairsAndRunsACommandOverLongPoll()
         {
-            StandInRelay relay = StartRelay();
+            // The config file's transport, written in upper case, selects long-poll.
+            StandInRelay relay = StartRelay(RelayConfig.RelayProxy.ToUpperInvariant());
             try
             {
-                // No relay setting selects long-poll (Problem() takes only direct/tunnel/proxy, the connector wants
-                // qa.vg.MA()), so the running relay is restarted with a connector given that mode directly.
-                EvlatiaCore core = BelroRaHost.Game.Core;
-                var service = (RelayService)typeof(EvlatiaCore).GetField("relay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(core);
-                var options = (RelayOptions)typeof(RelayService).GetField("options", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
-                RelayConfig config = service.Config;
-                service.Stop();
-                options.TransportFactory = (c, sink, log) => new RelayConnector(
-                    new RelayConfig { url = c.url, serverId = c.serverId, token = c.token, transport = qa.vg.MA() }, sink, log);
-                service.Start(config);
-                server.Until(() => relay.Mode == qa.vg.MA() && relay.HashFrames > 1);
+                Assert.Equal(qa.vg.MA(), relay.Mode);
 
                 var app = new CompanionApp(relay, CompanionApp.ServerKeyIn(DataDir), "poll6");
                 Assert.Equal("owner", (string)Wait(app.PairAsync(PairCode()))["role"]);
@@ -152,7 +142,7 @@ namespace BelroRa.Tests
 
                 // The relay ends the session: the mod says bye and dials a new one at once.
                 relay.DropPlugin();
-                server.Until(() => relay.Hellos == 3 && relay.Byes == 1);
+                server.Until(() => relay.Hellos == 2 && relay.Byes == 1);
                 AppSession again = Wait(app.ConnectAsync());
                 Assert.Equal("pong", (string)Answer(again, again.Ping())["t"]);
             }
