@@ -3,18 +3,24 @@
 // ISteamUser/GetPlayerBans/v1, IPlayerService/GetOwnedGames/v1) from the profiles it holds per Steam id, in the
 // reply shapes of the real service. Like the real service it refuses a request without a key (401) or with a key
 // it does not know (403) with its HTML "Access is denied" page, answers 400 for a missing required parameter and
-// 404 for an unknown method; ids it holds no profile for are left out of the lists.
+// 404 for an unknown method; ids it holds no profile for are left out of the lists. Tests reach it over plain HTTP
+// (SteamApi.BaseUrl); the program (Program.cs) gives it a certificate for the real host name instead, and a run reaches
+// it by a hosts entry or through its HTTPS proxy (CONNECT api.steampowered.com:443), as the update host stand-in.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using UpdateHostStandIn;
 
 namespace SteamStandIn
 {
@@ -44,19 +50,28 @@ namespace SteamStandIn
     public sealed class SteamWebApi : IDisposable
     {
         public const string DefaultAvatarHash = "fef49e7fa7e1997310d705b2a6158ff8dc1cdfeb";
+        public const string HostName = "api.steampowered.com";
         private const string RustAppId = "252490";
 
         private readonly TcpListener listener;
         private readonly HashSet<string> keys;
         private readonly Dictionary<string, SteamProfile> profiles = new Dictionary<string, SteamProfile>();
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
+        private readonly X509Certificate2 certificate;
         private int requests;
 
+        /// <summary>Each answered request as "GET /path?key=*** -> status".</summary>
+        public event Action<string> Served;
+
         /// <summary>Starts listening on 127.0.0.1 on a free port; the given keys are the ones it accepts.</summary>
-        public SteamWebApi(params string[] acceptedKeys)
+        public SteamWebApi(params string[] acceptedKeys) : this(0, null, acceptedKeys) { }
+
+        /// <summary>With a certificate for api.steampowered.com it speaks TLS only, straight or after CONNECT; without, plain HTTP.</summary>
+        public SteamWebApi(int port, X509Certificate2 certificate, params string[] acceptedKeys)
         {
             keys = new HashSet<string>(acceptedKeys ?? new string[0], StringComparer.OrdinalIgnoreCase);
-            listener = new TcpListener(IPAddress.Loopback, 0);
+            this.certificate = certificate;
+            listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Task.Run(AcceptLoop);
         }
@@ -92,42 +107,28 @@ namespace SteamStandIn
         private async Task Serve(TcpClient client)
         {
             using (client)
-            using (NetworkStream stream = client.GetStream())
             {
                 try
                 {
-                    string head = await ReadHead(stream).ConfigureAwait(false);
-                    if (head == null) return;
-                    string[] requestLine = head.Substring(0, head.IndexOf("\r\n", StringComparison.Ordinal)).Split(' ');
-                    int status;
-                    string type, body;
-                    Answer(requestLine.Length == 3 ? requestLine[0] : null, requestLine.Length == 3 ? requestLine[1] : "/", out status, out type, out body);
-                    Interlocked.Increment(ref requests);
-                    byte[] payload = Encoding.UTF8.GetBytes(body);
-                    string header = "HTTP/1.1 " + status + " " + Reason(status) + "\r\nContent-Type: " + type
-                        + "\r\nContent-Length: " + payload.Length + "\r\nConnection: close\r\n\r\n";
-                    byte[] headBytes = Encoding.ASCII.GetBytes(header);
-                    await stream.WriteAsync(headBytes, 0, headBytes.Length).ConfigureAwait(false);
-                    await stream.WriteAsync(payload, 0, payload.Length).ConfigureAwait(false);
+                    using (Stream stream = certificate == null ? client.GetStream() : await UpdateHost.OpenTls(client, HostName, certificate).ConfigureAwait(false))
+                    {
+                        string head = stream == null ? null : await UpdateHost.ReadHead(stream).ConfigureAwait(false);
+                        if (head == null) return;
+                        string[] requestLine = head.Substring(0, head.IndexOf("\r\n", StringComparison.Ordinal)).Split(' ');
+                        int status;
+                        string type, body;
+                        Answer(requestLine.Length == 3 ? requestLine[0] : null, requestLine.Length == 3 ? requestLine[1] : "/", out status, out type, out body);
+                        Interlocked.Increment(ref requests);
+                        byte[] payload = Encoding.UTF8.GetBytes(body);
+                        await UpdateHost.WriteAscii(stream, "HTTP/1.1 " + status + " " + Reason(status) + "\r\nContent-Type: " + type
+                            + "\r\nContent-Length: " + payload.Length + "\r\nConnection: close\r\n\r\n").ConfigureAwait(false);
+                        await stream.WriteAsync(payload, 0, payload.Length).ConfigureAwait(false);
+                        await stream.FlushAsync().ConfigureAwait(false);
+                        Served?.Invoke(Regex.Replace(string.Join(" ", requestLine.Take(2)), "([?&]key=)[^&]*", "$1***") + " -> " + status);
+                    }
                 }
-                catch (Exception) { }
+                catch (Exception e) { Served?.Invoke("connection failed: " + e.Message); }
             }
-        }
-
-        // The request line and headers (a GET has no body), or null when the peer closed early.
-        private static async Task<string> ReadHead(NetworkStream stream)
-        {
-            var buffer = new byte[16384];
-            int length = 0;
-            while (length < buffer.Length)
-            {
-                int n = await stream.ReadAsync(buffer, length, buffer.Length - length).ConfigureAwait(false);
-                if (n == 0) return null;
-                length += n;
-                string text = Encoding.ASCII.GetString(buffer, 0, length);
-                if (text.Contains("\r\n\r\n")) return text;
-            }
-            return null;
         }
 
         private void Answer(string method, string target, out int status, out string type, out string body)

@@ -84,12 +84,13 @@ namespace UpdateHostStandIn
         }
 
         /// <summary>
-        /// Loads the certificate for updates.example kept in dir, or makes one: a throw-away CA (its key is dropped once it
-        /// signed) written to dir/ca.crt for the person running it to trust, and the host's certificate in dir/updates.example.pfx.
+        /// Loads the certificate for hostName (updates.example) kept in dir, or makes one: a throw-away CA (its key is dropped
+        /// once it signed) written to dir/ca.crt for the person running it to trust, and the host's certificate in dir/hostName.pfx.
+        /// One host a dir: a second host's certificate would come with a new ca.crt.
         /// </summary>
-        public static X509Certificate2 LoadOrCreateCertificate(string dir)
+        public static X509Certificate2 LoadOrCreateCertificate(string dir, string hostName = HostName)
         {
-            string pfx = Path.Combine(dir, HostName + ".pfx");
+            string pfx = Path.Combine(dir, hostName + ".pfx");
             if (!File.Exists(pfx))
             {
                 Directory.CreateDirectory(dir);
@@ -97,15 +98,15 @@ namespace UpdateHostStandIn
                 using (ECDsa caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256))
                 using (ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
                 {
-                    CertificateRequest caRequest = new CertificateRequest("CN=UpdateHostStandIn throw-away CA", caKey, HashAlgorithmName.SHA256);
+                    CertificateRequest caRequest = new CertificateRequest("CN=" + hostName + " stand-in throw-away CA", caKey, HashAlgorithmName.SHA256);
                     caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, true, 0, true));
                     caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
                     caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
                     using (X509Certificate2 ca = caRequest.CreateSelfSigned(from, to))
                     {
-                        CertificateRequest request = new CertificateRequest("CN=" + HostName, key, HashAlgorithmName.SHA256);
+                        CertificateRequest request = new CertificateRequest("CN=" + hostName, key, HashAlgorithmName.SHA256);
                         SubjectAlternativeNameBuilder san = new SubjectAlternativeNameBuilder();
-                        san.AddDnsName(HostName);
+                        san.AddDnsName(hostName);
                         request.CertificateExtensions.Add(san.Build());
                         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
                         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
@@ -137,25 +138,12 @@ namespace UpdateHostStandIn
         private async Task Serve(TcpClient client)
         {
             using (client)
-            using (NetworkStream stream = client.GetStream())
             {
                 try
                 {
-                    // A TLS handshake starts with 0x16: the client came straight to 127.0.0.1:443 by the hosts entry.
-                    // Otherwise it is a proxy request, and only the tunnel to the update host is opened.
-                    byte[] first = new byte[1];
-                    if (await client.Client.ReceiveAsync(first, SocketFlags.Peek).ConfigureAwait(false) != 1) return;
-                    if (first[0] != 0x16)
+                    using (SslStream tls = await OpenTls(client, HostName, certificate).ConfigureAwait(false))
                     {
-                        string connect = await ReadHead(stream).ConfigureAwait(false);
-                        string[] line = connect == null ? new string[0] : connect.Split("\r\n")[0].Split(' ');
-                        bool ours = line.Length == 3 && line[0] == "CONNECT" && string.Equals(line[1], HostName + ":443", StringComparison.OrdinalIgnoreCase);
-                        await WriteAscii(stream, ours ? "HTTP/1.1 200 Connection established\r\n\r\n" : "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n").ConfigureAwait(false);
-                        if (!ours) return;
-                    }
-                    using (SslStream tls = new SslStream(stream, true))
-                    {
-                        await tls.AuthenticateAsServerAsync(certificate, false, false).ConfigureAwait(false);
+                        if (tls == null) return;
                         string head = await ReadHead(tls).ConfigureAwait(false);
                         if (head == null) return;
                         string[] request = head.Split("\r\n")[0].Split(' ');
@@ -185,14 +173,39 @@ namespace UpdateHostStandIn
             }
         }
 
-        private static Task WriteAscii(Stream stream, string text)
+        /// <summary>
+        /// The TLS stream (with certificate, for hostName) of a client that came straight to this port by a hosts entry, or
+        /// through its HTTPS proxy set to this port with CONNECT hostName:443; null when it asked for any other tunnel.
+        /// Also used by the other stand-ins of an https host (SteamStandIn, WebhookStandIn).
+        /// </summary>
+        public static async Task<SslStream> OpenTls(TcpClient client, string hostName, X509Certificate2 certificate)
+        {
+            NetworkStream stream = client.GetStream();
+            // A TLS handshake starts with 0x16: the client came straight to 127.0.0.1:443 by the hosts entry.
+            // Otherwise it is a proxy request, and only the tunnel to hostName is opened.
+            byte[] first = new byte[1];
+            if (await client.Client.ReceiveAsync(first, SocketFlags.Peek).ConfigureAwait(false) != 1) return null;
+            if (first[0] != 0x16)
+            {
+                string connect = await ReadHead(stream).ConfigureAwait(false);
+                string[] line = connect == null ? new string[0] : connect.Split("\r\n")[0].Split(' ');
+                bool ours = line.Length == 3 && line[0] == "CONNECT" && string.Equals(line[1], hostName + ":443", StringComparison.OrdinalIgnoreCase);
+                await WriteAscii(stream, ours ? "HTTP/1.1 200 Connection established\r\n\r\n" : "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n").ConfigureAwait(false);
+                if (!ours) return null;
+            }
+            SslStream tls = new SslStream(stream, false);
+            await tls.AuthenticateAsServerAsync(certificate, false, false).ConfigureAwait(false);
+            return tls;
+        }
+
+        public static Task WriteAscii(Stream stream, string text)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);
             return stream.WriteAsync(bytes, 0, bytes.Length);
         }
 
         // The request line and headers, read a byte at a time so nothing after them (a TLS handshake) is consumed.
-        private static async Task<string> ReadHead(Stream stream)
+        public static async Task<string> ReadHead(Stream stream)
         {
             StringBuilder text = new StringBuilder();
             byte[] one = new byte[1];
