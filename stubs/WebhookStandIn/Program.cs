@@ -9,9 +9,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -31,7 +29,7 @@ namespace WebhookStandIn
         public static int Main(string[] args)
         {
             int port = 8445;
-            string certs = "webhook-standin", hook = RandomNumberGenerator.GetInt32(1, int.MaxValue) + "/" + Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
+            string certs = "webhook-standin", hook = Random.Shared.Next(1, int.MaxValue) + "/" + Guid.NewGuid().ToString("N");
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
@@ -63,7 +61,7 @@ namespace WebhookStandIn
             {
                 try
                 {
-                    using (SslStream tls = await UpdateHost.OpenTls(client, HostName, certificate))
+                    using (var tls = await UpdateHost.OpenTls(client, HostName, certificate))
                     {
                         string head = tls == null ? null : await UpdateHost.ReadHead(tls);
                         if (head == null) return;
