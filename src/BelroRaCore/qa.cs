@@ -188,7 +188,7 @@ namespace Oxide.Plugins.BelroRaCore
         internal string Kc() => "Kc";
         internal string Kd() => "Kd";
         internal string Ke() => "Ke";
-        internal string Kf() => "Kf";
+        internal string Kf() => jj() + " ";
         internal string Kg() => "Kg";
         internal string Kh() => "Kh";
         internal string Ki() => "Ki";
@@ -250,7 +250,7 @@ namespace Oxide.Plugins.BelroRaCore
         internal string gN() => "gN";
         internal string gO() => "gO";
         internal string gP() => "gP";
-        internal string gQ() => "gQ";
+        internal string gQ() => ks.Ej;
         internal string gS() => "gS";
         internal string gc() => "gc";
         internal string ge() => "ge";

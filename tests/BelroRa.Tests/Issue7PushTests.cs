@@ -32,7 +32,9 @@ namespace BelroRa.Tests
             {
                 Subscriber browser = service.Subscribe(key);
                 int before = Subscriptions();
-                Assert.Contains("\"success\":true", server.Run(ModCommands.Subscribe(browser, "issue7")));
+                // A backendBase on the scheme NormalizeBase takes for an external host (ks.yE) is kept, and its pushes carry it.
+                string backendBase = ks.yE + "://backend.example";
+                Assert.Contains("\"success\":true", server.Run(ModCommands.Subscribe(browser, "issue7", backendBase)));
                 Assert.Equal(before + 1, Subscriptions());
 
                 IWebProxy proxy = WebRequest.DefaultWebProxy;
@@ -60,6 +62,7 @@ namespace BelroRa.Tests
                 Assert.Equal("Erin7: is that a hack", (string)payload[ks.yY]);
                 Assert.Equal("/players/76561198000070071", (string)payload[ks.yQ]);
                 Assert.False(string.IsNullOrEmpty((string)payload[ks.yR]));
+                Assert.Equal(backendBase + "/players/76561198000070071", (string)payload[ks.yV][ks.zb]);
 
                 Assert.Contains("\"removed\":true", server.Run(ModCommands.Unsubscribe(browser.Endpoint)));
                 Assert.Equal(before, Subscriptions());

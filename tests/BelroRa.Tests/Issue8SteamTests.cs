@@ -55,7 +55,12 @@ namespace BelroRa.Tests
                     Assert.Equal("{\"pending\":true}", server.Run("evlatia.steam.intel " + id));
                     JObject reply = null;
                     server.Until(() => (reply = JObject.Parse(server.Run("evlatia.steam.intel " + id)))["cached"] != null);
-                    Assert.Equal("ok", (string)reply["cached"]);
+                    Assert.Equal(E.Ok, (string)reply["cached"]);
+                    // The cached look-up survives a reload: the answer comes from it, with no new request.
+                    int requests = steam.Requests;
+                    ReloadWithKey(Key);
+                    Assert.Equal(reply.ToString(), JObject.Parse(server.Run("evlatia.steam.intel " + id)).ToString());
+                    Assert.Equal(requests, steam.Requests);
                     JObject intel = (JObject)reply["intel"];
                     string avatar = "https://avatars.steamstatic.com/8888888888888888888888888888888888888888_full.jpg";
                     Assert.Equal(new JObject
@@ -87,7 +92,7 @@ namespace BelroRa.Tests
                     Assert.Equal("{\"pending\":true}", server.Run("evlatia.steam.intel " + id));
                     JObject reply = null;
                     server.Until(() => (reply = JObject.Parse(server.Run("evlatia.steam.intel " + id)))["cached"] != null);
-                    Assert.Equal("error", (string)reply["cached"]);
+                    Assert.Equal(E.Error, (string)reply["cached"]);
                     int requests = steam.Requests;
                     Assert.Equal(reply.ToString(), JObject.Parse(server.Run("evlatia.steam.intel " + id)).ToString());
                     Assert.Equal(requests, steam.Requests); // the failure is served from the cache, not fetched again
@@ -95,6 +100,9 @@ namespace BelroRa.Tests
                     Assert.DoesNotContain(server.LogLines(), l => l.IndexOf(Key, StringComparison.OrdinalIgnoreCase) >= 0);
                     Assert.DoesNotContain(Key, reply.ToString(), StringComparison.OrdinalIgnoreCase);
                     Assert.Contains(E.ExpectedSteamIdArray, server.Run("evlatia.steam.avatars " + IdList(id, "7656119800000800x")));
+                    // A new key drops the cached failure, so the next look-up goes out again.
+                    server.Run(qa.vg.GS() + " " + B64Url.EncodeText("{\"steamApiKey\":\"FEDCBA9876543210FEDCBA9876543210\"}"));
+                    Assert.Equal("{\"pending\":true}", server.Run("evlatia.steam.intel " + id));
                 });
                 Assert.Equal(E.NoSteamApiKey, server.Run("evlatia.steam.intel " + id));
             }
