@@ -241,8 +241,8 @@ namespace Oxide.Plugins.BelroRaCore
     public static class BugMessageKind
     {
         public const string Player = "player";
-        /// <summary>A staff reply; the only kind whose delivery to the player is tracked.</summary>
-        public const string Admin = "inquirer";
+        /// <summary>A staff reply (the sender the staff bug commands write); the only kind whose delivery to the player is tracked.</summary>
+        public static readonly string Admin = qa.vg.JB();
         /// <summary>Automatic and system lines, and any unknown sender.</summary>
         public const string Evlatia = "evlatia";
     }

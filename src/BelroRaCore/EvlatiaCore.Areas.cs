@@ -28,7 +28,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         // BugsFile.Repair keeps only the BugMessageKind senders, so these must be the same strings.
         private const string BugFromPlayer = BugMessageKind.Player;
-        private const string BugFromServer = BugMessageKind.Admin;
+        private static readonly string BugFromServer = BugMessageKind.Admin;
 
         private string Preview(string text) { return ThreadWhoClip(text); }
         private void Deliver(BugRecord r) { IndexAdd(r); }

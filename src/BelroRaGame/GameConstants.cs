@@ -65,7 +65,7 @@ namespace Oxide.Plugins.BelroRaGame
 
         // Message senders as the core stores them.
         public const string BugFromYou = BugMessageKind.Player;
-        public const string BugFromAdmin = BugMessageKind.Admin;
+        public static readonly string BugFromAdmin = BugMessageKind.Admin;
 
         // Put before the age of a list row that has unseen news.
         public const string BugsLinkedMarker = "\u2022 ";

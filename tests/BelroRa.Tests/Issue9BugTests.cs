@@ -186,10 +186,13 @@ namespace BelroRa.Tests
                 Assert.Contains("Looking at it", Chat(id).Last());
                 Assert.Equal(qa.vg.jo(), (string)run(qa.vg.jh() + " " + n + " sunk")["detail"]);
                 server.Run("sim.disconnect " + id);
+                reply[qa.vg.gH()] = "Found the leak";
+                Assert.False((bool)run(qa.vg.jG() + " " + n + " " + b64(reply))["delivered"]);
                 Assert.Equal(BugStatuses.Fixed, (string)run(qa.vg.jh() + " " + n + " " + BugStatuses.Fixed)["report"]["status"]);
                 server.Run("sim.connect " + id + " Mia");
                 ServerHost.AdvanceTime(11);
                 server.Until(() => Chat(id).Any(m => m.Contains(BugStatuses.PlayerLine(BugStatuses.Fixed))));
+                Assert.Contains(Chat(id), m => m.Contains("Admin: Found the leak"));
 
                 Assert.Equal("server.tags scrap500", (string)run(qa.vg.ji() + " " + n)["command"]);
                 server.Until(() => ConVar.Server.tags == "scrap500");
