@@ -171,7 +171,7 @@ namespace Oxide.Plugins.BelroRaCore
         internal string KI() => "KI";
         internal string KJ() => "KJ";
         internal string KK() => "KK";
-        internal string KL() => "KL";
+        internal string KL() => hQ();
         internal string KM() => "KM";
         internal string KN() => "KN";
         internal string KO() => "KO";
