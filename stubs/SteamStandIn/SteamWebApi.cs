@@ -73,7 +73,7 @@ namespace SteamStandIn
             this.certificate = certificate;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Task.Run(AcceptLoop);
+            Task.Run(() => UpdateHost.AcceptLoop(listener, stop.Token, Serve));
         }
 
         /// <summary>The address to use as the Web API's base, e.g. http://127.0.0.1:40123/.</summary>
@@ -91,17 +91,6 @@ namespace SteamStandIn
         {
             stop.Cancel();
             listener.Stop();
-        }
-
-        private async Task AcceptLoop()
-        {
-            while (!stop.IsCancellationRequested)
-            {
-                TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(stop.Token).ConfigureAwait(false); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
-            }
         }
 
         private async Task Serve(TcpClient client)

@@ -43,7 +43,7 @@ namespace UpdateHostStandIn
             this.certificate = certificate;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Task.Run(AcceptLoop);
+            Task.Run(() => AcceptLoop(listener, stop.Token, Serve));
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
@@ -124,14 +124,15 @@ namespace UpdateHostStandIn
             return X509CertificateLoader.LoadPkcs12FromFile(pfx, null);
         }
 
-        private async Task AcceptLoop()
+        /// <summary>Hands each client of the listener to serve until stop is cancelled (also SteamStandIn's loop).</summary>
+        public static async Task AcceptLoop(TcpListener listener, CancellationToken stop, Func<TcpClient, Task> serve)
         {
             while (!stop.IsCancellationRequested)
             {
                 TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(stop.Token).ConfigureAwait(false); }
+                try { client = await listener.AcceptTcpClientAsync(stop).ConfigureAwait(false); }
                 catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
+                _ = Task.Run(() => serve(client));
             }
         }
 
