@@ -235,8 +235,8 @@ namespace Oxide.Plugins.BelroRaCore
             // Flushes the last token. An unclosed quote simply runs to the end of the input.
             if (cur.Length > 0 || quoted) tokens.Add(cur.ToString());
 
-            // Only ASCII A-Z is folded, so lowercasing does not depend on the current culture.
-            var name = tokens.Count > 0 ? ToLowerAscii(tokens[0]) : string.Empty;
+            // The name keeps its case: the table, the shapes and the role lists are case-sensitive.
+            var name = tokens.Count > 0 ? tokens[0] : string.Empty;
             if (tokens.Count > 0) tokens.RemoveAt(0);
             // The "global." prefix is stripped only when the full prefixed name is not itself a
             // table entry.

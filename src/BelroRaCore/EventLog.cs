@@ -125,9 +125,9 @@ namespace Oxide.Plugins.BelroRaCore
                 // Entries are in ascending Seq order, so stopping here returns a contiguous page.
                 if (count >= limit) break;
                 int eb = Encoding.UTF8.GetByteCount(b.Json) + 1; // + comma separator
-                // A single event larger than maxBytes makes the page empty, and a client paging
-                // from afterSeq would not get past it.
-                if (bytes + eb > maxBytes) break;
+                // The first event is always included, so a client paging from afterSeq gets past
+                // an event larger than maxBytes.
+                if (count > 0 && bytes + eb > maxBytes) break;
                 if (count > 0) sb.Append(',');
                 sb.Append(b.Json);
                 bytes += eb;

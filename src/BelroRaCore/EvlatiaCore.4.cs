@@ -79,7 +79,7 @@ namespace Oxide.Plugins.BelroRaCore
             // The offsets are copied because the background scan must not read shop.files while
             // the main thread replaces it.
             var offsets = new Dictionary<string, long>(shop.files);
-            RunInBackground(delegate() { ShopScan scan = ScanShop(root, offsets, now); A(delegate() { ApplyShopScan(scan); }); });
+            RunInBackground(delegate() { ShopScan scan = null; try { scan = ScanShop(root, offsets, now); } finally { A(delegate() { ApplyShopScan(scan); }); } });
         }
 
         public static string MeventShopVersion(string path)
@@ -423,7 +423,7 @@ namespace Oxide.Plugins.BelroRaCore
             raidsNextCheckAt = now + (raids != null ? 30 : 120);
             string root = ServerRoot;
             string stamp = raidsStamp;
-            RunInBackground(delegate() { A(ReadRaids(root, stamp, out var s, out var u), u, s); });
+            RunInBackground(delegate() { RaidsSnapshot snap = null; string s = null; bool u = false; try { snap = ReadRaids(root, stamp, out s, out u); } finally { A(snap, u, s); } });
         }
 
         public static RaidsSnapshot ReadRaids(string root, string oldStamp, out string stamp, out bool unchanged)

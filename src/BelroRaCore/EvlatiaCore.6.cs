@@ -288,7 +288,7 @@ namespace Oxide.Plugins.BelroRaCore
             record.notices.Clear();
             foreach (BugMessage m in record.thread)
             {
-                if (m.from == BugFromServer && m.delivered == false) { m.delivered = true; changed = true; }
+                if (m.from == BugFromServer && m.delivered != true) { m.delivered = true; changed = true; }
             }
             if (changed) { record.Cached = null; MarkDirty(DataFile.Bugs); }
         }
@@ -394,7 +394,7 @@ namespace Oxide.Plugins.BelroRaCore
                     // undelivered admin messages.
                     BugMessage last = fresh[fresh.Count - 1];
                     texts.Add("Admin" + (fresh.Count > 1 ? " (" + fresh.Count.ToString() + " messages)" : string.Empty)
-                        + ": " + EvlatiaBugs.Escape(EvlatiaText.Clip(last.text, 200)) + " · " + ChatClosed(record.id));
+                        + ": " + EvlatiaBugs.Escape(EvlatiaText.Clip(last.text, 200)) + " · " + ReplyHint(record.id));
                 }
                 bool stopped = false;
                 foreach (string text in texts)

@@ -114,16 +114,21 @@ namespace Oxide.Plugins.BelroRaCore
         // Runs on the background thread; the result is applied on the game thread the same way as the raids.
         private void ReadEconomyIfChanged(string root, string stamp)
         {
-            string fresh;
-            bool unchanged;
-            EconomySnapshot snap = ReadEconomy(root, stamp, out fresh, out unchanged);
-            A(delegate()
+            string fresh = null;
+            bool unchanged = false;
+            EconomySnapshot snap = null;
+            // The flag is released even when the read throws.
+            try { snap = ReadEconomy(root, stamp, out fresh, out unchanged); }
+            finally
             {
-                Interlocked.Exchange(ref economyBusy, 0);
-                if (unloaded) return;
-                economyStamp = fresh;
-                if (!unchanged) economy = snap;
-            });
+                A(delegate()
+                {
+                    Interlocked.Exchange(ref economyBusy, 0);
+                    if (unloaded) return;
+                    economyStamp = fresh;
+                    if (!unchanged) economy = snap;
+                });
+            }
         }
 
         // One raid for the log: its grid square, or the rounded position while the world size is unknown.

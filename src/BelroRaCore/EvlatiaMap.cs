@@ -329,7 +329,7 @@ namespace Oxide.Plugins.BelroRaCore
                 MapWorld w = source.ReadWorld();
                 return w != null && w.worldSize > 0 ? w : null;
             }
-            catch (Exception) { return null; }
+            catch (Exception e) { warn("map world read failed: " + e.Message); return null; }
         }
 
         private MapWorld ReadWorldRequired()

@@ -127,7 +127,8 @@ namespace Oxide.Plugins.BelroRaCore
             Interlocked.Add(ref ticks[i], dt);
             // Only positive allocation deltas are added, so the byte totals never go down.
             if (da > 0) Interlocked.Add(ref allocBytes[i], da);
-            if (dt > maxTicks[i]) maxTicks[i] = dt;
+            long seen;
+            while (dt > (seen = Interlocked.Read(ref maxTicks[i])) && Interlocked.CompareExchange(ref maxTicks[i], dt, seen) != seen) { }
 
             // Off-main calls stop here and leave depth and the main totals alone.
             if (!m.Main) return;

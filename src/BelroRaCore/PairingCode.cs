@@ -118,8 +118,8 @@ namespace Oxide.Plugins.BelroRaCore
                 if (!chars) continue;
                 int len = i - start;
                 // A candidate is either a 20-character run from the alphabet or a 5-character
-                // group followed by '-', the first group of the formatted form.
-                bool core = len == Length || (len == 5 && i < n && text[i] == '-');
+                // group followed by '-' or whitespace, the separators the regex accepts.
+                bool core = len == Length || (len == 5 && i < n && (text[i] == '-' || char.IsWhiteSpace(text[i])));
                 if (core) return true;
             }
             return false;

@@ -29,7 +29,7 @@ namespace Oxide.Plugins.BelroRaCore
         public static bool MightMatch(string condition, string stack)
         {
             // A plugin frame in the stack is enough, whatever the message text.
-            if (!string.IsNullOrEmpty(stack) && stack.IndexOf("oxide.plugins.", StringComparison.Ordinal) >= 0)
+            if (!string.IsNullOrEmpty(stack) && stack.IndexOf("oxide.plugins.", StringComparison.OrdinalIgnoreCase) >= 0)
                 return true;
             if (string.IsNullOrEmpty(condition)) return false;
             return condition.IndexOf("Failed to call hook", StringComparison.Ordinal) >= 0

@@ -491,7 +491,7 @@ namespace Oxide.Plugins.BelroRaCore
                         if (batch.Length > 0)
                         {
                             int st;
-                            HttpPost(httpBase + qa.vg.Pm(), qa.vg.PC() + session + qa.vg.QF() + string.Join(qa.vg.cD(), batch) + qa.vg.cd(), SendTimeoutMs, out st, true);
+                            HttpPost(httpBase + qa.vg.Pm(), qa.vg.PC() + session + qa.vg.QF() + string.Join(qa.vg.cD(), batch) + qa.vg.cd(), SendTimeoutMs, out st, false);
                             // Killing the active request wakes the poll loop so it sees pumpBroken
                             // without waiting out its 40 s timeout.
                             if (st != 200) { Interlocked.Exchange(ref pumpRef[0], (int)OutcomeFromHttp(st, qa.vg.Pm())); Volatile.Write(ref pumpBroken, true); KillActive(); }

@@ -612,7 +612,7 @@ namespace Oxide.Plugins.BelroRaCore
             byte[] wire;
             try { wire = c.Transport.Encrypt(Encoding.UTF8.GetBytes(json)); }
             catch (Exception) { Violation(c, null); return; }
-            if (!Send(c.Id, wire)) conns.Remove(c.Id);
+            if (!Send(c.Id, wire) && conns.Remove(c.Id) && c.IsSession) RefreshOnline();
         }
 
         private void Reject(string id)

@@ -93,10 +93,9 @@ namespace Oxide.Plugins.BelroRaCore
                     http.Headers[kv.Key] = kv.Value;
             }
 
-            using (var s = http.GetRequestStream()) s.Write(request.Body, 0, request.Body.Length);
-
             try
             {
+                using (var s = http.GetRequestStream()) s.Write(request.Body, 0, request.Body.Length);
                 using (var resp = (HttpWebResponse)http.GetResponse())
                     return new PushResult { Endpoint = request.Endpoint, Status = (int)resp.StatusCode };
             }

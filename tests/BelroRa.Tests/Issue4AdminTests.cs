@@ -38,6 +38,11 @@ namespace BelroRa.Tests
             Assert.Contains(page, e => (string)e["t"] == "chat" && (string)e["d"]["message"] == "status check four");
             var one = (JArray)Run("evlatia.events " + seq0 + " 1");
             Assert.Equal((long)page[0]["seq"], (long)Assert.Single(one)["seq"]);
+            // An event larger than the byte cap still comes out alone, so paging gets past it.
+            var log = new EvlatiaEventLog(0, 0, null, ceiling => { });
+            log.Append("chat", 1, new { message = new string('x', 100) });
+            log.Append("chat", 2, null);
+            Assert.Equal(1L, (long)Assert.Single(JArray.Parse(log.Since(0, 10, 50)))["seq"]);
             Error(Run("evlatia.events abc"), qa.vg.Bi(), "since" + qa.vg.hC());
 
             Assert.NotNull(Run("evlatia.diag")["perArea"]);

@@ -185,6 +185,12 @@ namespace BelroRa.Tests
             JObject error = (JObject)Events(since, "plugin.error").Single()["d"];
             Assert.Equal("KitsFive", (string)error["plugin"]);
             Assert.Equal("Could not load plugin 'KitsFive.cs' (no class found)", (string)error["message"]);
+
+            // An exception whose only hint is a plugin frame in its stack.
+            since = LastSeq();
+            try { Oxide.Plugins.KitsSix.Fail(); } catch (InvalidOperationException e) { UnityEngine.Debug.LogException(e); }
+            server.Until(() => Events(since, "plugin.error").Length > 0);
+            Assert.Equal("KitsSix", (string)Events(since, "plugin.error").Single()["d"]["plugin"]);
         }
 
         [Fact]
@@ -224,4 +230,9 @@ namespace BelroRa.Tests
             }
         }
     }
+}
+
+namespace Oxide.Plugins
+{
+    static class KitsSix { public static void Fail() => throw new System.InvalidOperationException("Kit menu is empty"); }
 }

@@ -92,6 +92,8 @@ namespace BelroRa.Tests
                 AppSession o = Wait(owner.ConnectAsync()), m = Wait(mod.ConnectAsync());
                 Assert.Equal("moderator", (string)m.Hello["role"]);
                 Assert.Equal("res", (string)Answer(m, m.Run("version"))["t"]);
+                Assert.Equal("res", (string)Answer(m, m.Run("Kits.KitShowList"))["t"]); // a listed name with capitals
+                Assert.Equal("private", (string)Answer(m, m.Run("MyTrade.j"))["code"]); // owner only
                 Assert.Equal("private", (string)Answer(m, m.Run("kill.all"))["code"]);
                 string kick = "kick 76561198000060001";
                 Assert.Equal("sig required", (string)Answer(m, m.Run(kick))["detail"]);

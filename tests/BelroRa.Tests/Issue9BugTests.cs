@@ -192,7 +192,7 @@ namespace BelroRa.Tests
                 server.Run("sim.connect " + id + " Mia");
                 ServerHost.AdvanceTime(11);
                 server.Until(() => Chat(id).Any(m => m.Contains(BugStatuses.PlayerLine(BugStatuses.Fixed))));
-                Assert.Contains(Chat(id), m => m.Contains("Admin: Found the leak"));
+                Assert.Contains(Chat(id), m => m.EndsWith("Admin: Found the leak · Reply: /bug " + n + " <text>"));
 
                 Assert.Equal("server.tags scrap500", (string)run(qa.vg.ji() + " " + n)["command"]);
                 server.Until(() => ConVar.Server.tags == "scrap500");

@@ -44,6 +44,8 @@ namespace BelroRa.Tests
             string code = PairingCode.Generate();
             Assert.DoesNotContain(code, PairingCode.Redact("pair with " + code + " now"));
             Assert.DoesNotContain(PairingCode.Format(code), PairingCode.Redact("pair with " + PairingCode.Format(code)));
+            string spaced = PairingCode.Format(code).Replace('-', ' ');
+            Assert.DoesNotContain(spaced, PairingCode.Redact("pair with " + spaced));
             Assert.Equal("nothing secret here", PairingCode.Redact("nothing secret here"));
         }
     }
