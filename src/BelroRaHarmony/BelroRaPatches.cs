@@ -124,12 +124,17 @@ namespace Oxide.Plugins.BelroRaHarmony
     //player
     internal static class PatchPlayerDeath
     {
-        static void Prefix(BasePlayer __instance, HitInfo info)
+        static void Prefix(BasePlayer __instance, out bool __state)
+        {
+            // Hits on players already dead are not forwarded; the postfix forwards a hit that
+            // found the player alive and left it dead.
+            __state = __instance != null && !__instance.IsDead();
+        }
+
+        static void Postfix(BasePlayer __instance, HitInfo info, bool __state)
         {
             EvlatiaGame g = BelroRaHost.Game;
-            // Hits on players already dead are not forwarded; OnPlayerDeath receives every other
-            // hit.
-            if (g == null || __instance == null || __instance.IsDead())
+            if (g == null || !__state || !__instance.IsDead())
             {
                 return;
             }

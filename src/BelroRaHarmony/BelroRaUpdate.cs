@@ -63,7 +63,7 @@ namespace Oxide.Plugins.BelroRaHarmony
             // The path is resolved on the main thread before the work moves to the pool.
             string modPath = Path.Combine(BelroRaHost.ServerRoot, "harmony", BelroRaHost.ModName + ".dll");
             // The reply goes out immediately; results arrive later through Inform.
-            arg.ReplyWith("{ok:true,result:{status:\"started\"}}");
+            arg.ReplyWith("{\"ok\":true,\"result\":{\"status\":\"started\"}}");
             ThreadPool.QueueUserWorkItem(delegate (object ignored)
             {
                 try { RunUpdate(modPath, check, force); }

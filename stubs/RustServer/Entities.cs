@@ -145,15 +145,17 @@ public class BasePlayer : BaseEntity
         UnityEngine.Debug.Log(displayName + "[" + userID + "] joined from " + connection.ipaddress);
     }
 
-    /// Every hit kills (the stand-in has no damage model).
+    /// The hit's damage comes off health; the player dies when it reaches 0 (the stand-in has no armour or wounded state).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hurt(HitInfo info)
     {
         if (dead) return;
-        dead = true;
-        health = 0f;
+        health -= info != null && info.damageTypes != null ? info.damageTypes.Total() : health;
         lastAttacker = info != null ? info.Initiator : null;
         lastDamage = info != null && info.damageTypes != null ? info.damageTypes.GetMajorityDamageType() : DamageType.Generic;
+        if (health > 0f) return;
+        dead = true;
+        health = 0f;
         UnityEngine.Debug.Log(displayName + "[" + userID + "] was killed by " + (lastAttacker is BasePlayer k ? k.displayName : lastAttacker != null ? lastAttacker.ShortPrefabName : lastDamage.ToString()));
     }
 }
@@ -181,7 +183,9 @@ public enum DamageType { Generic, Bullet, Slash, Stab, Blunt, Bite, Explosion, F
 public class DamageTypeList
 {
     public DamageType majority;
+    public float total;
     public DamageType GetMajorityDamageType() => majority;
+    public float Total() => total;
 }
 
 public class Phrase

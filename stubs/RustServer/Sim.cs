@@ -159,14 +159,14 @@ namespace RustServer
             a.ReplyWith(name + " connected (" + id + ", net " + p.net.ID.Value + ")");
         }
 
-        /// sim.hurt <victimId> <attackerId|npc:prefab> [weapon shortname] [distance] [bone]
+        /// sim.hurt <victimId> <attackerId|npc:prefab> [weapon shortname] [distance] [bone] [damage, 100 by default]
         static void Hurt(ConsoleSystem.Arg a)
         {
             BasePlayer victim = Find(a.GetULong(0));
             string who = a.GetString(1, "");
-            if (victim == null) { a.ReplyWith("usage: sim.hurt <victimId> <attackerId|npc:prefab> [weapon] [distance] [bone]"); return; }
+            if (victim == null) { a.ReplyWith("usage: sim.hurt <victimId> <attackerId|npc:prefab> [weapon] [distance] [bone] [damage]"); return; }
             BaseEntity attacker = who.StartsWith("npc:") ? new BaseEntity { ShortPrefabName = who.Substring(4) } : Find(ulong.TryParse(who, out ulong k) ? k : 0);
-            HitInfo info = new HitInfo { Initiator = attacker, damageTypes = new DamageTypeList { majority = DamageType.Generic } };
+            HitInfo info = new HitInfo { Initiator = attacker, damageTypes = new DamageTypeList { majority = DamageType.Generic, total = a.GetFloat(5, 100f) } };
             string weapon = a.GetString(2);
             if (!string.IsNullOrEmpty(weapon) && weapon != "-")
             {

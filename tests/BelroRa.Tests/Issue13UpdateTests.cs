@@ -25,8 +25,8 @@ namespace BelroRa.Tests
             Assert.Equal("client Thirteen: (no reply)", server.Run("sim.client " + player + " evlatia.update force"));
             Assert.Equal(EvlatiaJson.Error("invalid_request", "usage: evlatia.update [check|force]"), server.Run("evlatia.update now"));
 
-            // The answer comes at once; a second call before the worker ends is busy.
-            Assert.Equal("{ok:true,result:{status:\"started\"}}", ServerHost.Run("evlatia.update check"));
+            // The answer (JSON, as the other replies) comes at once; a second call before the worker ends is busy.
+            Assert.Equal("{\"ok\":true,\"result\":{\"status\":\"started\"}}", ServerHost.Run("evlatia.update check"));
             Assert.Equal(EvlatiaJson.Error("busy", "an update is already running"), ServerHost.Run("evlatia.update"));
 
             // The fetch fails (at the latest after the request's 30 s timeout) and the failure arrives in the log.

@@ -125,6 +125,8 @@ namespace BelroRa.Tests
             server.Run("sim.connect 76561198000005051 Xena5");
             server.Run("sim.connect 76561198000005052 Yuri5");
             server.Run("sim.connect 76561198000005053 Zed5");
+            // A hit that is not fatal is no death: only the fatal one below is an event (Single).
+            Assert.Equal("Xena5 is alive", server.Run("sim.hurt 76561198000005051 76561198000005052 - 5 leg 30"));
             Assert.Equal("Xena5 is dead", server.Run("sim.hurt 76561198000005051 76561198000005052 rifle.ak 42 head"));
             server.Run("sim.hurt 76561198000005053 npc:scientistnpc_heavy");
 
