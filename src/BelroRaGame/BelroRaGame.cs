@@ -798,7 +798,7 @@ public sealed class CuiBuilder
             ["characterLimit"] = limit,
             ["command"] = command,
             ["needsKeyboard"] = true,
-            ["lineType"] = multiLine ? "MultiLine" : "SingleLine",
+            ["lineType"] = multiLine ? "MultiLineNewline" : "SingleLine",
         };
         Add(name, parent, input, rect);
     }

@@ -161,6 +161,15 @@ namespace UnityEngine
     }
 }
 
+namespace UnityEngine.UI
+{
+    /// The client's input field, for its line types only: an AddUI "lineType" is parsed as one of these.
+    public class InputField
+    {
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+    }
+}
+
 namespace Rust
 {
     public static class Application

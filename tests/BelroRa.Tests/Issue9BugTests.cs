@@ -82,6 +82,8 @@ namespace BelroRa.Tests
                 JArray ui = Added(p, 0);
                 Assert.Equal("Overlay", (string)ui.First(e => (string)e["name"] == "evlatia.bug.root")["parent"]);
                 Assert.Contains("NeedsCursor", Values(ui, "type"));
+                // The report text box is a multi-line field: its lineType parses as the client's InputField.LineType.
+                Assert.Equal(new[] { UnityEngine.UI.InputField.LineType.MultiLineNewline }, Values(ui, "lineType").Select(Enum.Parse<UnityEngine.UI.InputField.LineType>));
                 List<string> commands = Values(ui, "command");
                 // Each button and input sends the console command the mod registers for clients.
                 Assert.All(commands, c => Assert.StartsWith(GameBugs.UiCommand + " ", c));
