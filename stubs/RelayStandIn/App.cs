@@ -97,8 +97,8 @@ namespace RelayStandIn
             return new JObject { ["n"] = nonce, ["ts"] = ts, ["sig"] = B64Url.Encode(sig) };
         }
 
-        /// <summary>The initiator's side of the two patterns (Noise spec, P-256 / AES-GCM / SHA-256).</summary>
-        private sealed class Initiator
+        /// <summary>The initiator's side of the two patterns (Noise spec, P-256 / AES-GCM / SHA-256); NoiseTests use it too.</summary>
+        public sealed class Initiator
         {
             private readonly NoiseSymmetricState ss;
             private readonly byte[] s, rs, psk;

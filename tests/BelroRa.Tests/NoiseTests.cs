@@ -2,53 +2,13 @@ using System;
 using System.Text;
 using Oxide.Plugins.BelroRaCore;
 using Xunit;
+using Initiator = RelayStandIn.CompanionApp.Initiator;
 
 namespace BelroRa.Tests
 {
-    // The responder against an initiator written here from the Noise patterns (KK and IKpsk1).
+    // The responder against the companion-app stand-in's initiator (written from the Noise patterns KK and IKpsk1, not from the responder).
     public class NoiseTests
     {
-        sealed class Initiator
-        {
-            readonly NoiseSymmetricState ss;
-            readonly byte[] sPriv, rs, psk;
-            byte[] ePriv;
-
-            public Initiator(bool ik, byte[] prologue, byte[] sPriv, byte[] responderStatic, byte[] psk)
-            {
-                ss = new NoiseSymmetricState(ik ? NoiseResponder.IkPsk1Name : NoiseResponder.KkName);
-                ss.MixHash(prologue);
-                if (!ik) ss.MixHash(P256.PublicKeyOf(sPriv));
-                ss.MixHash(responderStatic);
-                this.sPriv = sPriv; rs = responderStatic; this.psk = psk;
-            }
-
-            public byte[] Write1(byte[] payload)
-            {
-                ePriv = P256.NewPrivateKey();
-                byte[] e = P256.PublicKeyOf(ePriv);
-                ss.MixHash(e);
-                if (psk != null) ss.MixKey(e);
-                ss.MixKey(P256.SharedSecret(ePriv, rs));
-                byte[] encS = psk != null ? ss.EncryptAndHash(P256.PublicKeyOf(sPriv)) : new byte[0];
-                ss.MixKey(P256.SharedSecret(sPriv, rs));
-                if (psk != null) ss.MixKeyAndHash(psk);
-                return Bytes.Concat(e, encS, ss.EncryptAndHash(payload));
-            }
-
-            public NoiseTransport Read2(byte[] message, out byte[] payload)
-            {
-                byte[] re = Bytes.Slice(message, 0, 65);
-                ss.MixHash(re);
-                if (psk != null) ss.MixKey(re);
-                ss.MixKey(P256.SharedSecret(ePriv, re));
-                ss.MixKey(P256.SharedSecret(sPriv, re));
-                payload = ss.DecryptAndHash(Bytes.Slice(message, 65, message.Length - 65));
-                ss.Split(out NoiseCipherState first, out NoiseCipherState second);
-                return new NoiseTransport(second, first, ss.HandshakeHash);
-            }
-        }
-
         static readonly byte[] ServerPriv = P256.NewPrivateKey(), DevicePriv = P256.NewPrivateKey();
 
         static void RoundTrip(NoiseResponder responder, Initiator initiator)
