@@ -11,12 +11,12 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 6: the relay link and the companion app, against stubs/RelayStandIn (relay backend and app) on 127.0.0.1.
+    // The relay link and the companion app, against stubs/RelayStandIn (relay backend and app) on 127.0.0.1.
     [Collection("server")]
-    public class Issue6RelayTests
+    public class RelayTests
     {
         readonly ServerFixture server;
-        public Issue6RelayTests(ServerFixture server) { this.server = server; }
+        public RelayTests(ServerFixture server) { this.server = server; }
 
         string ConfigPath => Path.Combine(server.Root, "harmony", "mod_config", "BelroRaStatusCommand.json");
         string DataDir => Path.Combine(server.Root, "harmony", "BelroRa");

@@ -10,13 +10,13 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Steam look-ups and avatars (issue 8) against the Steam Web API stand-in on 127.0.0.1.
+    // Steam look-ups and avatars against the Steam Web API stand-in on 127.0.0.1.
     [Collection("server")]
-    public class Issue8SteamTests
+    public class SteamTests
     {
         const string Key = "0123456789abcdef0123456789ABCDEF";
         readonly ServerFixture server;
-        public Issue8SteamTests(ServerFixture server) { this.server = server; }
+        public SteamTests(ServerFixture server) { this.server = server; }
 
         // Sets steamApiKey in the mod's config file and reloads the mod, which reads it at start.
         void ReloadWithKey(string key)

@@ -8,15 +8,15 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 11: the readers of the shop, raids and economy plugins' output, through the mod's commands.
+    // The readers of the shop, raids and economy plugins' output, through the mod's commands.
     // The plugins are not here: each test writes their files (under the server root, hidden paths and keys
     // with the project's own qa.vg values) or prints their console lines itself.
     [Collection("server")]
-    public class Issue11ReadersTests
+    public class PluginReaderTests
     {
         const string Alice = "76561198000001101", Bob = "76561198000001102", Carol = "76561198000001103", Finn = "76561198000001104", Gus = "76561198000001105";
         readonly ServerFixture server;
-        public Issue11ReadersTests(ServerFixture server) { this.server = server; }
+        public PluginReaderTests(ServerFixture server) { this.server = server; }
 
         // The core ticks once a second of Time.realtimeSinceStartup: move that clock on instead of sleeping.
         void Ticks(Func<bool> condition) { server.Until(() => { ServerHost.AdvanceTime(1); return condition(); }); }

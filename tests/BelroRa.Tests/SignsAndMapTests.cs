@@ -10,12 +10,12 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 12: painted signs (sim.sign through the patched RPC_SetSign) and the world map, through the console commands.
+    // Painted signs (sim.sign through the patched RPC_SetSign) and the world map, through the console commands.
     [Collection("server")]
-    public class Issue12SignsMapTests
+    public class SignsAndMapTests
     {
         readonly ServerFixture server;
-        public Issue12SignsMapTests(ServerFixture server) { this.server = server; }
+        public SignsAndMapTests(ServerFixture server) { this.server = server; }
 
         static byte[] FromB64Url(string s)
         {
@@ -51,7 +51,7 @@ namespace BelroRa.Tests
         [Fact]
         public void PaintedSignIsListedAndItsImageComesBackInChunks()
         {
-            string file = Path.Combine(server.Root, "issue12-sign.png");
+            string file = Path.Combine(server.Root, "painted-sign.png");
             File.WriteAllBytes(file, NoisePng());
             server.Run("sim.connect 76561198000012101 Ada12");
             string entity = Paint("sim.sign 76561198000012101 sign " + file + " 10 20");

@@ -11,12 +11,12 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 5: game events driven through the sim.* commands (the patched game methods) reach the core.
+    // Game events driven through the sim.* commands (the patched game methods) reach the core.
     [Collection("server")]
-    public class Issue5EventTests
+    public class GameEventTests
     {
         readonly ServerFixture server;
-        public Issue5EventTests(ServerFixture server) { this.server = server; }
+        public GameEventTests(ServerFixture server) { this.server = server; }
 
         long LastSeq() => (long)JObject.Parse(server.Run("evlatia.status"))["lastSeq"];
 

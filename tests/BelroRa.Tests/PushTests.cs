@@ -12,12 +12,12 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 7: Web Push from the mod to a subscribed browser, played by stubs/PushStandIn.
+    // Web Push from the mod to a subscribed browser, played by stubs/PushStandIn.
     [Collection("server")]
-    public class Issue7PushTests
+    public class PushTests
     {
         readonly ServerFixture server;
-        public Issue7PushTests(ServerFixture server) { this.server = server; }
+        public PushTests(ServerFixture server) { this.server = server; }
 
         int Subscriptions() => (int)JObject.Parse(server.Run(C.Status))["subscriptions"];
 
@@ -34,7 +34,7 @@ namespace BelroRa.Tests
                 int before = Subscriptions();
                 // A backendBase on the scheme NormalizeBase takes for an external host (ks.yE) is kept, and its pushes carry it.
                 string backendBase = ks.yE + "://backend.example";
-                Assert.Contains("\"success\":true", server.Run(ModCommands.Subscribe(browser, "issue7", backendBase)));
+                Assert.Contains("\"success\":true", server.Run(ModCommands.Subscribe(browser, "push-test", backendBase)));
                 Assert.Equal(before + 1, Subscriptions());
 
                 IWebProxy proxy = WebRequest.DefaultWebProxy;
@@ -73,7 +73,7 @@ namespace BelroRa.Tests
         {
             public long Now { get; set; } = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             public string Framework => "test";
-            public string ServerName => "Issue7";
+            public string ServerName => "Push test";
             public readonly List<string> Log = new List<string>();
             public void WriteLine(string line) { }
             public bool SendChat(string steamId, string text) => true;
@@ -90,7 +90,7 @@ namespace BelroRa.Tests
         public void ServerErrorIsRetriedAndGoneSubscriptionDropped()
         {
             var host = new Host();
-            string dir = Path.Combine(Path.GetTempPath(), "belrora-issue7-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "belrora-push-" + Guid.NewGuid().ToString("N"));
             using (var service = new PushService())
             {
                 var worker = new FairPushWorker(j =>

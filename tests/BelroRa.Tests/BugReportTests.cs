@@ -13,12 +13,12 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 9: a player's bug reports by chat command and by the CUI window, and the team webhook.
+    // A player's bug reports by chat command and by the CUI window, and the team webhook.
     [Collection("server")]
-    public class Issue9BugTests
+    public class BugReportTests
     {
         readonly ServerFixture server;
-        public Issue9BugTests(ServerFixture server) { this.server = server; }
+        public BugReportTests(ServerFixture server) { this.server = server; }
 
         static EvlatiaCore Core => BelroRaHost.Game.Core;
         static List<string> Chat(ulong id) => BasePlayer.FindByID(id).ChatReceived;

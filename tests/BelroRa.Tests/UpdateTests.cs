@@ -5,13 +5,13 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // The self-updater command (issue 13). The pinned update host is not reachable from a test (updates.example does not
+    // The self-updater command. The pinned update host is not reachable from a test (updates.example does not
     // resolve and its certificate is not trusted here), so only the command's answers and the logged failure run here.
     [Collection("server")]
-    public class Issue13UpdateTests
+    public class UpdateTests
     {
         readonly ServerFixture server;
-        public Issue13UpdateTests(ServerFixture server) { this.server = server; }
+        public UpdateTests(ServerFixture server) { this.server = server; }
 
         [Fact]
         public void UpdateAnswersAtOnceAndLogsTheFailedFetch()

@@ -8,12 +8,12 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 10: chat moderation through the console commands (qa.vg hP list, hp history, hQ mute, hq unmute) and sim.chat.
+    // Chat moderation through the console commands (qa.vg hP list, hp history, hQ mute, hq unmute) and sim.chat.
     [Collection("server")]
-    public class Issue10ChatModTests
+    public class ChatModTests
     {
         readonly ServerFixture server;
-        public Issue10ChatModTests(ServerFixture server) { this.server = server; }
+        public ChatModTests(ServerFixture server) { this.server = server; }
 
         static string B64(string text) { return B64Url.Encode(System.Text.Encoding.UTF8.GetBytes(text)); }
 

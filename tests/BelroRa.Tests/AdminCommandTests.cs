@@ -10,12 +10,12 @@ using Xunit;
 
 namespace BelroRa.Tests
 {
-    // Issue 4: the core's console commands, each family run on data made earlier in the same test by sim.* commands.
+    // The core's console commands, each family run on data made earlier in the same test by sim.* commands.
     [Collection("server")]
-    public class Issue4AdminTests
+    public class AdminCommandTests
     {
         readonly ServerFixture server;
-        public Issue4AdminTests(ServerFixture server) { this.server = server; }
+        public AdminCommandTests(ServerFixture server) { this.server = server; }
 
         static string B64(string text) => B64Url.EncodeText(text);
         JToken Run(string line) => JToken.Parse(server.Run(line));
@@ -56,7 +56,7 @@ namespace BelroRa.Tests
             const string R = "76561198000000421", T = "76561198000000422";
             server.Run("sim.connect " + R + " Rhea4");
             server.Run("sim.connect " + T + " Tarn4");
-            // The target id also rides in the Type field, so the report is located whichever way the patch reads it (issue 5).
+            // The target id also rides in the Type field, so the report is located whichever way the patch reads it.
             server.Run("sim.report " + R + " " + T + " Tarn4 Aimbot " + T + " aiming through walls");
             int id = (int)((JArray)Run("evlatia.report.list 500")["reports"]).Last(r => (string)r["reporterId"] == R)["id"];
 
@@ -134,24 +134,24 @@ namespace BelroRa.Tests
             {
                 // The config patch is reached through its hidden command name, qa.vg.GS().
                 string key = "0123456789ABCDEF0123456789ABCDEF";
-                string reply = server.Run(qa.vg.GS() + " " + B64("{\"replyToReporter\":{\"enabled\":true,\"text\":\"Issue4 thanks\"},\"steamApiKey\":\"" + key + "\"}"));
+                string reply = server.Run(qa.vg.GS() + " " + B64("{\"replyToReporter\":{\"enabled\":true,\"text\":\"Admin thanks\"},\"steamApiKey\":\"" + key + "\"}"));
                 Assert.True((bool)JObject.Parse(reply)["steamApiConfigured"]);
                 Assert.DoesNotContain(key, reply + server.Run("evlatia.cfg"));
-                Assert.Contains("Issue4 thanks", File.ReadAllText(path));
+                Assert.Contains("Admin thanks", File.ReadAllText(path));
                 Assert.Contains(key, File.ReadAllText(path));
                 server.Run("sim.connect 76561198000000441 Cora4");
                 server.Run("sim.report 76561198000000441 76561198000000442 Nobody4 Abuse cheat rude words");
-                Assert.Contains(Player("76561198000000441").ChatReceived, m => m.Contains("Issue4 thanks"));
+                Assert.Contains(Player("76561198000000441").ChatReceived, m => m.Contains("Admin thanks"));
 
                 Error(Run(qa.vg.GS() + " " + B64("{\"bogus\":1}")), qa.vg.Bi(), qa.vg.HF() + "bogus");
                 Error(Run(qa.vg.GS()), qa.vg.Bi(), qa.vg.hb() + qa.vg.gN());
             }
             finally { server.Run(qa.vg.GS() + " " + restore); }
 
-            JToken applied = Run("evlatia.cfg.apply " + B64("{\"name\":\"Issue4 tablet\",\"bundleId\":\"org.example.issue4\",\"deviceName\":\"Tab\",\"model\":\"tab4\"}"));
+            JToken applied = Run("evlatia.cfg.apply " + B64("{\"name\":\"Admin tablet\",\"bundleId\":\"org.example.admin\",\"deviceName\":\"Tab\",\"model\":\"tab4\"}"));
             JToken last = ((JArray)Run("evlatia.audit 5")["entries"]).Last;
             Assert.Equal((int)applied["config"]["id"], (int)last["id"]);
-            Assert.Equal("Issue4 tablet", (string)last["who"]);
+            Assert.Equal("Admin tablet", (string)last["who"]);
             Error(Run("evlatia.cfg.apply " + B64("{\"bundleId\":\"x\"}")), E.BadArgs, E.BadName);
             Error(Run("evlatia.audit 0"), qa.vg.Bi(), F.limit + qa.vg.hc() + 1 + qa.vg.aM() + 1000);
         }
@@ -225,11 +225,11 @@ namespace BelroRa.Tests
             {
                 server.Run("sim.connect " + S + " Sten4");
                 server.Run("sim.connect " + P + " Pell4");
-                Run("evlatia.cfg.apply " + B64("{\"name\":\"Issue4 staff tablet\",\"bundleId\":\"org.example.issue4\"}"));
+                Run("evlatia.cfg.apply " + B64("{\"name\":\"Staff tablet\",\"bundleId\":\"org.example.admin\"}"));
                 // Team and world are reached through their hidden names, qa.vg.KI() and qa.vg.KO().
                 JToken team = Run(qa.vg.KI());
                 Assert.Contains((JArray)team["members"], m => (string)m["steamId"] == S && (bool)m["online"]);
-                Assert.Contains((JArray)team["actors"], a => (string)a["who"] == "Issue4 staff tablet" && (int)a["actions"] >= 1);
+                Assert.Contains((JArray)team["actors"], a => (string)a["who"] == "Staff tablet" && (int)a["actions"] >= 1);
                 Error(Run(qa.vg.KI() + " x"), qa.vg.Bi(), qa.vg.KJ());
 
                 server.Run("sim.report " + S + " " + P + " Pell4 Griefing " + P + " broke my door");
