@@ -4,7 +4,7 @@ namespace Oxide.Plugins.BelroRaCore
     // argument and JSON field names (F), command names (C) and the small vocabularies other files share.
 
     /// <summary>Error codes, argument names, message texts and whole replies of the core commands.</summary>
-    public static class E
+    public static class CoreReplies
     {
         // Error codes (CommandError.Code, the "error" field of an error reply).
         public const string BadArgs = "bad_request";
@@ -66,7 +66,7 @@ namespace Oxide.Plugins.BelroRaCore
     }
 
     /// <summary>Fixed texts of the core commands: separators, fallbacks and log pieces.</summary>
-    public static class K
+    public static class CoreTexts
     {
         /// <summary>No caller: the value of callerWho and callerSource outside a command.</summary>
         public const string Null = null;
@@ -74,7 +74,7 @@ namespace Oxide.Plugins.BelroRaCore
         public const string UnknownModel = "unknown";
         public const string Unnamed = "your server";
         /// <summary>The name of a true/false argument.</summary>
-        public const string True = "true|false";
+        public const string TrueOrFalse = "true|false";
         public const string ListSep = ", ";
         public const string NameMessageSep = ": ";
         public const string DispatchFailed = "command ";
@@ -82,8 +82,8 @@ namespace Oxide.Plugins.BelroRaCore
         public const string ForPlayer = " for player ";
         public const string DefaultPlayerName = "Unknown player";
         public const string DebugBugFallbackName = "Debug tester";
-        public const string DebugSourceSuffix = "debug";
-        public const string Reported = "Debug report";
+        public const string DebugReportKind = "debug";
+        public const string DebugReportSubject = "Debug report";
         public const string PushTitle = "Test notification";
         public const string PushBodyPrefix = "Push notifications from ";
         public const string PushBodySuffix = " are working.";
@@ -94,7 +94,7 @@ namespace Oxide.Plugins.BelroRaCore
     }
 
     /// <summary>Argument names and JSON field names; each is its own name.</summary>
-    public static class F
+    public static class FieldNames
     {
         public const string backendBase = "backendBase";
         public const string serverId = "serverId";
@@ -112,7 +112,7 @@ namespace Oxide.Plugins.BelroRaCore
     }
 
     /// <summary>Command names answered by the core's own switch.</summary>
-    public static class C
+    public static class CoreCommands
     {
         public const string Ping = "evlatia.ping";
         public const string Status = "evlatia.status";
@@ -153,7 +153,7 @@ namespace Oxide.Plugins.BelroRaCore
     }
 
     /// <summary>Release values.</summary>
-    public static class R
+    public static class ReleaseInfo
     {
         /// <summary>The plugin version shown by ping and status.</summary>
         public const string BelroRa = EvlatiaInfo.Version;
@@ -167,7 +167,7 @@ namespace Oxide.Plugins.BelroRaCore
         public const string AnyPlayerId = "steamIds";
         public const string AnyReportId = "reportId";
         public const string AnyChatMessage = "message";
-        public const string Other = "kind";
+        public const string Kind = "kind";
     }
 
     /// <summary>JSON keys of the relay settings' wire form.</summary>
@@ -207,7 +207,7 @@ namespace Oxide.Plugins.BelroRaCore
         public const string StateAlive = "active";
         public const string StateDestroyed = "destroyed";
         /// <summary>The face shows other content now.</summary>
-        public const string StateRemoved = "replaced";
+        public const string StateReplaced = "replaced";
         /// <summary>The face was cleared from the panel and the record kept.</summary>
         public const string StateOrphaned = "cleared";
 

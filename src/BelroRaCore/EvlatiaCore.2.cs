@@ -23,30 +23,30 @@ namespace Oxide.Plugins.BelroRaCore
             }
         }
 
-        private int SendToOne(PushPayload payload, string endpoint, int attempt)
+        private int SendToOne(PushPayload payload, string endpoint, int count)
         {
-            return Send(payload, endpoint, false, null, attempt);
+            return Send(payload, endpoint, false, null, count);
         }
 
-        private static void ValidateIosFields(JObject o, out string backendBase, out string serverId)
+        private static void ValidateIosFields(JObject body, out string backendBase, out string serverId)
         {
-            backendBase = Optional(o, F.backendBase, null);
+            backendBase = Optional(body, FieldNames.backendBase, null);
             // A missing backendBase is allowed; when one is given it is replaced by its normalized
             // form, or rejected with the reason from normalization.
             if (backendBase != null)
             {
                 string reason;
                 if ((backendBase = IosPushPayload.NormalizeBase(backendBase, out reason)) == null)
-                    throw new CommandError(E.BadArgs, reason);
+                    throw new CommandError(CoreReplies.BadArgs, reason);
             }
-            serverId = Optional(o, F.serverId, null);
+            serverId = Optional(body, FieldNames.serverId, null);
             if (serverId != null && !IosPushPayload.IsValidServerId(serverId))
-                throw new CommandError(E.BadArgs, E.BadServerId);
+                throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadServerId);
         }
 
         public string Execute(string command, string[] args)
         {
-            return ExecuteAs(command, args, K.Null, K.Null);
+            return ExecuteAs(command, args, CoreTexts.Null, CoreTexts.Null);
         }
 
         public string ExecuteAs(string command, string[] args, string who, string source)
@@ -54,16 +54,16 @@ namespace Oxide.Plugins.BelroRaCore
             // Caller identity lives in instance fields for the length of one command, so commands
             // must run one at a time; the finally block resets them even when dispatch throws, so
             // one caller's name never carries over to the next command.
-            callerWho = string.IsNullOrEmpty(who) ? K.Null : EvlatiaText.Clip(who, 64);
-            callerSource = string.IsNullOrEmpty(source) ? K.Null : EvlatiaText.Clip(source, 32);
+            callerWho = string.IsNullOrEmpty(who) ? CoreTexts.Null : EvlatiaText.Clip(who, 64);
+            callerSource = string.IsNullOrEmpty(source) ? CoreTexts.Null : EvlatiaText.Clip(source, 32);
             try
             {
                 return ExecuteSafe(command, args);
             }
             finally
             {
-                callerWho = K.Null;
-                callerSource = K.Null;
+                callerWho = CoreTexts.Null;
+                callerSource = CoreTexts.Null;
             }
         }
 
@@ -74,7 +74,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Once the plugin is inactive or unloaded, every command, pings included, fails
                 // with ShuttingDown before any state is touched.
-                if (!Active || unloaded) throw new CommandError(E.ShuttingDown, E.NotLoaded);
+                if (!Active || unloaded) throw new CommandError(CoreReplies.ShuttingDown, CoreReplies.NotLoaded);
                 // Null command and args become empty values here, so the dispatch code below never
                 // has to check for null.
                 result = DispatchAndWrite(command ?? string.Empty, args ?? new string[0]);
@@ -85,16 +85,16 @@ namespace Oxide.Plugins.BelroRaCore
             }
             catch (Exception e)
             {
-                host.Warn(K.DispatchFailed + command + K.DispatchFailedSep + e);
+                host.Warn(CoreTexts.DispatchFailed + command + CoreTexts.DispatchFailedSep + e);
                 // Unexpected exceptions are logged in full but reach the caller only as type name
                 // and message clipped to 200 chars, under the ShuttingDown code.
-                result = EvlatiaJson.Error(E.ShuttingDown, EvlatiaText.Clip(e.GetType().Name + K.NameMessageSep + e.Message, 200));
+                result = EvlatiaJson.Error(CoreReplies.ShuttingDown, EvlatiaText.Clip(e.GetType().Name + CoreTexts.NameMessageSep + e.Message, 200));
             }
             // Replies over 256 KiB (262144 bytes, counted as UTF-8 and not as chars) are swapped
             // for a TooLarge error, so no caller ever gets a body past that cap, whether the
             // command succeeded or failed.
             if (Encoding.UTF8.GetByteCount(result) > 262144)
-                result = EvlatiaJson.Error(E.TooLarge, E.ResponseTooLarge);
+                result = EvlatiaJson.Error(CoreReplies.TooLarge, CoreReplies.ResponseTooLarge);
             return result;
         }
 
@@ -109,21 +109,21 @@ namespace Oxide.Plugins.BelroRaCore
                 return ExecuteRustV2(command, args, now);
             }
             else if ((result = TryCore(command, args, now)) != null) { }
-            else if ((result = TryPlayers(command, args, now)) != null) { }
-            else if ((result = TryMap(command, args, now)) != null) { }
-            else if ((result = TryReports(command, args, now)) != null) { }
-            else if ((result = TrySteam(command, args, now)) != null) { }
+            else if ((result = TryChatMod(command, args, now)) != null) { }
+            else if ((result = TryWorld(command, args, now)) != null) { }
+            else if ((result = TryBugs(command, args, now)) != null) { }
+            else if ((result = TryStaff(command, args, now)) != null) { }
             else if ((result = TryReadModel(command, args, now)) != null) { }
             else if ((result = TryPush(command, args, now)) != null) { }
             else if (Array.IndexOf(DeviceCommands, command) >= 0) return relay.Execute(command, args, callerWho, callerSource);
             else switch (command)
             {
-            case C.Ping:
-                return EvlatiaJson.Write(new { pong = R.BelroRa, protocol = 1, framework = host.Framework ?? K.Unknown, seq = events.LastSeq, epoch = state.epoch });
-            case C.Status:
+            case CoreCommands.Ping:
+                return EvlatiaJson.Write(new { pong = ReleaseInfo.BelroRa, protocol = 1, framework = host.Framework ?? CoreTexts.Unknown, seq = events.LastSeq, epoch = state.epoch });
+            case CoreCommands.Status:
                 return EvlatiaJson.Write(new
                 {
-                    version = R.BelroRa,
+                    version = ReleaseInfo.BelroRa,
                     lastSeq = events.LastSeq,
                     unread = reports.Unread,
                     watched = players.WatchedCount,
@@ -132,303 +132,303 @@ namespace Oxide.Plugins.BelroRaCore
                     started = startedAt,
                     vapidConfigured = push.subs.Count(s => s.vapidConfigured)
                 });
-            case C.Diag:
-                if (args.Length == 1 && args[0] == C.Reset)
+            case CoreCommands.Diag:
+                if (args.Length == 1 && args[0] == CoreCommands.Reset)
                 {
                     EvlatiaPerf.Reset();
                     return EvlatiaJson.Write(new { success = true });
                 }
-                if (args.Length != 0) throw new CommandError(E.BadArgs, E.DiagArgs);
+                if (args.Length != 0) throw new CommandError(CoreReplies.BadArgs, CoreReplies.DiagArgs);
                 return EvlatiaJson.Write(EvlatiaPerf.Snapshot());
-            case C.Events:
+            case CoreCommands.Events:
                 {
-                    long since = Long(Optional(args, 0), F.since);
-                    int limit = Int(Optional(args, 1), F.limit, 200, 1, 2000);
+                    long since = Long(Optional(args, 0), FieldNames.since);
+                    int limit = Int(Optional(args, 1), FieldNames.limit, 200, 1, 2000);
                     // The 261120 byte budget is 1 KiB under the 262144 reply cap in ExecuteSafe,
                     // leaving room for the wrapper so a full event page is not swapped for a
                     // TooLarge error.
                     return events.Since(since, limit, 261120);
                 }
-            case C.Reports:
+            case CoreCommands.Reports:
                 {
-                    int limit = Int(Optional(args, 0), F.limit, HistoryPerPlayer, 1, 500);
+                    int limit = Int(Optional(args, 0), FieldNames.limit, DefaultBatchSize, 1, 500);
                     // The before cursor is exclusive: paging with the smallest id of the last page
                     // gives the next older page with no overlap.
-                    int before = Int(Optional(args, 1), F.before, int.MaxValue, 1, int.MaxValue);
-                    var list = reports.reports.Where(r => r.id < before).OrderByDescending(r => r.id).Take(limit).Select(r => r).ToList();
-                    return EvlatiaJson.Write(new { reports = list, unread = reports.Unread });
+                    int before = Int(Optional(args, 1), FieldNames.before, int.MaxValue, 1, int.MaxValue);
+                    var page = reports.reports.Where(r => r.id < before).OrderByDescending(r => r.id).Take(limit).Select(r => r).ToList();
+                    return EvlatiaJson.Write(new { reports = page, unread = reports.Unread });
                 }
-            case C.ReportsWhere:
+            case CoreCommands.ReportsWhere:
                 {
-                    int limit = Int(Optional(args, 0), F.limit, 100, 1, 500);
+                    int limit = Int(Optional(args, 0), FieldNames.limit, 100, 1, 500);
                     var points = new List<ReportWhereDto>(Math.Min(limit, reports.reports.Count));
                     // Walks newest first and skips reports with no position, so up to limit
                     // located reports come back even when recent ones have none.
                     for (int i = reports.reports.Count - 1; i >= 0 && points.Count < limit; i--)
                     {
-                        ReportRecord r = reports.reports[i];
-                        if (r.at != null) points.Add(new ReportWhereDto { id = r.id, x = r.at.x, z = r.at.z, g = r.at.g ?? string.Empty });
+                        ReportRecord report = reports.reports[i];
+                        if (report.at != null) points.Add(new ReportWhereDto { id = report.id, x = report.at.x, z = report.at.z, g = report.at.g ?? string.Empty });
                     }
                     return EvlatiaJson.Write(new { points });
                 }
-            case C.PlayerInfo:
+            case CoreCommands.PlayerInfo:
                 {
                     string id = PlayerId(Optional(args, 0));
                     PlayerInfoReply info = players.Info(id, now);
-                    if (info == null) throw new CommandError(E.NotFound, E.NoPlayer + id);
+                    if (info == null) throw new CommandError(CoreReplies.NotFound, CoreReplies.NoPlayer + id);
                     return EvlatiaJson.Write(info);
                 }
-            case C.PlayerSearch:
+            case CoreCommands.PlayerSearch:
                 {
-                    string query = Clip(Required(args, 0, F.query), F.query).Trim();
-                    if (query.Length == 0) throw new CommandError(E.BadArgs, E.EmptyQuery);
+                    string query = DecodeBase64Arg(Required(args, 0, FieldNames.query), FieldNames.query).Trim();
+                    if (query.Length == 0) throw new CommandError(CoreReplies.BadArgs, CoreReplies.EmptyQuery);
                     return EvlatiaJson.Write(new { players = players.Search(EvlatiaText.Clip(query, 64), 25) });
                 }
-            case C.PlayersRecent:
+            case CoreCommands.PlayersRecent:
                 {
-                    int limit = Int(Optional(args, 0), F.limit, 100, 1, 500);
+                    int limit = Int(Optional(args, 0), FieldNames.limit, 100, 1, 500);
                     return EvlatiaJson.Write(new { players = players.Recent(limit) });
                 }
-            case C.SteamIntel:
+            case CoreCommands.SteamIntel:
                 {
                     string steamId = Optional(args, 0);
-                    if (!EvlatiaText.IsSteamId64(steamId)) throw new CommandError(E.BadArgs, E.BadSteamId);
+                    if (!EvlatiaText.IsSteamId64(steamId)) throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadSteamId);
                     return SteamLookup(steamId, now);
                 }
-            case C.SteamAvatars:
+            case CoreCommands.SteamAvatars:
                 return SteamAvatars(ParseSteamIdList(Required(args, 0, Vocab.AnyPlayerId)), now);
-            case C.WatchList:
+            case CoreCommands.WatchList:
                 return EvlatiaJson.Write(new { watchList = players.WatchList() });
-            case C.Audit:
+            case CoreCommands.Audit:
                 {
-                    int limit = Int(Optional(args, 0), F.limit, 100, 1, 1000);
+                    int limit = Int(Optional(args, 0), FieldNames.limit, 100, 1, 1000);
                     // Returns the newest limit entries in stored order; with fewer entries than
                     // limit, skip is 0 and all are returned.
                     int skip = Math.Max(0, audit.entries.Count - limit);
                     return EvlatiaJson.Write(new { entries = audit.entries.Skip(skip).ToList() });
                 }
-            case C.Cfg:
+            case CoreCommands.Cfg:
                 return config.ToWire().ToString(Formatting.None);
-            case C.VapidPub:
+            case CoreCommands.VapidPub:
                 return EvlatiaJson.Write(new { publicKey = vapid.PublicKeyB64 });
-            case C.ReportDismiss:
+            case CoreCommands.ReportDismiss:
                 // The count argument is checked against 0..100000 before ReportDismiss runs.
-                return ReportDismiss(Int(Required(args, 0, F.count), F.count, 0, 0, 100000), Optional(args, 1), now);
-            case C.ReportMarkRead:
+                return ReportDismiss(Int(Required(args, 0, FieldNames.count), FieldNames.count, 0, 0, 100000), Optional(args, 1), now);
+            case CoreCommands.ReportMarkRead:
                 {
                     string target = Required(args, 0, Vocab.AnyReportId);
                     // The All keyword marks every report read; any other value must parse as an id
                     // of 1 or more.
-                    if (target == E.All)
+                    if (target == CoreReplies.All)
                     {
-                        foreach (var r in reports.reports) r.read = true;
+                        foreach (var report in reports.reports) report.read = true;
                     }
                     else
                     {
-                        var r = reports.Find(Int(target, Vocab.AnyReportId, 0, 1, int.MaxValue));
-                        if (r == null) throw new CommandError(E.NotFound, E.NoReport + target);
-                        r.read = true;
+                        var report = reports.Find(Int(target, Vocab.AnyReportId, 0, 1, int.MaxValue));
+                        if (report == null) throw new CommandError(CoreReplies.NotFound, CoreReplies.NoReport + target);
+                        report.read = true;
                     }
                     Persist(DataFile.Reports);
                     return EvlatiaJson.Write(new { success = true, unread = reports.Unread });
                 }
-            case C.ReportSetKind:
+            case CoreCommands.ReportSetKind:
                 {
                     int id = Int(Required(args, 0, Vocab.AnyReportId), Vocab.AnyReportId, 0, 1, int.MaxValue);
-                    string kind = Required(args, 1, Vocab.Other);
-                    if (Array.IndexOf(ReportKinds, kind) < 0) throw new CommandError(E.BadArgs, E.BadKind + string.Join(K.ListSep, ReportKinds));
-                    ReportRecord r = reports.Find(id);
-                    if (r == null) throw new CommandError(E.NotFound, E.NoReport + id);
-                    if (r.kind != kind)
+                    string kind = Required(args, 1, Vocab.Kind);
+                    if (Array.IndexOf(ReportKinds, kind) < 0) throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadKind + string.Join(CoreTexts.ListSep, ReportKinds));
+                    ReportRecord report = reports.Find(id);
+                    if (report == null) throw new CommandError(CoreReplies.NotFound, CoreReplies.NoReport + id);
+                    if (report.kind != kind)
                     {
                         // filedKind keeps the kind first filed and is set only on the first
                         // change, so later changes never overwrite it; the reply falls back to
                         // kind when nothing has changed yet.
-                        if (r.filedKind == null) r.filedKind = r.kind;
-                        r.kind = kind;
+                        if (report.filedKind == null) report.filedKind = report.kind;
+                        report.kind = kind;
                         Persist(DataFile.Reports);
                     }
-                    return EvlatiaJson.Write(new { success = true, id = r.id, kind = r.kind, filedKind = r.filedKind ?? r.kind });
+                    return EvlatiaJson.Write(new { success = true, id = report.id, kind = report.kind, filedKind = report.filedKind ?? report.kind });
                 }
-            case C.ReportReply:
+            case CoreCommands.ReportReply:
                 {
                     int id = Int(Required(args, 0, Vocab.AnyReportId), Vocab.AnyReportId, 0, 1, int.MaxValue);
-                    string text = Clip(Required(args, 1, E.Text), E.Text).Trim();
-                    if (text.Length == 0) throw new CommandError(E.BadArgs, E.EmptyReply);
-                    if (text.Length > 500) throw new CommandError(E.TooLarge, E.ReplyTooLong);
-                    ReportRecord r = reports.Find(id);
-                    if (r == null) throw new CommandError(E.NotFound, E.NoReport + id);
+                    string text = DecodeBase64Arg(Required(args, 1, CoreReplies.Text), CoreReplies.Text).Trim();
+                    if (text.Length == 0) throw new CommandError(CoreReplies.BadArgs, CoreReplies.EmptyReply);
+                    if (text.Length > 500) throw new CommandError(CoreReplies.TooLarge, CoreReplies.ReplyTooLong);
+                    ReportRecord report = reports.Find(id);
+                    if (report == null) throw new CommandError(CoreReplies.NotFound, CoreReplies.NoReport + id);
                     // The reply is stored and saved before delivery is tried, so it is kept even
                     // if the player is offline.
-                    r.replies.Add(new ReplyRecord { ts = now, text = text });
-                    r.read = true;
+                    report.replies.Add(new ReplyRecord { ts = now, text = text });
+                    report.read = true;
                     Persist(DataFile.Reports);
-                    bool delivered = host.SendChat(r.reporterId, FormatReply(text));
+                    bool delivered = host.SendChat(report.reporterId, FormatReply(text));
                     if (!delivered)
                     {
                         // An undelivered reply is queued on the reporter; once the queue passes
-                        // RaidsLogPerPlayer the oldest message is dropped first.
-                        PlayerRecord reporter = players.GetOrCreate(r.reporterId);
+                        // PerPlayerListLimit the oldest message is dropped first.
+                        PlayerRecord reporter = players.GetOrCreate(report.reporterId);
                         reporter.pending.Add(new PendingMessage { ts = now, reportId = id, text = text });
-                        if (reporter.pending.Count > RaidsLogPerPlayer) reporter.pending.RemoveAt(0);
+                        if (reporter.pending.Count > PerPlayerListLimit) reporter.pending.RemoveAt(0);
                         Persist(DataFile.Players);
                     }
                     return EvlatiaJson.Write(new { success = true, reportId = id, delivered });
                 }
-            case C.Note:
+            case CoreCommands.Note:
                 {
                     string steamId = PlayerId(Optional(args, 0));
-                    string author = Clip(Required(args, 1, E.Author), E.Author).Trim();
-                    string text = Clip(Required(args, 2, E.Body), E.Body).Trim();
-                    if (author.Length == 0 || text.Length == 0) throw new CommandError(E.BadArgs, E.EmptyNote);
-                    if (author.Length > 64) throw new CommandError(E.TooLarge, E.AuthorTooLong);
-                    if (text.Length > 2000) throw new CommandError(E.TooLarge, E.NoteTooLong);
-                    PlayerRecord p = players.GetOrCreate(steamId);
+                    string author = DecodeBase64Arg(Required(args, 1, CoreReplies.Author), CoreReplies.Author).Trim();
+                    string text = DecodeBase64Arg(Required(args, 2, CoreReplies.Body), CoreReplies.Body).Trim();
+                    if (author.Length == 0 || text.Length == 0) throw new CommandError(CoreReplies.BadArgs, CoreReplies.EmptyNote);
+                    if (author.Length > 64) throw new CommandError(CoreReplies.TooLarge, CoreReplies.AuthorTooLong);
+                    if (text.Length > 2000) throw new CommandError(CoreReplies.TooLarge, CoreReplies.NoteTooLong);
+                    PlayerRecord player = players.GetOrCreate(steamId);
                     // At 100 notes any new note is refused instead of evicting the oldest one.
-                    if (p.notes.Count >= 100) throw new CommandError(E.TooLarge, E.LimitPrefix + 100 + E.NotesSuffix);
+                    if (player.notes.Count >= 100) throw new CommandError(CoreReplies.TooLarge, CoreReplies.LimitPrefix + 100 + CoreReplies.NotesSuffix);
                     // Note ids come from a per-player counter that only grows, so an id freed by a
                     // delete is never handed out again.
-                    var note = new NoteRecord { id = p.nextNoteId++, ts = now, author = author, text = text };
-                    p.notes.Add(note);
+                    var note = new NoteRecord { id = player.nextNoteId++, ts = now, author = author, text = text };
+                    player.notes.Add(note);
                     Persist(DataFile.Players);
                     return EvlatiaJson.Write(new { success = true, note });
                 }
-            case C.NoteDel:
+            case CoreCommands.NoteDel:
                 {
                     string steamId = PlayerId(Optional(args, 0));
-                    int noteId = Int(Required(args, 1, E.Note), E.Note, 0, 1, int.MaxValue);
-                    PlayerRecord p = players.Get(steamId);
-                    if (p == null || p.notes.RemoveAll(n => n.id == noteId) == 0)
-                        throw new CommandError(E.NotFound, E.NoNote + noteId + K.ForPlayer + steamId);
+                    int noteId = Int(Required(args, 1, CoreReplies.Note), CoreReplies.Note, 0, 1, int.MaxValue);
+                    PlayerRecord player = players.Get(steamId);
+                    if (player == null || player.notes.RemoveAll(n => n.id == noteId) == 0)
+                        throw new CommandError(CoreReplies.NotFound, CoreReplies.NoNote + noteId + CoreTexts.ForPlayer + steamId);
                     players.Changed(steamId);
                     Persist(DataFile.Players);
                     return EvlatiaJson.Write(new { success = true });
                 }
-            case C.Flag:
+            case CoreCommands.Flag:
                 {
                     string steamId = PlayerId(Optional(args, 0));
-                    string flag = Required(args, 1, E.Flag).ToLowerInvariant();
-                    if (!FlagPattern.IsMatch(flag)) throw new CommandError(E.BadArgs, E.BadFlag);
-                    bool enabled = Bool(Required(args, 2, K.True));
-                    PlayerRecord p = players.GetOrCreate(steamId);
+                    string flag = Required(args, 1, CoreReplies.Flag).ToLowerInvariant();
+                    if (!FlagPattern.IsMatch(flag)) throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadFlag);
+                    bool enabled = Bool(Required(args, 2, CoreTexts.TrueOrFalse));
+                    PlayerRecord player = players.GetOrCreate(steamId);
                     // The flag cap applies only when a new flag is added; enabling a flag already
                     // present, or disabling one, always succeeds, and the record is saved either
                     // way.
-                    if (enabled && !p.flags.Contains(flag))
+                    if (enabled && !player.flags.Contains(flag))
                     {
-                        if (p.flags.Count >= RaidsLogPerPlayer) throw new CommandError(E.TooLarge, E.LimitPrefix + RaidsLogPerPlayer + E.FlagsSuffix);
-                        p.flags.Add(flag);
+                        if (player.flags.Count >= PerPlayerListLimit) throw new CommandError(CoreReplies.TooLarge, CoreReplies.LimitPrefix + PerPlayerListLimit + CoreReplies.FlagsSuffix);
+                        player.flags.Add(flag);
                     }
-                    if (!enabled) p.flags.Remove(flag);
+                    if (!enabled) player.flags.Remove(flag);
                     Persist(DataFile.Players);
-                    return EvlatiaJson.Write(new { success = true, flags = p.flags });
+                    return EvlatiaJson.Write(new { success = true, flags = player.flags });
                 }
-            case C.Tag:
+            case CoreCommands.Tag:
                 {
                     string steamId = PlayerId(Optional(args, 0));
-                    bool watched = Bool(Required(args, 1, K.True));
+                    bool watched = Bool(Required(args, 1, CoreTexts.TrueOrFalse));
                     players.GetOrCreate(steamId).watched = watched;
                     Persist(DataFile.Players);
                     return EvlatiaJson.Write(new { success = true, watched });
                 }
-            case C.CfgApply:
+            case CoreCommands.CfgApply:
                 {
-                    JObject o = Obj(Required(args, 0, F.payload));
-                    string name = Optional(o, F.name, null), bundleId = Optional(o, F.bundleId, null), deviceName = Optional(o, F.deviceName, string.Empty);
-                    string model = Optional(o, F.model, K.UnknownModel);
+                    JObject payload = JsonObjectArg(Required(args, 0, FieldNames.payload));
+                    string name = Optional(payload, FieldNames.name, null), bundleId = Optional(payload, FieldNames.bundleId, null), deviceName = Optional(payload, FieldNames.deviceName, string.Empty);
+                    string model = Optional(payload, FieldNames.model, CoreTexts.UnknownModel);
                     RelayCommandWork relayWork = relay.Current;
                     // A command coming through the relay takes its name and model from the relay
                     // device, overriding the values in the payload, before the checks below run.
                     if (relayWork != null)
                     {
                         name = relayWork.DeviceName;
-                        model = K.RemoteRelayPrefix + relayWork.DeviceId;
+                        model = CoreTexts.RemoteRelayPrefix + relayWork.DeviceId;
                     }
-                    if (string.IsNullOrEmpty(name) || name.Length > 64) throw new CommandError(E.BadArgs, E.BadName);
-                    if (string.IsNullOrEmpty(bundleId) || bundleId.Length > 512) throw new CommandError(E.BadArgs, E.BadBundleId);
-                    if (deviceName.Length > 512) throw new CommandError(E.BadArgs, E.BadDeviceName);
-                    if (model.Length > 32) throw new CommandError(E.BadArgs, E.BadModel);
+                    if (string.IsNullOrEmpty(name) || name.Length > 64) throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadName);
+                    if (string.IsNullOrEmpty(bundleId) || bundleId.Length > 512) throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadBundleId);
+                    if (deviceName.Length > 512) throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadDeviceName);
+                    if (model.Length > 32) throw new CommandError(CoreReplies.BadArgs, CoreReplies.BadModel);
                     var record = Audit(name, RedactBugsConfigSet(RedactConfigSet(bundleId)), deviceName, model, null);
                     return EvlatiaJson.Write(new { success = true, config = record });
                 }
-            case C.CfgPush:
-                return ConfigPush(Obj(Required(args, 0, F.payload)));
-            case C.PlayerNearby:
-                return PlayersNearby(Obj(Required(args, 0, F.payload)), now);
-            case C.PushUnsub:
+            case CoreCommands.CfgPush:
+                return ConfigPush(JsonObjectArg(Required(args, 0, FieldNames.payload)));
+            case CoreCommands.PlayerNearby:
+                return PlayersNearby(JsonObjectArg(Required(args, 0, FieldNames.payload)), now);
+            case CoreCommands.PushUnsub:
                 {
-                    var endpoint = Clip(Required(args, 0, F.endpoint), F.endpoint);
+                    var endpoint = DecodeBase64Arg(Required(args, 0, FieldNames.endpoint), FieldNames.endpoint);
                     var removed = push.subs.FirstOrDefault(s => s.endpoint == endpoint);
                     if (removed != null)
                     {
                         push.subs.Remove(removed);
                         Persist(DataFile.Push);
-                        Audit(EvlatiaText.Clip(removed.label, 64), K.SubscriptionUnsubscribed + Hostname(endpoint), string.Empty, K.PushSource, null);
+                        Audit(EvlatiaText.Clip(removed.label, 64), CoreTexts.SubscriptionUnsubscribed + Hostname(endpoint), string.Empty, CoreTexts.PushSource, null);
                     }
                     return EvlatiaJson.Write(new { success = true, removed = removed != null });
                 }
-            case C.PushTest:
+            case CoreCommands.PushTest:
                 {
-                    var endpoint = args.Length != 0 ? Clip(args[0], F.endpoint) : null;
+                    var endpoint = args.Length != 0 ? DecodeBase64Arg(args[0], FieldNames.endpoint) : null;
                     // With no endpoint the test goes to every subscription; a named endpoint must
                     // already be subscribed.
                     if (endpoint != null && !push.subs.Any(s => s.endpoint == endpoint))
-                        throw new CommandError(E.NotFound, E.SubNotFound);
+                        throw new CommandError(CoreReplies.NotFound, CoreReplies.SubNotFound);
                     var serverName = host.ServerName;
                     var testPayload = new PushPayload
                     {
                         v = 1,
                         seq = events.LastSeq,
-                        kind = E.PayloadKindPush,
-                        title = K.PushTitle,
-                        body = K.PushBodyPrefix + (string.IsNullOrEmpty(serverName) ? K.Unnamed : EvlatiaText.Clip(serverName, 64)) + K.PushBodySuffix,
-                        url = C.WebPath,
+                        kind = CoreReplies.PayloadKindPush,
+                        title = CoreTexts.PushTitle,
+                        body = CoreTexts.PushBodyPrefix + (string.IsNullOrEmpty(serverName) ? CoreTexts.Unnamed : EvlatiaText.Clip(serverName, 64)) + CoreTexts.PushBodySuffix,
+                        url = CoreCommands.WebPath,
                         server = EvlatiaText.Clip(serverName, 64)
                     };
                     return EvlatiaJson.Write(new { success = true, sent = Send(testPayload, endpoint, true, null, 1) });
                 }
-            case C.Debug:
+            case CoreCommands.Debug:
                 // Debug commands break out of the switch when debugging is off, then fall through
                 // to the map check and finally to UnknownCommand, so a disabled debug command
                 // looks the same as an unknown one.
                 if (!debugEnabled) break;
                 {
-                    string reporter = PlayerId(Optional(args, 0)), target = PlayerId(Optional(args, 1)), category = Clip(Required(args, 2, E.Text), E.Text);
-                    var rp = players.Get(reporter);
-                    var tp = players.Get(target);
-                    string reporterName = rp != null && rp.LastName().Length > 0 ? rp.LastName() : K.DefaultPlayerName;
-                    string targetName = tp != null && tp.LastName().Length > 0 ? tp.LastName() : target;
-                    int debugReportId = HandleReport(reporter, reporterName, target, targetName, K.Reported, category, K.DebugSourceSuffix, null);
+                    string reporter = PlayerId(Optional(args, 0)), target = PlayerId(Optional(args, 1)), text = DecodeBase64Arg(Required(args, 2, CoreReplies.Text), CoreReplies.Text);
+                    var reporterRecord = players.Get(reporter);
+                    var targetRecord = players.Get(target);
+                    string reporterName = reporterRecord != null && reporterRecord.LastName().Length > 0 ? reporterRecord.LastName() : CoreTexts.DefaultPlayerName;
+                    string targetName = targetRecord != null && targetRecord.LastName().Length > 0 ? targetRecord.LastName() : target;
+                    int debugReportId = HandleReport(reporter, reporterName, target, targetName, CoreTexts.DebugReportSubject, text, CoreTexts.DebugReportKind, null);
                     return EvlatiaJson.Write(new { success = true, reportId = debugReportId });
                 }
-            case C.DebugBug:
+            case CoreCommands.DebugBug:
                 if (!debugEnabled) break;
                 {
-                    string reporter = ReporterId(Optional(args, 0)), text = Clip(Required(args, 1, E.Body), E.Body);
-                    var rp = players.Get(reporter);
-                    string reporterName = rp != null && rp.LastName().Length > 0 ? rp.LastName() : K.DebugBugFallbackName;
+                    string reporter = ReporterId(Optional(args, 0)), text = DecodeBase64Arg(Required(args, 1, CoreReplies.Body), CoreReplies.Body);
+                    var reporterRecord = players.Get(reporter);
+                    string reporterName = reporterRecord != null && reporterRecord.LastName().Length > 0 ? reporterRecord.LastName() : CoreTexts.DebugBugFallbackName;
                     BugSettings settings = bugs.settings;
                     int bugId;
                     // Debug bugs are always filed under the last configured category, so this
                     // assumes the category list is not empty.
                     string error = BugSubmit(reporter, reporterName, settings.categories[settings.categories.Count - 1], text, true, false, 0, 0, out bugId);
-                    if (error != null) throw new CommandError(E.BadArgs, error);
+                    if (error != null) throw new CommandError(CoreReplies.BadArgs, error);
                     return EvlatiaJson.Write(new { success = true, reportId = bugId });
                 }
-            case C.DebugChat:
+            case CoreCommands.DebugChat:
                 if (!debugEnabled) break;
                 {
-                    var steam = PlayerId(Optional(args, 0));
-                    string text = Clip(Required(args, 1, Vocab.AnyChatMessage), Vocab.AnyChatMessage);
-                    string name = Clip(Required(args, 2, E.Text), E.Text);
-                    return EvlatiaJson.Write(new { success = true, ts = HandleChat(steam, name, 0, text, null) });
+                    var steamId = PlayerId(Optional(args, 0));
+                    string text = DecodeBase64Arg(Required(args, 1, Vocab.AnyChatMessage), Vocab.AnyChatMessage);
+                    string name = DecodeBase64Arg(Required(args, 2, CoreReplies.Text), CoreReplies.Text);
+                    return EvlatiaJson.Write(new { success = true, ts = HandleChat(steamId, name, 0, text, null) });
                 }
             }
             // This line is reached only when the switch hit no case or a debug case broke out;
             // result is still null by then, since any non-null Try* reply ended the chain above.
             if (result != null) return result;
             if (EvlatiaMap.IsCommand(command)) return Map.Execute(command, args, now);
-            throw new CommandError(E.BadArgs, E.UnknownCommand + command);
+            throw new CommandError(CoreReplies.BadArgs, CoreReplies.UnknownCommand + command);
         }
 
         private string SteamLookup(string steamId, long now)
@@ -436,21 +436,21 @@ namespace Oxide.Plugins.BelroRaCore
             var key = config.steamApiKey;
             // With no API key the lookup returns this error at once, caches nothing, starts no
             // fetch, and uses up no rate-limit budget.
-            if (string.IsNullOrEmpty(key)) return E.NoSteamApiKey;
-            SteamCacheEntry e;
+            if (string.IsNullOrEmpty(key)) return CoreReplies.NoSteamApiKey;
+            SteamCacheEntry entry;
             // Cached failures are served until they expire too, so a failing id is not fetched
             // again during its backoff window.
-            if (steam.entries.TryGetValue(steamId, out e) && e.expiresAt > now)
+            if (steam.entries.TryGetValue(steamId, out entry) && entry.expiresAt > now)
             {
-                if (e.status == E.Ok) return EvlatiaJson.Write(new { cached = E.Ok, at = e.fetchedAt, intel = e.intel });
-                return EvlatiaJson.Write(new { cached = E.Error, error = e.detail ?? E.SteamLookupFailed });
+                if (entry.status == CoreReplies.Ok) return EvlatiaJson.Write(new { cached = CoreReplies.Ok, at = entry.fetchedAt, intel = entry.intel });
+                return EvlatiaJson.Write(new { cached = CoreReplies.Error, error = entry.detail ?? CoreReplies.SteamLookupFailed });
             }
-            long inF;
+            long lookupStartedAt;
             // A lookup already in flight for under 120 s returns Pending without queueing a
             // duplicate; after 120 s it is taken as lost and may start again.
-            if (steamInFlight.TryGetValue(steamId, out inF) && now - inF < 120) return E.Pending;
+            if (steamInFlight.TryGetValue(steamId, out lookupStartedAt) && now - lookupStartedAt < 120) return CoreReplies.Pending;
             while (steamStarts.Count > 0 && now - steamStarts.Peek() >= 3600) steamStarts.Dequeue();
-            if (steamStarts.Count >= 200) return E.RateLimited;
+            if (steamStarts.Count >= 200) return CoreReplies.RateLimited;
             steamStarts.Enqueue(now);
             steamInFlight[steamId] = now;
             steamWorker.Enqueue(new SteamJob
@@ -459,26 +459,26 @@ namespace Oxide.Plugins.BelroRaCore
                 ApiKey = key,
                 Done = r => steamDone.Enqueue(() => ReceiveSteam(r, key))
             });
-            return E.Pending;
+            return CoreReplies.Pending;
         }
 
-        private void ReceiveSteam(SteamResult r, string apiKey)
+        private void ReceiveSteam(SteamResult result, string apiKey)
         {
-            if (r == null || r.SteamId == null) return;
+            if (result == null || result.SteamId == null) return;
             // The in-flight mark is cleared before caching, so whatever the outcome the id can be
             // looked up again later.
-            steamInFlight.Remove(r.SteamId);
+            steamInFlight.Remove(result.SteamId);
             long at = host.Now;
-            if (r.Intel != null)
+            if (result.Intel != null)
             {
-                steam.entries[r.SteamId] = new SteamCacheEntry { status = E.Ok, fetchedAt = at, expiresAt = at + EvlatiaCore.SteamOkTtlSec, intel = r.Intel };
-                avatars.Learn(r.SteamId, r.Intel.avatar, at); // a whole profile is also a fresh avatar
+                steam.entries[result.SteamId] = new SteamCacheEntry { status = CoreReplies.Ok, fetchedAt = at, expiresAt = at + EvlatiaCore.SteamOkTtlSec, intel = result.Intel };
+                avatars.Learn(result.SteamId, result.Intel.avatar, at); // a whole profile is also a fresh avatar
             }
             else
             {
-                string detail = EvlatiaText.Clip(SteamApi.Redact(r.Error ?? E.SteamLookupFailed, apiKey), 200);
-                steam.entries[r.SteamId] = new SteamCacheEntry { status = E.Error, fetchedAt = at, expiresAt = at + 600, detail = detail }; // failure backoff
-                host.Warn(K.SteamLookupFailed + r.SteamId + K.DispatchFailedSep + detail);
+                string detail = EvlatiaText.Clip(SteamApi.Redact(result.Error ?? CoreReplies.SteamLookupFailed, apiKey), 200);
+                steam.entries[result.SteamId] = new SteamCacheEntry { status = CoreReplies.Error, fetchedAt = at, expiresAt = at + 600, detail = detail }; // failure backoff
+                host.Warn(CoreTexts.SteamLookupFailed + result.SteamId + CoreTexts.DispatchFailedSep + detail);
             }
             // Pruning runs only past 5000 entries, so the cache may briefly go above that size.
             if (steam.entries.Count > 5000) steam.Prune(at);
@@ -491,11 +491,11 @@ namespace Oxide.Plugins.BelroRaCore
             var pending = new List<string>();
             foreach (string id in ids)
             {
-                AvatarEntry a = avatars.Get(id, now);
+                AvatarEntry avatar = avatars.Get(id, now);
                 // An id with no fresh avatar is reported as pending only when Request accepts it;
                 // ids it turns down are left out of both lists.
-                if (a != null) avatarMap[id] = new AvatarDto { url = a.url, fetchedAt = a.fetchedAt };
-                else if (a == null && avatars.Request(id, now)) pending.Add(id);
+                if (avatar != null) avatarMap[id] = new AvatarDto { url = avatar.url, fetchedAt = avatar.fetchedAt };
+                else if (avatar == null && avatars.Request(id, now)) pending.Add(id);
             }
             return EvlatiaJson.Write(new { avatars = avatarMap, pending = pending });
         }
@@ -504,18 +504,18 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Raw length is checked before parsing, capping the parse cost; the array itself is
             // then limited to 1..100 ids.
-            if (json.Length > 8192) throw new CommandError(E.TooLarge, E.TooManySteamIds);
-            var text = Clip(json, Vocab.AnyPlayerId);
+            if (json.Length > 8192) throw new CommandError(CoreReplies.TooLarge, CoreReplies.TooManySteamIds);
+            var text = DecodeBase64Arg(json, Vocab.AnyPlayerId);
             JToken token;
             try { token = EvlatiaJson.Parse(text); }
-            catch (JsonException) { throw new CommandError(E.BadArgs, E.ExpectedSteamIdArray); }
-            var array = token as JArray;
-            if (array == null || array.Count == 0 || array.Count > 100) throw new CommandError(E.BadArgs, E.ExpectedSteamIdArray);
+            catch (JsonException) { throw new CommandError(CoreReplies.BadArgs, CoreReplies.ExpectedSteamIdArray); }
+            var idArray = token as JArray;
+            if (idArray == null || idArray.Count == 0 || idArray.Count > 100) throw new CommandError(CoreReplies.BadArgs, CoreReplies.ExpectedSteamIdArray);
             var ids = new List<string>();
-            foreach (var item in array)
+            foreach (var item in idArray)
             {
                 var id = item.Type == JTokenType.String ? (string)item : null;
-                if (!EvlatiaText.IsSteamId64(id)) throw new CommandError(E.BadArgs, E.ExpectedSteamIdArray);
+                if (!EvlatiaText.IsSteamId64(id)) throw new CommandError(CoreReplies.BadArgs, CoreReplies.ExpectedSteamIdArray);
                 // Duplicates are dropped in order of first appearance, so the list is never longer
                 // than 100 and each id is requested once.
                 if (!ids.Contains(id)) ids.Add(id);

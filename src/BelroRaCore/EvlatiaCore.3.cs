@@ -15,20 +15,20 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				return null;
 			}
-			string text = command.Trim();
-			if (!text.StartsWith(qa.vg.GS(), StringComparison.OrdinalIgnoreCase))
+			string trimmed = command.Trim();
+			if (!trimmed.StartsWith(qa.vg.GS(), StringComparison.OrdinalIgnoreCase))
 			{
 				return command;
 			}
-			string value = text.Substring(qa.vg.GS().Length);
+			string encoded = trimmed.Substring(qa.vg.GS().Length);
 			// The prefix has to end at a word boundary. A longer command that merely starts with
 			// the same letters passes through unchanged.
-			if (value.Length > 0 && !char.IsWhiteSpace(value[0]))
+			if (encoded.Length > 0 && !char.IsWhiteSpace(encoded[0]))
 			{
 				return command;
 			}
-			value = value.Trim();
-			if (value.Length == 0)
+			encoded = encoded.Trim();
+			if (encoded.Length == 0)
 			{
 				return command;
 			}
@@ -36,25 +36,25 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				// Anything that decodes but is not a JSON object is replaced wholesale by a fixed
 				// text, so nothing from the argument ends up in the result.
-				JObject jObject = EvlatiaJson.Parse(B64Url.DecodeText(value)) as JObject;
-				if (jObject == null)
+				JObject payload = EvlatiaJson.Parse(B64Url.DecodeText(encoded)) as JObject;
+				if (payload == null)
 				{
 					return qa.vg.HC();
 				}
 				// A missing or empty value has nothing to hide, so the command is kept exactly as
 				// given.
-				if (jObject[qa.vg.CA()] == null)
+				if (payload[qa.vg.CA()] == null)
 				{
 					return command;
 				}
-				if (jObject[qa.vg.CA()].Type == JTokenType.String && ((string)jObject[qa.vg.CA()]).Length == 0)
+				if (payload[qa.vg.CA()].Type == JTokenType.String && ((string)payload[qa.vg.CA()]).Length == 0)
 				{
 					return command;
 				}
 				// The payload is rebuilt with a replacement value, so the result stays in the same
 				// prefix-plus-base64 form as the input.
-				jObject[qa.vg.CA()] = qa.vg.EO();
-				return qa.vg.Hc() + B64Url.EncodeText(jObject.ToString(Formatting.None));
+				payload[qa.vg.CA()] = qa.vg.EO();
+				return qa.vg.Hc() + B64Url.EncodeText(payload.ToString(Formatting.None));
 			}
 			catch (Exception)
 			{
@@ -165,35 +165,35 @@ namespace Oxide.Plugins.BelroRaCore
 				MergeArrayHandling = MergeArrayHandling.Replace,
 				MergeNullValueHandling = MergeNullValueHandling.Ignore
 			});
-			EvlatiaConfig evlatiaConfig;
+			EvlatiaConfig newConfig;
 			try
 			{
-				evlatiaConfig = merged.ToObject<EvlatiaConfig>(EvlatiaJson.Serializer);
+				newConfig = merged.ToObject<EvlatiaConfig>(EvlatiaJson.Serializer);
 			}
 			catch (Exception ex)
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.HN() + EvlatiaText.Clip(ex.Message, 160));
 			}
-			if (evlatiaConfig.keywords != null && System.Linq.Enumerable.Any(evlatiaConfig.keywords, (string keyword) => keyword == null || keyword.Length == 0))
+			if (newConfig.keywords != null && System.Linq.Enumerable.Any(newConfig.keywords, (string keyword) => keyword == null || keyword.Length == 0))
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.Hn());
 			}
-			List<string> problems = evlatiaConfig.Normalize();
+			List<string> problems = newConfig.Normalize();
 			if (problems.Count > 0)
 			{
 				throw new CommandError(qa.vg.Bi(), string.Join(qa.vg.Cp(), problems.ToArray()));
 			}
 			// The time zone is checked only when the patch touches that section, so an existing
 			// value that does not resolve does not block unrelated edits.
-			if (patch[qa.vg.HG()] is JObject && !EvlatiaTimeZones.Resolve(evlatiaConfig.quietHours.tz).Resolved)
+			if (patch[qa.vg.HG()] is JObject && !EvlatiaTimeZones.Resolve(newConfig.quietHours.tz).Resolved)
 			{
-				throw new CommandError(qa.vg.Bi(), qa.vg.HO() + EvlatiaText.Clip(evlatiaConfig.quietHours.tz, 64) + qa.vg.Ho());
+				throw new CommandError(qa.vg.Bi(), qa.vg.HO() + EvlatiaText.Clip(newConfig.quietHours.tz, 64) + qa.vg.Ho());
 			}
 			// These two fields are always taken from the current config, so a patch can never
 			// change them.
-			evlatiaConfig.debugCommands = config.debugCommands;
-			evlatiaConfig.relay = config.relay;
-			if (evlatiaConfig.steamApiKey != config.steamApiKey)
+			newConfig.debugCommands = config.debugCommands;
+			newConfig.relay = config.relay;
+			if (newConfig.steamApiKey != config.steamApiKey)
 			{
 				// When the key changes, cached entries with this status are dropped so they can be
 				// looked up again. The ids are copied into a list first because the dictionary is
@@ -206,7 +206,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 			// The new config takes effect even if saving fails. A failed save only logs a warning,
 			// so memory and disk can differ until the next successful save.
-			config = evlatiaConfig;
+			config = newConfig;
 			try
 			{
 				host.SaveConfig(config);
@@ -339,12 +339,12 @@ namespace Oxide.Plugins.BelroRaCore
 
 		private static string EndpointHost(string endpoint)
 		{
-			Uri result;
-			if (!Uri.TryCreate(endpoint, UriKind.Absolute, out result))
+			Uri uri;
+			if (!Uri.TryCreate(endpoint, UriKind.Absolute, out uri))
 			{
 				return qa.vg.FR();
 			}
-			return result.Host;
+			return uri.Host;
 		}
 
 		private string ExportChunk(int index, string exportId, long now)
@@ -516,17 +516,17 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.hH() + EvlatiaText.Clip(ex.Message, 160));
 			}
-			JObject jObject = token as JObject;
+			JObject parsed = token as JObject;
 			if (!(token is JObject))
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.hh());
 			}
-			return jObject;
+			return parsed;
 		}
 
-		private static string ReadString(JObject obj, string key, string fallback)
+		private static string ReadString(JObject json, string key, string fallback)
 		{
-			JToken token = obj[key];
+			JToken token = json[key];
 			if (token == null || token.Type == JTokenType.Null)
 			{
 				return fallback;
@@ -571,20 +571,20 @@ namespace Oxide.Plugins.BelroRaCore
 				}
 				if (expired != null)
 				{
-					foreach (EvlatiaCore.ChatMute item in expired)
+					foreach (EvlatiaCore.ChatMute expiredMute in expired)
 					{
-						chatMod.mutes.Remove(item);
-						ReleaseNativeMute(item);
+						chatMod.mutes.Remove(expiredMute);
+						ReleaseNativeMute(expiredMute);
 						EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
 						{
-							userId = item.steamId,
-							name = item.name,
-							reason = item.reason,
+							userId = expiredMute.steamId,
+							name = expiredMute.name,
+							reason = expiredMute.reason,
 							by = qa.vg.hJ(),
-							expiresAt = item.expiresAt,
+							expiresAt = expiredMute.expiresAt,
 							change = qa.vg.hj()
 						});
-						AddAudit(qa.vg.hJ(), qa.vg.hK() + item.steamId, qa.vg.hk() + (string.IsNullOrEmpty(item.reason) ? qa.vg.hL() : item.reason) + qa.vg.EP(), qa.vg.hJ(), null);
+						AddAudit(qa.vg.hJ(), qa.vg.hK() + expiredMute.steamId, qa.vg.hk() + (string.IsNullOrEmpty(expiredMute.reason) ? qa.vg.hL() : expiredMute.reason) + qa.vg.EP(), qa.vg.hJ(), null);
 					}
 					MarkDirty(DataFile.ChatMod);
 				}
@@ -664,7 +664,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private void SyncCompanion(string steamId)
+		private void ReapplyChatMute(string steamId)
 		{
 			try
 			{
@@ -702,28 +702,28 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				return false;
 			}
-			bool result;
+			bool blocked;
 			// A fault in filtering lets the message through rather than blocking chat. Warnings
 			// are limited to one per 60 seconds, and even reading the clock or logging is guarded
 			// so the hook never throws.
 			try
 			{
-				result = FilterChat(userId, channel, message ?? string.Empty);
+				blocked = FilterChat(userId, channel, message ?? string.Empty);
 			}
 			catch (Exception ex)
 			{
-				result = false;
-				long value = 0;
+				blocked = false;
+				long now = 0;
 				try
 				{
-					value = host.Now;
+					now = host.Now;
 				}
 				catch (Exception)
 				{
 				}
-				if (value - chatModLastFaultAt >= 60L)
+				if (now - chatModLastFaultAt >= 60L)
 				{
-					chatModLastFaultAt = value;
+					chatModLastFaultAt = now;
 					try
 					{
 						host.Warn(qa.vg.ho() + ex);
@@ -734,11 +734,11 @@ namespace Oxide.Plugins.BelroRaCore
 				}
 			}
 			// Only messages that were not blocked go on to the normal chat handling.
-			if (!result)
+			if (!blocked)
 			{
 				HandleChat(userId, name, channel, message, color);
 			}
-			return result;
+			return blocked;
 		}
 
 		private bool FilterChat(string steamId, int channel, string message)
@@ -759,9 +759,9 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				return false;
 			}
-			long value;
+			long lastNoticeAt;
 			// A muted player gets the notice at most once per 30 seconds, however often they type.
-			if (!muteNoticeAt.TryGetValue(steamId, out value) || now - value >= 30L)
+			if (!muteNoticeAt.TryGetValue(steamId, out lastNoticeAt) || now - lastNoticeAt >= 30L)
 			{
 				muteNoticeAt[steamId] = now;
 				host.SendChat(steamId, MuteNotice(chatMute, now));
@@ -829,16 +829,16 @@ namespace Oxide.Plugins.BelroRaCore
 				// with the oldest dropped first.
 				if (!delivered)
 				{
-					PlayerRecord orCreate = players.GetOrCreate(recipientId);
-					orCreate.pending.Add(new PendingMessage
+					PlayerRecord recipient = players.GetOrCreate(recipientId);
+					recipient.pending.Add(new PendingMessage
 					{
 						ts = now,
 						reportId = 0,
 						text = messageText
 					});
-					if (orCreate.pending.Count > 20)
+					if (recipient.pending.Count > 20)
 					{
-						orCreate.pending.RemoveAt(0);
+						recipient.pending.RemoveAt(0);
 					}
 					MarkDirty(DataFile.Players);
 				}

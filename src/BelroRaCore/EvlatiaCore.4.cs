@@ -59,9 +59,9 @@ namespace Oxide.Plugins.BelroRaCore
             var now = at;
             if (shop == null) return;
             string line;
-            // At most HistoryPerPlayer queued lines are drained per tick, which bounds the work
+            // At most DefaultBatchSize queued lines are drained per tick, which bounds the work
             // done in one tick; the rest wait for later ticks.
-            int moved = HistoryPerPlayer;
+            int moved = DefaultBatchSize;
             while (moved-- > 0 && shopConsole.TryDequeue(out line))
             {
                 Interlocked.Decrement(ref shopConsoleCount);
@@ -202,7 +202,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (answering) shopVersion = result.version;
             // When the shop first appears, the next scan is pulled forward rather than waiting for
             // the full interval.
-            if (answering && !shopFound) shopNextScanAt = Math.Min(shopNextScanAt, now + CountryEverySec);
+            if (answering && !shopFound) shopNextScanAt = Math.Min(shopNextScanAt, now + ShopFirstScanDelaySec);
             else if (shopFound)
                 shopVersion = shop.entries.Count > 0 ? shopVersion : null;
             shopFound = answering;
@@ -371,14 +371,14 @@ namespace Oxide.Plugins.BelroRaCore
             if (path == qa.vg.IQ())
             {
                 // Requested counts are clamped to the range 1..200 and default to
-                // HistoryPerPlayer.
-                var count = ParseInt(Arg(seg, 0), qa.vg.GY(), HistoryPerPlayer, 1, 200);
+                // DefaultBatchSize.
+                var count = ParseInt(Arg(seg, 0), qa.vg.GY(), DefaultBatchSize, 1, 200);
                 return EvlatiaJson.Write(new { list = this.ShopHistory(null, count) });
             }
             if (path == qa.vg.Iq())
             {
                 string id = RequireSteamId(Arg(seg, 0));
-                var limit = ParseInt(Arg(seg, 1), qa.vg.GY(), HistoryPerPlayer, 1, 200);
+                var limit = ParseInt(Arg(seg, 1), qa.vg.GY(), DefaultBatchSize, 1, 200);
                 return EvlatiaJson.Write(new { steamId = id, list = this.ShopHistory(id, limit) });
             }
             return null;
@@ -423,7 +423,7 @@ namespace Oxide.Plugins.BelroRaCore
             raidsNextCheckAt = now + (raids != null ? 30 : 120);
             string root = ServerRoot;
             string stamp = raidsStamp;
-            RunInBackground(delegate() { RaidsSnapshot snap = null; string s = null; bool u = false; try { snap = ReadRaids(root, stamp, out s, out u); } finally { A(snap, u, s); } });
+            RunInBackground(delegate() { RaidsSnapshot snap = null; string s = null; bool u = false; try { snap = ReadRaids(root, stamp, out s, out u); } finally { ApplyRaidsResult(snap, u, s); } });
         }
 
         public static RaidsSnapshot ReadRaids(string root, string oldStamp, out string stamp, out bool unchanged)
@@ -500,9 +500,9 @@ namespace Oxide.Plugins.BelroRaCore
                         ReadPosition(log[qa.vg.IX()], out var lx, out var lz);
                         entry.log.Add(new RaidsLog { at = ReadTime(log[qa.vg.Ix()]), x = lx, z = lz });
                     }
-                    // Logs are kept newest first and trimmed to RaidsLogPerPlayer entries.
+                    // Logs are kept newest first and trimmed to PerPlayerListLimit entries.
                     entry.log = entry.log.OrderByDescending(delegate(RaidsLog l) { return l.at; })
-                        .Take(RaidsLogPerPlayer).ToList();
+                        .Take(PerPlayerListLimit).ToList();
                 }
                 snap.players[p.Name] = entry;
             }

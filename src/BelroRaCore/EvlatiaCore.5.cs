@@ -232,7 +232,7 @@ namespace Oxide.Plugins.BelroRaCore
             }
             if (sub == "top")
             {
-                int limit = IntArg(Arg(args, 0), "limit", HistoryPerPlayer, 1, 200);
+                int limit = IntArg(Arg(args, 0), "limit", DefaultBatchSize, 1, 200);
                 if (economy == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
                 return EvlatiaJson.Write(new
                 {
@@ -421,10 +421,10 @@ namespace Oxide.Plugins.BelroRaCore
         public void SignsServerReady()
         {
             if (!Active) return;
-            signValidate.Clear();
+            signsToValidate.Clear();
             foreach (SignEntry entry in signBook.Records)
             {
-                if (entry.state == "active") signValidate.Add(entry.id);
+                if (entry.state == "active") signsToValidate.Add(entry.id);
             }
         }
 
@@ -432,13 +432,13 @@ namespace Oxide.Plugins.BelroRaCore
         {
             try
             {
-                if (signValidate.Count > 0 && SignGame != null)
+                if (signsToValidate.Count > 0 && SignGame != null)
                 {
-                    // At most HistoryPerPlayer records are checked per tick.
-                    int count = Math.Min(HistoryPerPlayer, signValidate.Count);
+                    // At most DefaultBatchSize records are checked per tick.
+                    int count = Math.Min(DefaultBatchSize, signsToValidate.Count);
                     for (int i = 0; i < count; i++)
                     {
-                        SignEntry entry = signBook.Find(signValidate[i]);
+                        SignEntry entry = signBook.Find(signsToValidate[i]);
                         if (entry == null || entry.state != "active") continue;
                         long live = SignGame.CurrentCrc(entry.EntityKey, entry.face);
                         // -2 means the game cannot answer yet. The record is dropped from this
@@ -461,7 +461,7 @@ namespace Oxide.Plugins.BelroRaCore
                     }
                     // The checked prefix is removed as one block, whatever each record's outcome
                     // was.
-                    signValidate.RemoveRange(0, count);
+                    signsToValidate.RemoveRange(0, count);
                 }
                 DrainSigns();
                 if (now >= nextSignPruneAt)
@@ -579,7 +579,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Omitted offset means the first chunk.
             if (sub == "image")
             {
-                int id = IntArg(Arg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
+                int id = IntArg(RequiredArg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
                 int offset = IntArg(Arg(args, 1), "offset", 0, 0, 100000);
                 SignEntry entry = signBook.Find(id);
                 if (entry == null) throw new CommandError("bad_request", "No sign image with id " + id);
@@ -587,11 +587,11 @@ namespace Oxide.Plugins.BelroRaCore
                     (entry.image == "shown" ? "missing" : entry.image));
                 // Chunks are rounded up. With 2500 bytes and a 1000-byte chunk there are 3; empty
                 // data still counts as 1 chunk.
-                int chunks = Math.Max(1, (entry.Data.Length + ExportChunkBytes - 1) / ExportChunkBytes);
+                int chunks = Math.Max(1, (entry.Data.Length + SignImageChunkBytes - 1) / SignImageChunkBytes);
                 if (offset >= chunks) throw new CommandError("invalid", "Offset " + offset + " is beyond the image's chunk count of " + chunks);
-                int start = offset * ExportChunkBytes;
+                int start = offset * SignImageChunkBytes;
                 // The last chunk is shorter. In that example, offset 2 takes 500 bytes.
-                int take = Math.Min(ExportChunkBytes, entry.Data.Length - start);
+                int take = Math.Min(SignImageChunkBytes, entry.Data.Length - start);
                 return EvlatiaJson.Write(new
                 {
                     id = entry.id,
@@ -606,7 +606,7 @@ namespace Oxide.Plugins.BelroRaCore
 
             if (sub != "clear") throw new CommandError("invalid", "Unknown subcommand: " + sub);
 
-            int cid = IntArg(Arg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
+            int cid = IntArg(RequiredArg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
             SignEntry found = signBook.Find(cid);
             if (found == null) throw new CommandError("bad_request", "No sign image with id " + cid);
             if (found.state != "active") throw new CommandError("bad_request", "Sign " + cid + " is already " + found.state);
@@ -644,7 +644,7 @@ namespace Oxide.Plugins.BelroRaCore
             found.clearedAt = now;
             found.clearedBy = "admin";
             signsDirty = true;
-            Log("admin", "sign " + found.entityId + " face " + found.face + " (evlatia id " + found.id + ") painted by "
+            LogAudit("admin", "sign " + found.entityId + " face " + found.face + " (evlatia id " + found.id + ") painted by "
                 + found.painterName + "/" + found.painterId + " grid " + found.grid + " was forgotten; prefab and position unchanged", "audit", "signs", null);
             return EvlatiaJson.Write(new { cleared = true, id = found.id, entityId = found.entityId, state = "cleared" });
         }

@@ -150,7 +150,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // before.
                 record.id = bugs.nextId++;
                 bugs.reports.Add(record);
-                Deliver(record);
+                AddToBugIndex(record);
             }
             EnforceCaps();
             MarkDirty(DataFile.Bugs);
@@ -202,7 +202,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (rest.Length == 0)
             {
                 lines.Add("Usage: /bug <text> to report, /bug <id> <text> to reply, /bug <id> for details.");
-                List<BugRecord> recent = BugsOfPlayer(steamId, HistoryPerPlayer).Where(delegate(BugRecord r) { return BugStatuses.IsActive(r.status); }).Take(5).ToList();
+                List<BugRecord> recent = BugsOfPlayer(steamId, DefaultBatchSize).Where(delegate(BugRecord r) { return BugStatuses.IsActive(r.status); }).Take(5).ToList();
                 if (recent.Count == 0) lines.Add("No active bugs.");
                 foreach (BugRecord r in recent) lines.Add(BugSummaryLine(r));
                 return lines;
@@ -214,7 +214,7 @@ namespace Oxide.Plugins.BelroRaCore
             // TryParse cannot overflow. NumberStyles.None rejects signs and spaces. An id that
             // does not belong to this player falls through to a new report with the digits kept in
             // the text.
-            BugRecord existing = head.Length <= 9 && EvlatiaText.IsDigits(head, RaidsLogPerPlayer) && int.TryParse(head, NumberStyles.None, CultureInfo.InvariantCulture, out int intended)
+            BugRecord existing = head.Length <= 9 && EvlatiaText.IsDigits(head, PerPlayerListLimit) && int.TryParse(head, NumberStyles.None, CultureInfo.InvariantCulture, out int intended)
                 ? BugOfPlayer(steamId, intended) : null;
             if (existing != null)
             {
@@ -335,7 +335,7 @@ namespace Oxide.Plugins.BelroRaCore
             BugRecord record = new BugRecord { id = bugs.nextId++, steamId = steamId, name = who, category = catOut, createdAt = now, updatedAt = now, grid = grid, unread = 1 };
             record.thread.Add(new BugMessage { id = record.nextMsg++, at = now, from = BugFromPlayer, who = who, text = text });
             bugs.reports.Add(record);
-            Deliver(record);
+            AddToBugIndex(record);
             EnforceCaps();
             MarkDirty(DataFile.Bugs);
             id = record.id;

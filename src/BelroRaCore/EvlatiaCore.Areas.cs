@@ -31,23 +31,23 @@ namespace Oxide.Plugins.BelroRaCore
         private static readonly string BugFromServer = BugMessageKind.Admin;
 
         private string Preview(string text) { return ThreadWhoClip(text); }
-        private void Deliver(BugRecord r) { IndexAdd(r); }
+        private void AddToBugIndex(BugRecord record) { IndexAdd(record); }
         private static void Prune(Dictionary<string, long> map, long now, long age) { PruneTimestamps(map, now, age); }
-        private BugMessage AddMessage(BugRecord r, string from, string who, string text, long now) { return ThreadAdd(r, from, who, text, now); }
+        private BugMessage AddMessage(BugRecord record, string from, string who, string text, long now) { return ThreadAdd(record, from, who, text, now); }
         private BugRecord FindBug(int id) { return BugById(id); }
         private static int ParseBugId(string text) { return TaskId(text); }
         private BugConfigDto BugsConfigView() { return BugConfigDto(); }
         private void LogCommand(string line) { SoftResult(line); }
-        private void Notify(BugRecord r, string change, string text) { Push(r, change, text); }
-        private void FanOut(BugRecord r) { NotifyBugUi(r); }
+        private void NotifyBug(BugRecord record, string change, string text) { Push(record, change, text); }
+        private void FanOut(BugRecord record) { NotifyBugUi(record); }
         private string ActorName() { return Identity(); }
-        private BugSummaryDto FillSummary(BugRecord r, BugSummaryDto d) { return Summary(r, d); }
+        private BugSummaryDto FillSummary(BugRecord record, BugSummaryDto dto) { return Summary(record, dto); }
 
         // Drops the timestamps at least `window` seconds old; true when none is left, so the caller can drop the queue.
-        private static bool PruneWindow(Queue<long> q, long now, long window)
+        private static bool PruneWindow(Queue<long> queue, long now, long window)
         {
-            while (q.Count > 0 && now - q.Peek() >= window) q.Dequeue();
-            return q.Count == 0;
+            while (queue.Count > 0 && now - queue.Peek() >= window) queue.Dequeue();
+            return queue.Count == 0;
         }
 
         // The hint after a staff reply in chat, the same words BugChat shows under a report.
@@ -89,7 +89,7 @@ namespace Oxide.Plugins.BelroRaCore
         // Scan cadence once the shop is found, the raids cadence (TickShop searches every 120 s until then).
         private const long ShopScanEverySec = 30;
         // How soon the first scan after the shop appears comes: below both cadences, so it is pulled forward.
-        private const long CountryEverySec = 10;
+        private const long ShopFirstScanDelaySec = 10;
         // Bytes read per bundle folder and scan; also the size limit for the raids and economy configs.
         private const long ShopReadPerScan = 1048576;
         // Logs untouched for a week are dropped from the stored offsets.
@@ -99,7 +99,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         // Runs on the background thread with ReadRaids' result: the result is applied on the game thread, where
         // raidsBusy is released before the unload check, as ApplyShopScan does.
-        private void A(RaidsSnapshot snap, bool unchanged, string stamp)
+        private void ApplyRaidsResult(RaidsSnapshot snap, bool unchanged, string stamp)
         {
             A(delegate()
             {
@@ -132,11 +132,11 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         // One raid for the log: its grid square, or the rounded position while the world size is unknown.
-        private static string RaidsLogLine(RaidsLog e, double worldSize)
+        private static string RaidsLogLine(RaidsLog raid, double worldSize)
         {
-            if (double.IsNaN(e.x) || double.IsNaN(e.z)) return "Raid, position unknown";
-            if (worldSize > 0) return "Raid at " + MapGrid.Label(e.x, e.z, worldSize);
-            return "Raid at " + Math.Round(e.x).ToString(CultureInfo.InvariantCulture) + ", " + Math.Round(e.z).ToString(CultureInfo.InvariantCulture);
+            if (double.IsNaN(raid.x) || double.IsNaN(raid.z)) return "Raid, position unknown";
+            if (worldSize > 0) return "Raid at " + MapGrid.Label(raid.x, raid.z, worldSize);
+            return "Raid at " + Math.Round(raid.x).ToString(CultureInfo.InvariantCulture) + ", " + Math.Round(raid.z).ToString(CultureInfo.InvariantCulture);
         }
 
         // ---- Signs -------------------------------------------------------------------------------------------------
@@ -146,11 +146,11 @@ namespace Oxide.Plugins.BelroRaCore
         private readonly SignDisk signDisk = new SignDisk();
         // Null until LoadSigns; the writers check for it.
         private string signDir;
-        private readonly List<int> signValidate = new List<int>();
+        private readonly List<int> signsToValidate = new List<int>();
         private bool signsDirty;
         private long signsWrittenAt, nextSignPruneAt;
         // The same chunk size as EvlatiaMap.ChunkBytes and SignLimits: a multiple of 3, so chunks encode without padding.
-        private const int ExportChunkBytes = EvlatiaMap.ChunkBytes;
+        private const int SignImageChunkBytes = EvlatiaMap.ChunkBytes;
 
         // ---- Map ---------------------------------------------------------------------------------------------------
 

@@ -8,9 +8,9 @@ namespace Oxide.Plugins.BelroRaCore
     public sealed partial class EvlatiaCore
     {
         // Default page and batch size for history-style lists.
-        private const int HistoryPerPlayer = 50;
+        private const int DefaultBatchSize = 50;
         // Cap on per-player lists: raid log lines, flags, queued messages; also the SteamID digit limit.
-        private const int RaidsLogPerPlayer = 20;
+        private const int PerPlayerListLimit = 20;
 
         // Plain names answered by the routers below. Raids, economy and signs take their sub-command as args[0].
         private const string ExportCommand = "evlatia.export";
@@ -35,11 +35,11 @@ namespace Oxide.Plugins.BelroRaCore
                 var names = new List<string>(Commands);
                 names.AddRange(new[]
                 {
-                    C.Ping, C.Status, C.Diag, C.Events, C.Reports, C.ReportsWhere, C.PlayerInfo, C.PlayerSearch,
-                    C.PlayersRecent, C.SteamIntel, C.SteamAvatars, C.WatchList, C.Audit, C.Cfg, C.VapidPub,
-                    C.ReportDismiss, C.ReportMarkRead, C.ReportSetKind, C.ReportReply, C.Note, C.NoteDel, C.Flag,
-                    C.Tag, C.CfgApply, C.CfgPush, C.PlayerNearby, C.PushUnsub, C.PushTest, C.Debug, C.DebugBug,
-                    C.DebugChat
+                    CoreCommands.Ping, CoreCommands.Status, CoreCommands.Diag, CoreCommands.Events, CoreCommands.Reports, CoreCommands.ReportsWhere, CoreCommands.PlayerInfo, CoreCommands.PlayerSearch,
+                    CoreCommands.PlayersRecent, CoreCommands.SteamIntel, CoreCommands.SteamAvatars, CoreCommands.WatchList, CoreCommands.Audit, CoreCommands.Cfg, CoreCommands.VapidPub,
+                    CoreCommands.ReportDismiss, CoreCommands.ReportMarkRead, CoreCommands.ReportSetKind, CoreCommands.ReportReply, CoreCommands.Note, CoreCommands.NoteDel, CoreCommands.Flag,
+                    CoreCommands.Tag, CoreCommands.CfgApply, CoreCommands.CfgPush, CoreCommands.PlayerNearby, CoreCommands.PushUnsub, CoreCommands.PushTest, CoreCommands.Debug, CoreCommands.DebugBug,
+                    CoreCommands.DebugChat
                 });
                 names.AddRange(DeviceCommands);
                 names.AddRange(EvlatiaMap.Commands);
@@ -53,10 +53,10 @@ namespace Oxide.Plugins.BelroRaCore
         // Namespaced names reach only the routed handlers, never the core switch, the device commands or the map.
         private string ExecuteRustV2(string command, string[] args, long now)
         {
-            string result = TryCore(command, args, now) ?? TryPlayers(command, args, now) ?? TryMap(command, args, now)
-                ?? TryReports(command, args, now) ?? TrySteam(command, args, now) ?? TryReadModel(command, args, now)
+            string result = TryCore(command, args, now) ?? TryChatMod(command, args, now) ?? TryWorld(command, args, now)
+                ?? TryBugs(command, args, now) ?? TryStaff(command, args, now) ?? TryReadModel(command, args, now)
                 ?? TryPush(command, args, now);
-            if (result == null) throw new CommandError(E.BadArgs, E.UnknownCommand + command);
+            if (result == null) throw new CommandError(CoreReplies.BadArgs, CoreReplies.UnknownCommand + command);
             return result;
         }
 
@@ -72,23 +72,23 @@ namespace Oxide.Plugins.BelroRaCore
             return null;
         }
 
-        private string TryPlayers(string command, string[] args, long now)
+        private string TryChatMod(string command, string[] args, long now)
         {
             return ChatModCommand(command, args, now);
         }
 
-        private string TryMap(string command, string[] args, long now)
+        private string TryWorld(string command, string[] args, long now)
         {
             return d(command, args, now);
         }
 
-        private string TryReports(string command, string[] args, long now)
+        private string TryBugs(string command, string[] args, long now)
         {
             return BugsCommand(command, args, now);
         }
 
         // Staff team and per-account history, both keyed by SteamID64.
-        private string TrySteam(string command, string[] args, long now)
+        private string TryStaff(string command, string[] args, long now)
         {
             return StaffCommand(command, args, now);
         }
@@ -106,10 +106,10 @@ namespace Oxide.Plugins.BelroRaCore
         private string TryPush(string command, string[] args, long now)
         {
             if (command != PushSendCommand) return null;
-            string endpoint = Clip(Required(args, 0, F.endpoint), F.endpoint);
-            if (!push.subs.Any(s => s.endpoint == endpoint)) throw new CommandError(E.NotFound, E.SubNotFound);
-            PushPayload payload = Obj(Required(args, 1, F.payload)).ToObject<PushPayload>(EvlatiaJson.Serializer);
-            int count = Int(Optional(args, 2), F.count, 1, 1, 100000);
+            string endpoint = DecodeBase64Arg(Required(args, 0, FieldNames.endpoint), FieldNames.endpoint);
+            if (!push.subs.Any(s => s.endpoint == endpoint)) throw new CommandError(CoreReplies.NotFound, CoreReplies.SubNotFound);
+            PushPayload payload = JsonObjectArg(Required(args, 1, FieldNames.payload)).ToObject<PushPayload>(EvlatiaJson.Serializer);
+            int count = Int(Optional(args, 2), FieldNames.count, 1, 1, 100000);
             return EvlatiaJson.Write(new { success = true, sent = SendToOne(payload, endpoint, count) });
         }
 
@@ -136,7 +136,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (center != null)
             {
                 MapPositionDto self = positions.FirstOrDefault(p => p.s == center);
-                if (self == null) throw new CommandError(E.NotFound, E.NoPlayer + center);
+                if (self == null) throw new CommandError(CoreReplies.NotFound, CoreReplies.NoPlayer + center);
                 x = self.x;
                 z = self.z;
             }
@@ -158,7 +158,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             JToken token = body[key];
             if (token == null || (token.Type != JTokenType.Integer && token.Type != JTokenType.Float))
-                throw new CommandError(E.BadArgs, key + " must be a number");
+                throw new CommandError(CoreReplies.BadArgs, key + " must be a number");
             return (double)token;
         }
 
@@ -171,19 +171,19 @@ namespace Oxide.Plugins.BelroRaCore
         // ---- Argument, persistence and audit forwarders ----------------------------------------------------------
 
         private static string Optional(string[] args, int index) { return Arg(args, index); }
-        private static string Optional(JObject o, string key, string fallback) { return ReadString(o, key, fallback); }
+        private static string Optional(JObject json, string key, string fallback) { return ReadString(json, key, fallback); }
         private static string Required(string[] args, int index, string name) { return RequireArg(args, index, name); }
-        private static string Arg(string[] args, int index, string name) { return RequireArg(args, index, name); }
+        private static string RequiredArg(string[] args, int index, string name) { return RequireArg(args, index, name); }
         // An omitted value reads as 0, so events with no "since" start from the beginning of the log.
         private static long Long(string text, string name) { return string.IsNullOrEmpty(text) ? 0 : ParseLong(text, name); }
         private static int Int(string text, string name, int fallback, int min, int max) { return ParseInt(text, name, fallback, min, max); }
         private static int IntArg(string text, string name, int fallback, int min, int max) { return ParseInt(text, name, fallback, min, max); }
-        private static string Clip(string text, string name) { return DecodeArg(text, name); }
+        private static string DecodeBase64Arg(string text, string name) { return DecodeArg(text, name); }
         private static string ArgText(string text, string name) { return DecodeArg(text, name); }
         private static bool Bool(string text) { return ParseToggle(text); }
-        private static JObject Obj(string text) { return DecodeJsonArg(text); }
+        private static JObject JsonObjectArg(string text) { return DecodeJsonArg(text); }
         private static JObject ParseJsonObject(string text) { return DecodeJsonArg(text); }
-        private static string JsonString(JObject o, string key, string fallback) { return ReadString(o, key, fallback); }
+        private static string JsonString(JObject json, string key, string fallback) { return ReadString(json, key, fallback); }
         private static string PlayerId(string text) { return RequireDigits(text); }
         private static string SteamIdArg(string text) { return RequireSteamId(text); }
         private static string ReporterId(string text) { return RequireSteamId(text); }
@@ -193,7 +193,7 @@ namespace Oxide.Plugins.BelroRaCore
         private void Persist(DataFile file) { MarkDirty(file); }
         private void Save(DataFile file) { MarkDirty(file); }
         private AuditRecord Audit(string who, string command, string reason, string source, string result) { return AddAudit(who, command, reason, source, result); }
-        private void Log(string who, string command, string reason, string source, string result) { AddAudit(who, command, reason, source, result); }
+        private void LogAudit(string who, string command, string reason, string source, string result) { AddAudit(who, command, reason, source, result); }
         private long Publish(string type, object data) { return EmitEvent(type, data); }
         private int Send(PushPayload payload, string endpoint, bool force, string collapseKey, int count) { return SendToSubscribers(payload, endpoint, force, collapseKey, count); }
         private string ConfigPush(JObject body) { return SubscribePush(body, host.Now); }

@@ -154,7 +154,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private RelayService relay;
         // Who runs the current command and from where; set by ExecuteAs for the length of one command.
-        private string callerWho = K.Null, callerSource = K.Null;
+        private string callerWho = CoreTexts.Null, callerSource = CoreTexts.Null;
 
         public bool RelayRunning { get { return relay != null && relay.Running; } }
 
@@ -299,7 +299,7 @@ namespace Oxide.Plugins.BelroRaCore
             while (shopConsole.TryDequeue(out line)) Interlocked.Decrement(ref shopConsoleCount);
             KeyValuePair<string, string> entry;
             while (logQueue.TryDequeue(out entry)) Interlocked.Decrement(ref logQueueCount);
-            signValidate.Clear();
+            signsToValidate.Clear();
         }
 
         // Unload: the files kept outside the store are written now.

@@ -17,8 +17,8 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 string filter = Arg(args, 0) ?? qa.vg.jD();
                 if (filter != qa.vg.jD() && filter != qa.vg.gD() && filter != qa.vg.jd() && filter != qa.vg.Jo()) { throw new CommandError(qa.vg.Bi(), qa.vg.jK()); }
-                // Page size defaults to HistoryPerPlayer and is clamped to the range 1 to 200.
-                int take = ParseInt(Arg(args, 1), qa.vg.GY(), HistoryPerPlayer, 1, 200);
+                // Page size defaults to DefaultBatchSize and is clamped to the range 1 to 200.
+                int take = ParseInt(Arg(args, 1), qa.vg.GY(), DefaultBatchSize, 1, 200);
                 string before = Arg(args, 2);
                 var matched = new List<BugRecord>(); // newest first
                 foreach (var rec in bugs.reports)
@@ -97,7 +97,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // delivered stays false when the player could not be reached, so the panel can
                 // show the reply as pending.
                 if (delivered) { message.delivered = true; }
-                Notify(ticket, qa.vg.jn(), text);
+                NotifyBug(ticket, qa.vg.jn(), text);
                 FanOut(ticket);
                 return EvlatiaJson.Write(new { ok = true, message = message, delivered = delivered });
             }
@@ -144,7 +144,7 @@ namespace Oxide.Plugins.BelroRaCore
                     // new status.
                     ticket.Cached = null;
                     Save(DataFile.Bugs);
-                    Notify(ticket, qa.vg.jO(), message != null ? reply : ticket.FirstText());
+                    NotifyBug(ticket, qa.vg.jO(), message != null ? reply : ticket.FirstText());
                     FanOut(ticket);
                 }
                 return EvlatiaJson.Write(new { ok = true, report = FillSummary(ticket, null) });
@@ -180,7 +180,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // The audit entry and notice are written after removal, using fields still held on
                 // the removed record.
                 AddAudit(ActorName(), qa.vg.js() + ticket.id, qa.vg.jT() + ticket.id + qa.vg.jt() + EvlatiaText.Clip(ticket.name, 40) + qa.vg.ge() + EvlatiaText.Clip(ticket.category, 40) + qa.vg.EP(), qa.vg.jU(), null);
-                Notify(ticket, qa.vg.ju(), ticket.FirstText());
+                NotifyBug(ticket, qa.vg.ju(), ticket.FirstText());
                 return EvlatiaJson.Write(new { ok = true, deleted = ticket.id, unreadTotal = UnreadTotal() });
             }
             if (command == qa.vg.ji())
@@ -204,7 +204,7 @@ namespace Oxide.Plugins.BelroRaCore
                 AddAudit(ActorName(), EvlatiaText.Clip(cmd, 512), qa.vg.jT() + ticket.id + qa.vg.jx(), qa.vg.jU(), null);
                 AddMessage(ticket, qa.vg.jR(), ActorName(), qa.vg.jY(), now);
                 SendBug(ticket, qa.vg.jy());
-                Notify(ticket, qa.vg.jZ(), ticket.FirstText());
+                NotifyBug(ticket, qa.vg.jZ(), ticket.FirstText());
                 FanOut(ticket);
                 return EvlatiaJson.Write(new { ok = true, command = cmd });
             }
@@ -375,7 +375,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // Five characters are skipped, which this code takes as the length of the matched
                 // prefix.
                 string sid = entry.source.Substring(5);
-                if (EvlatiaText.IsDigits(sid, EvlatiaCore.RaidsLogPerPlayer)) { return sid; }
+                if (EvlatiaText.IsDigits(sid, EvlatiaCore.PerPlayerListLimit)) { return sid; }
             }
             if (!EvlatiaText.IsSteamId64(entry.who)) { return null; }
             return entry.who;
@@ -399,7 +399,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Entries are skipped when invalid or repeated, and the list is capped at 200
                 // members.
-                if (su == null || !EvlatiaText.IsDigits(su.steamId, EvlatiaCore.RaidsLogPerPlayer) || byId.ContainsKey(su.steamId) || members.Count >= 200) { continue; }
+                if (su == null || !EvlatiaText.IsDigits(su.steamId, EvlatiaCore.PerPlayerListLimit) || byId.ContainsKey(su.steamId) || members.Count >= 200) { continue; }
                 var rec = players.Get(su.steamId);
                 var name = rec != null ? rec.LastName() : string.Empty;
                 bool on = players.IsOnline(su.steamId);

@@ -97,8 +97,8 @@ namespace Oxide.Plugins.BelroRaCore
             Action unit;
             // At most 200 queued main-thread actions run per tick, so a burst can't stall the
             // frame. The rest wait for later ticks.
-            int drained = 200;
-            while (drained-- > 0 && mainQueue.TryDequeue(out unit))
+            int budget = 200;
+            while (budget-- > 0 && mainQueue.TryDequeue(out unit))
             {
                 // Each action is isolated, so one failing action doesn't drop the rest of the
                 // batch.
@@ -171,13 +171,13 @@ namespace Oxide.Plugins.BelroRaCore
             try { store.Tick(now, SnapshotOf); }
             finally { EvlatiaPerf.End(PerfArea.TickStore, mark); }
 
-            string otherPath;
+            string failedPath;
             string message;
             // Files whose write failed are marked dirty again, so the next store tick writes them
             // again.
-            while (writer.TryTakeError(out otherPath, out message))
+            while (writer.TryTakeError(out failedPath, out message))
             {
-                store.MarkDirtyPath(otherPath);
+                store.MarkDirtyPath(failedPath);
                 host.Warn("persist failed: " + message + " — will retry later");
             }
         }
@@ -482,7 +482,7 @@ namespace Oxide.Plugins.BelroRaCore
             TrackAddress(id, ip, now);
             MarkDirty(DataFile.Players);
             avatars.Request(id, now);
-            SyncCompanion(id);
+            ReapplyChatMute(id);
 
             long seq = EmitEvent("player.connect", new ConnectData
             {
@@ -508,7 +508,7 @@ namespace Oxide.Plugins.BelroRaCore
             players.MarkOnline(id, name, IpHasher.Hash(ipSalt, ip), host.Now);
             TrackSession(id, host.Now, true);
             TrackAddress(id, ip, host.Now);
-            SyncCompanion(id);
+            ReapplyChatMute(id);
             MarkDirty(DataFile.Players);
             avatars.Request(id, host.Now);
         }
@@ -569,24 +569,24 @@ namespace Oxide.Plugins.BelroRaCore
             return "[Staff] " + text;
         }
 
-        public void HandleDeath(DeathInput d)
+        public void HandleDeath(DeathInput death)
         {
-            if (!Active || d == null || string.IsNullOrEmpty(d.victimId)) return;
-            if (EvlatiaText.IsDigits(d.victimId, 20)) players.GetOrCreate(d.victimId).deaths++;
+            if (!Active || death == null || string.IsNullOrEmpty(death.victimId)) return;
+            if (EvlatiaText.IsDigits(death.victimId, 20)) players.GetOrCreate(death.victimId).deaths++;
             // Self-kills don't count as kills. Kills are credited only when the killer id is all
             // digits.
-            if (EvlatiaText.IsDigits(d.killerId, 20) && d.killerId != d.victimId) players.GetOrCreate(d.killerId).kills++;
+            if (EvlatiaText.IsDigits(death.killerId, 20) && death.killerId != death.victimId) players.GetOrCreate(death.killerId).kills++;
             MarkDirty(DataFile.Players);
 
             EmitEvent("player.death", new DeathData
             {
-                victimId = d.victimId,
-                victimName = EvlatiaText.Clip(d.victimName, 128),
-                killerId = d.killerId,
-                killerName = d.killerName == null ? null : EvlatiaText.Clip(d.killerName, 128),
-                weapon = d.weapon == null ? null : EvlatiaText.Clip(d.weapon, 64),
-                distance = d.distance,
-                bodyPart = d.bodyPart == null ? null : EvlatiaText.Clip(d.bodyPart, 32)
+                victimId = death.victimId,
+                victimName = EvlatiaText.Clip(death.victimName, 128),
+                killerId = death.killerId,
+                killerName = death.killerName == null ? null : EvlatiaText.Clip(death.killerName, 128),
+                weapon = death.weapon == null ? null : EvlatiaText.Clip(death.weapon, 64),
+                distance = death.distance,
+                bodyPart = death.bodyPart == null ? null : EvlatiaText.Clip(death.bodyPart, 32)
             });
         }
 

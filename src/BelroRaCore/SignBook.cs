@@ -59,8 +59,8 @@ namespace Oxide.Plugins.BelroRaCore
                 r.EntityKey = e;
                 // Any state outside the four known ones is read as removed, so it never counts as
                 // alive.
-                if (r.state != Sign.StateAlive && r.state != Sign.StateDestroyed && r.state != Sign.StateRemoved && r.state != Sign.StateOrphaned)
-                    r.state = Sign.StateRemoved;
+                if (r.state != Sign.StateAlive && r.state != Sign.StateDestroyed && r.state != Sign.StateReplaced && r.state != Sign.StateOrphaned)
+                    r.state = Sign.StateReplaced;
                 if (r.pos == null || r.pos.Length != 3) r.pos = new double[3];
                 r.Data = null;
                 // Image bytes are never persisted, so only the stored flag tells whether a file
@@ -135,7 +135,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (crc == 0)
             {
                 SignEntry z0 = Live(entity, face);
-                if (z0 != null) SetState(z0, Sign.StateRemoved, now);
+                if (z0 != null) SetState(z0, Sign.StateReplaced, now);
                 return null;
             }
             painterId = painterId ?? string.Empty;
@@ -157,7 +157,7 @@ namespace Oxide.Plugins.BelroRaCore
             // The face now shows new content, so any alive record for it is marked removed before
             // the new one is added.
             SignEntry existing = Live(entity, face);
-            if (existing != null) SetState(existing, Sign.StateRemoved, now);
+            if (existing != null) SetState(existing, Sign.StateReplaced, now);
 
             SignEntry fresh = new SignEntry
             {
@@ -173,7 +173,7 @@ namespace Oxide.Plugins.BelroRaCore
                 ts = now,
                 grid = SignGrid.Square(x, z, worldSize),
                 pos = new[] { RoundCoord(x), RoundCoord(y), RoundCoord(z) },
-                crc = crc, state = Sign.StateRemoved, image = Sign.ImageReading,
+                crc = crc, state = Sign.StateReplaced, image = Sign.ImageReading,
                 fileType = fileType,
             };
             // The record starts as removed so that SetState to alive registers it exactly once.

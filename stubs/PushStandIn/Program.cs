@@ -18,12 +18,12 @@ namespace PushStandIn
                 [qa.vg.HQ()] = new JObject { [qa.vg.HR()] = s.P256dh, [qa.vg.Hr()] = s.Auth },
                 [qa.vg.HT()] = label
             };
-            if (backendBase != null) body[F.backendBase] = backendBase;
-            if (serverId != null) body[F.serverId] = serverId;
-            return C.CfgPush + " " + B64Url.EncodeText(body.ToString(Newtonsoft.Json.Formatting.None));
+            if (backendBase != null) body[FieldNames.backendBase] = backendBase;
+            if (serverId != null) body[FieldNames.serverId] = serverId;
+            return CoreCommands.CfgPush + " " + B64Url.EncodeText(body.ToString(Newtonsoft.Json.Formatting.None));
         }
 
-        public static string Unsubscribe(string endpoint) => C.PushUnsub + " " + B64Url.EncodeText(endpoint);
+        public static string Unsubscribe(string endpoint) => CoreCommands.PushUnsub + " " + B64Url.EncodeText(endpoint);
     }
 
     public static class Program

@@ -47,7 +47,7 @@ namespace BelroRa.Tests
 
             Assert.NotNull(Run("evlatia.diag")["perArea"]);
             Assert.True((bool)Run("evlatia.diag reset")["success"]);
-            Error(Run("evlatia.diag foo"), E.BadArgs, E.DiagArgs);
+            Error(Run("evlatia.diag foo"), CoreReplies.BadArgs, CoreReplies.DiagArgs);
         }
 
         [Fact]
@@ -68,12 +68,12 @@ namespace BelroRa.Tests
             Assert.Equal(0, (int)Run("evlatia.report.read all")["unread"]);
             Error(Run("evlatia.report.read"), qa.vg.Bi(), qa.vg.hb() + Vocab.AnyReportId);
             Assert.Equal("unban_appeal", (string)Run("evlatia.report.kind " + id + " unban_appeal")["kind"]);
-            Assert.StartsWith(E.BadKind, (string)Run("evlatia.report.kind " + id + " nonsense")["detail"]);
+            Assert.StartsWith(CoreReplies.BadKind, (string)Run("evlatia.report.kind " + id + " nonsense")["detail"]);
 
             Assert.True((bool)Run("evlatia.report.reply " + id + " " + B64("We are on it"))["delivered"]);
             Assert.Contains(Player(R).ChatReceived, m => m.Contains("We are on it"));
-            Error(Run("evlatia.report.reply " + id), qa.vg.Bi(), qa.vg.hb() + E.Text);
-            Error(Run("evlatia.report.reply " + id + " " + B64("  ")), E.BadArgs, E.EmptyReply);
+            Error(Run("evlatia.report.reply " + id), qa.vg.Bi(), qa.vg.hb() + CoreReplies.Text);
+            Error(Run("evlatia.report.reply " + id + " " + B64("  ")), CoreReplies.BadArgs, CoreReplies.EmptyReply);
             server.Run("sim.disconnect " + R);
             Assert.False((bool)Run("evlatia.report.reply " + id + " " + B64("Second look done"))["delivered"]);
             server.Run("sim.connect " + R + " Rhea4");
@@ -82,7 +82,7 @@ namespace BelroRa.Tests
 
             Assert.Equal(1, (int)Run("evlatia.report.dismiss 1 unban_appeal")["removed"]);
             Assert.DoesNotContain((JArray)Run("evlatia.report.list 500")["reports"], r => (int)r["id"] == id);
-            Error(Run("evlatia.report.dismiss"), qa.vg.Bi(), qa.vg.hb() + F.count);
+            Error(Run("evlatia.report.dismiss"), qa.vg.Bi(), qa.vg.hb() + FieldNames.count);
         }
 
         [Fact]
@@ -109,15 +109,15 @@ namespace BelroRa.Tests
 
             int noteId = (int)Run("evlatia.player.note " + P + " " + B64("Admin4") + " " + B64("seen near outpost"))["note"]["id"];
             Assert.True((bool)Run("evlatia.player.note.delete " + P + " " + noteId)["success"]);
-            Error(Run("evlatia.player.note.delete " + P + " " + noteId), E.NotFound, E.NoNote + noteId + K.ForPlayer + P);
+            Error(Run("evlatia.player.note.delete " + P + " " + noteId), CoreReplies.NotFound, CoreReplies.NoNote + noteId + CoreTexts.ForPlayer + P);
             Error(Run("evlatia.player.note x765 " + B64("a") + " " + B64("b")), qa.vg.Bi(), qa.vg.hD());
-            Error(Run("evlatia.player.note " + P + " " + B64("Admin4")), qa.vg.Bi(), qa.vg.hb() + E.Body);
+            Error(Run("evlatia.player.note " + P + " " + B64("Admin4")), qa.vg.Bi(), qa.vg.hb() + CoreReplies.Body);
             for (int i = 0; i < 100; i++) server.Run("evlatia.player.note " + P + " " + B64("Admin4") + " " + B64("note " + i));
-            Error(Run("evlatia.player.note " + P + " " + B64("Admin4") + " " + B64("one too many")), E.TooLarge, E.LimitPrefix + 100 + E.NotesSuffix);
+            Error(Run("evlatia.player.note " + P + " " + B64("Admin4") + " " + B64("one too many")), CoreReplies.TooLarge, CoreReplies.LimitPrefix + 100 + CoreReplies.NotesSuffix);
 
-            Error(Run("evlatia.player.flag " + P + " cheater " + qa.vg.hd()), E.BadArgs, E.BadFlag);
+            Error(Run("evlatia.player.flag " + P + " cheater " + qa.vg.hd()), CoreReplies.BadArgs, CoreReplies.BadFlag);
             for (int i = 0; i < 20; i++) server.Run("evlatia.player.flag " + P + " -f" + i + "=x " + qa.vg.hd());
-            Error(Run("evlatia.player.flag " + P + " -more " + qa.vg.hd()), E.TooLarge, E.LimitPrefix + 20 + E.FlagsSuffix);
+            Error(Run("evlatia.player.flag " + P + " -more " + qa.vg.hd()), CoreReplies.TooLarge, CoreReplies.LimitPrefix + 20 + CoreReplies.FlagsSuffix);
             Assert.Equal(19, ((JArray)Run("evlatia.player.flag " + P + " -f0=x " + qa.vg.he())["flags"]).Count);
             Assert.Equal(100, ((JArray)Run("evlatia.player.info " + P)["notes"]).Count);
         }
@@ -152,8 +152,8 @@ namespace BelroRa.Tests
             JToken last = ((JArray)Run("evlatia.audit 5")["entries"]).Last;
             Assert.Equal((int)applied["config"]["id"], (int)last["id"]);
             Assert.Equal("Admin tablet", (string)last["who"]);
-            Error(Run("evlatia.cfg.apply " + B64("{\"bundleId\":\"x\"}")), E.BadArgs, E.BadName);
-            Error(Run("evlatia.audit 0"), qa.vg.Bi(), F.limit + qa.vg.hc() + 1 + qa.vg.aM() + 1000);
+            Error(Run("evlatia.cfg.apply " + B64("{\"bundleId\":\"x\"}")), CoreReplies.BadArgs, CoreReplies.BadName);
+            Error(Run("evlatia.audit 0"), qa.vg.Bi(), FieldNames.limit + qa.vg.hc() + 1 + qa.vg.aM() + 1000);
         }
 
         [Fact]
@@ -183,7 +183,7 @@ namespace BelroRa.Tests
         public void DebugCommandsAnswerOnlyWhenDebugCommandsIsOn()
         {
             string chat = "evlatia.debug.chat 76561198000000461 " + B64("hello from debug four") + " " + B64("Dora4");
-            Error(Run(chat), E.BadArgs, E.UnknownCommand + "evlatia.debug.chat");
+            Error(Run(chat), CoreReplies.BadArgs, CoreReplies.UnknownCommand + "evlatia.debug.chat");
             SetDebug(true);
             try
             {
@@ -198,7 +198,7 @@ namespace BelroRa.Tests
                 Error(Run("evlatia.debug.report 76561198000000461"), qa.vg.Bi(), qa.vg.hD());
             }
             finally { SetDebug(false); }
-            Error(Run("evlatia.debug.report"), E.BadArgs, E.UnknownCommand + "evlatia.debug.report");
+            Error(Run("evlatia.debug.report"), CoreReplies.BadArgs, CoreReplies.UnknownCommand + "evlatia.debug.report");
         }
 
         // debugCommands is read from the config file at load (a config patch keeps it), so the mod is reloaded.

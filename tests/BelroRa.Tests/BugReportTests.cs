@@ -203,7 +203,7 @@ namespace BelroRa.Tests
                 Assert.Equal(qa.vg.Hp() + "nope", (string)run(qa.vg.jj() + " " + b64(new { nope = 1 }))["detail"]);
                 // The audit keeps the config command with the hidden token value replaced.
                 run(qa.vg.jj() + " " + b64(new Dictionary<string, string> { [qa.vg.Ka()] = "tok-0123456789" }));
-                string logged = (string)run(C.Audit + " 1000")["entries"].Last(e => ((string)e["command"]).StartsWith(qa.vg.jj()))["command"];
+                string logged = (string)run(CoreCommands.Audit + " 1000")["entries"].Last(e => ((string)e["command"]).StartsWith(qa.vg.jj()))["command"];
                 Assert.Equal(qa.vg.EO(), (string)JObject.Parse(B64Url.DecodeText(logged.Substring(qa.vg.jj().Length + 1)))[qa.vg.Ka()]);
                 Assert.Equal(n, (int)run(qa.vg.jI() + " " + n)["deleted"]);
                 Assert.Equal(qa.vg.jk() + n, (string)run(qa.vg.jg() + " " + n)["detail"]);

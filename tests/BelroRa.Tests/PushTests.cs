@@ -19,14 +19,14 @@ namespace BelroRa.Tests
         readonly ServerFixture server;
         public PushTests(ServerFixture server) { this.server = server; }
 
-        int Subscriptions() => (int)JObject.Parse(server.Run(C.Status))["subscriptions"];
+        int Subscriptions() => (int)JObject.Parse(server.Run(CoreCommands.Status))["subscriptions"];
 
         // From the start: the mod's own worker posts over HTTPS to https://push.example.com; this run routes that
         // name to the stand-in (the runtime's proxy) and trusts its certificate, as a person running it would.
         [Fact]
         public void KeywordInChatReachesTheSubscribedBrowserDecrypted()
         {
-            string key = (string)JObject.Parse(server.Run(C.VapidPub))["publicKey"];
+            string key = (string)JObject.Parse(server.Run(CoreCommands.VapidPub))["publicKey"];
             Assert.Equal(key, (string)JObject.Parse(File.ReadAllText(Path.Combine(server.DataDir, "state.json")))["vapidPublic"]);
             using (var service = new PushService())
             {
@@ -101,15 +101,15 @@ namespace BelroRa.Tests
                 });
                 var core = new EvlatiaCore(host, dir, EvlatiaConfig.CreateDefault(), worker, true, null, null, new RelayOptions());
                 core.Load();
-                string key = (string)JObject.Parse(core.Execute(C.VapidPub, new string[0]))["publicKey"];
+                string key = (string)JObject.Parse(core.Execute(CoreCommands.VapidPub, new string[0]))["publicKey"];
                 Subscriber failing = service.Subscribe(key), gone = service.Subscribe(key);
                 foreach (Subscriber s in new[] { failing, gone })
-                    Assert.Contains("\"success\":true", core.Execute(C.CfgPush, new[] { ModCommands.Subscribe(s, "s" + s.Id).Split(' ')[1] }));
+                    Assert.Contains("\"success\":true", core.Execute(CoreCommands.CfgPush, new[] { ModCommands.Subscribe(s, "s" + s.Id).Split(' ')[1] }));
                 failing.Outage.Enqueue(503);
                 gone.Gone = true;
 
                 core.HandleChat("76561198000070072", "Finn7", 0, "cheater!");
-                Func<int> count = () => (int)JObject.Parse(core.Execute(C.Status, new string[0]))["subscriptions"];
+                Func<int> count = () => (int)JObject.Parse(core.Execute(CoreCommands.Status, new string[0]))["subscriptions"];
                 Until(core, () => count() == 1 && failing.Attempts == 1);
                 Assert.Empty(failing.Deliveries());
                 Assert.Contains(host.Log, l => l.Contains("gone (HTTP 410)"));

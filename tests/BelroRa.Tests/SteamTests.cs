@@ -55,7 +55,7 @@ namespace BelroRa.Tests
                     Assert.Equal("{\"pending\":true}", server.Run("evlatia.steam.intel " + id));
                     JObject reply = null;
                     server.Until(() => (reply = JObject.Parse(server.Run("evlatia.steam.intel " + id)))["cached"] != null);
-                    Assert.Equal(E.Ok, (string)reply["cached"]);
+                    Assert.Equal(CoreReplies.Ok, (string)reply["cached"]);
                     // The cached look-up survives a reload: the answer comes from it, with no new request.
                     int requests = steam.Requests;
                     ReloadWithKey(Key);
@@ -92,19 +92,19 @@ namespace BelroRa.Tests
                     Assert.Equal("{\"pending\":true}", server.Run("evlatia.steam.intel " + id));
                     JObject reply = null;
                     server.Until(() => (reply = JObject.Parse(server.Run("evlatia.steam.intel " + id)))["cached"] != null);
-                    Assert.Equal(E.Error, (string)reply["cached"]);
+                    Assert.Equal(CoreReplies.Error, (string)reply["cached"]);
                     int requests = steam.Requests;
                     Assert.Equal(reply.ToString(), JObject.Parse(server.Run("evlatia.steam.intel " + id)).ToString());
                     Assert.Equal(requests, steam.Requests); // the failure is served from the cache, not fetched again
                     Assert.Contains(server.LogLines(), l => l.Contains("Steam lookup for " + id + " failed"));
                     Assert.DoesNotContain(server.LogLines(), l => l.IndexOf(Key, StringComparison.OrdinalIgnoreCase) >= 0);
                     Assert.DoesNotContain(Key, reply.ToString(), StringComparison.OrdinalIgnoreCase);
-                    Assert.Contains(E.ExpectedSteamIdArray, server.Run("evlatia.steam.avatars " + IdList(id, "7656119800000800x")));
+                    Assert.Contains(CoreReplies.ExpectedSteamIdArray, server.Run("evlatia.steam.avatars " + IdList(id, "7656119800000800x")));
                     // A new key drops the cached failure, so the next look-up goes out again.
                     server.Run(qa.vg.GS() + " " + B64Url.EncodeText("{\"steamApiKey\":\"FEDCBA9876543210FEDCBA9876543210\"}"));
                     Assert.Equal("{\"pending\":true}", server.Run("evlatia.steam.intel " + id));
                 });
-                Assert.Equal(E.NoSteamApiKey, server.Run("evlatia.steam.intel " + id));
+                Assert.Equal(CoreReplies.NoSteamApiKey, server.Run("evlatia.steam.intel " + id));
             }
         }
     }
