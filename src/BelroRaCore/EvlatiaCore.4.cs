@@ -18,16 +18,16 @@ namespace Oxide.Plugins.BelroRaCore
         /// throws. The 1e15 bound keeps the value well inside the range a double holds exactly
         /// before the cast to long.
         /// </summary>
-        private static long ReadLong(Newtonsoft.Json.Linq.JToken ak, string al)
+        private static long ReadLong(Newtonsoft.Json.Linq.JToken token, string name)
         {
-            if (ak.Type == Newtonsoft.Json.Linq.JTokenType.Integer)
-                return (long)ak;
-            if (ak.Type == Newtonsoft.Json.Linq.JTokenType.Float)
+            if (token.Type == Newtonsoft.Json.Linq.JTokenType.Integer)
+                return (long)token;
+            if (token.Type == Newtonsoft.Json.Linq.JTokenType.Float)
             {
-                var v = (double)ak;
+                var v = (double)token;
                 if (Math.Floor(v) == v && Math.Abs(v) < 1e15) return (long)v;
             }
-            throw new CommandError(qa.vg.Bi(), al + qa.vg.hC());
+            throw new CommandError(qa.vg.Bi(), name + qa.vg.hC());
         }
 
         public ShopFile Shop => shop;
@@ -61,8 +61,8 @@ namespace Oxide.Plugins.BelroRaCore
             string line;
             // At most DefaultBatchSize queued lines are drained per tick, which bounds the work
             // done in one tick; the rest wait for later ticks.
-            int moved = DefaultBatchSize;
-            while (moved-- > 0 && shopConsole.TryDequeue(out line))
+            int linesLeft = DefaultBatchSize;
+            while (linesLeft-- > 0 && shopConsole.TryDequeue(out line))
             {
                 Interlocked.Decrement(ref shopConsoleCount);
                 ShopAdd(line, now);
@@ -79,7 +79,7 @@ namespace Oxide.Plugins.BelroRaCore
             // The offsets are copied because the background scan must not read shop.files while
             // the main thread replaces it.
             var offsets = new Dictionary<string, long>(shop.files);
-            RunInBackground(delegate() { ShopScan scan = null; try { scan = ScanShop(root, offsets, now); } finally { A(delegate() { ApplyShopScan(scan); }); } });
+            RunInBackground(delegate() { ShopScan scan = null; try { scan = ScanShop(root, offsets, now); } finally { PostToGameThread(delegate() { ApplyShopScan(scan); }); } });
         }
 
         public static string MeventShopVersion(string path)
@@ -193,19 +193,19 @@ namespace Oxide.Plugins.BelroRaCore
             if (unloaded || result == null) return;
             var now = host.Now;
             PruneTimestamps(shopSeen, now, 300);
-            bool answering = result.version != null;
-            if (answering && result.version != shop.version)
+            bool installed = result.version != null;
+            if (installed && result.version != shop.version)
             {
                 shop.version = result.version;
                 this.MarkDirty(DataFile.Shop);
             }
-            if (answering) shopVersion = result.version;
+            if (installed) shopVersion = result.version;
             // When the shop first appears, the next scan is pulled forward rather than waiting for
             // the full interval.
-            if (answering && !shopFound) shopNextScanAt = Math.Min(shopNextScanAt, now + ShopFirstScanDelaySec);
+            if (installed && !shopFound) shopNextScanAt = Math.Min(shopNextScanAt, now + ShopFirstScanDelaySec);
             else if (shopFound)
                 shopVersion = shop.entries.Count > 0 ? shopVersion : null;
-            shopFound = answering;
+            shopFound = installed;
             // Data is saved only when a file or one of its offsets changed, which avoids a write
             // on every scan.
             bool changed = result.offsets.Count != shop.files.Count
@@ -290,21 +290,21 @@ namespace Oxide.Plugins.BelroRaCore
             var type = e.item.type;
             if (type == qa.vg.Im())
             {
-                var short_ = ShopItemPart.Match(name);
-                if (!short_.Success)
+                var itemMatch = ShopItemPart.Match(name);
+                if (!itemMatch.Success)
                 {
                     e.item.title = EvlatiaText.Clip(name, 64);
                 }
                 else
                 {
-                    int.TryParse(short_.Groups[qa.vg.If()].Value, out var amount);
-                    e.item.shortName = short_.Groups[qa.vg.IN()].Value;
-                    if (ulong.TryParse(short_.Groups[qa.vg.In()].Value, out var skinId) && skinId != 0)
+                    int.TryParse(itemMatch.Groups[qa.vg.If()].Value, out var amount);
+                    e.item.shortName = itemMatch.Groups[qa.vg.IN()].Value;
+                    if (ulong.TryParse(itemMatch.Groups[qa.vg.In()].Value, out var skinId) && skinId != 0)
                         e.item.skin = skinId.ToString(CultureInfo.InvariantCulture);
                     // The total is the per-item amount times the count, for example 1000 × 3 =
                     // 3000. The cast to long keeps large products from overflowing int.
                     e.item.amount = (long)Math.Max(1, amount) * count;
-                    var shownName = short_.Groups[qa.vg.IO()].Value.Trim();
+                    var shownName = itemMatch.Groups[qa.vg.IO()].Value.Trim();
                     string resolvedName = null;
                     if (shownName.Length == 0 && itemName != null)
                     {
@@ -359,11 +359,11 @@ namespace Oxide.Plugins.BelroRaCore
         {
             if (path == qa.vg.Ip())
             {
-                bool answering = shopVersion != null;
+                bool installed = shopVersion != null;
                 return EvlatiaJson.Write(new
                 {
-                    installed = answering,
-                    version = answering ? qa.vg.ID() + (shopVersion.Length > 0 ? qa.vg.Cq() + shopVersion : qa.vg.bm()) + qa.vg.IR() : null,
+                    installed = installed,
+                    version = installed ? qa.vg.ID() + (shopVersion.Length > 0 ? qa.vg.Cq() + shopVersion : qa.vg.bm()) + qa.vg.IR() : null,
                     logged = shop.entries.Count, first = shop.entries.Count > 0 ? (long?)shop.entries[0].at : null,
                     last = shop.entries.Count > 0 ? (long?)shop.entries[shop.entries.Count - 1].at : null
                 });
@@ -401,8 +401,8 @@ namespace Oxide.Plugins.BelroRaCore
                 var other = entry.otherName;
                 if (entry.other != null)
                 {
-                    var twoAccount = players.Get(entry.other);
-                    if (twoAccount != null && twoAccount.LastName().Length > 0) other = twoAccount.LastName();
+                    var otherAccount = players.Get(entry.other);
+                    if (otherAccount != null && otherAccount.LastName().Length > 0) other = otherAccount.LastName();
                 }
                 list.Add(new ShopEntryView
                 {
@@ -423,7 +423,7 @@ namespace Oxide.Plugins.BelroRaCore
             raidsNextCheckAt = now + (raids != null ? 30 : 120);
             string root = ServerRoot;
             string stamp = raidsStamp;
-            RunInBackground(delegate() { RaidsSnapshot snap = null; string s = null; bool u = false; try { snap = ReadRaids(root, stamp, out s, out u); } finally { ApplyRaidsResult(snap, u, s); } });
+            RunInBackground(delegate() { RaidsSnapshot snap = null; string newStamp = null; bool unchanged = false; try { snap = ReadRaids(root, stamp, out newStamp, out unchanged); } finally { ApplyRaidsResult(snap, unchanged, newStamp); } });
         }
 
         public static RaidsSnapshot ReadRaids(string root, string oldStamp, out string stamp, out bool unchanged)
@@ -434,15 +434,15 @@ namespace Oxide.Plugins.BelroRaCore
                 var plugin = Path.Combine(root, bundle, qa.vg.IB(), qa.vg.Ir());
                 var data = Path.Combine(root, bundle, qa.vg.dZ(), qa.vg.IS(), qa.vg.Is());
                 var cfg = Path.Combine(root, bundle, bundle == qa.vg.IA() ? qa.vg.It() : qa.vg.IT(), qa.vg.IU());
-                var pi = new FileInfo(plugin);
-                if (!pi.Exists) continue;
-                var di = new FileInfo(data);
-                var ci = new FileInfo(cfg);
+                var pluginFile = new FileInfo(plugin);
+                if (!pluginFile.Exists) continue;
+                var dataFile = new FileInfo(data);
+                var configFile = new FileInfo(cfg);
                 // The stamp is built from the size and write time of the plugin, data and config
                 // files. A matching stamp skips reparsing entirely.
-                stamp = bundle + qa.vg.dF() + pi.Length + qa.vg.cg() + pi.LastWriteTimeUtc.Ticks + qa.vg.dF()
-                    + (di.Exists ? di.Length + qa.vg.cg() + di.LastWriteTimeUtc.Ticks : qa.vg.Bw()) + qa.vg.dF()
-                    + (ci.Exists ? ci.Length + qa.vg.cg() + ci.LastWriteTimeUtc.Ticks : qa.vg.Bw());
+                stamp = bundle + qa.vg.dF() + pluginFile.Length + qa.vg.cg() + pluginFile.LastWriteTimeUtc.Ticks + qa.vg.dF()
+                    + (dataFile.Exists ? dataFile.Length + qa.vg.cg() + dataFile.LastWriteTimeUtc.Ticks : qa.vg.Bw()) + qa.vg.dF()
+                    + (configFile.Exists ? configFile.Length + qa.vg.cg() + configFile.LastWriteTimeUtc.Ticks : qa.vg.Bw());
                 if (stamp == oldStamp) { unchanged = true; return null; }
                 var version = ReadPluginVersion(plugin, RaidsInfo);
                 // The first bundle holding the plugin file decides the result; the other bundle is
@@ -451,20 +451,20 @@ namespace Oxide.Plugins.BelroRaCore
                 var snap = new RaidsSnapshot { version = version, limit = 3 };
                 // The config is parsed only when it is below ShopReadPerScan bytes, and the data
                 // file only up to 32 MiB.
-                if (ci.Exists && ci.Length < ShopReadPerScan)
+                if (configFile.Exists && configFile.Length < ShopReadPerScan)
                 {
-                    var cj = EvlatiaJson.Parse(File.ReadAllText(cfg)) as JObject;
-                    if (cj != null)
+                    var configJson = EvlatiaJson.Parse(File.ReadAllText(cfg)) as JObject;
+                    if (configJson != null)
                     {
                         // The limit stays at 3 unless the config gives an integer.
-                        if (cj[qa.vg.Iu()] != null && cj[qa.vg.Iu()].Type == JTokenType.Integer) snap.limit = (int)cj[qa.vg.Iu()];
-                        var times = cj[qa.vg.IV()] as JArray;
+                        if (configJson[qa.vg.Iu()] != null && configJson[qa.vg.Iu()].Type == JTokenType.Integer) snap.limit = (int)configJson[qa.vg.Iu()];
+                        var times = configJson[qa.vg.IV()] as JArray;
                         if (times != null) foreach (var t in times.Take(24)) if (t.Type == JTokenType.String) snap.resetTimes.Add(EvlatiaText.Clip((string)t, 8));
                     }
                 }
-                if (di.Exists && di.Length <= 32L * 1024 * 1024)
+                if (dataFile.Exists && dataFile.Length <= 32L * 1024 * 1024)
                 {
-                    snap.updatedAt = new DateTimeOffset(di.LastWriteTimeUtc).ToUnixTimeSeconds();
+                    snap.updatedAt = new DateTimeOffset(dataFile.LastWriteTimeUtc).ToUnixTimeSeconds();
                     ReadRaidsData(File.ReadAllText(data), snap);
                 }
                 return snap;
@@ -477,25 +477,25 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static void ReadRaidsData(string json, RaidsSnapshot snap)
         {
-            var j = EvlatiaJson.Parse(json) as JObject;
-            if (j == null) return;
-            snap.lastResetAt = ReadTime(j[qa.vg.Iv()]);
-            var logs = j[qa.vg.IW()] as JObject;
-            var written = j[qa.vg.Iw()] as JObject;
+            var root = EvlatiaJson.Parse(json) as JObject;
+            if (root == null) return;
+            snap.lastResetAt = ReadTime(root[qa.vg.Iv()]);
+            var logs = root[qa.vg.IW()] as JObject;
+            var written = root[qa.vg.Iw()] as JObject;
             if (written != null) foreach (var p in written.Properties())
             {
                 // Player keys must be 64-bit Steam IDs, and at most 20000 players are read from
                 // the written list.
                 if (!EvlatiaText.IsSteamId64(p.Name) || snap.players.Count >= 20000) continue;
-                var aj = p.Value as JArray;
+                var logIds = p.Value as JArray;
                 // The used count is the length of the array, even when log entries for it are
                 // missing.
-                var entry = new RaidsPlayer { used = aj != null ? aj.Count : 0 };
-                if (aj != null && logs != null)
+                var entry = new RaidsPlayer { used = logIds != null ? logIds.Count : 0 };
+                if (logIds != null && logs != null)
                 {
-                    foreach (var jref in aj)
+                    foreach (var logId in logIds)
                     {
-                        var log = logs[(string)jref ?? qa.vg.bm()] as JObject;
+                        var log = logs[(string)logId ?? qa.vg.bm()] as JObject;
                         if (log == null) continue;
                         ReadPosition(log[qa.vg.IX()], out var lx, out var lz);
                         entry.log.Add(new RaidsLog { at = ReadTime(log[qa.vg.Ix()]), x = lx, z = lz });
@@ -506,7 +506,7 @@ namespace Oxide.Plugins.BelroRaCore
                 }
                 snap.players[p.Name] = entry;
             }
-            var bonus = j[qa.vg.IY()] as JObject;
+            var bonus = root[qa.vg.IY()] as JObject;
             if (bonus != null) foreach (var p in bonus.Properties())
             {
                 if (!EvlatiaText.IsSteamId64(p.Name) || p.Value.Type != JTokenType.Integer) continue;
@@ -516,14 +516,14 @@ namespace Oxide.Plugins.BelroRaCore
             }
         }
 
-        private static long? ReadTime(JToken ak)
+        private static long? ReadTime(JToken token)
         {
-            if (ak == null) return null;
+            if (token == null) return null;
             try
             {
-                if (ak.Type == JTokenType.Date)
+                if (token.Type == JTokenType.Date)
                 {
-                    var value = ((JValue)ak).Value;
+                    var value = ((JValue)token).Value;
                     // Dates before 2000 are treated as absent.
                     if (value is DateTimeOffset offset) return offset.Year >= 2000 ? offset.ToUnixTimeSeconds() : (long?)null;
                     var stamp = (DateTime)value;
@@ -532,8 +532,8 @@ namespace Oxide.Plugins.BelroRaCore
                     return new DateTimeOffset(stamp.Kind == DateTimeKind.Unspecified
                         ? DateTime.SpecifyKind(stamp, DateTimeKind.Local) : stamp).ToUnixTimeSeconds();
                 }
-                if (ak.Type == JTokenType.String
-                    && DateTimeOffset.TryParse((string)ak, CultureInfo.InvariantCulture,
+                if (token.Type == JTokenType.String
+                    && DateTimeOffset.TryParse((string)token, CultureInfo.InvariantCulture,
                         DateTimeStyles.AssumeLocal, out var moment) && moment.Year >= 2000)
                     return moment.ToUnixTimeSeconds();
             }
@@ -541,27 +541,27 @@ namespace Oxide.Plugins.BelroRaCore
             return null;
         }
 
-        private static void ReadPosition(JToken ak, out double al, out double am)
+        private static void ReadPosition(JToken token, out double x, out double z)
         {
             // NaN marks a coordinate that is missing or unreadable.
-            al = am = double.NaN;
-            var obj = ak as JObject;
-            if (obj != null)
+            x = z = double.NaN;
+            var point = token as JObject;
+            if (point != null)
             {
-                if (obj[qa.vg.Iy()] != null && (obj[qa.vg.Iy()].Type == JTokenType.Float || obj[qa.vg.Iy()].Type == JTokenType.Integer))
-                    al = (double)obj[qa.vg.Iy()];
-                if (obj[qa.vg.IZ()] != null && (obj[qa.vg.IZ()].Type == JTokenType.Float || obj[qa.vg.IZ()].Type == JTokenType.Integer))
-                    am = (double)obj[qa.vg.IZ()];
+                if (point[qa.vg.Iy()] != null && (point[qa.vg.Iy()].Type == JTokenType.Float || point[qa.vg.Iy()].Type == JTokenType.Integer))
+                    x = (double)point[qa.vg.Iy()];
+                if (point[qa.vg.IZ()] != null && (point[qa.vg.IZ()].Type == JTokenType.Float || point[qa.vg.IZ()].Type == JTokenType.Integer))
+                    z = (double)point[qa.vg.IZ()];
                 return;
             }
-            if (ak != null && ak.Type == JTokenType.String)
+            if (token != null && token.Type == JTokenType.String)
             {
                 // The string form is "(x, y, z)". Only x and z are taken, and y is ignored.
-                var parts = ((string)ak).Trim('(', ')', ' ').Split(',');
+                var parts = ((string)token).Trim('(', ')', ' ').Split(',');
                 if (parts.Length == 3)
                 {
-                    double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out al);
-                    double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out am);
+                    double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x);
+                    double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z);
                 }
             }
         }

@@ -42,23 +42,23 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         // status | player id | all [limit]
-        object RaidsPlayerView(string steamId, RaidsPlayer rp, double worldSize, bool withLog)
+        object RaidsPlayerView(string steamId, RaidsPlayer player, double worldSize, bool withLog)
         {
             PlayerRecord rec = players.Get(steamId);
             // Remaining is clamped at zero. With limit 3, bonus 1 and 5 used, it shows 0, not -2.
-            int remaining = Math.Max(0, raids.limit + rp.bonus - rp.used);
+            int remaining = Math.Max(0, raids.limit + player.bonus - player.used);
             object log = null;
             if (withLog)
-                log = rp.log.Select(e => new { at = e.at > 0 ? (long?)e.at : null, text = RaidsLogLine(e, worldSize) }).ToList();
+                log = player.log.Select(e => new { at = e.at > 0 ? (long?)e.at : null, text = RaidsLogLine(e, worldSize) }).ToList();
             return new
             {
                 steamId,
                 name = rec != null && rec.LastName().Length > 0 ? rec.LastName() : null,
                 online = players.IsOnline(steamId),
-                used = rp.used,
-                bonus = rp.bonus,
+                used = player.used,
+                bonus = player.bonus,
                 remaining,
-                seen = rp.log.Count > 0 ? (long?)rp.log[0].at : null,
+                seen = player.log.Count > 0 ? (long?)player.log[0].at : null,
                 log
             };
         }
@@ -153,23 +153,23 @@ namespace Oxide.Plugins.BelroRaCore
             // result, even when its parse finds nothing.
             foreach (string dir in new[] { "oxide", "carbon" })
             {
-                string logPath = Path.Combine(root, dir, "config", "Carbon-Economics.json");
-                string movedPath = Path.Combine(root, dir, "data", "Economics.json");
+                string detectionPath = Path.Combine(root, dir, "config", "Carbon-Economics.json");
+                string balancesPath = Path.Combine(root, dir, "data", "Economics.json");
                 // The config sits under config for oxide and under data for carbon.
-                string modernPath = Path.Combine(root, dir, dir == "oxide" ? "config" : "data", "Economics.json");
+                string configPath = Path.Combine(root, dir, dir == "oxide" ? "config" : "data", "Economics.json");
 
-                FileInfo logFile = new FileInfo(logPath);
-                if (!logFile.Exists) continue;
+                FileInfo detectionFile = new FileInfo(detectionPath);
+                if (!detectionFile.Exists) continue;
 
                 // Cheap staleness check before any parsing: sizes and write times of the three files.
-                FileInfo modernFile = new FileInfo(modernPath), movedFile = new FileInfo(movedPath);
-                stamp = dir + ":" + logFile.Length + ":" + logFile.LastWriteTimeUtc.Ticks + ":" +
-                    (movedFile.Exists ? movedFile.Length + ":" + movedFile.LastWriteTimeUtc.Ticks : "-") + ":" +
-                    (modernFile.Exists ? modernFile.Length + ":" + modernFile.LastWriteTimeUtc.Ticks : "-");
+                FileInfo configFile = new FileInfo(configPath), balancesFile = new FileInfo(balancesPath);
+                stamp = dir + ":" + detectionFile.Length + ":" + detectionFile.LastWriteTimeUtc.Ticks + ":" +
+                    (balancesFile.Exists ? balancesFile.Length + ":" + balancesFile.LastWriteTimeUtc.Ticks : "-") + ":" +
+                    (configFile.Exists ? configFile.Length + ":" + configFile.LastWriteTimeUtc.Ticks : "-");
                 // Null here means "keep the previous snapshot", not "no economy".
                 if (stamp == oldStamp) { unchanged = true; return null; }
 
-                string version = ReadPluginVersion(logPath, EconomyInfo);
+                string version = ReadPluginVersion(detectionPath, EconomyInfo);
                 // The stamp is still set, so an unchanged foreign file is not read again next
                 // time.
                 if (version == null) return null;   // the detection file there is not the economy plugin
@@ -178,21 +178,21 @@ namespace Oxide.Plugins.BelroRaCore
                 EconomySnapshot snap = new EconomySnapshot { version = version, startingBalance = 1000 };
 
                 // The config carries the starting balance.
-                if (modernFile.Exists && modernFile.Length < ShopReadPerScan)
+                if (configFile.Exists && configFile.Length < ShopReadPerScan)
                 {
-                    JObject cfg = EvlatiaJson.Parse(File.ReadAllText(modernPath)) as JObject;
+                    JObject cfg = EvlatiaJson.Parse(File.ReadAllText(configPath)) as JObject;
                     JToken start = cfg != null ? cfg["StartingBalance"] : null;
                     // A StartingBalance stored as a string is ignored and the default is kept.
                     if (start != null && (start.Type == JTokenType.Float || start.Type == JTokenType.Integer)) snap.startingBalance = (double)start;
                 }
 
                 // The balance map is one flat object mapping SteamId64 to a number.
-                if (movedFile.Exists && movedFile.Length <= 32L * 1048576)
+                if (balancesFile.Exists && balancesFile.Length <= 32L * 1048576)
                 {
                     // updatedAt is the balance file's write time, not the time it was read.
-                    snap.updatedAt = new DateTimeOffset(movedFile.LastWriteTimeUtc).ToUnixTimeSeconds();
-                    JObject root1 = EvlatiaJson.Parse(File.ReadAllText(movedPath)) as JObject;
-                    JObject balances = root1 != null ? root1["Balances"] as JObject : null;
+                    snap.updatedAt = new DateTimeOffset(balancesFile.LastWriteTimeUtc).ToUnixTimeSeconds();
+                    JObject balancesJson = EvlatiaJson.Parse(File.ReadAllText(balancesPath)) as JObject;
+                    JObject balances = balancesJson != null ? balancesJson["Balances"] as JObject : null;
                     if (balances != null)
                     {
                         foreach (JProperty p in balances.Properties())
@@ -269,7 +269,7 @@ namespace Oxide.Plugins.BelroRaCore
                     Action<Action> background = writer.Synchronous ? (Action<Action>)(a => a()) : RunInBackground;
                     // The map is created lazily on first access and cached in a file next to the
                     // state file.
-                    map = new EvlatiaMap(h, A, background, H, h, Path.Combine(Path.GetDirectoryName(store.PathOf(DataFile.State)), EvlatiaMap.FileName), writer);
+                    map = new EvlatiaMap(HostNowSeconds, PostToGameThread, background, WarnThroughHost, LogThroughHost, Path.Combine(Path.GetDirectoryName(store.PathOf(DataFile.State)), EvlatiaMap.FileName), writer);
                 }
                 return map;
             }
@@ -307,7 +307,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         // ---- Signs -------------------------------------------------------------------------------------------------
 
-        public ISignGame SignGame { get { return ahh; } set { ahh = value; } }
+        public ISignGame SignGame { get { return signGame; } set { signGame = value; } }
         public SignBook Signs { get { return signBook; } }
         public SignDisk SignDisk { get { return signDisk; } }
         public SignStats SignStats { get { return signBook.Stats; } }
@@ -341,7 +341,7 @@ namespace Oxide.Plugins.BelroRaCore
                 signBook = new SignBook();
                 signBook.Adopt(loaded ?? new SignIndexFile());
                 signBook.WriteFile = WriteImage;
-                signBook.DeleteFile = b;
+                signBook.DeleteFile = DeleteSignImage;
                 // Pruning and the total cap run before the boot task captures "wanted", so dropped
                 // records' files are swept.
                 signBook.Prune(now);
@@ -351,7 +351,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // thread) and rewrites the ones this run still needs.
                 List<KeyValuePair<int, string>> wanted = signBook.Records.Where(r => r.Data != null)
                     .Select(r => new KeyValuePair<int, string>(r.id, r.Ext)).ToList();
-                List<KeyValuePair<int, string>> stored = signBook.Records.Where(r => r.OnDisk).Select(B).ToList();
+                List<KeyValuePair<int, string>> stored = signBook.Records.Where(r => r.OnDisk).Select(SignImageFileOf).ToList();
                 HashSet<int> keep = new HashSet<int>(wanted.Select(w => w.Key).Concat(stored.Select(s => s.Key)));
                 // The folder is copied to a local for the background task.
                 string dir = signDir;
@@ -361,7 +361,7 @@ namespace Oxide.Plugins.BelroRaCore
                     foreach (var s in stored)
                     {
                         byte[] data = File.Exists(s.Value) ? File.ReadAllBytes(s.Value) : null;
-                        a(() => signBook.ApplyLoaded(s.Key, data));
+                        EnqueueForGameThread(() => signBook.ApplyLoaded(s.Key, data));
                     }
                     foreach (var w in wanted)
                     {
@@ -713,9 +713,9 @@ namespace Oxide.Plugins.BelroRaCore
             while (lo <= hi)
             {
                 // The binary search needs bugs.reports sorted by ascending id.
-                int mid = (lo + hi) >> 1, found = rows[mid].id;
-                if (found == id) return rows[mid];
-                if (found < id) lo = mid + 1;
+                int mid = (lo + hi) >> 1, midId = rows[mid].id;
+                if (midId == id) return rows[mid];
+                if (midId < id) lo = mid + 1;
                 else hi = mid - 1;
             }
             return null;

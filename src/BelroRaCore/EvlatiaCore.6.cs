@@ -13,10 +13,10 @@ namespace Oxide.Plugins.BelroRaCore
 {
     public sealed partial class EvlatiaCore
     {
-        private BugSummaryDto Summary(BugRecord r, BugSummaryDto d = null)
+        private BugSummaryDto Summary(BugRecord r, BugSummaryDto target = null)
         {
             // A passed-in dto is filled in place and reused; otherwise a new one is made.
-            BugSummaryDto dto = d ?? new BugSummaryDto();
+            BugSummaryDto dto = target ?? new BugSummaryDto();
             dto.id = r.id; dto.steamId = r.steamId; dto.name = r.name; dto.category = r.category;
             dto.preview = Preview(r.FirstText()); dto.status = r.status; dto.createdAt = r.createdAt;
             dto.updatedAt = r.updatedAt; dto.unread = r.unread; dto.messages = r.thread.Count;
@@ -117,7 +117,7 @@ namespace Oxide.Plugins.BelroRaCore
                 string error = null;
                 try { found = EvlatiaBugs.ImportReportBug(root); }
                 catch (Exception ex) { error = ex.Message; }
-                a(delegate { FinishReportImport(found, root, error); });
+                EnqueueForGameThread(delegate { FinishReportImport(found, root, error); });
             });
         }
 
@@ -240,11 +240,11 @@ namespace Oxide.Plugins.BelroRaCore
                 return lines;
             }
 			// The numeric form is still shown in the hint, but plain /bug cannot hit a wrong ID.
-            BugSettings st = bugs.settings;
-            int otherId;
+            BugSettings settings = bugs.settings;
+            int newId;
             // Plain /bug files the report under the last configured category.
-            string sent = BugSubmit(steamId, name, st.categories[st.categories.Count - 1], rest, privileged, hasPos, x, z, out otherId);
-            lines.Add(sent ?? "Bug report #" + otherId.ToString(CultureInfo.InvariantCulture) + " submitted. Please include the required details; files can be sent to the admin. To add more, use /bug " + otherId.ToString(CultureInfo.InvariantCulture) + " <details>.");
+            string error = BugSubmit(steamId, name, settings.categories[settings.categories.Count - 1], rest, privileged, hasPos, x, z, out newId);
+            lines.Add(error ?? "Bug report #" + newId.ToString(CultureInfo.InvariantCulture) + " submitted. Please include the required details; files can be sent to the admin. To add more, use /bug " + newId.ToString(CultureInfo.InvariantCulture) + " <details>.");
             return lines;
         }
 
@@ -298,19 +298,19 @@ namespace Oxide.Plugins.BelroRaCore
             id = 0;
             if (!BugsEnabled) return "Bug reports are turned off.";
             if (!EvlatiaText.IsSteamId64(steamId)) return "Reports are tied to a SteamID64 identity; request again from the game client.";
-            BugSettings st = bugs.settings;
+            BugSettings settings = bugs.settings;
             long now = host.Now;
-            string catOut = st.categories.FirstOrDefault(delegate(string c) { return string.Equals(c, category, StringComparison.OrdinalIgnoreCase); });
-            if (catOut == null) return "Choose one of the listed report types.";
-            string text = EvlatiaBugs.Sanitize(rawText, st.maxLength);
-            if (text.Length < st.minLength) return "Details are too short (at least " + st.minLength.ToString() + " characters).";
+            string matchedCategory = settings.categories.FirstOrDefault(delegate(string c) { return string.Equals(c, category, StringComparison.OrdinalIgnoreCase); });
+            if (matchedCategory == null) return "Choose one of the listed report types.";
+            string text = EvlatiaBugs.Sanitize(rawText, settings.maxLength);
+            if (text.Length < settings.minLength) return "Details are too short (at least " + settings.minLength.ToString() + " characters).";
             // Privileged callers skip the cooldown, the cap of 5 open reports, and the server-wide
             // cap of 120 reports per rolling 3600 seconds.
             if (!privileged)
             {
                 long last;
-                if (st.cooldownSec > 0 && bugLastSubmit.TryGetValue(steamId, out last) && now - last < st.cooldownSec)
-                    return "Please wait " + EvlatiaText.Duration(st.cooldownSec - (now - last)) + " before sending another report.";
+                if (settings.cooldownSec > 0 && bugLastSubmit.TryGetValue(steamId, out last) && now - last < settings.cooldownSec)
+                    return "Please wait " + EvlatiaText.Duration(settings.cooldownSec - (now - last)) + " before sending another report.";
                 List<BugRecord> bag;
                 int open = bugIndex.TryGetValue(steamId, out bag) ? bag.Count(delegate(BugRecord r) { return BugStatuses.IsActive(r.status); }) : 0;
                 if (open >= 5) return "You already have " + open.ToString() + " open reports - reply to one or wait for the admin.";
@@ -332,7 +332,7 @@ namespace Oxide.Plugins.BelroRaCore
             }
             string who = EvlatiaBugs.Sanitize(name, 64);
             // unread starts at 1 for the player's opening message.
-            BugRecord record = new BugRecord { id = bugs.nextId++, steamId = steamId, name = who, category = catOut, createdAt = now, updatedAt = now, grid = grid, unread = 1 };
+            BugRecord record = new BugRecord { id = bugs.nextId++, steamId = steamId, name = who, category = matchedCategory, createdAt = now, updatedAt = now, grid = grid, unread = 1 };
             record.thread.Add(new BugMessage { id = record.nextMsg++, at = now, from = BugFromPlayer, who = who, text = text });
             bugs.reports.Add(record);
             AddToBugIndex(record);
@@ -422,8 +422,8 @@ namespace Oxide.Plugins.BelroRaCore
 
         private void PostBugTeamNews(BugRecord record, string text, long now)
         {
-            BugSettings st = bugs.settings;
-            if (string.IsNullOrEmpty(st.webhook)) return;
+            BugSettings settings = bugs.settings;
+            if (string.IsNullOrEmpty(settings.webhook)) return;
 			// At most 4 notifications in flight at once
             if (Interlocked.Increment(ref bugWebhooksInFlight) > 4)
             {
@@ -431,8 +431,8 @@ namespace Oxide.Plugins.BelroRaCore
                 bugWebhookErrors.Enqueue("too many report notifications, this one did not go out");
                 return;
             }
-            string url = st.webhook;
-            string reward = string.IsNullOrEmpty(st.rewardCommand) ? null : EvlatiaBugs.ExpandReward(st.rewardCommand, record.steamId, st.rewardAmount);
+            string url = settings.webhook;
+            string reward = string.IsNullOrEmpty(settings.rewardCommand) ? null : EvlatiaBugs.ExpandReward(settings.rewardCommand, record.steamId, settings.rewardAmount);
             string body;
             try { body = EvlatiaBugs.WebhookBody(record, text, host.ServerName, reward, now); }
             catch (Exception ex)
@@ -482,8 +482,8 @@ namespace Oxide.Plugins.BelroRaCore
 
         private BugConfigDto BugConfigDto()
         {
-            BugSettings st = bugs.settings;
-            return new BugConfigDto { enabled = st.enabled, categories = new List<string>(st.categories), cooldownSec = st.cooldownSec, minLength = st.minLength, maxLength = st.maxLength, hint = st.hint, rewardCommand = st.rewardCommand, rewardAmount = st.rewardAmount, rewardNotice = st.rewardNotice, webhookSet = !string.IsNullOrEmpty(st.webhook), windowActive = BugWindowActive };
+            BugSettings settings = bugs.settings;
+            return new BugConfigDto { enabled = settings.enabled, categories = new List<string>(settings.categories), cooldownSec = settings.cooldownSec, minLength = settings.minLength, maxLength = settings.maxLength, hint = settings.hint, rewardCommand = settings.rewardCommand, rewardAmount = settings.rewardAmount, rewardNotice = settings.rewardNotice, webhookSet = !string.IsNullOrEmpty(settings.webhook), windowActive = BugWindowActive };
         }
 
         private static bool BugStatusMatch(string filter, string status)
@@ -511,12 +511,12 @@ namespace Oxide.Plugins.BelroRaCore
             return dispatched.DeviceName;
         }
 
-        private void SoftResult(string entry)
+        private void AuditUnlessRelayed(string entry)
         {
             // An audit entry is written only when the call is not running under a relay command.
             if (relay.Current == null) Audit(callerWho, EvlatiaText.Clip(entry, 512), string.Empty, callerSource, null);
         }
-        private static int TaskId(string raw)
+        private static int ParseNumericId(string raw)
         {
             // Ids longer than 9 characters are rejected before parsing. The accepted range is 1 to
             // int.MaxValue.

@@ -85,17 +85,17 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static readonly string[] WorldCommandNames = { qa.vg.KO(), qa.vg.Ko() };
 
-        private void A(System.Action ak)
+        private void PostToGameThread(System.Action work)
         {
-            mainQueue.Enqueue(ak);
+            mainQueue.Enqueue(work);
         }
 
-        private long h()
+        private long HostNowSeconds()
         {
             return host.Now;
         }
 
-        private void I()
+        private void MarkAvatarsDirty()
         {
             this.MarkDirty(DataFile.Avatars);
         }
@@ -104,7 +104,7 @@ namespace Oxide.Plugins.BelroRaCore
         /// The busy flag is cleared in finally, so a throwing TotalBytes still lets the next size
         /// measurement start.
         /// </summary>
-        private void i()
+        private void MeasureDataBytes()
         {
             try
             {
@@ -120,131 +120,131 @@ namespace Oxide.Plugins.BelroRaCore
         /// True when a file is not yet recorded in shop.files, or when its recorded value differs
         /// from the current one, meaning the file needs scanning again.
         /// </summary>
-        private bool A(KeyValuePair<string, long> ak)
+        private bool ShopFileNeedsScan(KeyValuePair<string, long> fileOffset)
         {
-            long al;
-            return !shop.files.TryGetValue(ak.Key, out al) || al != ak.Value;
+            long recordedOffset;
+            return !shop.files.TryGetValue(fileOffset.Key, out recordedOffset) || recordedOffset != fileOffset.Value;
         }
 
         /// <summary>
         /// Remaining raids are the limit plus the player's bonus minus used, never below zero. With
         /// limit 3, bonus 1 and used 5, the result is 0, not -1.
         /// </summary>
-        private int A(KeyValuePair<string, RaidsPlayer> ak)
+        private int RaidsRemaining(KeyValuePair<string, RaidsPlayer> player)
         {
-            return Math.Max(0, raids.limit + ak.Value.bonus - ak.Value.used);
+            return Math.Max(0, raids.limit + player.Value.bonus - player.Value.used);
         }
 
-        private object a(KeyValuePair<string, RaidsPlayer> ak)
+        private object RaidsPlayerViewOf(KeyValuePair<string, RaidsPlayer> player)
         {
-            return this.RaidsPlayerView(ak.Key, ak.Value, 0d, false);
+            return this.RaidsPlayerView(player.Key, player.Value, 0d, false);
         }
 
-        private object A(KeyValuePair<string, double> ak)
+        private object BalanceViewOf(KeyValuePair<string, double> balance)
         {
-            return this.BalanceView(ak.Key, ak.Value);
+            return this.BalanceView(balance.Key, balance.Value);
         }
 
         /// <summary>
         /// Handles only the two world commands, and both reject any arguments. For any other
         /// command the result is null, so the caller can try other handlers.
         /// </summary>
-        private string d(string ak, string[] al, long am)
+        private string WorldCommand(string command, string[] args, long now)
         {
-            if (ak == qa.vg.KO())
+            if (command == qa.vg.KO())
             {
-                if (al.Length != 0)
+                if (args.Length != 0)
                 {
                     throw new CommandError(qa.vg.Bi(), qa.vg.KP());
                 }
-                return this.L(am);
+                return this.WorldSnapshotJson(now);
             }
-            if (ak == qa.vg.Ko())
+            if (command == qa.vg.Ko())
             {
-                if (al.Length != 0)
+                if (args.Length != 0)
                 {
                     throw new CommandError(qa.vg.Bi(), qa.vg.Kp());
                 }
-                return this.l(am);
+                return this.WorldEventsJson(now);
             }
             return null;
         }
 
-        private long J()
+        private long CurrentHostSeconds()
         {
             return this.host.Now;
         }
 
-        private void a(Action ak)
+        private void EnqueueForGameThread(Action work)
         {
-            this.mainQueue.Enqueue(ak);
+            this.mainQueue.Enqueue(work);
         }
 
-        private void H(string ak)
+        private void WarnThroughHost(string message)
         {
-            this.host.Warn(ak);
+            this.host.Warn(message);
         }
 
-        private void h(string ak)
+        private void LogThroughHost(string message)
         {
-            this.host.Log(ak);
+            this.host.Log(message);
         }
 
         /// <summary>
         /// Rounds half away from zero rather than using the default banker's rounding: 2.345 to two
         /// places gives 2.35, and -0.5 to zero places gives -1.
         /// </summary>
-        private static double A(double ak, int al)
+        private static double RoundAwayFromZero(double value, int digits)
         {
-            return Math.Round(ak, al, MidpointRounding.AwayFromZero);
+            return Math.Round(value, digits, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
-        /// Reports a world snapshot at time ak. A missing world or a size of 0 or less is an error
+        /// Reports a world snapshot at time now. A missing world or a size of 0 or less is an error
         /// rather than an empty result. The clock object is included only when the game reports one
         /// with a finite hour; otherwise it is written as null.
         /// </summary>
-        private string L(long ak)
+        private string WorldSnapshotJson(long now)
         {
-            WorldNow bk = null;
+            WorldNow world = null;
             if (WorldGame != null)
             {
                 try
                 {
-                    bk = WorldGame.ReadWorldNow();
+                    world = WorldGame.ReadWorldNow();
                 }
                 catch (Exception ex)
                 {
                     throw new CommandError(qa.vg.aS(), qa.vg.KQ() + EvlatiaText.Clip(ex.Message, 160));
                 }
             }
-            if (bk == null || bk.size <= 0)
+            if (world == null || world.size <= 0)
             {
                 throw new CommandError(qa.vg.Kq(), qa.vg.KR());
             }
-            object bl = null;
-            if (bk.hasClock && !double.IsNaN(bk.hour) && !double.IsInfinity(bk.hour))
+            object clock = null;
+            if (world.hasClock && !double.IsNaN(world.hour) && !double.IsInfinity(world.hour))
             {
-                bl = new
+                clock = new
                 {
-                    hour = A(bk.hour, 3),
-                    sunrise = A(bk.sunrise, 3),
-                    sunset = A(bk.sunset, 3),
-                    is_day = bk.isDay,
-                    day_length_min = A(bk.dayLengthMin, 2),
-                    sunrise_in = WorldClockMath.SecondsUntil(bk.hour, bk.sunrise, bk.dayLengthMin, bk.progress, bk.curve),
-                    sunset_in = WorldClockMath.SecondsUntil(bk.hour, bk.sunset, bk.dayLengthMin, bk.progress, bk.curve)
+                    hour = RoundAwayFromZero(world.hour, 3),
+                    sunrise = RoundAwayFromZero(world.sunrise, 3),
+                    sunset = RoundAwayFromZero(world.sunset, 3),
+                    is_day = world.isDay,
+                    day_length_min = RoundAwayFromZero(world.dayLengthMin, 2),
+                    sunrise_in = WorldClockMath.SecondsUntil(world.hour, world.sunrise, world.dayLengthMin, world.progress, world.curve),
+                    sunset_in = WorldClockMath.SecondsUntil(world.hour, world.sunset, world.dayLengthMin, world.progress, world.curve)
                 };
             }
             return EvlatiaJson.Write(new
             {
-                t = ak,
-                map = EvlatiaText.Clip(bk.map ?? string.Empty, 128),
-                seed = bk.seed,
-                size = bk.size,
-                frozen_at = bk.savedAt > 0 ? (long?)bk.savedAt : null,
-                ram_mb = bk.ramMb > 0 ? (long?)bk.ramMb : null,
-                clock = bl
+                t = now,
+                map = EvlatiaText.Clip(world.map ?? string.Empty, 128),
+                seed = world.seed,
+                size = world.size,
+                frozen_at = world.savedAt > 0 ? (long?)world.savedAt : null,
+                ram_mb = world.ramMb > 0 ? (long?)world.ramMb : null,
+                clock = clock
             });
         }
 
@@ -252,57 +252,57 @@ namespace Oxide.Plugins.BelroRaCore
         /// Lists at most 64 map events. Events with no kind, or with a NaN or infinite x or z, are
         /// skipped. truncated is true when the game reported more events than it returned.
         /// </summary>
-        private string l(long ak)
+        private string WorldEventsJson(long now)
         {
-            double num = Map.WorldSize();
-            if ((WorldGame == null || num <= 0.0))
+            double worldSize = Map.WorldSize();
+            if ((WorldGame == null || worldSize <= 0.0))
             {
                 throw new CommandError(qa.vg.Kq(), qa.vg.KR());
             }
-            List<MapEventItem> list;
-            int num2;
+            List<MapEventItem> gameEvents;
+            int reportedCount;
             try
             {
                 // A null list from the game is treated as no events, so the count check below
                 // still works.
-                list = WorldGame.ReadEvents(64, out num2) ?? new List<MapEventItem>();
+                gameEvents = WorldGame.ReadEvents(64, out reportedCount) ?? new List<MapEventItem>();
             }
             catch (Exception ex)
             {
                 throw new CommandError(qa.vg.aS(), qa.vg.Kr() + EvlatiaText.Clip(ex.Message, 160));
             }
-            List<MapEventDto> list2 = (from ee in list
-                                       where ee != null && ee.kind != null && ee.kind.Length > 0 && !double.IsNaN(ee.x) && !double.IsNaN(ee.z) && !double.IsInfinity(ee.x) && !double.IsInfinity(ee.z)
+            List<MapEventDto> shownEvents = (from item in gameEvents
+                                       where item != null && item.kind != null && item.kind.Length > 0 && !double.IsNaN(item.x) && !double.IsNaN(item.z) && !double.IsInfinity(item.x) && !double.IsInfinity(item.z)
                                        select new MapEventDto
                                        {
-                                           k = ee.kind,
-                                           x = A(ee.x, 1),
-                                           z = A(ee.z, 1),
-                                           g = MapGrid.Label(ee.x, ee.z, num),
-                                           st = ee.state
+                                           k = item.kind,
+                                           x = RoundAwayFromZero(item.x, 1),
+                                           z = RoundAwayFromZero(item.z, 1),
+                                           g = MapGrid.Label(item.x, item.z, worldSize),
+                                           st = item.state
                                        }).Take(64).ToList();
             return EvlatiaJson.Write(new
             {
-                t = ak,
-                world_size = (long)num,
-                events = list2,
-                truncated = num2 > list.Count
+                t = now,
+                world_size = (long)worldSize,
+                events = shownEvents,
+                truncated = reportedCount > gameEvents.Count
             });
         }
 
-        private void b(int ak)
+        private void DeleteSignImage(int id)
         {
-            signDisk.Delete(signDir, ak);
+            signDisk.Delete(signDir, id);
         }
 
-        private KeyValuePair<int, string> B(SignEntry ak)
+        private KeyValuePair<int, string> SignImageFileOf(SignEntry entry)
         {
-            return new KeyValuePair<int, string>(ak.id, Path.Combine(signDir, ak.id.ToString(CultureInfo.InvariantCulture) + ak.Ext));
+            return new KeyValuePair<int, string>(entry.id, Path.Combine(signDir, entry.id.ToString(CultureInfo.InvariantCulture) + entry.Ext));
         }
 
-        private BugSummaryDto SummaryOf(BugRecord ak)
+        private BugSummaryDto SummaryOf(BugRecord record)
         {
-            return Summary(ak, null);
+            return Summary(record, null);
         }
 
         private sealed class ReadTask

@@ -35,9 +35,9 @@ namespace Oxide.Plugins.BelroRaCore
         private static void Prune(Dictionary<string, long> map, long now, long age) { PruneTimestamps(map, now, age); }
         private BugMessage AddMessage(BugRecord record, string from, string who, string text, long now) { return ThreadAdd(record, from, who, text, now); }
         private BugRecord FindBug(int id) { return BugById(id); }
-        private static int ParseBugId(string text) { return TaskId(text); }
+        private static int ParseBugId(string text) { return ParseNumericId(text); }
         private BugConfigDto BugsConfigView() { return BugConfigDto(); }
-        private void LogCommand(string line) { SoftResult(line); }
+        private void LogCommand(string line) { AuditUnlessRelayed(line); }
         private void NotifyBug(BugRecord record, string change, string text) { Push(record, change, text); }
         private void FanOut(BugRecord record) { NotifyBugUi(record); }
         private string ActorName() { return Identity(); }
@@ -101,7 +101,7 @@ namespace Oxide.Plugins.BelroRaCore
         // raidsBusy is released before the unload check, as ApplyShopScan does.
         private void ApplyRaidsResult(RaidsSnapshot snap, bool unchanged, string stamp)
         {
-            A(delegate()
+            PostToGameThread(delegate()
             {
                 Interlocked.Exchange(ref raidsBusy, 0);
                 if (unloaded) return;
@@ -121,7 +121,7 @@ namespace Oxide.Plugins.BelroRaCore
             try { snap = ReadEconomy(root, stamp, out fresh, out unchanged); }
             finally
             {
-                A(delegate()
+                PostToGameThread(delegate()
                 {
                     Interlocked.Exchange(ref economyBusy, 0);
                     if (unloaded) return;
@@ -173,7 +173,7 @@ namespace Oxide.Plugins.BelroRaCore
             catch (Exception e)
             {
                 string message = Path.GetFileName(path) + ": " + e.Message;
-                A(delegate() { host.Warn("write failed: " + message); });
+                PostToGameThread(delegate() { host.Warn("write failed: " + message); });
             }
         }
     }

@@ -79,7 +79,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private string TryWorld(string command, string[] args, long now)
         {
-            return d(command, args, now);
+            return WorldCommand(command, args, now);
         }
 
         private string TryBugs(string command, string[] args, long now)

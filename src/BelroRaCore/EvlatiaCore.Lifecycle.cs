@@ -88,7 +88,7 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>Posts a bug webhook (url, body); null means PostBugWebhook. Set only by tests.</summary>
         public Action<string, string> BugWebhookHttp;
         // Backing field of SignGame.
-        private ISignGame ahh;
+        private ISignGame signGame;
 
         // ---- Events / state ----------------------------------------------------------------------------------------
 
@@ -220,7 +220,7 @@ namespace Oxide.Plugins.BelroRaCore
             steam = store.Load(DataFile.Steam, EvlatiaJson.Read<SteamFile>, () => new SteamFile());
             steam.Repair();
             // AvatarBook repairs its file itself; I() marks the avatars file dirty on each change.
-            avatars = new AvatarBook(store.Load(DataFile.Avatars, EvlatiaJson.Read<AvatarFile>, () => new AvatarFile()), avatarHttp, I);
+            avatars = new AvatarBook(store.Load(DataFile.Avatars, EvlatiaJson.Read<AvatarFile>, () => new AvatarFile()), avatarHttp, MarkAvatarsDirty);
 
             // A missing session file is a clean start. An unreadable one is left alone: sessionsLoaded
             // stays false, and the session writers keep off it for this run.
@@ -310,7 +310,7 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         // Server save: the sign index and the session log.
-        private void SaveMap(long now)
+        private void SaveSignsAndSessions(long now)
         {
             SaveSigns(now);
             if (sessionsLoaded) SaveSessions();
@@ -320,7 +320,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         // The country shown in the player lists: taken from the cached Steam profile, when the lookup
         // is on and the stored country is missing or stale.
-        private void TrackAddress(string id, string ip, long now)
+        private void UpdateCountryFromSteam(string id, string ip, long now)
         {
             if (config.relay != null && !config.relay.countryLookup) return;
             if (!players.CountryStale(id, now)) return;

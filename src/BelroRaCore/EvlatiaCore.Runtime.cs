@@ -226,9 +226,9 @@ namespace Oxide.Plugins.BelroRaCore
 
         private string BugsConfigSet(JObject patch, string raw)
         {
-            foreach (var f in patch.Properties())
+            foreach (var property in patch.Properties())
             {
-                if (Array.IndexOf(BugConfigKeys, f.Name) < 0) { throw new CommandError(qa.vg.Bi(), qa.vg.Hp() + f.Name); }
+                if (Array.IndexOf(BugConfigKeys, property.Name) < 0) { throw new CommandError(qa.vg.Bi(), qa.vg.Hp() + property.Name); }
             }
             // These two keys are dropped from the patch after the key check, so sending them is
             // allowed but never changes settings.
@@ -285,16 +285,16 @@ namespace Oxide.Plugins.BelroRaCore
             if (rest.Length == 0) { return command; }
             try
             {
-                var o = EvlatiaJson.Parse(B64Url.DecodeText(rest)) as JObject;
-                if (o == null) { return qa.vg.KG(); }
-                var tok = o[qa.vg.Ka()];
+                var payload = EvlatiaJson.Parse(B64Url.DecodeText(rest)) as JObject;
+                if (payload == null) { return qa.vg.KG(); }
+                var token = payload[qa.vg.Ka()];
                 // A missing or empty token leaves the command unchanged, as there is nothing to
                 // hide.
-                if (tok == null || (tok.Type == JTokenType.String && ((string)tok).Length == 0)) { return command; }
-                o[qa.vg.Ka()] = qa.vg.EO();
+                if (token == null || (token.Type == JTokenType.String && ((string)token).Length == 0)) { return command; }
+                payload[qa.vg.Ka()] = qa.vg.EO();
                 // The payload is encoded again with the token replaced, so the logged line keeps
                 // the same shape.
-                return qa.vg.Kf() + B64Url.EncodeText(o.ToString(Formatting.None));
+                return qa.vg.Kf() + B64Url.EncodeText(payload.ToString(Formatting.None));
             }
             catch (Exception) { return qa.vg.KG(); } // unparseable payload → whole command hidden
         }
@@ -315,11 +315,11 @@ namespace Oxide.Plugins.BelroRaCore
             (writer.Synchronous ? (Action<Action>)(w => w()) : RunInBackground)(delegate { WriteFile(path, () => SessionLog.FileJson(parts)); });
         }
 
-        private void TrackSession(string steamId, long now, bool flag)
+        private void TrackSession(string steamId, long now, bool continuing)
         {
             // A failure in the session log is only warned about, so a player join or leave is
             // never stopped by it.
-            try { sessions.Join(steamId, now, flag); }
+            try { sessions.Join(steamId, now, continuing); }
             catch (Exception e) { host.Warn(qa.vg.KH() + e.Message); }
         }
 
@@ -395,24 +395,24 @@ namespace Oxide.Plugins.BelroRaCore
                 try { staff = StaffGame.ReadStaff(200); }
                 catch (Exception e) { host.Warn(qa.vg.KK() + e.Message); }
             }
-            foreach (var su in staff ?? new List<StaffUser>())
+            foreach (var staffUser in staff ?? new List<StaffUser>())
             {
                 // Entries are skipped when invalid or repeated, and the list is capped at 200
                 // members.
-                if (su == null || !EvlatiaText.IsDigits(su.steamId, EvlatiaCore.PerPlayerListLimit) || byId.ContainsKey(su.steamId) || members.Count >= 200) { continue; }
-                var rec = players.Get(su.steamId);
+                if (staffUser == null || !EvlatiaText.IsDigits(staffUser.steamId, EvlatiaCore.PerPlayerListLimit) || byId.ContainsKey(staffUser.steamId) || members.Count >= 200) { continue; }
+                var rec = players.Get(staffUser.steamId);
                 var name = rec != null ? rec.LastName() : string.Empty;
-                bool on = players.IsOnline(su.steamId);
+                bool online = players.IsOnline(staffUser.steamId);
                 var entry = new StaffMemberDto
                 {
-                    steamId = su.steamId,
-                    name = EvlatiaText.Clip(name.Length > 0 ? name : (su.name ?? string.Empty), 128),
-                    role = su.role == qa.vg.KE() ? qa.vg.KE() : qa.vg.Kk(),
-                    online = on,
-                    lastSeen = on ? now : (rec != null && rec.lastSeen > 0 ? rec.lastSeen : (long?)null),
+                    steamId = staffUser.steamId,
+                    name = EvlatiaText.Clip(name.Length > 0 ? name : (staffUser.name ?? string.Empty), 128),
+                    role = staffUser.role == qa.vg.KE() ? qa.vg.KE() : qa.vg.Kk(),
+                    online = online,
+                    lastSeen = online ? now : (rec != null && rec.lastSeen > 0 ? rec.lastSeen : (long?)null),
                 };
                 members.Add(entry);
-                byId[su.steamId] = entry;
+                byId[staffUser.steamId] = entry;
             }
 
             var actors = new Dictionary<string, StaffActorDto>();
@@ -425,11 +425,11 @@ namespace Oxide.Plugins.BelroRaCore
                 if (e == null) { continue; }
                 if (e.ts < since) { break; }
                 string id = SubjectOf(e);
-                StaffMemberDto as_;
-                if (id != null && byId.TryGetValue(id, out as_))
+                StaffMemberDto member;
+                if (id != null && byId.TryGetValue(id, out member))
                 {
-                    as_.actions++;
-                    if (!as_.lastActionAt.HasValue || e.ts > as_.lastActionAt.Value) { as_.lastActionAt = e.ts; }
+                    member.actions++;
+                    if (!member.lastActionAt.HasValue || e.ts > member.lastActionAt.Value) { member.lastActionAt = e.ts; }
                 }
                 else
                 {
@@ -455,8 +455,8 @@ namespace Oxide.Plugins.BelroRaCore
             // not kept.
             members.Sort((x, y) => y.online.CompareTo(x.online));
             // The most active actors are listed first, then the most recent, up to 100.
-            var more = actors.Values.OrderByDescending(a => a.actions).ThenByDescending(a => a.lastActionAt).Take(100).ToList();
-            return EvlatiaJson.Write(new { since = since, members = members, actors = more });
+            var topActors = actors.Values.OrderByDescending(a => a.actions).ThenByDescending(a => a.lastActionAt).Take(100).ToList();
+            return EvlatiaJson.Write(new { since = since, members = members, actors = topActors });
         }
 
         // True when the command names the player: as a standalone number, or as the
@@ -478,8 +478,8 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 try
                 {
-                    var o = EvlatiaJson.Parse(B64Url.DecodeText(text.Substring(qa.vg.KL().Length).Trim())) as JObject;
-                    return o != null && (string)o[qa.vg.hV()] == steamId;
+                    var payload = EvlatiaJson.Parse(B64Url.DecodeText(text.Substring(qa.vg.KL().Length).Trim())) as JObject;
+                    return payload != null && (string)payload[qa.vg.hV()] == steamId;
                 }
                 catch (Exception) { }
             }
@@ -507,7 +507,7 @@ namespace Oxide.Plugins.BelroRaCore
             var rec = players.Get(steamId);
             if (rec != null)
             {
-                foreach (var n in rec.names) { items.Add(new HistoryItemDto { k = qa.vg.Fd(), at = n.firstSeen, name = n.name }); }
+                foreach (var knownName in rec.names) { items.Add(new HistoryItemDto { k = qa.vg.Fd(), at = knownName.firstSeen, name = knownName.name }); }
                 foreach (var note in rec.notes) { items.Add(new HistoryItemDto { k = qa.vg.jP(), at = note.ts, author = note.author ?? string.Empty, text = note.text ?? string.Empty }); }
             }
             // Newest encoded command naming the player; a mute recorded with it is
@@ -544,9 +544,9 @@ namespace Oxide.Plugins.BelroRaCore
                     items.Add(new HistoryItemDto { k = qa.vg.bV(), at = ticket.createdAt, id = ticket.id, category = view.category ?? string.Empty, status = view.status ?? string.Empty, preview = view.preview ?? string.Empty });
                 }
             }
-            foreach (var shop in ShopHistory(steamId, 200))
+            foreach (var shopEntry in ShopHistory(steamId, 200))
             {
-                items.Add(new HistoryItemDto { k = qa.vg.Ic(), at = shop.at, entry = shop });
+                items.Add(new HistoryItemDto { k = qa.vg.Ic(), at = shopEntry.at, entry = shopEntry });
             }
             // Newest first; items with the same time keep the order they were added in.
             var page = items.Select((item, n) => new { n, item })

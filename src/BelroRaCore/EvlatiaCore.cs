@@ -39,7 +39,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (now - dataBytesAt >= 30 && Interlocked.CompareExchange(ref dataBytesBusy, 1, 0) == 0)
             {
                 dataBytesAt = now;
-                RunInBackground(i);
+                RunInBackground(MeasureDataBytes);
             }
             // Interlocked.Read keeps the 64-bit read whole while the background measurement writes
             // it.
@@ -234,7 +234,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             if (!Active) return;
             EmitEvent("server.save", new EmptyData());
-            SaveMap(host.Now);
+            SaveSignsAndSessions(host.Now);
             // Unlike Unload, this flush isn't forced, and the relay keeps running.
             store.FlushAll(host.Now, SnapshotOf, false);
             relay.Flush();
@@ -479,7 +479,7 @@ namespace Oxide.Plugins.BelroRaCore
             string ipHash = IpHasher.Hash(ipSalt, ip);
             ConnectResult result = players.Connect(id, name, ipHash, now);
             TrackSession(id, now, false);
-            TrackAddress(id, ip, now);
+            UpdateCountryFromSteam(id, ip, now);
             MarkDirty(DataFile.Players);
             avatars.Request(id, now);
             ReapplyChatMute(id);
@@ -507,7 +507,7 @@ namespace Oxide.Plugins.BelroRaCore
             string ip = EvlatiaText.NormalizeIp(address);
             players.MarkOnline(id, name, IpHasher.Hash(ipSalt, ip), host.Now);
             TrackSession(id, host.Now, true);
-            TrackAddress(id, ip, host.Now);
+            UpdateCountryFromSteam(id, ip, host.Now);
             ReapplyChatMute(id);
             MarkDirty(DataFile.Players);
             avatars.Request(id, host.Now);
