@@ -68,9 +68,9 @@ namespace Oxide.Plugins.BelroRaCore
 
         public string Problem()
         {
-            string bad;
-            if (NormalizeUrl(url, out bad) == null)
-                return EvlatiaText.RelayUrlProblem + bad;
+            string reason;
+            if (NormalizeUrl(url, out reason) == null)
+                return EvlatiaText.RelayUrlProblem + reason;
             if (!RelayIds.IsId(serverId))
                 return EvlatiaText.RelayNeedsServerId;
             if (!RelayIds.IsToken(token))
@@ -156,12 +156,12 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 try
                 {
-                    Persisted p = EvlatiaJson.Read<Persisted>(File.ReadAllText(path));
-                    byte[] priv = RelayIds.DecodeExact(p?.priv, 32);
+                    Persisted stored = EvlatiaJson.Read<Persisted>(File.ReadAllText(path));
+                    byte[] priv = RelayIds.DecodeExact(stored?.priv, 32);
                     if (priv == null)
                         throw new FormatException(EvlatiaText.RelayIdentityMalformed);
                     RelayIdentity loaded = RelayIdentity.FromPrivate(priv);
-                    if (p.pub != loaded.PublicKeyB64)
+                    if (stored.pub != loaded.PublicKeyB64)
                         warn(EvlatiaText.RelayIdentityMismatch);
                     return loaded;
                 }

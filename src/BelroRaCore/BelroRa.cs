@@ -98,7 +98,7 @@ namespace Oxide.Plugins.BelroRaCore
         };
 
         /// <summary>The write commands an admin may run.</summary>
-        public static readonly string[] ModeratorWrites =
+        public static readonly string[] AdminWrites =
         {
             "RelayPerm.grant", "RelayPerm.grant.group", "RelayPerm.group.revoke",
             "RelayPerm.group.setrank", "RelayPerm.revoke", "RelayPerm.setrank",
@@ -122,7 +122,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         /// <summary>Commands an admin may not run, keyed by the action shape
         /// Key() derives.</summary>
-        public static readonly string[] AdminOnly =
+        public static readonly string[] AdminDenied =
         {
             "user.server.info", "ha.show.banned", "ha.show.kick", "ha.show.players",
             "ha.show.storages", "host", "team.list"
@@ -178,31 +178,31 @@ namespace Oxide.Plugins.BelroRaCore
             }
         }
 
-        static string TrimJs(string d)
+        static string TrimJs(string text)
         {
             // Trimming uses the same whitespace set as tokenising, so leading and trailing
             // separators never become tokens.
-            int p = 0, q = d.Length;
-            while (p < q && RelayCommands.IsJsSpace(d[p])) p++;
-            while (q > p && RelayCommands.IsJsSpace(d[q - 1])) q--;
-            return d.Substring(p, q - p);
+            int start = 0, end = text.Length;
+            while (start < end && RelayCommands.IsJsSpace(text[start])) start++;
+            while (end > start && RelayCommands.IsJsSpace(text[end - 1])) end--;
+            return text.Substring(start, end - start);
         }
 
-        static string ToLowerAscii(string d)
+        static string ToLowerAscii(string text)
         {
-            var b = d.ToCharArray();
-            for (var i = 0; i < b.Length; i++)
+            var chars = text.ToCharArray();
+            for (var i = 0; i < chars.Length; i++)
             {
-                char c = b[i];
+                char c = chars[i];
                 if (c >= 'A' && c <= 'Z')
-                    b[i] = (char)(c + 32);
+                    chars[i] = (char)(c + 32);
             }
-            return new string(b);
+            return new string(chars);
         }
 
-        static bool IsAscii(string d)
+        static bool IsAscii(string text)
         {
-            foreach (var c in d)
+            foreach (var c in text)
                 if (c > 127) return false;
             return true;
         }
@@ -247,139 +247,139 @@ namespace Oxide.Plugins.BelroRaCore
             return new RelayParsedCommand { Name = name, Args = tokens, Raw = trimmed };
         }
 
-        static bool HasConsoleSyntax(string d)
+        static bool HasConsoleSyntax(string text)
         {
-            foreach (var ch in d)
+            foreach (var ch in text)
                 if (ch == ';' || ch == '\r' || ch == '\n' || ch == '\0' || ch == '`') return true;
             return false;
         }
 
-        static bool Matches(string d, int i, int j, System.Func<char, bool> k)
+        static bool Matches(string value, int minLength, int maxLength, System.Func<char, bool> isAllowed)
         {
             // Both length bounds are inclusive, and a null value never matches. An empty string
             // with i >= 1 fails on length. The loop can only reject characters.
-            if (d == null || d.Length < i || d.Length > j) return false;
-            foreach (var c in d)
-                if (!k(c)) return false;
+            if (value == null || value.Length < minLength || value.Length > maxLength) return false;
+            foreach (var c in value)
+                if (!isAllowed(c)) return false;
             return true;
         }
 
-        static bool IsDigit(char d)
+        static bool IsDigit(char c)
         {
-            return d >= '0' && d <= '9';
+            return c >= '0' && c <= '9';
         }
 
-        static bool IsHexDigit(char d)
+        static bool IsHexDigit(char c)
         {
             // Lowercase only, so a 64-character hash in uppercase fails the ha.show.banned shape.
-            return (d >= '0' && d <= '9') || (d >= 'a' && d <= 'f');
+            return (c >= '0' && c <= '9') || (c >= 'a' && c <= 'f');
         }
 
-        static bool IsWordChar(char d)
+        static bool IsWordChar(char c)
         {
-            return (d >= 'A' && d <= 'Z')
-                   || (d >= 'a' && d <= 'z')
-                   || IsDigit(d) || d == '_' || d == '-';
+            return (c >= 'A' && c <= 'Z')
+                   || (c >= 'a' && c <= 'z')
+                   || IsDigit(c) || c == '_' || c == '-';
         }
 
-        static bool IsArgChar(char d)
+        static bool IsArgChar(char c)
         {
             // Printable ASCII without the space, double quote or backslash, plus ² and ³.
-            return (d >= '!' && d <= '~' && d != '"' && d != '\\') || d == '\u00B2' || d == '\u00B3';
+            return (c >= '!' && c <= '~' && c != '"' && c != '\\') || c == '\u00B2' || c == '\u00B3';
         }
 
-        static bool IsCount(string d)
+        static bool IsCount(string value)
         {
             // Up to 9 digits always fits in an int, since 999,999,999 is less than 2^31.
-            return Matches(d, 1, 9, IsDigit);
+            return Matches(value, 1, 9, IsDigit);
         }
 
-        static bool CheckShape(string d, System.Collections.Generic.List<string> e, out bool f)
+        static bool CheckShape(string key, System.Collections.Generic.List<string> args, out bool known)
         {
-            f = true;
-            switch (d)
+            known = true;
+            switch (key)
             {
                 case "_WipeHelper.Import":
-                    if (e.Count == 1)
-                        return Matches(e[0], 1, 8192, IsWordChar);
+                    if (args.Count == 1)
+                        return Matches(args[0], 1, 8192, IsWordChar);
                     return false;
                 case "ExplosiveRocket.fire":
                 case "kit.show":
                 case "team.list":
-                    if (e.Count == 0)
+                    if (args.Count == 0)
                         return true;
                     // As with IsSmallCount, leading zeros are accepted. For example, "007" counts
                     // as 7, and the range here is 1 to 500.
-                    return e.Count == 1 && Matches(e[0], 1, 3, IsDigit)
-                           && int.Parse(e[0]) >= 1 && int.Parse(e[0]) <= 500;
+                    return args.Count == 1 && Matches(args[0], 1, 3, IsDigit)
+                           && int.Parse(args[0]) >= 1 && int.Parse(args[0]) <= 500;
                 case "wipe.date.show": case "env.time": case "version":
                 case "WIPEX.plugin": case "WIPEX.listplugin": case "user.server.info":
                 case "ha.show.kick": case "MyTrade.Tp": case "WIPEXRankedKit.kit.resetkits":
                 case "ha.show.storages": case "relay.interface.state": case "relay.invalidate":
                 case "MyTrade.s":
-                    return e.Count == 0;
+                    return args.Count == 0;
                 case "shop.grant":
                 case "shop.check":
                 case "shop.remove":
-                    if (e.Count == 1 || e.Count == 2)
-                        if (Matches(e[0], 17, 17, IsDigit)
-                            && e[0].StartsWith("765", StringComparison.Ordinal))
-                            return e.Count == 1 || IsSmallCount(e[1]);
+                    if (args.Count == 1 || args.Count == 2)
+                        if (Matches(args[0], 17, 17, IsDigit)
+                            && args[0].StartsWith("765", StringComparison.Ordinal))
+                            return args.Count == 1 || IsSmallCount(args[1]);
                     return false;
                 case "shop.show.identities":
                 case "shop.show":
-                    if (e.Count == 0)
+                    if (args.Count == 0)
                         return true;
-                    return e.Count == 1 && IsSmallCount(e[0]);
+                    return args.Count == 1 && IsSmallCount(args[0]);
                 case "shop.kick":
                 case "shop.show.id":
-                    if (e.Count == 1 && Matches(e[0], 17, 17, IsDigit))
-                        return e[0].StartsWith("765", StringComparison.Ordinal);
+                    if (args.Count == 1 && Matches(args[0], 17, 17, IsDigit))
+                        return args[0].StartsWith("765", StringComparison.Ordinal);
                     return false;
                 case "ha.show.banned":
-                    if (e.Count == 2 && Matches(e[0], 64, 64, IsHexDigit))
-                        return Matches(e[1], 1, 2, IsDigit);
+                    if (args.Count == 2 && Matches(args[0], 64, 64, IsHexDigit))
+                        return Matches(args[1], 1, 2, IsDigit);
                     return false;
                 case "report":
-                    if (e.Count == 2 && Matches(e[0], 1, 9, IsDigit))
-                        return System.Array.IndexOf(EvlatiaCore.ReportKinds, e[1]) >= 0;
+                    if (args.Count == 2 && Matches(args[0], 1, 9, IsDigit))
+                        return System.Array.IndexOf(EvlatiaCore.ReportKinds, args[1]) >= 0;
                     return false;
                 case "relay.probe.webrequest":
-                    if (e.Count <= 2)
-                        return e.All(IsCount);
+                    if (args.Count <= 2)
+                        return args.All(IsCount);
                     return false;
                 case "relay.client.activity":
-                    if (e.Count == 1 || e.Count == 2)
-                        return e.All(IsCount);
+                    if (args.Count == 1 || args.Count == 2)
+                        return args.All(IsCount);
                     return false;
                 case "Notes.recoverinfo":
                 case "relay.estate.state":
-                    if (e.Count == 1)
-                        return Matches(e[0], 1, 9, IsDigit);
+                    if (args.Count == 1)
+                        return Matches(args[0], 1, 9, IsDigit);
                     return false;
                 case "relay.productive.config":
                     // Each later argument is checked only when present. For example,
                     // "relay.productive.config" alone and "update 5 12" both pass.
-                    if (e.Count <= 3)
-                        if (e.Count < 1 || e[0] == "fetch.public" || e[0] == "update"
-                            || e[0] == "ok" || e[0] == "every")
-                            if (e.Count < 2 || IsSmallCount(e[1]))
-                                return e.Count < 3 || Matches(e[2], 1, 9, IsDigit);
+                    if (args.Count <= 3)
+                        if (args.Count < 1 || args[0] == "fetch.public" || args[0] == "update"
+                            || args[0] == "ok" || args[0] == "every")
+                            if (args.Count < 2 || IsSmallCount(args[1]))
+                                return args.Count < 3 || Matches(args[2], 1, 9, IsDigit);
                     return false;
                 case "perm.show":
-                    if (e.Count == 0)
+                    if (args.Count == 0)
                         return true;
-                    return e.Count == 1 && (e[0] == "all" || e[0] == "online");
+                    return args.Count == 1 && (args[0] == "all" || args[0] == "online");
                 case "power.createdelay":
                 case "kit.remove":
-                    if (e.Count == 1)
-                        return IsArg(e[0]);
+                    if (args.Count == 1)
+                        return IsArg(args[0]);
                     return false;
                 case "banid":
                     // The first argument is a short token, and the rest must rejoin to 1 to 256
                     // characters. At least one further argument is required.
-                    if (e.Count >= 2 && IsArg(e[0]))
-                        return RemainderFits(e, 1);
+                    if (args.Count >= 2 && IsArg(args[0]))
+                        return RemainderFits(args, 1);
                     return false;
                 case "ban.all":
                 case "unban":
@@ -387,37 +387,37 @@ namespace Oxide.Plugins.BelroRaCore
                 case "GiveAll.GiveAll":
                 case "Kits.Kits":
                 case "Kits.KitsUI":
-                    if (e.Count == 2 && IsArg(e[0]))
-                        return IsSteamId(e[1]);
+                    if (args.Count == 2 && IsArg(args[0]))
+                        return IsSteamId(args[1]);
                     return false;
                 case "banid.all":
                     // Up to two arguments need no length check. Any extra arguments after the
                     // Steam ID are checked with RemainderFits.
-                    if (e.Count >= 2 && IsArg(e[0]) && IsSteamId(e[1]))
-                        return e.Count == 2 || RemainderFits(e, 2);
+                    if (args.Count >= 2 && IsArg(args[0]) && IsSteamId(args[1]))
+                        return args.Count == 2 || RemainderFits(args, 2);
                     return false;
                 case "RobotMgr.DespawnID":
-                    if (e.Count == 2 && IsArg(e[0]))
-                        return IsArg(e[1]);
+                    if (args.Count == 2 && IsArg(args[0]))
+                        return IsArg(args[1]);
                     return false;
                 case "Kits.take":
-                    if (e.Count == 1 || e.Count == 2)
-                        if (IsArg(e[0]))
-                            return e.Count == 1 || IsSteamId(e[1]);
+                    if (args.Count == 1 || args.Count == 2)
+                        if (IsArg(args[0]))
+                            return args.Count == 1 || IsSteamId(args[1]);
                     return false;
                 case "host":
-                    return e.Count == 0 || (e.Count == 1 && e[0] == "whoami");
+                    return args.Count == 0 || (args.Count == 1 && args[0] == "whoami");
                 default:
                     // An unknown shape reports success with f=false, so the caller can tell "no
                     // rule" apart from "failed the rule".
-                    f = false;
+                    known = false;
                     return true;
             }
         }
 
-        static bool IsArg(string d)
+        static bool IsArg(string value)
         {
-            return Matches(d, 1, 32, IsArgChar);
+            return Matches(value, 1, 32, IsArgChar);
         }
 
         /// <summary>
@@ -425,17 +425,17 @@ namespace Oxide.Plugins.BelroRaCore
         /// single spaces. For example, ["id","ab","cde"] with e=1 gives 1 separator + 5 characters
         /// = 6. The result must be from 1 to 256.
         /// </summary>
-        static bool RemainderFits(System.Collections.Generic.List<string> d, int e)
+        static bool RemainderFits(System.Collections.Generic.List<string> args, int start)
         {
-            if (d.Count <= e) return false;
-            var f = d.Count - e - 1;
-            for (var i = e; i < d.Count; i++) f += d[i].Length;
-            return f >= 1 && f <= 256;
+            if (args.Count <= start) return false;
+            var length = args.Count - start - 1;
+            for (var i = start; i < args.Count; i++) length += args[i].Length;
+            return length >= 1 && length <= 256;
         }
 
-        static bool IsSteamId(string d)
+        static bool IsSteamId(string value)
         {
-            return Matches(d, 17, 17, IsDigit) && d.StartsWith("765", StringComparison.Ordinal);
+            return Matches(value, 17, 17, IsDigit) && value.StartsWith("765", StringComparison.Ordinal);
         }
 
         public static string Key(RelayParsedCommand parsed, out System.Collections.Generic.List<string> rest)
@@ -451,12 +451,12 @@ namespace Oxide.Plugins.BelroRaCore
             return parsed.Name;
         }
 
-        static bool IsSmallCount(string d)
+        static bool IsSmallCount(string value)
         {
             // Three digits at most, so int.Parse cannot overflow. "0" and "000" parse to zero and
             // are refused, and the accepted range is 1 to 200.
-            if (!Matches(d, 1, 3, IsDigit)) return false;
-            var n = int.Parse(d, System.Globalization.CultureInfo.InvariantCulture);
+            if (!Matches(value, 1, 3, IsDigit)) return false;
+            var n = int.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             return n >= 1 && n <= 200;
         }
 
@@ -530,9 +530,9 @@ namespace Oxide.Plugins.BelroRaCore
             else if (role == "moderator")
                 allowed = kindOf != ClassDestructive;
             else if (role == "admin")
-                allowed = Array.IndexOf(AdminOnly, key) < 0
+                allowed = Array.IndexOf(AdminDenied, key) < 0
                           && (kindOf == ClassRead
-                              || (kindOf == ClassWrite && Array.IndexOf(ModeratorWrites, key) >= 0));
+                              || (kindOf == ClassWrite && Array.IndexOf(AdminWrites, key) >= 0));
             else
                 allowed = false;
 
@@ -614,34 +614,34 @@ namespace Oxide.Plugins.BelroRaCore
 
         /// <summary>A name of 1 to 32 well-formed characters, with no control
         /// or line separator characters and not only whitespace.</summary>
-        public static bool IsValidName(string v)
+        public static bool IsValidName(string name)
         {
             // The well-formedness check runs first, so no lone surrogate reaches the character
             // loops.
-            if (v == null || v.Length < 1 || v.Length > 32 || !RelayIds.IsWellFormed(v))
+            if (name == null || name.Length < 1 || name.Length > 32 || !RelayIds.IsWellFormed(name))
                 return false;
-            foreach (var c in v)
+            foreach (var c in name)
                 if (c <= 0x1F || (c >= 0x7F && c <= 0x9F) || c == 0x2028 || c == 0x2029)
                     return false;
             // The name must hold at least one non-whitespace character. A name of only spaces or
             // U+3000 fails.
-            foreach (var c in v)
+            foreach (var c in name)
                 if (!RelayCommands.IsJsSpace(c)) return true;
             return false;
         }
 
         public static bool IsWellFormed(string text)
         {
-            for (var a = 0; a < text.Length; a++)
+            for (var i = 0; i < text.Length; i++)
             {
-                var c = text[a];
+                var c = text[i];
                 // A high surrogate must be followed directly by a low one, and the pair is skipped
                 // as one character. A low surrogate on its own is refused.
                 if (char.IsHighSurrogate(c))
                 {
-                    if (a + 1 >= text.Length || !char.IsLowSurrogate(text[a + 1]))
+                    if (i + 1 >= text.Length || !char.IsLowSurrogate(text[i + 1]))
                         return false;
-                    a++;
+                    i++;
                     continue;
                 }
                 if (char.IsLowSurrogate(c))

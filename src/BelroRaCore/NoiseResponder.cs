@@ -133,10 +133,10 @@ namespace Oxide.Plugins.BelroRaCore
             // A null ephemeral means a fresh random key; a key passed in from outside is mainly
             // useful for fixed test vectors.
             ePriv = ephemeralPrivate ?? P256.NewPrivateKey();
-            byte[] ePubC;
-            try { ePubC = P256.PublicKeyOf(ePriv); } catch (Exception) { throw new NoiseException("invalid ephemeral private key"); }
-            ss.MixHash(ePubC);
-            if (pattern == NoisePattern.IKpsk1) ss.MixKey(ePubC);          // psk rule after e (step 3)
+            byte[] ePub;
+            try { ePub = P256.PublicKeyOf(ePriv); } catch (Exception) { throw new NoiseException("invalid ephemeral private key"); }
+            ss.MixHash(ePub);
+            if (pattern == NoisePattern.IKpsk1) ss.MixKey(ePub);          // psk rule after e (step 3)
             ss.MixKey(Dh(ePriv, re));          // ee
             ss.MixKey(Dh(ePriv, rs));          // se (same token for K and I)
             byte[] encPayload = ss.EncryptAndHash(payload ?? new byte[0]);
@@ -144,7 +144,7 @@ namespace Oxide.Plugins.BelroRaCore
             // caller-supplied array.
             System.Array.Clear(ePriv, 0, ePriv.Length);
             step = 2;
-            return Bytes.Concat(ePubC, encPayload);
+            return Bytes.Concat(ePub, encPayload);
         }
 
         /// <summary>

@@ -111,16 +111,16 @@ namespace Oxide.Plugins.BelroRaCore
             while (i < n)
             {
                 if (!IsAsciiAlnum(text[i])) { i++; continue; }
-                int start = i; bool chars = true;
-                while (i < n && IsAsciiAlnum(text[i])) { if (chars && !IsAlphabetChar(text[i])) chars = false; i++; }
+                int start = i; bool allInAlphabet = true;
+                while (i < n && IsAsciiAlnum(text[i])) { if (allInAlphabet && !IsAlphabetChar(text[i])) allInAlphabet = false; i++; }
                 // Runs containing I, L, O or U are skipped, although Normalize would accept I, L
                 // and O as aliases.
-                if (!chars) continue;
+                if (!allInAlphabet) continue;
                 int len = i - start;
                 // A candidate is either a 20-character run from the alphabet or a 5-character
                 // group followed by '-' or whitespace, the separators the regex accepts.
-                bool core = len == Length || (len == 5 && i < n && (text[i] == '-' || char.IsWhiteSpace(text[i])));
-                if (core) return true;
+                bool candidate = len == Length || (len == 5 && i < n && (text[i] == '-' || char.IsWhiteSpace(text[i])));
+                if (candidate) return true;
             }
             return false;
         }

@@ -43,7 +43,7 @@ namespace Oxide.Plugins.BelroRaCore
         private readonly string url;
         private readonly string serverId;
         private readonly string token;
-        private readonly string configured;
+        private readonly string configuredTransport;
         private readonly IRelayTransportSink sink;
         private readonly Action<string> log;
         private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
@@ -96,12 +96,12 @@ namespace Oxide.Plugins.BelroRaCore
             this.url = RelayConfig.NormalizeUrl(config.url, out unused);
             this.serverId = config.serverId;
             this.token = config.token;
-            this.configured = config.transport;
+            this.configuredTransport = config.transport;
             this.sink = sink;
             this.log = log;
             // Mode chosen at construction; Supervise may later flip it to long-poll but never
             // flips it back.
-            this.useLongPoll = configured == qa.vg.MA();
+            this.useLongPoll = configuredTransport == qa.vg.MA();
         }
 
         public string Mode { get { return useLongPoll ? qa.vg.MA() : qa.vg.lz(); } }
@@ -160,8 +160,8 @@ namespace Oxide.Plugins.BelroRaCore
         private void KillActive()
         {
             // Fields are read into locals first because the supervisor nulls them concurrently.
-            try { ClientWebSocket s = activeSocket; if (s != null) { s.Abort(); } } catch (Exception) { }
-            try { HttpWebRequest r = activeRequest; if (r != null) { r.Abort(); } } catch (Exception) { }
+            try { ClientWebSocket socket = activeSocket; if (socket != null) { socket.Abort(); } } catch (Exception) { }
+            try { HttpWebRequest request = activeRequest; if (request != null) { request.Abort(); } } catch (Exception) { }
         }
 
         private string[] DrainOldest(int max)
@@ -225,7 +225,7 @@ namespace Oxide.Plugins.BelroRaCore
                     {
                         case Outcome.StartFailure:
                             startFailures++;
-                            if (configured == qa.vg.Fg() && startFailures >= StartFailuresBeforeLongPoll)
+                            if (configuredTransport == qa.vg.Fg() && startFailures >= StartFailuresBeforeLongPoll)
                             {
                                 useLongPoll = true;
                                 log(qa.vg.ov());
@@ -295,10 +295,10 @@ namespace Oxide.Plugins.BelroRaCore
                 if (e is NotSupportedException || e is NotImplementedException || e is TypeLoadException
                     || e is MissingMemberException || e is TypeInitializationException
                     || e is EntryPointNotFoundException || e is DllNotFoundException) { return true; }
-                AggregateException a = e as AggregateException;
+                AggregateException aggregate = e as AggregateException;
                 // Recurses into every inner exception of an aggregate, not just InnerException,
                 // which holds only the first.
-                if (a != null && a.InnerExceptions.Any(IsStartFailure)) { return true; }
+                if (aggregate != null && aggregate.InnerExceptions.Any(IsStartFailure)) { return true; }
             }
             return false;
         }
@@ -474,10 +474,10 @@ namespace Oxide.Plugins.BelroRaCore
             if (!RelayIds.IsB64(session, 43, 43)) { return Outcome.Network; }
             SetConnected(true);
             // The hello reply may already carry frames, delivered before polling starts.
-            AppendFrameArray(hello[qa.vg.Pa()] as JArray);
+            ForwardFrames(hello[qa.vg.Pa()] as JArray);
 
             // Boxed in an array so the pump thread can publish its outcome through Interlocked.
-            int[] pumpRef = new int[] { (int)Outcome.Network };
+            int[] pumpOutcome = new int[] { (int)Outcome.Network };
             bool pumpBroken = false;
 
             Thread sendPump = new Thread(() =>
@@ -490,11 +490,11 @@ namespace Oxide.Plugins.BelroRaCore
                         string[] batch = DrainOldest(256);
                         if (batch.Length > 0)
                         {
-                            int st;
-                            HttpPost(httpBase + qa.vg.Pm(), qa.vg.PC() + session + qa.vg.QF() + string.Join(qa.vg.cD(), batch) + qa.vg.cd(), SendTimeoutMs, out st, false);
+                            int sendStatus;
+                            HttpPost(httpBase + qa.vg.Pm(), qa.vg.PC() + session + qa.vg.QF() + string.Join(qa.vg.cD(), batch) + qa.vg.cd(), SendTimeoutMs, out sendStatus, false);
                             // Killing the active request wakes the poll loop so it sees pumpBroken
                             // without waiting out its 40 s timeout.
-                            if (st != 200) { Interlocked.Exchange(ref pumpRef[0], (int)OutcomeFromHttp(st, qa.vg.Pm())); Volatile.Write(ref pumpBroken, true); KillActive(); }
+                            if (sendStatus != 200) { Interlocked.Exchange(ref pumpOutcome[0], (int)OutcomeFromHttp(sendStatus, qa.vg.Pm())); Volatile.Write(ref pumpBroken, true); KillActive(); }
                         }
                     }
                 }
@@ -514,9 +514,9 @@ namespace Oxide.Plugins.BelroRaCore
                     if (pollStatus != 200 || body == null) { return OutcomeFromHttp(pollStatus, qa.vg.Pb()); }
                     JObject response = RelayJson.ParseObject(body, MaxInboundBytes);
                     if (response == null) { return Outcome.Network; }
-                    AppendFrameArray(response[qa.vg.Pa()] as JArray);
+                    ForwardFrames(response[qa.vg.Pa()] as JArray);
                 }
-                return stopping ? Outcome.Stopped : (Outcome)Volatile.Read(ref pumpRef[0]);
+                return stopping ? Outcome.Stopped : (Outcome)Volatile.Read(ref pumpOutcome[0]);
             }
             finally
             {
@@ -548,13 +548,13 @@ namespace Oxide.Plugins.BelroRaCore
             }
         }
 
-        private void AppendFrameArray(JArray frames)
+        private void ForwardFrames(JArray frames)
         {
             if (frames == null) { return; }
-            foreach (JToken f in frames)
+            foreach (JToken frame in frames)
             {
                 // Only JSON objects are forwarded; scalars or arrays in the list are skipped.
-                if (f is JObject) { sink.OnFrame(f.ToString(Formatting.None)); }
+                if (frame is JObject) { sink.OnFrame(frame.ToString(Formatting.None)); }
             }
         }
 
@@ -582,19 +582,19 @@ namespace Oxide.Plugins.BelroRaCore
                 byte[] payload = Encoding.UTF8.GetBytes(body);
                 request.ContentLength = payload.Length;
                 if (retainAbort) { activeRequest = request; }
-                using (Stream s = request.GetRequestStream()) { s.Write(payload, 0, payload.Length); }
+                using (Stream stream = request.GetRequestStream()) { stream.Write(payload, 0, payload.Length); }
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
                     status = (int)response.StatusCode;
                     return ReadAll(response);
                 }
             }
-            catch (WebException w)
+            catch (WebException ex)
             {
-                HttpWebResponse er = w.Response as HttpWebResponse;
+                HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
                 // HTTP error statuses surface as WebException; the status is kept so the caller
                 // can map it to an outcome.
-                if (er != null) { status = (int)er.StatusCode; try { er.Close(); } catch (Exception) { } }
+                if (errorResponse != null) { status = (int)errorResponse.StatusCode; try { errorResponse.Close(); } catch (Exception) { } }
                 return null;
             }
             catch (Exception) { return null; }

@@ -106,18 +106,18 @@ namespace Oxide.Plugins.BelroRaCore
 
         public int Count { get { lock (gate) return devices.Count; } }
 
-        private static bool Valid(DeviceRecord e)
+        private static bool Valid(DeviceRecord device)
         {
-            return e != null && RelayIds.IsId(e.id) && RelayCommands.IsRole(e.role)
-                && RelayIds.IsValidName(e.name) && Key(e.dh) && Key(e.sign)
-                && RelayIds.DecodeExact(e.tokenHash, DeviceBook.MaxName) != null;
+            return device != null && RelayIds.IsId(device.id) && RelayCommands.IsRole(device.role)
+                && RelayIds.IsValidName(device.name) && IsValidKey(device.dh) && IsValidKey(device.sign)
+                && RelayIds.DecodeExact(device.tokenHash, DeviceBook.MaxName) != null;
         }
 
-        private static bool Key(string s)
+        private static bool IsValidKey(string s)
         {
-            byte[] b = RelayIds.DecodeExact(s, 65);
-            if (b == null) return false;
-            try { P256.Decode(b); return true; }
+            byte[] bytes = RelayIds.DecodeExact(s, 65);
+            if (bytes == null) return false;
+            try { P256.Decode(bytes); return true; }
             catch (Exception) { return false; }
         }
 
@@ -198,7 +198,7 @@ namespace Oxide.Plugins.BelroRaCore
                 do { id = RelayIds.NewId(); } while (devices.Any(d => d.id == id));
                 // The first device of a bootstrap starts out approved, and an observer has nothing to approve;
                 // any other device is never granted rights by arriving, it is held pending instead.
-                var now = new DeviceRecord
+                var device = new DeviceRecord
                 {
                     id = id,
                     name = clean,
@@ -210,10 +210,10 @@ namespace Oxide.Plugins.BelroRaCore
                     lastSeen = nowMs,
                     pending = role != RelayCommands.Observer && (!bootstrap || devices.Count != 0),
                 };
-                devices.Add(now);
+                devices.Add(device);
                 listVersion++;
                 token = B64Url.Encode(raw);
-                return now.Clone();
+                return device.Clone();
             }
         }
 
@@ -447,29 +447,29 @@ namespace Oxide.Plugins.BelroRaCore
             return ParseObject(text, maxBytes);
         }
 
-        public static string Str(JObject o, string name)
+        public static string Str(JObject json, string name)
         {
-            JToken t = o[name];
-            return t == null || t.Type != JTokenType.String ? null : (string)t;
+            JToken token = json[name];
+            return token == null || token.Type != JTokenType.String ? null : (string)token;
         }
 
         /// <summary>A bounded JSON integer. Raw <see cref="long"/> casts are unsafe at this ingress: JToken.Value
         /// throws on BigInteger-backed tokens and a double cast can yield garbage for NaN/Infinity.</summary>
-        public static bool SafeInt(JToken t, long min, long max, out long value)
+        public static bool SafeInt(JToken token, long min, long max, out long value)
         {
             value = 0;
-            if (t == null) return false;
-            if (t.Type == JTokenType.Integer)
+            if (token == null) return false;
+            if (token.Type == JTokenType.Integer)
             {
-                object raw = ((JValue)t).Value;
+                object raw = ((JValue)token).Value;
                 if (!(raw is long)) return false;
                 value = (long)raw;
             }
-            else if (t.Type == JTokenType.Float)
+            else if (token.Type == JTokenType.Float)
             {
-                double d = (double)t;
-                if (double.IsNaN(d) || double.IsInfinity(d) || Math.Floor(d) != d || Math.Abs(d) > 9007199254740991d) return false;
-                value = (long)d;
+                double number = (double)token;
+                if (double.IsNaN(number) || double.IsInfinity(number) || Math.Floor(number) != number || Math.Abs(number) > 9007199254740991d) return false;
+                value = (long)number;
             }
             else return false;
             return value >= -9007199254740991L && value <= 9007199254740991L && value >= min && value <= max;

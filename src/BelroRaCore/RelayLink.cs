@@ -121,13 +121,13 @@ namespace Oxide.Plugins.BelroRaCore
 
         private void HandleFrame(string text)
         {
-            JObject o = RelayJson.ParseObject(text, MaxInboundFrameChars);
-            if (o == null) return;
-            string t = RelayJson.Str(o, "t");
-            if (t == "hello")
+            JObject frame = RelayJson.ParseObject(text, MaxInboundFrameChars);
+            if (frame == null) return;
+            string type = RelayJson.Str(frame, "t");
+            if (type == "hello")
             {
-                long v;
-                if (!RelayJson.SafeInt(o["v"], 1, 1, out v) || RelayJson.Str(o, "server") != serverId)
+                long version;
+                if (!RelayJson.SafeInt(frame["v"], 1, 1, out version) || RelayJson.Str(frame, "server") != serverId)
                 { host.Log("relay hello invalid"); return; }
                 // A valid hello forces a full resend of devices and slots, because the relay may
                 // have lost both.
@@ -138,18 +138,18 @@ namespace Oxide.Plugins.BelroRaCore
                 PostSlots();
                 return;
             }
-            if (t == "op") { if (ready) HandleControl(o); return; }
-            if (t == "data") { if (ready) HandleData(o); return; }
-            if (t == "x") { string id = RelayJson.Str(o, "id"); if (RelayIds.IsConn(id) && conns.Remove(id)) RefreshOnline(); }
+            if (type == "op") { if (ready) HandleControl(frame); return; }
+            if (type == "data") { if (ready) HandleData(frame); return; }
+            if (type == "x") { string id = RelayJson.Str(frame, "id"); if (RelayIds.IsConn(id) && conns.Remove(id)) RefreshOnline(); }
         }
 
-        private void HandleControl(JObject o)
+        private void HandleControl(JObject frame)
         {
-            string id = RelayJson.Str(o, "id");
+            string id = RelayJson.Str(frame, "id");
             if (!RelayIds.IsConn(id)) return;
-            JToken pv = o["pair"], rv = o["resume"];
+            JToken pairValue = frame["pair"], resumeValue = frame["resume"];
             // Exactly one of "pair" and "resume" must be present. Both or neither is refused.
-            if ((pv == null) == (rv == null)) { Reject(id); return; }
+            if ((pairValue == null) == (resumeValue == null)) { Reject(id); return; }
             // A reused connection id drops the old state first, so the new handshake never
             // inherits keys, nonces or ids from it.
             if (conns.Remove(id)) RefreshOnline();
@@ -163,10 +163,10 @@ namespace Oxide.Plugins.BelroRaCore
                 // "pair" names an existing device record and starts a KK handshake against its
                 // stored static key. "resume" names a live pairing slot and starts an IKpsk1
                 // handshake with the slot's PSK.
-                if (pv != null)
+                if (pairValue != null)
                 {
-                    string d = pv.Type == JTokenType.String ? (string)pv : null;
-                    DeviceRecord rec = RelayIds.IsId(d) ? devices.Find(d) : null;
+                    string deviceId = pairValue.Type == JTokenType.String ? (string)pairValue : null;
+                    DeviceRecord rec = RelayIds.IsId(deviceId) ? devices.Find(deviceId) : null;
                     if (rec == null) { Reject(id); return; }
                     c.DeviceId = rec.id;
                     byte[] staticKey = B64Url.Decode(rec.dh);
@@ -174,24 +174,24 @@ namespace Oxide.Plugins.BelroRaCore
                 }
                 else
                 {
-                    string pid = rv.Type == JTokenType.String ? (string)rv : null;
-                    PairingSlot s = RelayIds.IsId(pid) ? slots.Find(pid, now) : null;
-                    if (s == null) { Reject(id); return; }
-                    c.PairId = s.PairId;
-                    c.Handshake = NoiseResponder.IkPsk1(NoiseResponder.Prologue(serverId, s.PairId), identity.PrivateKey, identity.PublicKey, s.Psk);
+                    string pairId = resumeValue.Type == JTokenType.String ? (string)resumeValue : null;
+                    PairingSlot slot = RelayIds.IsId(pairId) ? slots.Find(pairId, now) : null;
+                    if (slot == null) { Reject(id); return; }
+                    c.PairId = slot.PairId;
+                    c.Handshake = NoiseResponder.IkPsk1(NoiseResponder.Prologue(serverId, slot.PairId), identity.PrivateKey, identity.PublicKey, slot.Psk);
                 }
             }
             catch (Exception) { Reject(id); return; }
             conns[id] = c;
         }
 
-        private void HandleData(JObject o)
+        private void HandleData(JObject frame)
         {
-            string id = RelayJson.Str(o, "id");
+            string id = RelayJson.Str(frame, "id");
             if (!RelayIds.IsConn(id)) return;
             ConnectionState c;
             if (!conns.TryGetValue(id, out c)) { Reject(id); return; }
-            string b64 = RelayJson.Str(o, "d");
+            string b64 = RelayJson.Str(frame, "d");
             byte[] bytes = null;
             // 349526 is the longest base64 text that can decode to MaxPhoneData: 262144 bytes * 4
             // / 3 = 349525.33, rounded up. Longer text is never decoded.
@@ -200,7 +200,7 @@ namespace Oxide.Plugins.BelroRaCore
                 try { bytes = B64Url.Decode(b64); }
                 catch (FormatException) { bytes = null; }
             }
-            if (bytes == null || bytes.Length == 0 || bytes.Length > MaxPhoneData) { Violation(c, null); return; }
+            if (bytes == null || bytes.Length == 0 || bytes.Length > MaxPhoneData) { CloseConnection(c, null); return; }
             // There are three stages. With a transport, frames are commands. With a PairId and no
             // transport, the frame is the pairing message. Otherwise it is the known-device
             // handshake message.
@@ -218,13 +218,13 @@ namespace Oxide.Plugins.BelroRaCore
         private void ReceiveResumeMessage(ConnectionState c, byte[] wire)
         {
             DeviceRecord rec = devices.Find(c.DeviceId);
-            if (rec == null) { Violation(c, null); return; }
+            if (rec == null) { CloseConnection(c, null); return; }
             try
             {
                 byte[] payload = c.Handshake.ReadMessage1(wire);
                 JObject client = RelayJson.ParseUtf8Object(payload, 4096);
-                long v;
-                if (client == null || !RelayJson.SafeInt(client["v"], 1, 1, out v)) throw new NoiseException("resume payload");
+                long version;
+                if (client == null || !RelayJson.SafeInt(client["v"], 1, 1, out version)) throw new NoiseException("resume payload");
                 string hello = EvlatiaJson.Write(new { v = 1, device = rec.id, role = rec.EffectiveRole,
                                                    pending = rec.pending, name = rec.name, required = "false" });
                 byte[] second = c.Handshake.WriteMessage2(Utf8.GetBytes(hello), Ephemeral());
@@ -239,15 +239,15 @@ namespace Oxide.Plugins.BelroRaCore
                 devices.Touch(rec.id, host.NowMs);
                 RefreshOnline();
             }
-            catch (Exception) { Violation(c, null); }
+            catch (Exception) { CloseConnection(c, null); }
         }
 
         private void ReceivePairMessage(ConnectionState c, byte[] wire)
         {
-            if (c.Handshake == null) { Violation(c, null); return; }
+            if (c.Handshake == null) { CloseConnection(c, null); return; }
             long now = host.NowMs;
-            PairingSlot s = slots.Find(c.PairId, now);
-            if (s == null) { Violation(c, null); return; }
+            PairingSlot slot = slots.Find(c.PairId, now);
+            if (slot == null) { CloseConnection(c, null); return; }
             JObject client;
             string requestedName;
             byte[] signKey;
@@ -255,8 +255,8 @@ namespace Oxide.Plugins.BelroRaCore
             try
             {
                 client = RelayJson.ParseUtf8Object(c.Handshake.ReadMessage1(wire), 4096);
-                long v;
-                if (client == null || !RelayJson.SafeInt(client["v"], 1, 1, out v)) throw new NoiseException("pair payload");
+                long version;
+                if (client == null || !RelayJson.SafeInt(client["v"], 1, 1, out version)) throw new NoiseException("pair payload");
                 requestedName = RelayJson.Str(client, "name");
                 if (!RelayIds.IsValidName(requestedName)) throw new NoiseException("pair name");
                 signKey = RelayIds.DecodeExact(RelayJson.Str(client, "sign"), 65);
@@ -269,22 +269,22 @@ namespace Oxide.Plugins.BelroRaCore
                 // Only a failed read or a bad payload counts against the slot. A slot that is gone
                 // or already consumed does not.
                 if (slots.Fail(c.PairId)) host.Log("pairing failed " + 5 + " times");
-                Violation(c, null);
+                CloseConnection(c, null);
                 PostSlots();
                 return;
             }
             // The slot is consumed only after the client payload has been read and checked. Of two
             // racing connections for one slot, only one gets a device.
-            if (!slots.Consume(c.PairId, now)) { Violation(c, null); PostSlots(); return; }
+            if (!slots.Consume(c.PairId, now)) { CloseConnection(c, null); PostSlots(); return; }
             DeviceRecord rec;
             string token;
             // A label set on the slot takes priority over the name the phone asked for.
-            try { rec = devices.Add(s.Label ?? requestedName, s.Role, remoteStatic, signKey, now, out token, s.Bootstrap); }
+            try { rec = devices.Add(slot.Label ?? requestedName, slot.Role, remoteStatic, signKey, now, out token, slot.Bootstrap); }
             catch (Exception) { rec = null; token = null; }
             if (rec == null)
             {
                 host.Log("pairing blocked: limited to " + 64 + " devices");
-                Violation(c, null);
+                CloseConnection(c, null);
                 PostSlots();
                 return;
             }
@@ -301,7 +301,7 @@ namespace Oxide.Plugins.BelroRaCore
                 SendDevices();
                 if (!Send(c.Id, second)) throw new InvalidOperationException("queue");
             }
-            catch (Exception) { devices.Forget(rec.id); SendDevices(); Violation(c, null); PostSlots(); return; }
+            catch (Exception) { devices.Forget(rec.id); SendDevices(); CloseConnection(c, null); PostSlots(); return; }
             // A paired connection never gets a transport. Tick closes it PairedCloseMs (10 s)
             // later, and the phone then reconnects through "pair" with its device id.
             c.PairedAt = now;
@@ -317,20 +317,20 @@ namespace Oxide.Plugins.BelroRaCore
 
         private void ReceiveCommand(ConnectionState c, byte[] wire)
         {
-            byte[] pt;
-            try { pt = c.Transport.Decrypt(wire); }
-            catch (Exception) { Violation(c, null); return; }
-            JObject ob = RelayJson.ParseUtf8Object(pt, MaxPhoneAppMessage);
-            string type = ob == null ? null : RelayJson.Str(ob, "t");
-            long idv;
-            if ((type != "cmd" && type != "ping") || !RelayJson.SafeInt(ob["id"], 1, MaxCmdId, out idv))
-            { Violation(c, null); return; }
+            byte[] plaintext;
+            try { plaintext = c.Transport.Decrypt(wire); }
+            catch (Exception) { CloseConnection(c, null); return; }
+            JObject request = RelayJson.ParseUtf8Object(plaintext, MaxPhoneAppMessage);
+            string type = request == null ? null : RelayJson.Str(request, "t");
+            long id;
+            if ((type != "cmd" && type != "ping") || !RelayJson.SafeInt(request["id"], 1, MaxCmdId, out id))
+            { CloseConnection(c, null); return; }
             if (type == "ping")
             {
-                SendSecure(c, EvlatiaJson.Write(new { t = "pong", id = idv }));
+                SendSecure(c, EvlatiaJson.Write(new { t = "pong", id = id }));
                 return;
             }
-            HandleCommand(c, ob, idv);
+            HandleCommand(c, request, id);
         }
 
         private void Refuse(ConnectionState c, long id, string code, string detail)
@@ -338,19 +338,19 @@ namespace Oxide.Plugins.BelroRaCore
             SendSecure(c, EvlatiaJson.Write(new { t = "err", id = id, code = code, detail = detail }));
         }
 
-        private void HandleCommand(ConnectionState c, JObject ob, long id)
+        private void HandleCommand(ConnectionState c, JObject request, long id)
         {
-            string cmd = RelayJson.Str(ob, "cmd");
+            string cmd = RelayJson.Str(request, "cmd");
             if (string.IsNullOrEmpty(cmd) || !RelayIds.IsWellFormed(cmd)) { Refuse(c, id, "short", "cmd missing or empty"); return; }
             string reason = null;
-            JToken reasonTok = ob["reason"];
+            JToken reasonTok = request["reason"];
             if (reasonTok != null)
             {
                 reason = reasonTok.Type == JTokenType.String ? (string)reasonTok : null;
                 if (reason == null || reason.Length > MaxReasonChars || !RelayIds.IsWellFormed(reason))
                 { Refuse(c, id, "short", "reason"); return; }
             }
-            JToken sigTok = ob["sig"];
+            JToken sigTok = request["sig"];
             JObject sig = null;
             long ts = 0;
             string nonce = null;
@@ -369,28 +369,28 @@ namespace Oxide.Plugins.BelroRaCore
             // The id is recorded before the role, rate and signature checks. A refused command
             // still uses up its id. Only the last IdMemory (1024) ids are remembered.
             if (c.IdSet.Contains(id)) { Refuse(c, id, "short", "id already issued"); return; }
-            AfterCheckPhone(c.Ids, c.IdSet, id, IdMemory);
+            RememberBounded(c.Ids, c.IdSet, id, IdMemory);
             RelayAuthorisation auth = RelayCommands.Authorise(c.Role, cmd);
             if (!auth.Allowed) { Refuse(c, id, "private", "role=" + c.Role + ", class=" + auth.Class + ". Only the owner may do this."); return; }
-            long now0 = host.NowMs;
+            long now = host.NowMs;
             RelayBucket bucket;
             // The bucket is keyed by device, not by connection. Reconnecting does not refill it:
             // 20 commands/s with bursts of 40.
-            if (!buckets.TryGetValue(c.DeviceId, out bucket)) buckets[c.DeviceId] = bucket = new RelayBucket(CommandsPerSec, CommandBurst, now0);
+            if (!buckets.TryGetValue(c.DeviceId, out bucket)) buckets[c.DeviceId] = bucket = new RelayBucket(CommandsPerSec, CommandBurst, now);
             int pending;
             queued.TryGetValue(c.DeviceId, out pending);
             // Refusals caused by the queue cap also cost no token, because Take is not reached.
-            if (pending >= MaxQueuedPerDevice || !bucket.Take(now0))
+            if (pending >= MaxQueuedPerDevice || !bucket.Take(now))
             { Refuse(c, id, "rate", "command rate exceeded"); return; }
-            RelayCommandWork w;
+            RelayCommandWork work;
             if (auth.NeedsSignature)
             {
-                string sigRefuse = CheckSignature(c, cmd, sig, ts, nonce, sigBytes, now0);
+                string sigRefuse = CheckSignature(c, cmd, sig, ts, nonce, sigBytes, now);
                 if (sigRefuse != null) { Refuse(c, id, "sig", sigRefuse); return; }
             }
-            w = new RelayCommandWork { Conn = c.Id, Serial = c.Serial, DeviceId = c.DeviceId, DeviceName = c.DeviceName,
+            work = new RelayCommandWork { Conn = c.Id, Serial = c.Serial, DeviceId = c.DeviceId, DeviceName = c.DeviceName,
                  Role = c.Role, Id = id, Cmd = cmd, Reason = reason ?? string.Empty, Class = auth.Class };
-            if (!host.PostCommand(w)) { Refuse(c, id, "rate", "command queue full"); return; }
+            if (!host.PostCommand(work)) { Refuse(c, id, "rate", "command queue full"); return; }
             // The counter rises only after the host accepted the work. CommandDone lowers it, and
             // removes the entry at 1 or below.
             queued[c.DeviceId] = pending + 1;
@@ -410,7 +410,7 @@ namespace Oxide.Plugins.BelroRaCore
             catch (Exception) { ok = false; }
             if (!ok) return "signature mismatch";
             // 署名がついた要求だけがナンスを消費する。
-            AfterCheckPhone(c.Nonces, c.NonceSet, nonce, NonceMemory);
+            RememberBounded(c.Nonces, c.NonceSet, nonce, NonceMemory);
             return null;
         }
 
@@ -418,7 +418,7 @@ namespace Oxide.Plugins.BelroRaCore
         /// This is a bounded FIFO dedupe set. Once more than limit values are added, the oldest
         /// leaves both the queue and the set and would be accepted again.
         /// </summary>
-        private static void AfterCheckPhone<T>(Queue<T> order, HashSet<T> set, T value, int limit)
+        private static void RememberBounded<T>(Queue<T> order, HashSet<T> set, T value, int limit)
         {
             order.Enqueue(value);
             set.Add(value);
@@ -434,23 +434,23 @@ namespace Oxide.Plugins.BelroRaCore
                    ts.ToString(System.Globalization.CultureInfo.InvariantCulture) + '\0' + nonce + '\0' + cmd;
         }
 
-        public void CommandDone(RelayCommandResult r)
+        public void CommandDone(RelayCommandResult result)
         {
             try
             {
                 int pending;
-                if (r.DeviceId != null && queued.TryGetValue(r.DeviceId, out pending))
-                { if (pending <= 1) queued.Remove(r.DeviceId); else queued[r.DeviceId] = pending - 1; }
+                if (result.DeviceId != null && queued.TryGetValue(result.DeviceId, out pending))
+                { if (pending <= 1) queued.Remove(result.DeviceId); else queued[result.DeviceId] = pending - 1; }
                 ConnectionState c;
                 // Results for closed, replaced or not-yet-session connections are dropped after
                 // the queue count is released.
-                if (!conns.TryGetValue(r.Conn ?? string.Empty, out c) || c.Serial != r.Serial || !c.IsSession) return;
-                if (r.ErrorCode != null) { Refuse(c, r.Id, r.ErrorCode, r.ErrorDetail ?? string.Empty); return; }
-                string json = EvlatiaJson.Write(new { t = "res", id = r.Id, ok = "true", output = r.Output ?? string.Empty });
+                if (!conns.TryGetValue(result.Conn ?? string.Empty, out c) || c.Serial != result.Serial || !c.IsSession) return;
+                if (result.ErrorCode != null) { Refuse(c, result.Id, result.ErrorCode, result.ErrorDetail ?? string.Empty); return; }
+                string json = EvlatiaJson.Write(new { t = "res", id = result.Id, ok = "true", output = result.Output ?? string.Empty });
                 // The limit is on UTF-8 bytes of the plaintext JSON. Oversized output becomes a
                 // "limit" error instead of a reply.
                 if (Encoding.UTF8.GetByteCount(json) > MaxPluginAppMessage)
-                { Refuse(c, r.Id, "limit", "command output exceeds the Flutter relay limit"); return; }
+                { Refuse(c, result.Id, "limit", "command output exceeds the Flutter relay limit"); return; }
                 SendSecure(c, json);
             }
             catch (Exception ex) { host.Log("response build " + ex.GetType().Name); }
@@ -534,7 +534,7 @@ namespace Oxide.Plugins.BelroRaCore
                 foreach (ConnectionState c in conns.Values.Where(c =>
                     (c.PairedAt > 0 && now - c.PairedAt > PairedCloseMs) ||
                     (!c.IsSession && c.PairedAt == 0 && now - c.OpenedAt > HandshakeTimeoutMs)).ToList())
-                    Violation(c, null);
+                    CloseConnection(c, null);
                 if (!ready) return;
                 long version = devices.ListVersion;
                 // Sessions are rechecked only when the device list version moved since the last
@@ -560,8 +560,8 @@ namespace Oxide.Plugins.BelroRaCore
                 DeviceRecord rec = devices.Find(c.DeviceId);
                 // A removed device gets "device removed". A session whose effective role differs
                 // gets "role changed". A handshake still in progress is just closed.
-                if (rec == null) Violation(c, "device removed");
-                else if (c.IsSession && rec.EffectiveRole != c.Role) Violation(c, "role changed");
+                if (rec == null) CloseConnection(c, "device removed");
+                else if (c.IsSession && rec.EffectiveRole != c.Role) CloseConnection(c, "role changed");
             }
         }
 
@@ -575,8 +575,8 @@ namespace Oxide.Plugins.BelroRaCore
             // At most 64 token hashes are sent to the relay.
             foreach (KeyValuePair<string, string> pair in devices.TokenHashes().Take(64))
                 hashes.Add(new JObject { ["id"] = pair.Key, ["h"] = pair.Value });
-            JObject order = new JObject { ["t"] = "hashes", ["hashes"] = hashes };
-            if (host.SendFrame(order.ToString(Formatting.None))) devicesSent = version;
+            JObject frame = new JObject { ["t"] = "hashes", ["hashes"] = hashes };
+            if (host.SendFrame(frame.ToString(Formatting.None))) devicesSent = version;
         }
 
         private void PostSlots()
@@ -591,7 +591,7 @@ namespace Oxide.Plugins.BelroRaCore
                 announcedSlots.Remove(gone);
                 host.SendFrame(EvlatiaJson.Write(new { t = "x", id = gone }));
                 foreach (ConnectionState c in conns.Values.Where(c =>
-                    c.PairId == gone && c.Handshake != null).ToList()) Violation(c, null);
+                    c.PairId == gone && c.Handshake != null).ToList()) CloseConnection(c, null);
             }
             foreach (PairingSlot s in active.Where(s => !announcedSlots.Contains(s.PairId)))
             {
@@ -611,7 +611,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             byte[] wire;
             try { wire = c.Transport.Encrypt(Encoding.UTF8.GetBytes(json)); }
-            catch (Exception) { Violation(c, null); return; }
+            catch (Exception) { CloseConnection(c, null); return; }
             if (!Send(c.Id, wire) && conns.Remove(c.Id) && c.IsSession) RefreshOnline();
         }
 
@@ -620,7 +620,7 @@ namespace Oxide.Plugins.BelroRaCore
             host.SendFrame(EvlatiaJson.Write(new { t = "x", id = id, code = CloseCode }));
         }
 
-        private void Violation(ConnectionState c, string reason)
+        private void CloseConnection(ConnectionState c, string reason)
         {
             // The farewell needs the transport, so it is sent before the state is removed. Only
             // sessions get it.

@@ -128,9 +128,9 @@ namespace Oxide.Plugins.BelroRaCore
             // The thread ends on its own.
         }
 
-        private void Invoke(Action a)
+        private void Invoke(Action action)
         {
-            try { a(); }
+            try { action(); }
             catch (Exception e)
             {
                 // The worker must outlive a casualty: one throwing job may not end the
@@ -275,7 +275,7 @@ namespace Oxide.Plugins.BelroRaCore
         public bool Running { get { return running; } }
 
         /// <summary>True when the relay is running and a console viewer is connected.</summary>
-        public bool ConsoleWanted { get { var l = link; return running && l != null && l.ConsoleViewers; } }
+        public bool ConsoleWanted { get { var currentLink = link; return running && currentLink != null && currentLink.ConsoleViewers; } }
 
         /// <summary>The live link.</summary>
         public RelayLink Link { get { return link; } }
@@ -363,19 +363,19 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 return;
             }
-            string bad = relayConfig.Problem();
-            if (bad != null)
+            string problem = relayConfig.Problem();
+            if (problem != null)
             {
-                host.Warn("relay: not starting: " + bad);
+                host.Warn("relay: not starting: " + problem);
                 return;
             }
-            string normalizedUrl;
+            string ignoredReason;
             // A private copy is kept, so later edits to the caller's config object cannot change
             // the running generation.
             config = new RelayConfig
             {
                 enabled = true,
-                url = RelayConfig.NormalizeUrl(relayConfig.url, out normalizedUrl),
+                url = RelayConfig.NormalizeUrl(relayConfig.url, out ignoredReason),
                 serverId = relayConfig.serverId,
                 token = relayConfig.token,
                 transport = relayConfig.transport
@@ -419,17 +419,17 @@ namespace Oxide.Plugins.BelroRaCore
         {
             try
             {
-                long v = Devices.DataVersion;
+                long version = Devices.DataVersion;
                 // Nothing is written when the version matches what was last persisted or loaded; a
                 // fresh book starts equal to its own version.
-                if (v == persisted)
+                if (version == persisted)
                 {
                     return;
                 }
                 // WriteNow is used here, while Persist uses Write; Flush runs on Stop, after the
                 // worker is gone, so the book is written before returning.
                 writer.WriteNow(DevicesPath, Devices.Serialize());
-                persisted = v;
+                persisted = version;
             }
             catch (Exception e)
             {
@@ -443,15 +443,15 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         private void Persist(long now, bool immediate)
         {
-            long v = Devices.DataVersion;
+            long version = Devices.DataVersion;
             // Without immediate, a changed book is written at most once a second. The version is
             // committed before the write, so a change made during the write keeps the book marked
             // dirty for the next pass.
-            if (v == persisted || (!immediate && now - lastPersistMs < 1000))
+            if (version == persisted || (!immediate && now - lastPersistMs < 1000))
             {
                 return;
             }
-            persisted = v;
+            persisted = version;
             lastPersistMs = now;
             try
             {
@@ -569,59 +569,59 @@ namespace Oxide.Plugins.BelroRaCore
         /// are checked again, the command is audited when it needs to be, and a throw
         /// is reported with its type and message.
         /// </summary>
-        private RelayCommandResult Execute(RelayCommandWork d)
+        private RelayCommandResult Execute(RelayCommandWork work)
         {
-            var r = new RelayCommandResult { Conn = d.Conn, Serial = d.Serial, DeviceId = d.DeviceId, Id = d.Id };
-            var device = Devices.Find(d.DeviceId);
+            var result = new RelayCommandResult { Conn = work.Conn, Serial = work.Serial, DeviceId = work.DeviceId, Id = work.Id };
+            var device = Devices.Find(work.DeviceId);
             // Re-read at execution time, so a revoked or re-roled device's queued
             // command is refused.
-            if (device == null || device.EffectiveRole != d.Role || !RelayCommands.Authorise(device.EffectiveRole, d.Cmd).Allowed)
+            if (device == null || device.EffectiveRole != work.Role || !RelayCommands.Authorise(device.EffectiveRole, work.Cmd).Allowed)
             {
-                r.ErrorCode = "command_rejected";
-                r.ErrorDetail = "device not authorised for this command";
-                return r;
+                result.ErrorCode = "command_rejected";
+                result.ErrorDetail = "device not authorised for this command";
+                return result;
             }
             // The command is audited before it runs; a failed audit refuses it.
-            if (NeedsAudit(d.Cmd, d.Class))
+            if (NeedsAudit(work.Cmd, work.Class))
             {
                 try
                 {
-                    audit(d.DeviceName, EvlatiaText.Clip(d.Cmd, 512), EvlatiaText.Clip(d.Reason, 512), "relay:" + d.DeviceId);
+                    audit(work.DeviceName, EvlatiaText.Clip(work.Cmd, 512), EvlatiaText.Clip(work.Reason, 512), "relay:" + work.DeviceId);
                 }
                 catch (Exception e)
                 {
                     host.Warn("relay: audit failed: " + e.Message);
-                    r.ErrorCode = "command_failed";
-                    r.ErrorDetail = "audit failed; command not run";
-                    return r;
+                    result.ErrorCode = "command_failed";
+                    result.ErrorDetail = "audit failed; command not run";
+                    return result;
                 }
             }
             var executor = options.Executor;
             if (executor == null)
             {
                 // The plugin always injects the game-thread backend; reaching here is a wiring fault, not an operator mistake.
-                r.ErrorCode = "command_failed";
-                r.ErrorDetail = "no command backend";
-                return r;
+                result.ErrorCode = "command_failed";
+                result.ErrorDetail = "no command backend";
+                return result;
             }
             // Published while the command runs, so administration it triggers knows it is inside a relay command.
-            Current = d;
+            Current = work;
             try
             {
                 // A null output is normalised to empty, so a result carries either output text or
                 // an error code.
-                r.Output = executor.Run(d.Cmd) ?? string.Empty;
+                result.Output = executor.Run(work.Cmd) ?? string.Empty;
             }
             catch (Exception e)
             {
-                r.ErrorCode = "command_failed";
-                r.ErrorDetail = EvlatiaText.Clip(e.GetType().Name + ": " + e.Message, 200);
+                result.ErrorCode = "command_failed";
+                result.ErrorDetail = EvlatiaText.Clip(e.GetType().Name + ": " + e.Message, 200);
             }
             finally
             {
                 Current = null;
             }
-            return r;
+            return result;
         }
 
         private static readonly string[] AuditSkip = new string[] { "evlatia.export", "evlatia.dump", "evlatia.status" };
@@ -683,26 +683,26 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // The link is captured now, so a job already queued runs against the generation that
             // produced it.
-            var l = link;
-            if (!worker.Post(delegate { l.OnConnected(); }))
+            var currentLink = link;
+            if (!worker.Post(delegate { currentLink.OnConnected(); }))
             {
                 RecoverExited();
             }
         }
         public void OnFrame(string frame)
         {
-            var l = link;
-            if (!worker.Post(delegate { l.OnFrame(frame); }))
+            var currentLink = link;
+            if (!worker.Post(delegate { currentLink.OnFrame(frame); }))
             {
                 RecoverExited();
             }
         }
         public void OnDisconnected()
         {
-            var l = link;
+            var currentLink = link;
             // A refused disconnect is not recovered, since a disconnecting transport needs no
             // reconnect request.
-            worker.Post(delegate { l.OnDisconnected(); });
+            worker.Post(delegate { currentLink.OnDisconnected(); });
         }
 
         /// <summary>A worker that refuses a job has stopped taking work; a running transport is asked to reconnect.</summary>
@@ -760,8 +760,8 @@ namespace Oxide.Plugins.BelroRaCore
                 // A message arriving while the relay is off or restarting is dropped.
                 return;
             }
-            var l = link;
-            worker.Post(delegate { l.BroadcastChat(chatJson); });
+            var currentLink = link;
+            worker.Post(delegate { currentLink.BroadcastChat(chatJson); });
         }
 
         /// <summary>
@@ -775,8 +775,8 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 return;
             }
-            var l = link;
-            worker.Post(delegate { l.BroadcastEvent(eventJson); });
+            var currentLink = link;
+            worker.Post(delegate { currentLink.BroadcastEvent(eventJson); });
         }
 
         /// <summary>
@@ -817,11 +817,11 @@ namespace Oxide.Plugins.BelroRaCore
             return transport != null && transport.Send(frame);
         }
 
-        private object Health(DeviceRecord d)
+        private object Health(DeviceRecord device)
         {
             // When the relay is not running, every device reports offline.
             var online = running && link != null ? link.Online : new string[0];
-            return new { id = d.id, name = d.name, role = d.role, pending = d.pending, fingerprint = d.Fingerprint, createdAt = d.createdAt, lastSeen = d.lastSeen, online = Array.IndexOf(online, d.id) >= 0 };
+            return new { id = device.id, name = device.name, role = device.role, pending = device.pending, fingerprint = device.Fingerprint, createdAt = device.createdAt, lastSeen = device.lastSeen, online = Array.IndexOf(online, device.id) >= 0 };
         }
 
         private void WarnHost(string message)
@@ -832,7 +832,7 @@ namespace Oxide.Plugins.BelroRaCore
         // Game-thread device administration. Each change marks the device list for
         // sync to the worker. Audits are skipped inside a relay command, which is
         // audited on its own.
-        public string Execute(string command, string[] a, string who, string source)
+        public string Execute(string command, string[] args, string who, string source)
         {
             // Inside a relay command, which carries its own audit record.
             bool inner = Current != null;
@@ -845,7 +845,7 @@ namespace Oxide.Plugins.BelroRaCore
                         throw new CommandError("usage", "the relay is off; enable it first");
                     }
                     // A missing or empty role argument falls back to the default role.
-                    string role = a.Length > 0 && !string.IsNullOrEmpty(a[0]) ? a[0] : RelayCommands.DefaultRole;
+                    string role = args.Length > 0 && !string.IsNullOrEmpty(args[0]) ? args[0] : RelayCommands.DefaultRole;
                     if (!RelayCommands.IsRole(role))
                     {
                         throw new CommandError("usage", "role is observer, mod or pair");
@@ -866,10 +866,10 @@ namespace Oxide.Plugins.BelroRaCore
                         }
                     }
                     string name = null;
-                    if (a.Length > 1 && !string.IsNullOrEmpty(a[1]))
+                    if (args.Length > 1 && !string.IsNullOrEmpty(args[1]))
                     {
                         string decoded;
-                        try { decoded = B64Url.DecodeText(a[1]); }
+                        try { decoded = B64Url.DecodeText(args[1]); }
                         catch (FormatException) { throw new CommandError("usage", "name must be base64url-encoded"); }
                         if (!RelayIds.IsValidName(decoded))
                         {
@@ -878,7 +878,7 @@ namespace Oxide.Plugins.BelroRaCore
                         name = decoded;
                     }
                     // More than two arguments is a usage error, reported with the role message.
-                    if (a.Length > 2)
+                    if (args.Length > 2)
                     {
                         throw new CommandError("usage", "role is observer, mod or pair");
                     }
@@ -912,9 +912,9 @@ namespace Oxide.Plugins.BelroRaCore
                     return EvlatiaJson.Write(new { devices = Devices.List().Select(Health).ToList() });
                 case "evlatia.relay.device.setRole":
                 {
-                    string id = a.Length > 0 ? a[0] : null;
-                    string role = a.Length > 1 ? a[1] : null;
-                    if (!RelayIds.IsId(id) || !RelayCommands.IsRole(role) || a.Length > 2)
+                    string id = args.Length > 0 ? args[0] : null;
+                    string role = args.Length > 1 ? args[1] : null;
+                    if (!RelayIds.IsId(id) || !RelayCommands.IsRole(role) || args.Length > 2)
                     {
                         throw new CommandError("usage", "a evlatia.relay.device.list identifier and role");
                     }
@@ -934,8 +934,8 @@ namespace Oxide.Plugins.BelroRaCore
                 }
                 case "evlatia.relay.device.revoke":
                 {
-                    string id = a.Length > 0 ? a[0] : null;
-                    if (!RelayIds.IsId(id) || a.Length > 1)
+                    string id = args.Length > 0 ? args[0] : null;
+                    if (!RelayIds.IsId(id) || args.Length > 1)
                     {
                         throw new CommandError("usage", "a evlatia.relay.device.list identifier");
                     }
@@ -950,8 +950,8 @@ namespace Oxide.Plugins.BelroRaCore
                 }
                 case "evlatia.relay.device.approve":
                 {
-                    string id = a.Length > 0 ? a[0] : null;
-                    if (!RelayIds.IsId(id) || a.Length > 1)
+                    string id = args.Length > 0 ? args[0] : null;
+                    if (!RelayIds.IsId(id) || args.Length > 1)
                     {
                         throw new CommandError("usage", "a evlatia.relay.device.list identifier");
                     }
