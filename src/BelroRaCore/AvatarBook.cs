@@ -26,19 +26,19 @@ namespace Oxide.Plugins.BelroRaCore
         public void Repair()
         {
             if (entries == null) entries = new Dictionary<string, AvatarEntry>();
-            foreach (var k in new List<string>(entries.Keys))
-                if (entries[k] == null || !EvlatiaText.IsSteamId64(k)) entries.Remove(k);
+            foreach (var steamId in new List<string>(entries.Keys))
+                if (entries[steamId] == null || !EvlatiaText.IsSteamId64(steamId)) entries.Remove(steamId);
         }
 
         /// <summary>Removes expired entries, then the oldest fetched beyond MaxEntries; returns how many went.</summary>
         public int Prune(long now)
         {
             int before = entries.Count;
-            foreach (var k in new List<string>(entries.Keys))
-                if (entries[k].expiresAt <= now) entries.Remove(k);
+            foreach (var steamId in new List<string>(entries.Keys))
+                if (entries[steamId].expiresAt <= now) entries.Remove(steamId);
             if (entries.Count > MaxEntries)
-                foreach (var k in entries.OrderBy(kv => kv.Value.fetchedAt).Take(entries.Count - MaxEntries).Select(kv => kv.Key).ToList())
-                    entries.Remove(k);
+                foreach (var steamId in entries.OrderBy(kv => kv.Value.fetchedAt).Take(entries.Count - MaxEntries).Select(kv => kv.Key).ToList())
+                    entries.Remove(steamId);
             return before - entries.Count;
         }
     }
@@ -100,8 +100,8 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>The entry while it is fresh (its url may be null: no picture), else null.</summary>
         public AvatarEntry Get(string id, long now)
         {
-            AvatarEntry e;
-            if (id != null && File.entries.TryGetValue(id, out e) && e.expiresAt > now) return e;
+            AvatarEntry entry;
+            if (id != null && File.entries.TryGetValue(id, out entry) && entry.expiresAt > now) return entry;
             return null;
         }
 

@@ -55,11 +55,11 @@ namespace Oxide.Plugins.BelroRaCore
         {
             lock (gate)
             {
-                object o;
+                object pathLock;
                 // Lock objects are created once per path and never removed, so the table grows
                 // with the number of distinct paths.
-                if (!locks.TryGetValue(path, out o)) locks[path] = o = new object();
-                return o;
+                if (!locks.TryGetValue(path, out pathLock)) locks[path] = pathLock = new object();
+                return pathLock;
             }
         }
 
@@ -69,17 +69,17 @@ namespace Oxide.Plugins.BelroRaCore
             // interleaving.
             lock (LockFor(path))
             {
-                Func<string> fn;
+                Func<string> build;
                 lock (gate)
                 {
                     // Another writer already took this key (Flush, Drain or WriteNow), so there is
                     // nothing left to do.
-                    if (!pending.TryGetValue(path, out fn)) return;
+                    if (!pending.TryGetValue(path, out build)) return;
                     pending.Remove(path);
                 }
                 // The closure runs here, on the writing thread, not when Write was called; its
                 // failure is queued as an error rather than thrown.
-                try { AtomicFile.Write(path, fn()); }
+                try { AtomicFile.Write(path, build()); }
                 catch (Exception ex) { errors.Enqueue(new KeyValuePair<string, string>(path, Path.GetFileName(path) + ": " + ex.Message)); }
             }
         }
@@ -101,21 +101,21 @@ namespace Oxide.Plugins.BelroRaCore
             lock (gate) { keys = pending.Keys.ToList(); }
             // Runs on the caller's thread alongside any active Drain; WriteKey's take-and-remove
             // ensures each pending entry is written once.
-            foreach (var k in keys) WriteKey(k);
+            foreach (var path in keys) WriteKey(path);
         }
 
         public bool TryTakeError(out string error)
         {
-            string p;
-            return TryTakeError(out p, out error);
+            string path;
+            return TryTakeError(out path, out error);
         }
 
         public bool TryTakeError(out string path, out string error)
         {
-            KeyValuePair<string, string> e;
-            bool ok = errors.TryDequeue(out e);
-            path = e.Key;
-            error = e.Value;
+            KeyValuePair<string, string> entry;
+            bool ok = errors.TryDequeue(out entry);
+            path = entry.Key;
+            error = entry.Value;
             return ok;
         }
 

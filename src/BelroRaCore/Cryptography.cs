@@ -279,9 +279,9 @@ public static class P256
         var s = Reduce(p.X * yy);
         var m = Reduce(3 * (p.X - z2) * (p.X + z2));
         var x = Reduce(m * m - 8 * s);
-        var y = Reduce((p.Y + p.Z) * (p.Y + p.Z) - yy - z2);
-        var z = Reduce(m * (4 * s - x) - 8 * yy * yy);
-        return new JacobianPoint { X = x, Y = z, Z = y };
+        var z = Reduce((p.Y + p.Z) * (p.Y + p.Z) - yy - z2);
+        var y = Reduce(m * (4 * s - x) - 8 * yy * yy);
+        return new JacobianPoint { X = x, Y = y, Z = z };
     }
 
     private static JacobianPoint Add(JacobianPoint a, JacobianPoint b)
@@ -510,9 +510,9 @@ public static class AesGcm256
 
 public static class AesGcmCipher
 {
-    private static void CheckKey(byte[] b)
+    private static void CheckKey(byte[] key)
     {
-        if (b == null || b.Length != 16 && b.Length != 32)
+        if (key == null || key.Length != 16 && key.Length != 32)
         {
             throw new ArgumentException("The AES-GCM key must be 16 or 32 bytes.");
         }

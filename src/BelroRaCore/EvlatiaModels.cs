@@ -90,17 +90,17 @@ namespace Oxide.Plugins.BelroRaCore
         public static string NormalizeIp(string address)
         {
             if (string.IsNullOrEmpty(address)) return null;
-            string a = address.Trim();
-            if (a.StartsWith("[", StringComparison.Ordinal))
+            string trimmed = address.Trim();
+            if (trimmed.StartsWith("[", StringComparison.Ordinal))
             {
-                int close = a.IndexOf(']');
+                int close = trimmed.IndexOf(']');
                 // With no ']' (-1) or an empty "[]", the trimmed input is returned unchanged.
-                if (close <= 1) return a;
-                return a.Substring(1, close - 1);
+                if (close <= 1) return trimmed;
+                return trimmed.Substring(1, close - 1);
             }
-            int colon = a.IndexOf(':');
-            if (colon > 0 && colon == a.LastIndexOf(':')) return a.Substring(0, colon);
-            return a;
+            int colon = trimmed.IndexOf(':');
+            if (colon > 0 && colon == trimmed.LastIndexOf(':')) return trimmed.Substring(0, colon);
+            return trimmed;
         }
 
         public static string Duration(long seconds)
@@ -131,7 +131,7 @@ namespace Oxide.Plugins.BelroRaCore
         // Devices and pairing slots (RelayCore): two error codes, then messages.
         public const string CodeNotFound = "not_found";
         public const string CodeSlotBusy = "slot_busy";
-        public const string TokensNotObject = "the devices file has no devices list";
+        public const string DevicesListMissing = "the devices file has no devices list";
         public const string DeviceBadName = "device name is empty, too long or not printable";
         public const string DeviceBadRole = "unknown device role";
         public const string DeviceUnknownRole = "unknown role; the roles are owner, moderator and admin";
@@ -147,7 +147,7 @@ namespace Oxide.Plugins.BelroRaCore
         public const string ReportSubmitted = "report submitted";
         public const string ListenerFailed = "chat listener";
         public const string CommandFailed = "chat command";
-        public const string ChatQueued = "offline chat";
+        public const string OfflineChatFailed = "offline chat";
         public const string PlayerJoined = "player joined";
         public const string PlayerLeft = "player left";
         public const string PlayerDied = "player died";
@@ -236,15 +236,15 @@ namespace Oxide.Plugins.BelroRaCore
         // Returns the top-level value only if nothing but comments follows it; dates stay text and floats parse as double.
         public static Newtonsoft.Json.Linq.JToken Parse(string json)
         {
-            using (JsonTextReader r = new JsonTextReader(new System.IO.StringReader(json)))
+            using (JsonTextReader reader = new JsonTextReader(new System.IO.StringReader(json)))
             {
-                r.DateParseHandling = DateParseHandling.None;
-                r.FloatParseHandling = FloatParseHandling.Double;
-                Newtonsoft.Json.Linq.JToken token = Newtonsoft.Json.Linq.JToken.ReadFrom(r);
+                reader.DateParseHandling = DateParseHandling.None;
+                reader.FloatParseHandling = FloatParseHandling.Double;
+                Newtonsoft.Json.Linq.JToken token = Newtonsoft.Json.Linq.JToken.ReadFrom(reader);
                 // Anything after the first value other than comments throws, so "{}{}" is
                 // rejected.
-                while (r.Read())
-                    if (r.TokenType != JsonToken.Comment)
+                while (reader.Read())
+                    if (reader.TokenType != JsonToken.Comment)
                         throw new JsonReaderException("unexpected data after the JSON value");
                 return token;
             }
@@ -538,11 +538,11 @@ namespace Oxide.Plugins.BelroRaCore
                 var cleaned = new System.Collections.Generic.List<string>();
                 foreach (string raw in keywords)
                 {
-                    string k = (raw ?? string.Empty).Trim();
-                    if (k.Length == 0) { notes.Add("empty keyword removed"); continue; }
-                    if (k.Length > 64) { notes.Add("keyword longer than 64 bytes dropped"); continue; }
+                    string keyword = (raw ?? string.Empty).Trim();
+                    if (keyword.Length == 0) { notes.Add("empty keyword removed"); continue; }
+                    if (keyword.Length > 64) { notes.Add("keyword longer than 64 bytes dropped"); continue; }
                     // Duplicates are matched ignoring case, and the first spelling seen is kept.
-                    if (!cleaned.Exists(delegate(string existing) { return string.Equals(existing, k, StringComparison.OrdinalIgnoreCase); })) cleaned.Add(k);
+                    if (!cleaned.Exists(delegate(string existing) { return string.Equals(existing, keyword, StringComparison.OrdinalIgnoreCase); })) cleaned.Add(keyword);
                 }
                 // The cap is applied after empties and duplicates are removed, so 50 distinct
                 // keywords survive.
@@ -586,9 +586,9 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static EvlatiaConfig CreateDefault()
         {
-            EvlatiaConfig c = new EvlatiaConfig();
-            c.Normalize();
-            return c;
+            EvlatiaConfig config = new EvlatiaConfig();
+            config.Normalize();
+            return config;
         }
 
         public static EvlatiaConfig FromJson(string json)
@@ -611,14 +611,14 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // The key, debug flag and dev block are stripped after serializing; only whether a key
             // is set goes out.
-            Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.FromObject(this, EvlatiaJson.Serializer);
-            obj.Remove("steamApiKey");
-            obj.Remove("debugCommands");
-            obj.Remove("dev");
-            obj["steamApiConfigured"] = !string.IsNullOrEmpty(steamApiKey);
-            obj["relay"] = (relay ?? new RelayConfig()).ToWire();
+            Newtonsoft.Json.Linq.JObject wire = Newtonsoft.Json.Linq.JObject.FromObject(this, EvlatiaJson.Serializer);
+            wire.Remove("steamApiKey");
+            wire.Remove("debugCommands");
+            wire.Remove("dev");
+            wire["steamApiConfigured"] = !string.IsNullOrEmpty(steamApiKey);
+            wire["relay"] = (relay ?? new RelayConfig()).ToWire();
 
-            return obj;
+            return wire;
         }
 
         public EvlatiaConfig Clone()

@@ -109,10 +109,10 @@ namespace Oxide.Plugins.BelroRaCore
             // A direct match wins even when a Windows alias exists for the same id.
             if (info != null) return new EvlatiaZone(id, ZoneSource.System, info);
 
-            string win;
-            if (WindowsIds.TryGetValue(id, out win))
+            string windowsId;
+            if (WindowsIds.TryGetValue(id, out windowsId))
             {
-                info = TryFind(findSystem, win);
+                info = TryFind(findSystem, windowsId);
                 if (info != null) return new EvlatiaZone(id, ZoneSource.Windows, info);
             }
 

@@ -43,13 +43,13 @@ namespace Oxide.Plugins.BelroRaCore
         public void Repair()
         {
             if (entries == null) entries = new Dictionary<string, SteamCacheEntry>();
-            foreach (var k in new List<string>(entries.Keys))
+            foreach (var steamId in new List<string>(entries.Keys))
             {
-                var e = entries[k];
+                var entry = entries[steamId];
                 // An entry is kept only if it is a success status with intel or a failure status
                 // with detail; any other combination is dropped on its own.
-                if (e == null || !EvlatiaText.IsSteamId64(k)
-                    || !(e.status == ks.EJ && e.intel != null || e.status == ks.Ej && e.detail != null)) entries.Remove(k);
+                if (entry == null || !EvlatiaText.IsSteamId64(steamId)
+                    || !(entry.status == ks.EJ && entry.intel != null || entry.status == ks.Ej && entry.detail != null)) entries.Remove(steamId);
             }
         }
 
@@ -58,13 +58,13 @@ namespace Oxide.Plugins.BelroRaCore
             int before = entries.Count;
             // Keys are copied before removal because the dictionary cannot be modified while it is
             // enumerated.
-            foreach (var k in new List<string>(entries.Keys))
-                if (entries[k].expiresAt <= now) entries.Remove(k);
+            foreach (var steamId in new List<string>(entries.Keys))
+                if (entries[steamId].expiresAt <= now) entries.Remove(steamId);
             // After expired entries are removed, any excess over MaxEntries is removed by oldest
             // fetchedAt. For example, 5 003 live entries lose the 3 earliest fetched.
             if (entries.Count > MaxEntries)
-                foreach (var k in entries.OrderBy(kv => kv.Value.fetchedAt).Take(entries.Count - MaxEntries).Select(kv => kv.Key).ToList())
-                    entries.Remove(k);
+                foreach (var steamId in entries.OrderBy(kv => kv.Value.fetchedAt).Take(entries.Count - MaxEntries).Select(kv => kv.Key).ToList())
+                    entries.Remove(steamId);
             // Returns the total removed by both passes.
             return before - entries.Count;
         }

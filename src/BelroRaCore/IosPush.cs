@@ -29,9 +29,9 @@ namespace Oxide.Plugins.BelroRaCore
             if (string.IsNullOrEmpty(value) || value.Length > 512) { reason = ks.Em; return null; }
             if (value.IndexOf('?') >= 0 || value.IndexOf('#') >= 0) { reason = ks.En; return null; }
 
-            if (!Uri.TryCreate(value, UriKind.Absolute, out var u) || !string.IsNullOrEmpty(u.UserInfo)) { reason = ks.Eo; return null; }
-            bool externalHttps = u.Scheme == ks.yE && u.HostNameType == UriHostNameType.Dns;
-            bool localHttp = u.Scheme == ks.yF && (u.Host == ks.yG || u.Host == ks.yH);
+            if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || !string.IsNullOrEmpty(uri.UserInfo)) { reason = ks.Eo; return null; }
+            bool externalHttps = uri.Scheme == ks.yE && uri.HostNameType == UriHostNameType.Dns;
+            bool localHttp = uri.Scheme == ks.yF && (uri.Host == ks.yG || uri.Host == ks.yH);
             if (!(externalHttps || localHttp)) { reason = ks.Ep; return null; }
 
             return value.EndsWith(ks.CF, StringComparison.Ordinal)
@@ -66,51 +66,51 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         /// <summary>Returns the iOS JSON, trimming body then title to fit MaxBytes.</summary>
-        public static string Build(PushPayload p, PushSubscriptionRecord sub, int count, int badge, string collapseKey = null)
+        public static string Build(PushPayload payload, PushSubscriptionRecord sub, int count, int badge, string collapseKey = null)
         {
-            string body = p.body ?? string.Empty, title = p.title ?? string.Empty;
-            string j = Fit(p, sub, count, badge, collapseKey, title, body);
+            string body = payload.body ?? string.Empty, title = payload.title ?? string.Empty;
+            string json = Render(payload, sub, count, badge, collapseKey, title, body);
             // The loop stops once the body is empty and the title is 1 character, so the result
             // can still exceed MaxBytes when the URL, tag or other fields alone are too large.
-            while (Encoding.UTF8.GetByteCount(j) > MaxBytes && (body.Length > 0 || title.Length > 1))
+            while (Encoding.UTF8.GetByteCount(json) > MaxBytes && (body.Length > 0 || title.Length > 1))
             {
                 // The body is cut 40 UTF-16 characters per pass, and only once it is empty does
                 // the title shrink, 10 characters per pass but never below 1.
                 if (body.Length > 0) body = body.Substring(0, body.Length > 40 ? body.Length - 40 : 0);
                 else title = title.Substring(0, Math.Max(1, title.Length - 10));
-                j = Fit(p, sub, count, badge, collapseKey, title, body);
+                json = Render(payload, sub, count, badge, collapseKey, title, body);
             }
-            return j;
+            return json;
         }
 
-        static string Fit(PushPayload p, PushSubscriptionRecord sub, int count, int badge, string collapseKey, string title, string body)
+        static string Render(PushPayload payload, PushSubscriptionRecord sub, int count, int badge, string collapseKey, string title, string body)
         {
             string server = sub != null ? sub.server : null, baseUrl = sub != null ? sub.@base : null;
-            string full = UrlFor(p.url, server);
+            string full = UrlFor(payload.url, server);
             // With no collapse key, the tag falls back to the payload URL, so pushes to the same
             // URL share a tag.
-            string tag = Tag(p.kind, collapseKey ?? p.url);
+            string tag = Tag(payload.kind, collapseKey ?? payload.url);
 
             var root = new JObject();
             // The nested notification block is only added when the subscription has a base URL,
             // and its link is baseUrl plus the server-qualified URL.
             if (!string.IsNullOrEmpty(baseUrl))
             {
-                var evlatia = new JObject { [ks.yN] = p.v, [ks.yO] = p.seq, [ks.yP] = p.kind, [ks.yQ] = full };
-                if (p.server != null) evlatia[ks.yR] = p.server;
+                var evlatia = new JObject { [ks.yN] = payload.v, [ks.yO] = payload.seq, [ks.yP] = payload.kind, [ks.yQ] = full };
+                if (payload.server != null) evlatia[ks.yR] = payload.server;
                 evlatia[ks.yS] = Math.Max(1, count);
                 root[ks.yT] = 8030;
                 root[ks.yV] = new JObject { [ks.yW] = title.Length > 0 ? title : ks.yX, [ks.yY] = body, [ks.yZ] = ks.za,
                     [ks.zb] = baseUrl + full, [ks.zc] = tag, [ks.zd] = false, [ks.ze] = evlatia };
             }
             root[ks.zf] = Math.Max(0, badge);
-            root[ks.yN] = p.v;
-            root[ks.yO] = p.seq;
-            if (p.kind != null) root[ks.yP] = p.kind;
+            root[ks.yN] = payload.v;
+            root[ks.yO] = payload.seq;
+            if (payload.kind != null) root[ks.yP] = payload.kind;
             root[ks.yW] = title;
             root[ks.yY] = body;
             root[ks.yQ] = full;
-            if (p.server != null) root[ks.yR] = p.server;
+            if (payload.server != null) root[ks.yR] = payload.server;
             root[ks.yS] = Math.Max(1, count);
             root[ks.zc] = tag;
             return root.ToString(Formatting.None);
@@ -122,52 +122,52 @@ namespace Oxide.Plugins.BelroRaCore
     public sealed class PushCollapser
     {
         public const int WindowSec = 60, MaxWindows = 200, MaxSeen = 256;
-        sealed class W { public string kind, key; public long opened, end; public int pending, total; public PushPayload latest; }
-        readonly Dictionary<string, W> windows = new Dictionary<string, W>();
+        sealed class Window { public string kind, key; public long opened, end; public int pending, total; public PushPayload latest; }
+        readonly Dictionary<string, Window> windows = new Dictionary<string, Window>();
         readonly HashSet<string> seen = new HashSet<string>();
         readonly Queue<string> seenOrder = new Queue<string>();
 
         public int OpenWindows => windows.Count;
 
-        public void Offer(PushPayload p, string key, long now, Action<PushPayload, string, int> dispatch)
+        public void Offer(PushPayload payload, string key, long now, Action<PushPayload, string, int> dispatch)
         {
-            if (p == null) return;
-            key = key ?? p.url ?? string.Empty;
+            if (payload == null) return;
+            key = key ?? payload.url ?? string.Empty;
             // Only positive sequence numbers are deduplicated; seq 0 or below is never recorded,
             // so such payloads always pass.
-            if (p.seq > 0) // dedupe replayed sequence numbers
+            if (payload.seq > 0) // dedupe replayed sequence numbers
             {
                 // The id combines kind and seq, so equal sequence numbers from different kinds do
                 // not collide.
-                var id = p.kind + ks.zj + p.seq.ToString(CultureInfo.InvariantCulture);
+                var id = payload.kind + ks.zj + payload.seq.ToString(CultureInfo.InvariantCulture);
                 if (seen.Contains(id)) return;
                 seen.Add(id); seenOrder.Enqueue(id);
                 while (seenOrder.Count > MaxSeen) seen.Remove(seenOrder.Dequeue());
             }
 
             // The event kind bypasses collapsing and is always sent alone with count 1.
-            if (p.kind == ks.Bx) { dispatch(p, key, 1); return; }
-            var winKey = p.kind + ks.zk + key;
+            if (payload.kind == ks.Bx) { dispatch(payload, key, 1); return; }
+            var winKey = payload.kind + ks.zk + key;
 
             // An expired window is flushed before the new event is counted, so a late event opens
             // a fresh window instead of being folded into the stale summary; TryGetValue runs
             // again because Flush either replaced or removed the entry.
-            if (windows.TryGetValue(winKey, out var w) && w.end <= now) { Flush(winKey, w, now, dispatch); windows.TryGetValue(winKey, out w); }
+            if (windows.TryGetValue(winKey, out var window) && window.end <= now) { Flush(winKey, window, now, dispatch); windows.TryGetValue(winKey, out window); }
             // Events inside an open window are only counted here; the first event was already
             // sent, and the rest go out as one summary when the window ends.
-            if (w != null) { w.pending++; w.total++; w.latest = p; return; }
+            if (window != null) { window.pending++; window.total++; window.latest = payload; return; }
 
             // When the cap is reached, the window with the smallest opened time is evicted, and
             // its pending summary is sent before it is dropped so its count is not lost.
             if (windows.Count >= MaxWindows)
             {   // flush-oldest: send the evicted window's pending count first
                 var oldest = windows.OrderBy(kv => kv.Value.opened).First();
-                Flush(oldest.Value, dispatch); windows.Remove(oldest.Key);
+                SendSummary(oldest.Value, dispatch); windows.Remove(oldest.Key);
             }
             // total starts at 1 because the opening event counts toward the summary, while pending
             // stays 0 since that event is dispatched immediately below.
-            windows[winKey] = new W { kind = p.kind, key = key, opened = now, end = now + WindowSec, total = 1, latest = p };
-            dispatch(p, key, 1);
+            windows[winKey] = new Window { kind = payload.kind, key = key, opened = now, end = now + WindowSec, total = 1, latest = payload };
+            dispatch(payload, key, 1);
         }
 
         public void Tick(long now, Action<PushPayload, string, int> dispatch)
@@ -177,80 +177,80 @@ namespace Oxide.Plugins.BelroRaCore
                 Flush(kv.Key, kv.Value, now, dispatch);
         }
 
-        void Flush(string winKey, W w, long now, Action<PushPayload, string, int> dispatch)
+        void Flush(string winKey, Window window, long now, Action<PushPayload, string, int> dispatch)
         {
-            if (w.pending > 0)
+            if (window.pending > 0)
             {
-                Flush(w, dispatch);
+                SendSummary(window, dispatch);
                 // A window that had pending events is reopened with total 0 rather than removed,
                 // so a steady stream keeps producing one summary per WindowSec instead of sending
                 // each event alone.
-                windows[winKey] = new W { kind = w.kind, key = w.key, opened = now, end = now + WindowSec, total = 0, latest = w.latest };
+                windows[winKey] = new Window { kind = window.kind, key = window.key, opened = now, end = now + WindowSec, total = 0, latest = window.latest };
             }
             else windows.Remove(winKey);
         }
 
-        static void Flush(W w, Action<PushPayload, string, int> dispatch)
+        static void SendSummary(Window window, Action<PushPayload, string, int> dispatch)
         {
-            if (w.pending <= 0) return;
-            var latest = w.latest;
-            var s = new PushPayload
+            if (window.pending <= 0) return;
+            var latest = window.latest;
+            var summary = new PushPayload
             {
                 v = 1, seq = latest.seq, kind = latest.kind, url = latest.url, server = latest.server,
-                title = EvlatiaText.Clip(SummaryTitle(latest, w.total), 80),
+                title = EvlatiaText.Clip(SummaryTitle(latest, window.total), 80),
                 body = EvlatiaText.Clip(latest.title + ks.Ea + latest.body, 240),
             };
             // The summary reports the window total, not just the pending events. For example, 1
             // sent at open plus 4 later gives n = 5.
-            int n = w.total;
+            int n = window.total;
             // pending is cleared before dispatch, so a throwing dispatch cannot cause the same
             // summary to be sent again.
-            w.pending = 0;
-            try { dispatch(s, w.key, n); } catch { /* one channel failure never stops the others */ }
+            window.pending = 0;
+            try { dispatch(summary, window.key, n); } catch { /* one channel failure never stops the others */ }
         }
 
-        static string Suffix(string init, string pre)
+        static string Suffix(string text, string prefix)
         {
-            if (init == null || !init.StartsWith(pre, StringComparison.Ordinal)) return null;
-            return init.Substring(pre.Length);
+            if (text == null || !text.StartsWith(prefix, StringComparison.Ordinal)) return null;
+            return text.Substring(prefix.Length);
         }
 
-        static string Before(string h, string needle)
+        static string Before(string text, string needle)
         {
-            int i = h == null ? -1 : h.IndexOf(needle, StringComparison.Ordinal);
+            int i = text == null ? -1 : text.IndexOf(needle, StringComparison.Ordinal);
             // i > 0 rather than >= 0, so a needle at position 0 yields null and an empty target is
             // never produced.
-            return i > 0 ? h.Substring(0, i) : null;
+            return i > 0 ? text.Substring(0, i) : null;
         }
 
         /// <summary>Summary title for N coalesced events of one kind. Pure.</summary>
-        public static string SummaryTitle(PushPayload l, int n)
+        public static string SummaryTitle(PushPayload latest, int n)
         {
-            string dash = ks.EB, c = n.ToString(CultureInfo.InvariantCulture), target;
-            switch (l.kind)
+            string dash = ks.EB, countText = n.ToString(CultureInfo.InvariantCulture), target;
+            switch (latest.kind)
             {
                 case ks.bk:
-                    target = Suffix(l.title, ks.Eb);
-                    return c + ks.EC + (target != null ? ks.Ec + target : string.Empty) + dash;
+                    target = Suffix(latest.title, ks.Eb);
+                    return countText + ks.EC + (target != null ? ks.Ec + target : string.Empty) + dash;
                 case ks.bS:
-                    target = Before(l.body, ks.Cn);
-                    return c + ks.ED + (target != null ? ks.Ed + target : string.Empty) + dash;
+                    target = Before(latest.body, ks.Cn);
+                    return countText + ks.ED + (target != null ? ks.Ed + target : string.Empty) + dash;
                 case ks.bs:
-                    target = Before(l.title, ks.EE) ?? Before(l.title, ks.Ee);
-                    return c + ks.EF + (target != null ? ks.Ef + target : string.Empty) + dash;
+                    target = Before(latest.title, ks.EE) ?? Before(latest.title, ks.Ee);
+                    return countText + ks.EF + (target != null ? ks.Ef + target : string.Empty) + dash;
                 case ks.bT:
-                    return l.title + ks.Cn + c + ks.EG + dash;
+                    return latest.title + ks.Cn + countText + ks.EG + dash;
                 case ks.bU:
-                    target = Suffix(l.title, ks.Eg);
-                    return c + ks.EH + (target != null ? ks.Ed + target : string.Empty) + dash;
+                    target = Suffix(latest.title, ks.Eg);
+                    return countText + ks.EH + (target != null ? ks.Ed + target : string.Empty) + dash;
                 case ks.bL:
-                    return c + ks.Eh + dash;
+                    return countText + ks.Eh + dash;
                 case ks.bu:
-                    return c + ks.EI + dash;
+                    return countText + ks.EI + dash;
                 case ks.bt:
-                    return c + ks.Ei + dash;
+                    return countText + ks.Ei + dash;
                 default:
-                    return c + ks.EG + dash;
+                    return countText + ks.EG + dash;
             }
         }
     }
@@ -270,7 +270,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         public FairPushWorker(Func<PushJob, PushResult> sender = null)
         {
-            this.sender = sender ?? (j => WebPush.Post(WebPush.BuildRequest(j, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), null, null), TimeoutMs));
+            this.sender = sender ?? (job => WebPush.Post(WebPush.BuildRequest(job, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), null, null), TimeoutMs));
         }
         public long Dropped => Interlocked.Read(ref dropped);
 
@@ -282,19 +282,19 @@ namespace Oxide.Plugins.BelroRaCore
             bool rejected = false;
             lock (gate)
             {
-                if (!queues.TryGetValue(ep, out var q))
+                if (!queues.TryGetValue(ep, out var queue))
                 {
                     // A new endpoint beyond MaxEndpoints is rejected outright, and existing
                     // endpoints keep their queues.
                     if (queues.Count >= MaxEndpoints) rejected = true;
-                    else queues[ep] = q = new Queue<PushJob>();
+                    else queues[ep] = queue = new Queue<PushJob>();
                 }
                 if (!rejected)
                 {
                     // A full queue drops its oldest job to admit the new one; that job's callback
                     // still fires, with a drop error, after the lock is released.
-                    if (q.Count >= QueueCap) { evicted = q.Dequeue(); Interlocked.Increment(ref dropped); } // bounded: newest wins
-                    q.Enqueue(job);
+                    if (queue.Count >= QueueCap) { evicted = queue.Dequeue(); Interlocked.Increment(ref dropped); } // bounded: newest wins
+                    queue.Enqueue(job);
                     // An endpoint is listed at most once across ready and in-flight, so each
                     // endpoint has at most one send running and endpoints take turns.
                     if (!inFlight.Contains(ep) && !ready.Contains(ep)) ready.Enqueue(ep);
@@ -321,8 +321,8 @@ namespace Oxide.Plugins.BelroRaCore
                     ep = ready.Dequeue();
                     // A stale ready entry with no work left removes its empty queue, freeing an
                     // endpoint slot.
-                    if (!queues.TryGetValue(ep, out var q) || q.Count == 0) { queues.Remove(ep); continue; }
-                    work = q.Dequeue(); inFlight.Add(ep);
+                    if (!queues.TryGetValue(ep, out var queue) || queue.Count == 0) { queues.Remove(ep); continue; }
+                    work = queue.Dequeue(); inFlight.Add(ep);
                 }
                 try { ThreadPool.QueueUserWorkItem(_ => Send(ep, work)); }
                 catch (Exception ex)
@@ -346,7 +346,7 @@ namespace Oxide.Plugins.BelroRaCore
                 inFlight.Remove(ep);
                 // A busy endpoint goes to the back of the ready queue after each job, which gives
                 // round-robin fairness across endpoints.
-                if (queues.TryGetValue(ep, out var q)) { if (q.Count > 0) ready.Enqueue(ep); else queues.Remove(ep); }
+                if (queues.TryGetValue(ep, out var queue)) { if (queue.Count > 0) ready.Enqueue(ep); else queues.Remove(ep); }
             }
             Pump();
         }
@@ -355,7 +355,7 @@ namespace Oxide.Plugins.BelroRaCore
         /// Completion callbacks run outside the lock, and an exception from one is swallowed so it
         /// cannot break the worker.
         /// </summary>
-        static void Finish(PushJob j, PushResult r) { try { j.Done?.Invoke(r); } catch { /* caller bug */ } }
+        static void Finish(PushJob job, PushResult result) { try { job.Done?.Invoke(result); } catch { /* caller bug */ } }
 
         /// <summary>Drain: true when nothing is in flight or queued.</summary>
         public bool WaitIdle(int timeoutMs)
@@ -365,7 +365,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Idle means no in-flight sends and every queue empty; this is polled every 20 ms
                 // until the deadline.
-                lock (gate) { if (inFlight.Count == 0 && queues.Values.All(q => q.Count == 0)) return true; }
+                lock (gate) { if (inFlight.Count == 0 && queues.Values.All(queue => queue.Count == 0)) return true; }
                 if (DateTime.UtcNow >= until) return false;
                 Thread.Sleep(20);
             }

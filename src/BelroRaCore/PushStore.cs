@@ -55,13 +55,13 @@ namespace Oxide.Plugins.BelroRaCore
         {
             if (subs == null) subs = new List<PushSubscriptionRecord>();
             // Entries without an endpoint cannot be delivered and are dropped on load.
-            subs.RemoveAll(a => a == null || string.IsNullOrEmpty(a.endpoint));
+            subs.RemoveAll(sub => sub == null || string.IsNullOrEmpty(sub.endpoint));
             if (held == null) held = new Dictionary<string, HeldPush>();
-            foreach (string k in System.Linq.Enumerable.ToList(held.Keys))
+            foreach (string kind in System.Linq.Enumerable.ToList(held.Keys))
             {
                 // Keys are copied first because removing while enumerating the dictionary would
                 // throw.
-                if (!PushKinds.IsValid(k) || held[k] == null || held[k].latest == null) held.Remove(k);
+                if (!PushKinds.IsValid(kind) || held[kind] == null || held[kind].latest == null) held.Remove(kind);
             }
         }
 

@@ -39,20 +39,20 @@ namespace Oxide.Plugins.BelroRaCore
         public static int LondonOffsetHours(DateTime utc)
             => EvlatiaTimeZones.LondonOffsetHours(utc);
 
-        public static bool IsQuiet(QuietHoursConfig q, DateTime utcNow)
+        public static bool IsQuiet(QuietHoursConfig config, DateTime utcNow)
         {
             // A missing or disabled config never silences anything.
-            if (q == null || !q.enabled) return false;
+            if (config == null || !config.enabled) return false;
 
             int from;
             int to;
             // A malformed bound disables quiet hours instead of guessing a time.
-            if (!TryParseHm(q.from, out from) || !TryParseHm(q.to, out to)) return false;
+            if (!TryParseHm(config.from, out from) || !TryParseHm(config.to, out to)) return false;
             if (from == to) return false; // zero-length window is never quiet
 
             // Both calls use the same inputs, so hour and minute come from one consistent local
             // time.
-            int now = ToLocal(utcNow, q.tz).Hour * 60 + ToLocal(utcNow, q.tz).Minute;
+            int now = ToLocal(utcNow, config.tz).Hour * 60 + ToLocal(utcNow, config.tz).Minute;
 
             // Same-day window is half-open: quiet at `from`, no longer quiet at `to`.
             if (from < to) return now >= from && now < to;

@@ -149,7 +149,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             DevicesFile file = EvlatiaJson.Read<DevicesFile>(json);
             if (file == null || file.devices == null)
-                throw new JsonSerializationException(EvlatiaText.TokensNotObject);
+                throw new JsonSerializationException(EvlatiaText.DevicesListMissing);
             return file;
         }
 

@@ -106,14 +106,14 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static JObject ParseObject(string body)
         {
-            JObject o;
-            try { o = EvlatiaJson.Parse(body ?? string.Empty) as JObject; }
+            JObject reply;
+            try { reply = EvlatiaJson.Parse(body ?? string.Empty) as JObject; }
             catch (Exception ex) when (ex is Newtonsoft.Json.JsonException || ex is ArgumentException)
             {
                 throw new SteamDataException("Steam reply is not JSON: " + ex.Message);
             }
-            if (o == null) throw new SteamDataException("Steam reply is not a JSON object");
-            return o;
+            if (reply == null) throw new SteamDataException("Steam reply is not a JSON object");
+            return reply;
         }
 
         /// <summary>
@@ -127,9 +127,9 @@ namespace Oxide.Plugins.BelroRaCore
             if (list == null) throw new SteamDataException("Steam summaries reply has no players list");
             foreach (var item in list)
             {
-                var p = item as JObject;
-                string id = p == null ? null : Str(p, "steamid");
-                if (id != null) players[id] = p;
+                var player = item as JObject;
+                string id = player == null ? null : Str(player, "steamid");
+                if (id != null) players[id] = player;
             }
             return players;
         }
@@ -147,29 +147,29 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         public static SteamIntelDto Intel(string steamId, JObject summariesReply, JObject bansReply, JObject gamesReply)
         {
-            JObject s;
-            if (!SummaryPlayers(summariesReply).TryGetValue(steamId, out s)) throw new SteamDataException("no Steam profile for " + steamId);
-            JObject b = null;
+            JObject summary;
+            if (!SummaryPlayers(summariesReply).TryGetValue(steamId, out summary)) throw new SteamDataException("no Steam profile for " + steamId);
+            JObject banRecord = null;
             var bans = bansReply["players"] as JArray;
             if (bans != null)
                 foreach (var item in bans)
-                    if (item is JObject && Str((JObject)item, "SteamId") == steamId) b = (JObject)item;
-            if (b == null) throw new SteamDataException("no Steam ban record for " + steamId);
+                    if (item is JObject && Str((JObject)item, "SteamId") == steamId) banRecord = (JObject)item;
+            if (banRecord == null) throw new SteamDataException("no Steam ban record for " + steamId);
 
             var intel = new SteamIntelDto
             {
-                name = Str(s, "personaname"),
-                avatar = Avatar(s),
-                profileUrl = Str(s, "profileurl"),
-                createdAt = Long(s, "timecreated"),
-                visibility = (int)(Long(s, "communityvisibilitystate") ?? 0),
-                country = Str(s, "loccountrycode"),
-                vacBanned = Bool(b, "VACBanned"),
-                vacBans = (int)(Long(b, "NumberOfVACBans") ?? 0),
-                gameBans = (int)(Long(b, "NumberOfGameBans") ?? 0),
-                daysSinceLastBan = (int)(Long(b, "DaysSinceLastBan") ?? 0),
-                communityBanned = Bool(b, "CommunityBanned"),
-                economyBan = Str(b, "EconomyBan")
+                name = Str(summary, "personaname"),
+                avatar = Avatar(summary),
+                profileUrl = Str(summary, "profileurl"),
+                createdAt = Long(summary, "timecreated"),
+                visibility = (int)(Long(summary, "communityvisibilitystate") ?? 0),
+                country = Str(summary, "loccountrycode"),
+                vacBanned = Bool(banRecord, "VACBanned"),
+                vacBans = (int)(Long(banRecord, "NumberOfVACBans") ?? 0),
+                gameBans = (int)(Long(banRecord, "NumberOfGameBans") ?? 0),
+                daysSinceLastBan = (int)(Long(banRecord, "DaysSinceLastBan") ?? 0),
+                communityBanned = Bool(banRecord, "CommunityBanned"),
+                economyBan = Str(banRecord, "EconomyBan")
             };
 
             // A private game list answers {response:{}}: the minutes stay unknown. A visible list
@@ -183,10 +183,10 @@ namespace Oxide.Plugins.BelroRaCore
                 if (list != null)
                     foreach (var item in list)
                     {
-                        var g = item as JObject;
-                        if (g == null || Str(g, "appid") != RustAppId) continue;
-                        intel.rustMinutes = Long(g, "playtime_forever") ?? 0;
-                        intel.rustMinutes2Weeks = Long(g, "playtime_2weeks") ?? 0;
+                        var game = item as JObject;
+                        if (game == null || Str(game, "appid") != RustAppId) continue;
+                        intel.rustMinutes = Long(game, "playtime_forever") ?? 0;
+                        intel.rustMinutes2Weeks = Long(game, "playtime_2weeks") ?? 0;
                     }
             }
             return intel;

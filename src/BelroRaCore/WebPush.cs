@@ -40,28 +40,28 @@ namespace Oxide.Plugins.BelroRaCore
             string aud = Vapid.Audience(job.Endpoint);
             string jwt = CachedJwt(job.Vapid, aud, job.Subject, now);
 
-            var r = new PushRequest { Endpoint = job.Endpoint, Body = body };
-            r.Headers.Add(new KeyValuePair<string, string>("Authorization", Vapid.AuthorizationHeader(jwt, job.Vapid.PublicKeyB64)));
-            r.Headers.Add(new KeyValuePair<string, string>("Content-Encoding", "aes128gcm"));
-            r.Headers.Add(new KeyValuePair<string, string>("Content-Type", "application/octet-stream"));
-            r.Headers.Add(new KeyValuePair<string, string>("TTL", job.Ttl.ToString(CultureInfo.InvariantCulture)));
-            r.Headers.Add(new KeyValuePair<string, string>("Urgency", job.Urgency ?? "normal"));
-            if (!string.IsNullOrEmpty(job.Topic)) r.Headers.Add(new KeyValuePair<string, string>("Topic", job.Topic));
-            return r;
+            var request = new PushRequest { Endpoint = job.Endpoint, Body = body };
+            request.Headers.Add(new KeyValuePair<string, string>("Authorization", Vapid.AuthorizationHeader(jwt, job.Vapid.PublicKeyB64)));
+            request.Headers.Add(new KeyValuePair<string, string>("Content-Encoding", "aes128gcm"));
+            request.Headers.Add(new KeyValuePair<string, string>("Content-Type", "application/octet-stream"));
+            request.Headers.Add(new KeyValuePair<string, string>("TTL", job.Ttl.ToString(CultureInfo.InvariantCulture)));
+            request.Headers.Add(new KeyValuePair<string, string>("Urgency", job.Urgency ?? "normal"));
+            if (!string.IsNullOrEmpty(job.Topic)) request.Headers.Add(new KeyValuePair<string, string>("Topic", job.Topic));
+            return request;
         }
 
-        private static string CachedJwt(VapidKeys k, string aud, string sub, long now)
+        private static string CachedJwt(VapidKeys keys, string aud, string sub, long now)
         {
             // One token per key, audience and subject combination.
-            string key = k.PublicKeyB64 + "|" + aud + "|" + sub;
+            string key = keys.PublicKeyB64 + "|" + aud + "|" + sub;
             lock (JwtLock)
             {
-                KeyValuePair<long, string> e;
+                KeyValuePair<long, string> cached;
                 // A cached token is reused only while more than an hour of life remains; tokens
                 // are minted for 12 hours.
-                if (JwtCache.TryGetValue(key, out e) && e.Key - now > 3600) return e.Value;
+                if (JwtCache.TryGetValue(key, out cached) && cached.Key - now > 3600) return cached.Value;
                 long exp = now + 43200;
-                string jwt = Vapid.CreateJwt(k.PrivateKey, aud, exp, sub);
+                string jwt = Vapid.CreateJwt(keys.PrivateKey, aud, exp, sub);
                 // The whole cache is cleared past 100 entries instead of evicting one by one.
                 if (JwtCache.Count > 100) JwtCache.Clear();
                 JwtCache[key] = new KeyValuePair<long, string>(exp, jwt);
@@ -95,7 +95,7 @@ namespace Oxide.Plugins.BelroRaCore
 
             try
             {
-                using (var s = http.GetRequestStream()) s.Write(request.Body, 0, request.Body.Length);
+                using (var stream = http.GetRequestStream()) stream.Write(request.Body, 0, request.Body.Length);
                 using (var resp = (HttpWebResponse)http.GetResponse())
                     return new PushResult { Endpoint = request.Endpoint, Status = (int)resp.StatusCode };
             }
@@ -122,17 +122,17 @@ namespace Oxide.Plugins.BelroRaCore
         public static bool IsAllowedEndpoint(string endpoint, out string reason)
         {
             reason = null;
-            Uri u;
-            if (string.IsNullOrEmpty(endpoint) || endpoint.Length > 2048 || !Uri.TryCreate(endpoint, UriKind.Absolute, out u))
+            Uri uri;
+            if (string.IsNullOrEmpty(endpoint) || endpoint.Length > 2048 || !Uri.TryCreate(endpoint, UriKind.Absolute, out uri))
             { reason = "Endpoint is not a URL."; return false; }
-            if (u.Scheme != "https") { reason = "Endpoint must be https."; return false; }
-            if (!u.IsDefaultPort) { reason = "Endpoint must use the https default port (443)."; return false; }
+            if (uri.Scheme != "https") { reason = "Endpoint must be https."; return false; }
+            if (!uri.IsDefaultPort) { reason = "Endpoint must use the https default port (443)."; return false; }
 
             // The trailing dot is trimmed so "example.local." cannot slip past the suffix checks.
-            string host = u.Host.TrimEnd('.').ToLowerInvariant();
+            string host = uri.Host.TrimEnd('.').ToLowerInvariant();
             // Rejects IP literals, loopback, single-label hosts and reserved private suffixes.
-            if (u.HostNameType != UriHostNameType.Dns || u.IsLoopback || host.IndexOf('.') < 0 ||
-                Array.Exists(PrivateSuffixes, s => host.EndsWith(s, StringComparison.Ordinal)))
+            if (uri.HostNameType != UriHostNameType.Dns || uri.IsLoopback || host.IndexOf('.') < 0 ||
+                Array.Exists(PrivateSuffixes, suffix => host.EndsWith(suffix, StringComparison.Ordinal)))
             { reason = "Endpoint host is not a public address."; return false; }
             return true;
         }

@@ -62,10 +62,10 @@ namespace Oxide.Plugins.BelroRaCore
         // A shallow copy with its own replies list.
         public ReportRecord Copy()
         {
-            ReportRecord c = (ReportRecord)MemberwiseClone();
+            ReportRecord copy = (ReportRecord)MemberwiseClone();
             // Replies are not cloned; both copies share the same reply objects.
-            c.replies = replies != null ? new List<ReplyRecord>(replies) : null;
-            return c;
+            copy.replies = replies != null ? new List<ReplyRecord>(replies) : null;
+            return copy;
         }
 
         // The record without its filing position; the record itself when it has none.
@@ -74,9 +74,9 @@ namespace Oxide.Plugins.BelroRaCore
             // No copy is made when there is nothing to remove, so callers may get the original
             // instance.
             if (at == null) return this;
-            ReportRecord c = (ReportRecord)MemberwiseClone();
-            c.at = null;
-            return c;
+            ReportRecord copy = (ReportRecord)MemberwiseClone();
+            copy.at = null;
+            return copy;
         }
     }
 
@@ -97,17 +97,17 @@ namespace Oxide.Plugins.BelroRaCore
         public void Repair()
         {
             if (reports == null) reports = new List<ReportRecord>();
-            reports.RemoveAll(b => b == null);
-            foreach (ReportRecord r in reports)
+            reports.RemoveAll(report => report == null);
+            foreach (ReportRecord report in reports)
             {
-                if (r.replies == null) r.replies = new List<ReplyRecord>();
+                if (report.replies == null) report.replies = new List<ReplyRecord>();
                 // nextId is raised past the highest stored id so new reports never reuse one.
-                if (r.id >= nextId) nextId = r.id + 1;
+                if (report.id >= nextId) nextId = report.id + 1;
             }
         }
 
-        public ReportRecord Find(int id) { return reports.FirstOrDefault(b => b.id == id); }
-        public int Unread { get { return reports.Count(b => !b.read); } }
+        public ReportRecord Find(int id) { return reports.FirstOrDefault(report => report.id == id); }
+        public int Unread { get { return reports.Count(report => !report.read); } }
     }
 
     // Admin audit: who ran which command, why, and what the server said back. Capped like the others.
@@ -130,9 +130,9 @@ namespace Oxide.Plugins.BelroRaCore
         public void Repair()
         {
             if (entries == null) entries = new List<AuditRecord>();
-            entries.RemoveAll(a => a == null);
+            entries.RemoveAll(entry => entry == null);
             // Ids stay unique after load even when the stored nextId is behind the entries.
-            foreach (AuditRecord a in entries) if (a.id >= nextId) nextId = a.id + 1;
+            foreach (AuditRecord entry in entries) if (entry.id >= nextId) nextId = entry.id + 1;
         }
     }
 
@@ -144,34 +144,34 @@ namespace Oxide.Plugins.BelroRaCore
 
         readonly Dictionary<string, Track> tracks = new Dictionary<string, Track>();
 
-        public List<AlertData> Evaluate(long now, ServerSample s, ThresholdConfig t)
+        public List<AlertData> Evaluate(long now, ServerSample sample, ThresholdConfig thresholds)
         {
             var fired = new List<AlertData>();
             // One window applies to all four metrics; a negative setting is read as zero, firing
             // on the first breached sample.
-            long window = Math.Max(0, t.fpsForSec);
-            Consider(fired, Performance.AlertFps, t.fpsBelow > 0 && s.fps < t.fpsBelow, s.fps, t.fpsBelow, now, window);
-            Consider(fired, Performance.AlertEntities, t.entitiesAbove > 0 && s.ent > t.entitiesAbove, s.ent, t.entitiesAbove, now, window);
-            Consider(fired, Performance.AlertMemory, t.memoryAboveMb > 0 && s.memMb > t.memoryAboveMb, s.memMb, t.memoryAboveMb, now, window);
+            long window = Math.Max(0, thresholds.fpsForSec);
+            Consider(fired, Performance.AlertFps, thresholds.fpsBelow > 0 && sample.fps < thresholds.fpsBelow, sample.fps, thresholds.fpsBelow, now, window);
+            Consider(fired, Performance.AlertEntities, thresholds.entitiesAbove > 0 && sample.ent > thresholds.entitiesAbove, sample.ent, thresholds.entitiesAbove, now, window);
+            Consider(fired, Performance.AlertMemory, thresholds.memoryAboveMb > 0 && sample.memMb > thresholds.memoryAboveMb, sample.memMb, thresholds.memoryAboveMb, now, window);
             // The queue alert is armed at a threshold of 0, unlike the others, which need a
             // positive threshold; only a negative value turns it off.
-            Consider(fired, Performance.AlertQueue, t.queueAbove >= 0 && s.queued > t.queueAbove, s.queued, t.queueAbove, now, window);
+            Consider(fired, Performance.AlertQueue, thresholds.queueAbove >= 0 && sample.queued > thresholds.queueAbove, sample.queued, thresholds.queueAbove, now, window);
             return fired;
         }
 
         void Consider(List<AlertData> fired, string kind, bool breached, double value, double threshold, long now, long window)
         {
-            Track tr;
-            if (!tracks.TryGetValue(kind, out tr)) tracks[kind] = tr = new Track();
+            Track track;
+            if (!tracks.TryGetValue(kind, out track)) tracks[kind] = track = new Track();
             // Any sample not in breach resets the start and re-arms the alert.
-            if (!breached) { tr.Since = -1; tr.Fired = false; return; }
-            if (tr.Since < 0) tr.Since = now;
+            if (!breached) { track.Since = -1; track.Fired = false; return; }
+            if (track.Since < 0) track.Since = now;
             // Fires once per breach: after it fires, nothing more is reported until the metric
             // recovers.
-            if (tr.Fired || now - tr.Since < window) return;
-            tr.Fired = true;
+            if (track.Fired || now - track.Since < window) return;
+            track.Fired = true;
             // forSec is the time since the breach began, at least the window.
-            fired.Add(new AlertData { kind = kind, value = value, threshold = threshold, forSec = now - tr.Since });
+            fired.Add(new AlertData { kind = kind, value = value, threshold = threshold, forSec = now - track.Since });
         }
     }
 

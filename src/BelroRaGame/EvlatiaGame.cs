@@ -214,7 +214,7 @@ namespace Oxide.Plugins.BelroRaGame
                 // no group on the offline path
                 return Core.ChatModHook(playerId.ToString(), username, channel, message, null);
             }
-            catch (Exception exception) { Host.Fail(EvlatiaText.ChatQueued, exception); return false; }
+            catch (Exception exception) { Host.Fail(EvlatiaText.OfflineChatFailed, exception); return false; }
             finally { EvlatiaPerf.End(PerfArea.Chat, mark); }
         }
 
