@@ -42,13 +42,13 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Sanitises with a generous limit first, so the 40-character test sees the full
                 // length rather than a clipped one.
-                string c = EvlatiaBugs.Sanitize(raw, 1000);
-                if (c.Length == 0 || c.Length > 40)
+                string category = EvlatiaBugs.Sanitize(raw, 1000);
+                if (category.Length == 0 || category.Length > 40)
                 {
                     dropped.Add(BugNotes.BadCategory);   continue;
                 }
-                if (kept.Any(a => string.Equals(a, c, StringComparison.OrdinalIgnoreCase))) continue; // first spelling wins
-                kept.Add(c);
+                if (kept.Any(existing => string.Equals(existing, category, StringComparison.OrdinalIgnoreCase))) continue; // first spelling wins
+                kept.Add(category);
             }
             // After duplicates are removed, anything past the first 12 names is cut.
             if (kept.Count > 12) { dropped.Add(BugNotes.TooManyCategories); kept = kept.Take(12).ToList(); }
@@ -126,9 +126,9 @@ public sealed class BugsFile
 
             // Records need a positive id and a steamId of digits (the check passes 20). For
             // duplicate ids, the first one in file order is kept.
-            reports.RemoveAll(b => b == null || b.id < 1 || !EvlatiaText.IsDigits(b.steamId, 20));
+            reports.RemoveAll(report => report == null || report.id < 1 || !EvlatiaText.IsDigits(report.steamId, 20));
             HashSet<int> seen = new HashSet<int>();
-            reports.RemoveAll(b => !seen.Add(b.id));
+            reports.RemoveAll(report => !seen.Add(report.id));
 
             foreach (BugRecord r in reports)
             {

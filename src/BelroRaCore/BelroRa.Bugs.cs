@@ -13,16 +13,16 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         public const string Open = "open", Working = "working", Fixed = "fixed", WontFix = "wontfix", Closed = "closed";
         public static readonly string[] All = { Open, Working, Fixed, WontFix, Closed };
-        public static bool IsValid(string s) { return s != null && Array.IndexOf(All, s) >= 0; }
-        public static bool IsActive(string s) { return s == Open || s == Working; }
+        public static bool IsValid(string status) { return status != null && Array.IndexOf(All, status) >= 0; }
+        public static bool IsActive(string status) { return status == Open || status == Working; }
         /// <summary>List filters: Any is every active report, Founded the new ones.</summary>
-        public const string Any = "any", Founded = Open;
-        public static bool HasEvent(string status, string wanted) { return status == wanted; }
+        public const string Any = "any", New = Open;
+        public static bool HasStatus(string status, string wanted) { return status == wanted; }
 
         // Operator vocabulary — the word they read off the list.
-        public static string Label(string s)
+        public static string Label(string status)
         {
-            switch (s)
+            switch (status)
             {
                 case Working: return "In progress";
                 case Fixed: return "Fixed";
@@ -34,9 +34,9 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         // Player vocabulary.
-        public static string PlayerLine(string s)
+        public static string PlayerLine(string status)
         {
-            switch (s)
+            switch (status)
             {
                 case Working: return "being worked on";
                 case Fixed: return "fixed";
@@ -87,10 +87,10 @@ public sealed class BugMessage
             if (notices.Count > 0) return true;
             foreach (BugMessage m in thread)
             {
-                bool? d = m.delivered;
+                bool? delivered = m.delivered;
                 // Only an admin message explicitly marked undelivered counts. A null delivered
                 // flag does not.
-                if (m.from == BugMessageKind.Admin && d.HasValue && d.Value == false) return true;
+                if (m.from == BugMessageKind.Admin && delivered.HasValue && delivered.Value == false) return true;
             }
             return false;
         }

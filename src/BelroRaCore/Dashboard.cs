@@ -90,15 +90,15 @@ namespace Oxide.Plugins.BelroRaCore
         public static double[] Knots(double[] curve)
         {
             if (curve == null || curve.Length != 25) return null;
-            var k = new double[25];
+            var knots = new double[25];
             double prev = -0.01;
             for (int i = 0; i < 25; i++)
             {
-                double v = (double.IsNaN(curve[i]) || double.IsInfinity(curve[i])) ? prev + 0.01 : curve[i];
-                v = Math.Max(prev + 0.01, v);
-                k[i] = v; prev = v;
+                double value = (double.IsNaN(curve[i]) || double.IsInfinity(curve[i])) ? prev + 0.01 : curve[i];
+                value = Math.Max(prev + 0.01, value);
+                knots[i] = value; prev = value;
             }
-            return k;
+            return knots;
         }
 
         /// <summary>
@@ -117,9 +117,9 @@ namespace Oxide.Plugins.BelroRaCore
         public static long? SecondsUntil(double hour, double target, double dayLengthMin, bool progress, double[] curve)
         {
             if (!progress || dayLengthMin <= 0 || double.IsNaN(hour) || double.IsNaN(target)) return null;
-            var k = Knots(curve);
-            var now = Linear(k, Wrap(hour));
-            var dest = Linear(k, Wrap(target));
+            var knots = Knots(curve);
+            var now = Linear(knots, Wrap(hour));
+            var dest = Linear(knots, Wrap(target));
             var delta = dest - now;
             // A target equal to or before now means the next day, so a full 24 h is added when
             // both are equal.
@@ -128,11 +128,11 @@ namespace Oxide.Plugins.BelroRaCore
             return (long)Math.Round(delta / 24.0 * dayLengthMin * 60.0);
         }
 
-        private static double Wrap(double h)
+        private static double Wrap(double hour)
         {
             // Brings the hour into [0,24), since C# % keeps the sign: -1 becomes 23.
-            h %= 24;
-            return h < 0 ? h + 24 : h;
+            hour %= 24;
+            return hour < 0 ? hour + 24 : hour;
         }
     }
 }

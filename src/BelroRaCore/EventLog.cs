@@ -103,8 +103,8 @@ namespace Oxide.Plugins.BelroRaCore
         public int Prune(long now)
         {
             int before = ring.Count;
-            ring.RemoveAll(b => b.Type == "presence.stale"
-                || (b.Type == "presence.kept" && b.Ts < now - ShortLivedSec));
+            ring.RemoveAll(entry => entry.Type == "presence.stale"
+                || (entry.Type == "presence.kept" && entry.Ts < now - ShortLivedSec));
             if (ring.Count > Capacity) ring.RemoveRange(0, ring.Count - Capacity);
             return before - ring.Count;
         }
@@ -119,18 +119,18 @@ namespace Oxide.Plugins.BelroRaCore
             // Starts at 2 to count the brackets; each entry counts one comma, even the first, so
             // the total slightly overestimates.
             int count = 0, bytes = 2;
-            foreach (var b in ring)
+            foreach (var entry in ring)
             {
-                if (b.Seq <= afterSeq) continue;
+                if (entry.Seq <= afterSeq) continue;
                 // Entries are in ascending Seq order, so stopping here returns a contiguous page.
                 if (count >= limit) break;
-                int eb = Encoding.UTF8.GetByteCount(b.Json) + 1; // + comma separator
+                int entryBytes = Encoding.UTF8.GetByteCount(entry.Json) + 1; // + comma separator
                 // The first event is always included, so a client paging from afterSeq gets past
                 // an event larger than maxBytes.
-                if (count > 0 && bytes + eb > maxBytes) break;
+                if (count > 0 && bytes + entryBytes > maxBytes) break;
                 if (count > 0) sb.Append(',');
-                sb.Append(b.Json);
-                bytes += eb;
+                sb.Append(entry.Json);
+                bytes += entryBytes;
                 count++;
             }
             return sb.Append(']').ToString();
@@ -145,7 +145,7 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>One string per ring entry.</summary>
         public string[] EventJsons()
         {
-            return ring.Select(b => b.Json).ToArray();
+            return ring.Select(entry => entry.Json).ToArray();
         }
 
         /// <summary>Joins event strings into the daily file wrapper.</summary>
@@ -166,15 +166,15 @@ namespace Oxide.Plugins.BelroRaCore
             if (arr == null) throw new JsonSerializationException("events file has no events array");
             foreach (var token in arr)
             {
-                var obj = token as JObject;
+                var eventObject = token as JObject;
                 // Rows without seq or t are skipped silently rather than failing the whole file.
-                if (obj == null || obj["seq"] == null || obj["t"] == null) continue;
+                if (eventObject == null || eventObject["seq"] == null || eventObject["t"] == null) continue;
                 list.Add(new StoredEvent
                 {
-                    Seq = obj.Value<long>("seq"),
-                    Type = obj.Value<string>("t"),
-                    Ts = obj["ts"] != null ? obj.Value<long>("ts") : 0,
-                    Json = obj.ToString(Formatting.None)
+                    Seq = eventObject.Value<long>("seq"),
+                    Type = eventObject.Value<string>("t"),
+                    Ts = eventObject["ts"] != null ? eventObject.Value<long>("ts") : 0,
+                    Json = eventObject.ToString(Formatting.None)
                 });
             }
             return list;

@@ -115,8 +115,8 @@ namespace Oxide.Plugins.BelroRaCore
             s = s.Replace("-#", "\\-#");
             // "#" and ">" are escaped after the multi-char markers; the earlier "-#" escape keeps
             // its backslash.
-            foreach (var m in new[] { "**", "__", "~~", "||", "```", "#", ">" })
-                s = s.Replace(m, "\\" + m);
+            foreach (var marker in new[] { "**", "__", "~~", "||", "```", "#", ">" })
+                s = s.Replace(marker, "\\" + marker);
             // Adds an ellipsis after cutting, so the result can be max+1 chars.
             return s.Length <= max ? s : s.Substring(0, max) + "\u2026";
         }
@@ -177,8 +177,8 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 foreach (var item in arr)
                 {
-                    if (!(item is JObject o)) continue;
-                    var idTok = o["p64"];
+                    if (!(item is JObject entry)) continue;
+                    var idTok = entry["p64"];
                     // Accepts the id as a string or a number; the quotes ToString adds around
                     // strings are trimmed.
                     var steamId = idTok == null ? null
@@ -186,20 +186,20 @@ namespace Oxide.Plugins.BelroRaCore
                         : null;
                     if (!EvlatiaText.IsSteamId64(steamId)) continue;
 
-                    var message = Sanitize(S(o["comment"]), 900);
+                    var message = Sanitize(StringOrNull(entry["comment"]), 900);
                     if (message.Length == 0) continue;
 
                     // A missing or bad date falls back to now; future dates are clamped to now.
-                    var created = ParseLocalTime(S(o["date"]), zone) ?? now;
+                    var created = ParseLocalTime(StringOrNull(entry["date"]), zone) ?? now;
                     if (created > now) created = now;
-                    var name = Sanitize(S(o["nick"]), 64);
-                    var grid = Sanitize(S(o["custommessage"]), 8);
+                    var name = Sanitize(StringOrNull(entry["nick"]), 64);
+                    var grid = Sanitize(StringOrNull(entry["custommessage"]), 8);
 
                     var rec = new BugRecord
                     {
                         steamId = steamId,
                         name = name,
-                        category = Sanitize(S(o["type"]), 40),
+                        category = Sanitize(StringOrNull(entry["type"]), 40),
                         createdAt = created,
                         updatedAt = created,
                         grid = grid.Length > 0 ? grid : null,
@@ -222,10 +222,10 @@ namespace Oxide.Plugins.BelroRaCore
             return result;
         }
 
-        private static string S(JToken t)
+        private static string StringOrNull(JToken token)
         {
             // Non-string tokens, including numbers, read as null.
-            return t != null && t.Type == JTokenType.String ? (string)t : null;
+            return token != null && token.Type == JTokenType.String ? (string)token : null;
         }
 
         public static long? ParseLocalTime(string s, TimeZoneInfo zone)
@@ -237,12 +237,12 @@ namespace Oxide.Plugins.BelroRaCore
             var utc = s.EndsWith(" UTC", System.StringComparison.Ordinal);
             if (utc) s = s.Substring(0, s.Length - 4);
             if (!DateTime.TryParseExact(s, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture,
-                DateTimeStyles.None, out var p)) return null;
+                DateTimeStyles.None, out var parsed)) return null;
             try
             {
                 var instant = utc
-                    ? new DateTimeOffset(DateTime.SpecifyKind(p, DateTimeKind.Utc), TimeSpan.Zero)
-                    : new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(p, DateTimeKind.Unspecified), zone ?? TimeZoneInfo.Local), TimeSpan.Zero);
+                    ? new DateTimeOffset(DateTime.SpecifyKind(parsed, DateTimeKind.Utc), TimeSpan.Zero)
+                    : new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(parsed, DateTimeKind.Unspecified), zone ?? TimeZoneInfo.Local), TimeSpan.Zero);
                 return instant.ToUnixTimeSeconds();
             }
             catch (ArgumentException) { return null; }

@@ -164,7 +164,7 @@ namespace Oxide.Plugins.BelroRaCore
             // step with the list.
             while (bugs.reports.Count > 2000)
             {
-                int i = bugs.reports.FindIndex(delegate(BugRecord r) { return BugStatuses.HasEvent(r.status, BugStatuses.Fixed); });
+                int i = bugs.reports.FindIndex(delegate(BugRecord r) { return BugStatuses.HasStatus(r.status, BugStatuses.Fixed); });
                 if (i < 0) i = 0;
                 BugRecord gone = bugs.reports[i];
                 bugs.reports.RemoveAt(i);
@@ -491,7 +491,7 @@ namespace Oxide.Plugins.BelroRaCore
             // The Any filter matches only active reports, Fixed also matches Closed, and any other
             // filter matches every report.
             if (filter == BugStatuses.Any) return BugStatuses.IsActive(status);
-            if (filter == BugStatuses.Founded) return status == BugStatuses.Founded;
+            if (filter == BugStatuses.New) return status == BugStatuses.New;
             if (filter == BugStatuses.Fixed) return status == BugStatuses.Fixed || status == BugStatuses.Closed;
             return true;
         }

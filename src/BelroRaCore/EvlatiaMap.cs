@@ -158,15 +158,15 @@ namespace Oxide.Plugins.BelroRaCore
                 throw new InvalidDataException("map file too large");
             MapFileDto dto = EvlatiaJson.Read<MapFileDto>(File.ReadAllText(file));
             if (dto == null || dto.data == null) throw new InvalidDataException("map file malformed");
-            byte[] b = Convert.FromBase64String(dto.data);
-            if (b.Length == 0 || b.Length > 18000000L) throw new InvalidDataException("map file size out of range");
-            string hash = Sha256Hex(b);
+            byte[] bytes = Convert.FromBase64String(dto.data);
+            if (bytes.Length == 0 || bytes.Length > 18000000L) throw new InvalidDataException("map file size out of range");
+            string hash = Sha256Hex(bytes);
             // Catches truncated or edited cache files, since the hash is also the chunk-request
             // key.
             if (hash != dto.hash) throw new InvalidDataException("map file hash mismatch");
             return new MapImage
             {
-                Bytes = b,
+                Bytes = bytes,
                 Hash = hash,
                 Mime = dto.mime == MapImage.PngMime ? MapImage.PngMime : MapImage.JpegMime,
                 Width = dto.width,
@@ -226,7 +226,7 @@ namespace Oxide.Plugins.BelroRaCore
             // busy stays true until FinishOk or FinishError runs, covering the background hash and
             // write as well.
             busy = true;
-            Stopwatch st = Stopwatch.StartNew();
+            Stopwatch stopwatch = Stopwatch.StartNew();
             MapRenderResult result;
             MapWorld world;
             try
@@ -251,7 +251,7 @@ namespace Oxide.Plugins.BelroRaCore
                 return;
             }
             // Measures only the main-thread render, not the hashing and write.
-            long ms = st.ElapsedMilliseconds;
+            long ms = stopwatch.ElapsedMilliseconds;
             MapImage img = new MapImage
             {
                 Bytes = result.bytes,
@@ -317,8 +317,8 @@ namespace Oxide.Plugins.BelroRaCore
 
         public double WorldSize()
         {
-            MapWorld w = ReadWorldLogged();
-            return w != null ? w.worldSize : 0.0;
+            MapWorld world = ReadWorldLogged();
+            return world != null ? world.worldSize : 0.0;
         }
 
         private MapWorld ReadWorldLogged()
@@ -326,23 +326,23 @@ namespace Oxide.Plugins.BelroRaCore
             if (source == null) return null;
             try
             {
-                MapWorld w = source.ReadWorld();
-                return w != null && w.worldSize > 0 ? w : null;
+                MapWorld world = source.ReadWorld();
+                return world != null && world.worldSize > 0 ? world : null;
             }
             catch (Exception e) { warn("map world read failed: " + e.Message); return null; }
         }
 
         private MapWorld ReadWorldRequired()
         {
-            MapWorld w = ReadWorldLogged();
-            if (w == null) throw new CommandError("not_ready", "service starting");
-            return w;
+            MapWorld world = ReadWorldLogged();
+            if (world == null) throw new CommandError("not_ready", "service starting");
+            return world;
         }
 
-        public string Execute(string command, string[] a, long t)
+        public string Execute(string command, string[] args, long t)
         {
             if (command == "evlatia.map.world") return MapInfoJson();
-            if (command == "evlatia.map.chunk") return ChunkJson(a);
+            if (command == "evlatia.map.chunk") return ChunkJson(args);
             if (command == "evlatia.map.players") return PlayersJson(t);
             if (command == "evlatia.map.status")
             {
@@ -361,10 +361,10 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>World info + monuments. Monuments are re-read only on a new world.</summary>
         private string MapInfoJson()
         {
-            MapWorld w = ReadWorldRequired();
+            MapWorld world = ReadWorldRequired();
             // Packs world size into the high bits and the low 32 bits of seed into the low bits.
             // It changes whenever either one changes.
-            long key = w.worldSize * 4294967296L + (w.seed & 0xFFFFFFFFL);
+            long key = world.worldSize * 4294967296L + (world.seed & 0xFFFFFFFFL);
             if (monuments == null || monumentsKey != key)
             {
                 var list = new List<MapMonument>();
@@ -391,11 +391,11 @@ namespace Oxide.Plugins.BelroRaCore
             }
             // Cell size 146.28571428571428 matches SignGrid. For example, a 4500 world gives 31
             // cells.
-            int cells = MapGrid.Size(w.worldSize);
+            int cells = MapGrid.Size(world.worldSize);
             var dto = new MapInfoDto
             {
-                worldSize = w.worldSize,
-                seed = w.seed,
+                worldSize = world.worldSize,
+                seed = world.seed,
                 grid = new MapGridDto { cell = 146.28571428571428, cols = cells, rows = cells },
                 monuments = monuments ?? new List<MapMonument>(),
                 render = state,
@@ -417,18 +417,18 @@ namespace Oxide.Plugins.BelroRaCore
             return EvlatiaJson.Write(dto);
         }
 
-        private string ChunkJson(string[] a)
+        private string ChunkJson(string[] args)
         {
             // The patterns bound the index to 0..999 and the hash to 64 lowercase hex digits
             // before parsing. int.Parse cannot fail here.
-            if (a == null || a.Length != 2 || a[0] == null || a[1] == null ||
-                !HashPattern.IsMatch(a[0]) || !IndexPattern.IsMatch(a[1]))
+            if (args == null || args.Length != 2 || args[0] == null || args[1] == null ||
+                !HashPattern.IsMatch(args[0]) || !IndexPattern.IsMatch(args[1]))
                 throw new CommandError("invalid_request", "map chunk requires <hash> <index>");
-            int index = int.Parse(a[1], CultureInfo.InvariantCulture);
+            int index = int.Parse(args[1], CultureInfo.InvariantCulture);
             if (image == null) throw new CommandError("not_ready", "no map image");
             // A client holding an older hash gets image_changed instead of bytes mixed from two
             // renders.
-            if (a[0] != image.Hash) throw new CommandError("image_changed", "map image changed");
+            if (args[0] != image.Hash) throw new CommandError("image_changed", "map image changed");
             int total = image.Chunks;
             if (index >= total)
                 throw new CommandError("out_of_range",
@@ -451,7 +451,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private string PlayersJson(long t)
         {
-            MapWorld w = ReadWorldRequired();   // refuse while the terrain is unavailable
+            MapWorld world = ReadWorldRequired();   // refuse while the terrain is unavailable
             List<MapPlayer> list;
             try { list = source.ReadPlayers(MaxPlayers) ?? new List<MapPlayer>(); }
             catch (Exception e)
@@ -483,11 +483,11 @@ namespace Oxide.Plugins.BelroRaCore
                     h = Finite(p.health) ? Math.Round(Math.Max(0.0, p.health), 1,
                         MidpointRounding.AwayFromZero) : 0.0,
                     t = p.teamId,
-                    g = MapGrid.Label(p.x, p.z, w.worldSize),
+                    g = MapGrid.Label(p.x, p.z, world.worldSize),
                     e = p.netId != 0 ? p.netId.ToString() : null
                 });
             }
-            return EvlatiaJson.Write(new { t, worldSize = w.worldSize, ps = outList });
+            return EvlatiaJson.Write(new { t, worldSize = world.worldSize, ps = outList });
         }
     }
 }

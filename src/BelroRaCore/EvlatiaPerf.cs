@@ -105,41 +105,41 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static Mark Begin()
         {
-            Mark m = new Mark();
-            m.Main = Thread.CurrentThread.ManagedThreadId == mainThread;
+            Mark mark = new Mark();
+            mark.Main = Thread.CurrentThread.ManagedThreadId == mainThread;
             // Top marks the outermost main-thread call; nested calls on the main thread have Top
             // false.
-            m.Top = m.Main && depth == 0;
-            if (m.Main) depth++;
+            mark.Top = mark.Main && depth == 0;
+            if (mark.Main) depth++;
             // The allocation counter is read before the timestamp here and after it in End, so
             // neither read falls inside the timed span.
-            m.Alloc = threadAlloc != null ? threadAlloc() : 0;
-            m.Ts = Stopwatch.GetTimestamp();
-            return m;
+            mark.Alloc = threadAlloc != null ? threadAlloc() : 0;
+            mark.Ts = Stopwatch.GetTimestamp();
+            return mark;
         }
 
-        public static void End(PerfArea area, Mark m)
+        public static void End(PerfArea area, Mark mark)
         {
-            long dt = Stopwatch.GetTimestamp() - m.Ts;
-            long da = threadAlloc != null ? threadAlloc() - m.Alloc : 0;
+            long elapsedTicks = Stopwatch.GetTimestamp() - mark.Ts;
+            long allocated = threadAlloc != null ? threadAlloc() - mark.Alloc : 0;
             int i = (int)area;
             Interlocked.Increment(ref calls[i]);
-            Interlocked.Add(ref ticks[i], dt);
+            Interlocked.Add(ref ticks[i], elapsedTicks);
             // Only positive allocation deltas are added, so the byte totals never go down.
-            if (da > 0) Interlocked.Add(ref allocBytes[i], da);
+            if (allocated > 0) Interlocked.Add(ref allocBytes[i], allocated);
             long seen;
-            while (dt > (seen = Interlocked.Read(ref maxTicks[i])) && Interlocked.CompareExchange(ref maxTicks[i], dt, seen) != seen) { }
+            while (elapsedTicks > (seen = Interlocked.Read(ref maxTicks[i])) && Interlocked.CompareExchange(ref maxTicks[i], elapsedTicks, seen) != seen) { }
 
             // Off-main calls stop here and leave depth and the main totals alone.
-            if (!m.Main) return;
+            if (!mark.Main) return;
             // The guard keeps depth from going negative when an End arrives after Stop reset it.
             if (depth > 0) depth--;
             // A nested call's time is already inside its outer call's span, so only the outermost
             // adds to mainTicks. The per-area totals do include nested calls.
-            if (m.Top)
+            if (mark.Top)
             {
-                mainTicks += dt;
-                if (da > 0) mainAlloc += da;
+                mainTicks += elapsedTicks;
+                if (allocated > 0) mainAlloc += allocated;
             }
         }
 
@@ -161,10 +161,10 @@ namespace Oxide.Plugins.BelroRaCore
 
         private static long ReadFrameCounter()
         {
-            Func<long> f = frameCounter;
-            if (f == null) return 0;
+            Func<long> counter = frameCounter;
+            if (counter == null) return 0;
             // A missing or throwing frame source reads as 0 and never breaks a snapshot.
-            try { return f(); } catch (Exception) { return 0; }
+            try { return counter(); } catch (Exception) { return 0; }
         }
 
         private static double ToMs(long ticks)
@@ -195,17 +195,17 @@ namespace Oxide.Plugins.BelroRaCore
 
             for (int i = 0; i < Names.Length; i++)
             {
-                long c = Interlocked.Read(ref calls[i]);
+                long callCount = Interlocked.Read(ref calls[i]);
                 // Areas that were never called are left out of perArea.
-                if (c == 0) continue;
-                long t = Interlocked.Read(ref ticks[i]);
-                PerfAreaDto a = new PerfAreaDto();
-                a.calls = c;
-                a.totalMs = ToMs(t);
-                a.maxMs = ToMs(maxTicks[i]);
-                a.avgUs = Math.Round(t * 1000000.0 / Stopwatch.Frequency / c, 2);
-                a.allocKb = threadAlloc != null ? (double?)Math.Round(Interlocked.Read(ref allocBytes[i]) / 1024.0, 1) : null;
-                report.perArea[Names[i]] = a;
+                if (callCount == 0) continue;
+                long totalTicks = Interlocked.Read(ref ticks[i]);
+                PerfAreaDto area = new PerfAreaDto();
+                area.calls = callCount;
+                area.totalMs = ToMs(totalTicks);
+                area.maxMs = ToMs(maxTicks[i]);
+                area.avgUs = Math.Round(totalTicks * 1000000.0 / Stopwatch.Frequency / callCount, 2);
+                area.allocKb = threadAlloc != null ? (double?)Math.Round(Interlocked.Read(ref allocBytes[i]) / 1024.0, 1) : null;
+                report.perArea[Names[i]] = area;
             }
             return report;
         }
@@ -217,16 +217,16 @@ namespace Oxide.Plugins.BelroRaCore
         {
             try
             {
-                System.Reflection.MethodInfo m = typeof(GC).GetMethod("GetAllocatedBytesForCurrentThread",
+                System.Reflection.MethodInfo method = typeof(GC).GetMethod("GetAllocatedBytesForCurrentThread",
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, Type.EmptyTypes, null);
-                if (m == null || m.ReturnType != typeof(long)) return null;
-                var f = (Func<long>)Delegate.CreateDelegate(typeof(Func<long>), m);
+                if (method == null || method.ReturnType != typeof(long)) return null;
+                var counter = (Func<long>)Delegate.CreateDelegate(typeof(Func<long>), method);
                 // A counter that does not move across an allocation is treated as unsupported.
-                long before = f();
+                long before = counter();
                 // KeepAlive makes sure the 4 KB array is really allocated, so a working counter
                 // has to move.
                 GC.KeepAlive(new byte[4096]);
-                return f() - before > 0 ? f : null;
+                return counter() - before > 0 ? counter : null;
             }
             catch (Exception) { return null; }
         }

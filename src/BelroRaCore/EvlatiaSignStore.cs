@@ -96,53 +96,53 @@ namespace Oxide.Plugins.BelroRaCore
         /// Detects PNG or JPEG by magic bytes. Returns true with a content type even when the
         /// dimensions could not be read, which leaves them null.
         /// </summary>
-        public static bool Sniff(byte[] d, out SignImageInfo info)
+        public static bool Sniff(byte[] data, out SignImageInfo info)
         {
             info = default(SignImageInfo);
-            if (d == null) return false;
-            if (d.Length >= 8)
+            if (data == null) return false;
+            if (data.Length >= 8)
             {
                 bool png = true;
                 for (int i = 0; i < PngMagic.Length; i++)
-                    if (d[i] != PngMagic[i]) { png = false; break; }
+                    if (data[i] != PngMagic[i]) { png = false; break; }
                 if (png)
                 {
                     info.ContentType = MapImage.PngMime;
                     // IHDR begins at 16: a 13-byte chunk, then width and height as big-endian uint32.
                     // Require the chunk to actually be IHDR before trusting them.
-                    if (d.Length >= 24 && d[12] == 0x49 && d[13] == 0x48 && d[14] == 0x44 && d[15] == 0x52)
+                    if (data.Length >= 24 && data[12] == 0x49 && data[13] == 0x48 && data[14] == 0x44 && data[15] == 0x52)
                     {
-                        info.Width = BeInt(d, 16);
-                        info.Height = BeInt(d, 20);
+                        info.Width = BeInt(data, 16);
+                        info.Height = BeInt(data, 20);
                     }
                     return true;
                 }
             }
-            if (d.Length >= 3 && d[0] == 0xFF && d[1] == 0xD8 && d[2] == 0xFF)
+            if (data.Length >= 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF)
             {
                 info.ContentType = MapImage.JpegMime;
                 int i = 2;
-                while (i + 3 < d.Length)
+                while (i + 3 < data.Length)
                 {
                     // Walks marker segments until a start-of-frame segment. Scanning stops at the
                     // scan start, the end of image, or any malformed byte, and leaves the size
                     // unset.
-                    if (d[i] != 0xFF) break;
-                    byte m = d[i + 1];
-                    if (m == 0xFF) { i++; continue; }
+                    if (data[i] != 0xFF) break;
+                    byte marker = data[i + 1];
+                    if (marker == 0xFF) { i++; continue; }
                     // These markers carry no length field, so they advance by only the two marker
                     // bytes.
-                    if (m == 0xD8 || m == 0x01 || (m >= 0xD0 && m <= 0xD7)) { i += 2; continue; }
-                    if (m == 0xD9 || m == 0xDA) break;
-                    int len = (d[i + 2] << 8) | d[i + 3];
+                    if (marker == 0xD8 || marker == 0x01 || (marker >= 0xD0 && marker <= 0xD7)) { i += 2; continue; }
+                    if (marker == 0xD9 || marker == 0xDA) break;
+                    int len = (data[i + 2] << 8) | data[i + 3];
                     if (len < 2) break;
                     // SOF markers C0 to CF, excluding C4, C8 and CC, which share the range but are
                     // not frames. The frame gives height before width.
-                    if (m >= 0xC0 && m <= 0xCF && m != 0xC4 && m != 0xC8 && m != 0xCC)
+                    if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
                     {
-                        if (i + 8 >= d.Length) break;
-                        info.Height = (d[i + 5] << 8) | d[i + 6];
-                        info.Width = (d[i + 7] << 8) | d[i + 8];
+                        if (i + 8 >= data.Length) break;
+                        info.Height = (data[i + 5] << 8) | data[i + 6];
+                        info.Width = (data[i + 7] << 8) | data[i + 8];
                         break;
                     }
                     i += 2 + len;
@@ -152,11 +152,11 @@ namespace Oxide.Plugins.BelroRaCore
             return false;
         }
 
-        private static int? BeInt(byte[] b, int at)
+        private static int? BeInt(byte[] bytes, int at)
         {
-            long v = (((long)b[at]) << 24) | (((long)b[at + 1]) << 16) | (((long)b[at + 2]) << 8) | b[at + 3];
+            long value = (((long)bytes[at]) << 24) | (((long)bytes[at + 1]) << 16) | (((long)bytes[at + 2]) << 8) | bytes[at + 3];
             // Values above int.MaxValue become null, which is treated as unknown.
-            return v <= int.MaxValue ? (int?)v : null;
+            return value <= int.MaxValue ? (int?)value : null;
         }
 
         private static readonly byte[] PngMagic = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -253,8 +253,8 @@ namespace Oxide.Plugins.BelroRaCore
                 string[] exts = { ".png", ".jpg", ".cfg", ".cfg.bak" };
                 for (int i = 0; i < exts.Length; i++)
                 {
-                    string f = Path.Combine(dir, id.ToString(CultureInfo.InvariantCulture) + exts[i]);
-                    if (File.Exists(f)) File.Delete(f);
+                    string file = Path.Combine(dir, id.ToString(CultureInfo.InvariantCulture) + exts[i]);
+                    if (File.Exists(file)) File.Delete(file);
                 }
             }, 0);
         }
@@ -263,7 +263,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Synchronous mode skips the queue and byte accounting, and reports errors the same
             // way.
-            if (Synchronous) { Drain(op); return; }
+            if (Synchronous) { RunCatching(op); return; }
             lock (gate)
             {
                 ops.Enqueue(new KeyValuePair<long, Action>(bytes, op));
@@ -282,9 +282,9 @@ namespace Oxide.Plugins.BelroRaCore
             }
         }
 
-        private void Drain(Action b)
+        private void RunCatching(Action op)
         {
-            try { b(); }
+            try { op(); }
             catch (Exception e) { errors.Enqueue(e.GetType().Name + ": " + e.Message); }
         }
 
@@ -300,7 +300,7 @@ namespace Oxide.Plugins.BelroRaCore
                 }
                 // The charge is released only once the operation is done: "queued" means everything the
                 // disk has been handed and not yet finished.
-                Drain(pending.Value);
+                RunCatching(pending.Value);
                 // Released even when the op threw, because Drain(Action) swallows and records the
                 // failure.
                 lock (gate) queuedBytes -= pending.Key;

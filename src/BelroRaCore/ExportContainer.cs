@@ -29,9 +29,9 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         public static byte[] Build(string head, string[] playerParts, string reportsJson, string auditJson, string[] eventJsons, string subsJson, byte[] vapidPrivateRaw)
         {
-            using (var ms = new MemoryStream())
+            using (var stream = new MemoryStream())
             {
-                using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+                using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
                 {
                     Add(zip, HeadEntry, head + "}");
                     Add(zip, PlayersEntry, "{\"v\":1,\"players\":" + PlayerBook.FileJson(playerParts) + "}");
@@ -43,7 +43,7 @@ namespace Oxide.Plugins.BelroRaCore
                         Add(zip, VapidEntry, "{\"privateKey\":" + JsonConvert.ToString(B64Url.Encode(vapidPrivateRaw)) + "}");
                 }
                 // The archive is complete only once it is disposed, which writes the central directory.
-                return ms.ToArray();
+                return stream.ToArray();
             }
         }
 

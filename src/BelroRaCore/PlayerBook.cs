@@ -37,7 +37,7 @@ namespace Oxide.Plugins.BelroRaCore
                 if (r == null || !EvlatiaText.IsDigits(key, 20)) { this.data.players.Remove(key); continue; }
                 r.Repair();
                 // The shared-address index is rebuilt from the records; it is never persisted.
-                foreach (string h in r.ipHashes) Shared(h, key);
+                foreach (string ipHash in r.ipHashes) AddToIpIndex(ipHash, key);
                 changed.Add(key); // rewrite once on load so repairs reach the disk
             }
         }
@@ -105,10 +105,10 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Index entries are removed before the record, and an address left with no
                 // accounts loses its key entirely.
-                foreach (string h in data.players[id].ipHashes)
+                foreach (string ipHash in data.players[id].ipHashes)
                 {
                     HashSet<string> set;
-                    if (ipIndex.TryGetValue(h, out set) && set.Remove(id) && set.Count == 0) ipIndex.Remove(h);
+                    if (ipIndex.TryGetValue(ipHash, out set) && set.Remove(id) && set.Count == 0) ipIndex.Remove(ipHash);
                 }
                 data.players.Remove(id);
                 changed.Add(id); // the cache must drop it too
@@ -198,7 +198,7 @@ namespace Oxide.Plugins.BelroRaCore
                 return;
             }
             r.ipHashes.Add(ipHash);
-            Shared(ipHash, id);
+            AddToIpIndex(ipHash, id);
             // Oldest addresses fall off the front; the index loses this account for that address,
             // but an emptied set is kept.
             while (r.ipHashes.Count > MaxIps)
@@ -210,7 +210,7 @@ namespace Oxide.Plugins.BelroRaCore
             }
         }
 
-        void Shared(string hash, string id)
+        void AddToIpIndex(string hash, string id)
         {
             HashSet<string> set;
             if (!ipIndex.TryGetValue(hash, out set)) ipIndex[hash] = set = new HashSet<string>();
@@ -223,14 +223,14 @@ namespace Oxide.Plugins.BelroRaCore
             var others = new List<string>();
             PlayerRecord r = Get(id);
             if (r == null) return others;
-            foreach (string h in r.ipHashes)
+            foreach (string ipHash in r.ipHashes)
             {
                 HashSet<string> set;
-                if (!ipIndex.TryGetValue(h, out set)) continue;
+                if (!ipIndex.TryGetValue(ipHash, out set)) continue;
                 // Duplicates across several addresses are skipped so each other account appears
                 // once.
-                foreach (string o in set)
-                    if (o != id && !others.Contains(o)) others.Add(o);
+                foreach (string other in set)
+                    if (other != id && !others.Contains(other)) others.Add(other);
             }
             // Sorted by id before the cut, so the 50 returned are the lowest ids, not the most
             // recent.

@@ -67,10 +67,10 @@ namespace Oxide.Plugins.BelroRaCore
         {
             if (names == null) names = new List<NameEntry>();
             // Rows without a name are dropped so LastName never returns a name from a broken row.
-            names.RemoveAll(a => a == null || a.name == null);
+            names.RemoveAll(entry => entry == null || entry.name == null);
             if (ipHashes == null) ipHashes = new List<string>();
             if (notes == null) notes = new List<NoteRecord>();
-            notes.RemoveAll(a => a == null);
+            notes.RemoveAll(note => note == null);
             if (flags == null) flags = new List<string>();
             if (pending == null) pending = new List<PendingMessage>();
             // Lifting the counter above the highest id keeps new note ids unique after a load or

@@ -82,19 +82,19 @@ namespace Oxide.Plugins.BelroRaCore
 
             foreach (var pattern in Patterns)
             {
-                var m = pattern.Match(condition);
-                if (m.Success)
+                var match = pattern.Match(condition);
+                if (match.Success)
                 {
-                    plugin = CleanName(m.Groups["p"].Value);
+                    plugin = CleanName(match.Groups["p"].Value);
                     break;
                 }
             }
             // The stack is consulted only when no message pattern matched.
             if (plugin == null && !string.IsNullOrEmpty(stack))
             {
-                foreach (Match m in StackPlugin.Matches(stack))
+                foreach (Match match in StackPlugin.Matches(stack))
                 {
-                    var candidate = m.Groups["p"].Value;
+                    var candidate = match.Groups["p"].Value;
                     if (candidate != "BelroRaCore") { plugin = candidate; break; }
                 }
             }
@@ -110,13 +110,13 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         public static string CleanName(string raw)
         {
-            string n = (raw ?? string.Empty).Trim();
+            string name = (raw ?? string.Empty).Trim();
             // Handles both path separators so Windows and Unix paths reduce to the file name.
-            int slash = Math.Max(n.LastIndexOf('/'), n.LastIndexOf('\\'));
-            if (slash >= 0) n = n.Substring(slash + 1);
-            if (n.EndsWith(".cs", StringComparison.OrdinalIgnoreCase)) n = n.Substring(0, n.Length - 3);
-            n = VersionSuffix.Replace(n, string.Empty);
-            return EvlatiaText.Clip(n.Trim(), 64);
+            int slash = Math.Max(name.LastIndexOf('/'), name.LastIndexOf('\\'));
+            if (slash >= 0) name = name.Substring(slash + 1);
+            if (name.EndsWith(".cs", StringComparison.OrdinalIgnoreCase)) name = name.Substring(0, name.Length - 3);
+            name = VersionSuffix.Replace(name, string.Empty);
+            return EvlatiaText.Clip(name.Trim(), 64);
         }
 
         /// <summary>Same plugin once a minute, same message once per ten minutes, at most.</summary>
@@ -136,8 +136,8 @@ namespace Oxide.Plugins.BelroRaCore
             // has ended; per-plugin entries are never pruned.
             if (lastByMessage.Count > 500)
             {
-                foreach (string k in lastByMessage.Where(kv => now - kv.Value >= SameMessageSec).Select(kv => kv.Key).ToList())
-                    lastByMessage.Remove(k);
+                foreach (string staleKey in lastByMessage.Where(kv => now - kv.Value >= SameMessageSec).Select(kv => kv.Key).ToList())
+                    lastByMessage.Remove(staleKey);
             }
             return true;
         }

@@ -156,9 +156,9 @@ namespace Oxide.Plugins.BelroRaCore
                 var list = new List<Span>(arr.Count);
                 foreach (var pair in arr)
                 {
-                    var p = pair as JArray;
-                    if (p == null || p.Count != 2 || p[0].Type != JTokenType.Integer || p[1].Type != JTokenType.Integer) continue;
-                    long join = (long)p[0], left = (long)p[1];
+                    var pairArray = pair as JArray;
+                    if (pairArray == null || pairArray.Count != 2 || pairArray[0].Type != JTokenType.Integer || pairArray[1].Type != JTokenType.Integer) continue;
+                    long join = (long)pairArray[0], left = (long)pairArray[1];
                     if (join > 0 && left >= 0) list.Add(new Span(join, left));
                 }
                 if (list.Count > 0) result[kv.Name] = list;

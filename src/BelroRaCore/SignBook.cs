@@ -35,9 +35,9 @@ namespace Oxide.Plugins.BelroRaCore
             while (lo <= hi)
             {
                 int mid = (lo + hi) >> 1;
-                int v = records[mid].id;
-                if (v == id) return records[mid];
-                if (v < id) lo = mid + 1; else hi = mid - 1;
+                int midId = records[mid].id;
+                if (midId == id) return records[mid];
+                if (midId < id) lo = mid + 1; else hi = mid - 1;
             }
             return null;
         }
@@ -51,12 +51,12 @@ namespace Oxide.Plugins.BelroRaCore
             // before the duplicate check below looks only at the last kept id.
             foreach (SignEntry r in ((IEnumerable<SignEntry>)file.records ?? new List<SignEntry>()).Where(r => r != null).OrderBy(r => r.id))
             {
-                ulong e;
+                ulong entityKey;
                 if (r.id <= 0 || !ulong.TryParse(r.entityId, System.Globalization.NumberStyles.None,
-                    System.Globalization.CultureInfo.InvariantCulture, out e)) continue;
+                    System.Globalization.CultureInfo.InvariantCulture, out entityKey)) continue;
                 // A duplicate id keeps its first record after sorting and drops the later ones.
                 if (records.Count > 0 && records[records.Count - 1].id == r.id) continue;
-                r.EntityKey = e;
+                r.EntityKey = entityKey;
                 // Any state outside the four known ones is read as removed, so it never counts as
                 // alive.
                 if (r.state != Sign.StateAlive && r.state != Sign.StateDestroyed && r.state != Sign.StateReplaced && r.state != Sign.StateOrphaned)
@@ -68,7 +68,7 @@ namespace Oxide.Plugins.BelroRaCore
                 r.OnDisk = r.image == Sign.ImageStored;
                 if (r.image == Sign.ImageStored) totalBytes += r.bytes;
                 records.Add(r);
-                if (r.state == Sign.StateAlive) Register(e);
+                if (r.state == Sign.StateAlive) Register(entityKey);
                 topId = Math.Max(topId, r.id);
             }
             // NextId never goes below one past the highest loaded id. A saved nextId of 5 with a
@@ -80,11 +80,11 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>
         /// Counts rather than flags, because one entity can have an alive record on several faces.
         /// </summary>
-        private void Register(ulong entity) { int c; liveByEntity.TryGetValue(entity, out c); liveByEntity[entity] = c + 1; }
+        private void Register(ulong entity) { int count; liveByEntity.TryGetValue(entity, out count); liveByEntity[entity] = count + 1; }
         private void Unregister(ulong entity)
         {
-            int c; if (!liveByEntity.TryGetValue(entity, out c)) return;
-            if (c <= 1) liveByEntity.Remove(entity); else liveByEntity[entity] = c - 1;
+            int count; if (!liveByEntity.TryGetValue(entity, out count)) return;
+            if (count <= 1) liveByEntity.Remove(entity); else liveByEntity[entity] = count - 1;
         }
         public void SetState(SignEntry r, string state, long now)
         {
@@ -95,7 +95,7 @@ namespace Oxide.Plugins.BelroRaCore
             r.state = state;
             if (state == Sign.StateDestroyed) r.destroyedAt = now;
         }
-        private SignEntry TheOne(ulong entity, int face)
+        private SignEntry Newest(ulong entity, int face)
         {
             // Newest record for this entity and face, in any state.
             for (int i = records.Count - 1; i >= 0; i--)
@@ -134,12 +134,12 @@ namespace Oxide.Plugins.BelroRaCore
             // one is made.
             if (crc == 0)
             {
-                SignEntry z0 = Live(entity, face);
-                if (z0 != null) SetState(z0, Sign.StateReplaced, now);
+                SignEntry alive = Live(entity, face);
+                if (alive != null) SetState(alive, Sign.StateReplaced, now);
                 return null;
             }
             painterId = painterId ?? string.Empty;
-            SignEntry r = TheOne(entity, face);
+            SignEntry r = Newest(entity, face);
             // Same content as the alive record, so nothing changes.
             if (r != null && r.state == Sign.StateAlive && r.crc == crc) return r;
             // The same painter repainting within 30 seconds reuses the record instead of making a
