@@ -13,7 +13,7 @@ namespace Oxide.Plugins.BelroRaGame
 public sealed class GameHost : IEvlatiaHost, IChatModHost
 {
     // Passed as the chat colour of an admin's line: the game's admin name colour.
-    public const string StaffGroup = "#af5";
+    public const string AdminNameColor = "#af5";
     readonly EvlatiaGame game;
     readonly List<string> outbox = new List<string>();
     bool flushScheduled;
@@ -52,8 +52,8 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
                 ? steamGameTags.GetValue(null, null) as string
                 : null;
             if (!string.IsNullOrEmpty(raw))
-                foreach (var g in raw.Split(','))
-                    if (g.Length > 0) parts.Add(ServerTagCompressor.DecompressSingleTag(g));
+                foreach (var tag in raw.Split(','))
+                    if (tag.Length > 0) parts.Add(ServerTagCompressor.DecompressSingleTag(tag));
         }
         catch (Exception) { }
         return string.Join(",", parts.ToArray());
@@ -209,7 +209,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
             steamId = "steam:" + arg.Connection.userid.ToString();
         }
         string reply;
-        EvlatiaPerf.Mark _perf = EvlatiaPerf.Begin();
+        EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
         try
         {
             List<string> args = new List<string>();
@@ -224,7 +224,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
             // Only the exception's type name goes into the reply, not its message or trace.
             reply = EvlatiaJson.Error("provisioning", ex.GetType().Name);
         }
-        finally { EvlatiaPerf.End(PerfArea.Command, _perf); }
+        finally { EvlatiaPerf.End(PerfArea.Command, mark); }
         arg.ReplyWith(reply);
         return true;
     }
@@ -257,7 +257,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
     {
         EvlatiaCore core = game.Core;
         if (core == null) return;
-        EvlatiaPerf.Mark _perf = EvlatiaPerf.Begin();
+        EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
         try
         {
             // a relay command's own reply is the result: never re-emitted
@@ -280,7 +280,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
                 core.EnqueueLog(message, type == LogType.Exception ? stackTrace : null);
         }
         catch (Exception) { /* never break the log sink */ }
-        finally { EvlatiaPerf.End(_perf.Main ? PerfArea.LogHook : PerfArea.LogHookOffThread, _perf); }
+        finally { EvlatiaPerf.End(mark.Main ? PerfArea.LogHook : PerfArea.LogHookOffThread, mark); }
     }
 
     public WorldInfo ReadWorld()
@@ -477,26 +477,26 @@ public sealed class GameMapSource : IMapSource
             ? LandmarksField.GetValue(TerrainMeta.Path) as List<LandmarkInfo>
             : null;
         if (landmarks == null) return monuments;
-        foreach (LandmarkInfo l in landmarks)
+        foreach (LandmarkInfo landmark in landmarks)
         {
             try
             {
-                if (l == null || !l.shouldDisplayOnMap) continue;
+                if (landmark == null || !landmark.shouldDisplayOnMap) continue;
                 string name = null;
-                if (l.displayPhrase != null)
+                if (landmark.displayPhrase != null)
                 {
-                    name = l.displayPhrase.english;
+                    name = landmark.displayPhrase.english;
                     // When there is no English text, the phrase token is prettified. Landmarks
                     // left without any name are skipped.
-                    if (string.IsNullOrEmpty(name)) name = EvlatiaMap.PrettifyToken(l.displayPhrase.token);
+                    if (string.IsNullOrEmpty(name)) name = EvlatiaMap.PrettifyToken(landmark.displayPhrase.token);
                 }
                 if (string.IsNullOrEmpty(name)) continue;
-                Vector3 p = l.transform.position;
-                MapMonument m = new MapMonument();
-                m.name = name.Trim();
-                m.x = p.x;
-                m.z = p.z;
-                monuments.Add(m);
+                Vector3 position = landmark.transform.position;
+                MapMonument monument = new MapMonument();
+                monument.name = name.Trim();
+                monument.x = position.x;
+                monument.z = position.z;
+                monuments.Add(monument);
             }
             catch (Exception) { }
         }
@@ -506,35 +506,35 @@ public sealed class GameMapSource : IMapSource
     public List<MapPlayer> ReadPlayers(int max)
     {
         List<MapPlayer> players = new List<MapPlayer>();
-        foreach (BasePlayer p in BasePlayer.activePlayerList)
+        foreach (BasePlayer player in BasePlayer.activePlayerList)
         {
             // This caps the result at max entries. A max of zero or less always gives an empty
             // list.
             if (players.Count >= max) break;
             try
             {
-                if (p == null) continue;
-                Vector3 pos = p.transform.position;
+                if (player == null) continue;
+                Vector3 pos = player.transform.position;
                 float heading;
                 // The eye rotation is preferred for heading, with the body rotation as the
                 // fallback when eyes are missing or fail.
-                try { heading = p.eyes != null ? p.eyes.rotation.eulerAngles.y : p.transform.eulerAngles.y; }
-                catch (Exception) { heading = p.transform.eulerAngles.y; }
+                try { heading = player.eyes != null ? player.eyes.rotation.eulerAngles.y : player.transform.eulerAngles.y; }
+                catch (Exception) { heading = player.transform.eulerAngles.y; }
                 // The checks run in order of precedence, so a dead player is never reported as
                 // wounded or sleeping.
-                string state = p.IsDead() ? "dead" : p.IsWounded() ? "wounded" : p.IsSleeping() ? "sleeping" : "alive";
-                MapPlayer mp = new MapPlayer();
-                mp.steamId = p.UserIDString;
-                mp.name = p.displayName;
-                mp.x = pos.x;
-                mp.z = pos.z;
-                mp.heading = heading;
-                mp.state = state;
-                mp.health = p.health;
-                mp.teamId = p.currentTeam;
+                string state = player.IsDead() ? "dead" : player.IsWounded() ? "wounded" : player.IsSleeping() ? "sleeping" : "alive";
+                MapPlayer mapPlayer = new MapPlayer();
+                mapPlayer.steamId = player.UserIDString;
+                mapPlayer.name = player.displayName;
+                mapPlayer.x = pos.x;
+                mapPlayer.z = pos.z;
+                mapPlayer.heading = heading;
+                mapPlayer.state = state;
+                mapPlayer.health = player.health;
+                mapPlayer.teamId = player.currentTeam;
                 // A player without a network object gets netId 0.
-                mp.netId = p.net != null ? (ulong)p.net.ID.Value : 0UL;
-                players.Add(mp);
+                mapPlayer.netId = player.net != null ? (ulong)player.net.ID.Value : 0UL;
+                players.Add(mapPlayer);
             }
             catch (Exception) { }
         }
@@ -589,7 +589,7 @@ public sealed class GameSigns : ISignGame
         drainScheduled = false;
         EvlatiaCore core = game.Core;
         if (core == null) return;
-        EvlatiaPerf.Mark _perf = EvlatiaPerf.Begin();
+        EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
         try
         {
             // Drain re-queues itself on the next tick for as long as DrainSigns reports more work,
@@ -600,14 +600,14 @@ public sealed class GameSigns : ISignGame
         {
             if (game.Host != null) game.Host.Fail("sign_drain", ex);
         }
-        finally { EvlatiaPerf.End(PerfArea.SignDrain, _perf); }
+        finally { EvlatiaPerf.End(PerfArea.SignDrain, mark); }
     }
 
     static BaseNetworkable Find(ulong entityId)
     {
         if (BaseNetworkable.serverEntities == null) return null;
-        BaseNetworkable e = BaseNetworkable.serverEntities.Find(new NetworkableId(entityId));
-        return e == null || e.IsDestroyed ? null : e;
+        BaseNetworkable entity = BaseNetworkable.serverEntities.Find(new NetworkableId(entityId));
+        return entity == null || entity.IsDestroyed ? null : entity;
     }
 
     public byte[] ReadImage(ulong entityId, uint crc, int face, int fileType)
@@ -700,7 +700,7 @@ public sealed class CuiBuilder
     // Prefix of element names generated outside the builder.
     public const string NamePrefix = "evlatia.bug.n";
 
-    readonly JArray list = new JArray();
+    readonly JArray elements = new JArray();
     int counter;
     static int serial;
 
@@ -736,9 +736,9 @@ public sealed class CuiBuilder
     {
         // Components are stored in the order given. Panel and Button always put the graphic before
         // the rect and the outline last.
-        JObject c = new JObject { ["name"] = name, ["parent"] = parent, ["components"] = new JArray((object[])components) };
-        list.Add((JToken)c);
-        return c;
+        JObject element = new JObject { ["name"] = name, ["parent"] = parent, ["components"] = new JArray((object[])components) };
+        elements.Add((JToken)element);
+        return element;
     }
 
     public void Panel(string name, string parent, string color, JObject rect, string outline = null)
@@ -770,19 +770,19 @@ public sealed class CuiBuilder
 
     public void Label(string parent, string text, int size, string color, string align, JObject rect, bool bold = false, string name = null)
     {
-        Add(name ?? Name(), parent, Text(text, size, color, align, bold), rect);
+        Add(name ?? NextName(), parent, Text(text, size, color, align, bold), rect);
     }
 
     public void Button(string parent, string command, string fill, string label, int size, string textColor, JObject rect, string outline = null, string name = null)
     {
-        string n = name ?? Name();
-        JObject image = new JObject { ["type"] = "UnityEngine.UI.Button", ["command"] = command, ["color"] = fill };
+        string elementName = name ?? NextName();
+        JObject button = new JObject { ["type"] = "UnityEngine.UI.Button", ["command"] = command, ["color"] = fill };
         if (outline == null)
-            Add(n, parent, image, rect);
+            Add(elementName, parent, button, rect);
         else
-            Add(n, parent, image, rect, Outline(outline));
+            Add(elementName, parent, button, rect, Outline(outline));
         if (!string.IsNullOrEmpty(label))
-            Add(Name(), n, Text(label, size, textColor, "MiddleCenter", true), Fill());
+            Add(NextName(), elementName, Text(label, size, textColor, "MiddleCenter", true), Fill());
     }
 
     public void Input(string name, string parent, string text, int size, string color, int limit, string command, JObject rect, bool multiLine)
@@ -803,7 +803,7 @@ public sealed class CuiBuilder
         Add(name, parent, input, rect);
     }
 
-    string Name()
+    string NextName()
     {
         // The counter numbers names within this builder, and the static serial is incremented
         // atomically across all builders. Together they keep generated names distinct between
@@ -814,7 +814,7 @@ public sealed class CuiBuilder
 
     public string Json()
     {
-        return list.ToString(Formatting.None);
+        return elements.ToString(Formatting.None);
     }
 }
 }

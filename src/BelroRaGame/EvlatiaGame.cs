@@ -165,10 +165,10 @@ namespace Oxide.Plugins.BelroRaGame
             if (size == 0) return null;
             BasePlayer player = BasePlayer.FindByID(raw);
             if (player == null || player.IsSleeping() || player.transform == null) return null;
-            Vector3 p = player.transform.position;
+            Vector3 position = player.transform.position;
             // Only x and z go out, because the grid label is a flat map square and height plays no
             // part in it.
-            return new ReportPosition { x = p.x, z = p.z, g = MapGrid.Label(p.x, p.z, size) };
+            return new ReportPosition { x = position.x, z = position.z, g = MapGrid.Label(position.x, position.z, size) };
         }
 
         public bool OnPlayerChat(BasePlayer player, string message, int channel)
@@ -178,7 +178,7 @@ namespace Oxide.Plugins.BelroRaGame
             try
             {
                 // Admins report the staff group; everyone else is sent with no group.
-                return Core.ChatModHook(player.UserIDString, player.displayName, channel, message, player.IsAdmin ? GameHost.StaffGroup : null);
+                return Core.ChatModHook(player.UserIDString, player.displayName, channel, message, player.IsAdmin ? GameHost.AdminNameColor : null);
             }
             catch (Exception exception) { Host.Fail(EvlatiaText.ListenerFailed, exception); return false; }
             finally { EvlatiaPerf.End(PerfArea.Chat, mark); }
@@ -319,12 +319,12 @@ namespace Oxide.Plugins.BelroRaGame
                 // The index must fall inside the CRC array; an out-of-range index or a missing
                 // array drops the update without a report.
                 if (crcs == null || textureIndex < 0 || textureIndex >= crcs.Length) return;
-                Vector3 p = entity.transform.position;
+                Vector3 position = entity.transform.position;
                 Core.HandleSignUpdated(signage.NetworkID.Value, entity.ShortPrefabName, textureIndex, signage.TextureCount,
                     crcs[textureIndex], (int)signage.FileType,
                     player != null ? player.UserIDString : string.Empty, player != null ? player.displayName : string.Empty,
                     entity.OwnerID != 0 ? entity.OwnerID.ToString() : string.Empty,
-                    p.x, p.y, p.z, World.Size);
+                    position.x, position.y, position.z, World.Size);
                 // Draining is scheduled only after the core has accepted the update, so the drain
                 // sees the new entry.
                 if (signs != null) signs.ScheduleDrain();

@@ -41,8 +41,8 @@ namespace Oxide.Plugins.BelroRaGame
         private const string Note = "evlatia.bug.note";
         private const string Count = "evlatia.bug.count";
 
-        private const float W = 720f;
-        private const float H = 540f;
+        private const float WindowWidth = 720f;
+        private const float WindowHeight = 540f;
         private const float BodyTop = 108f;
         private const float Pad = 16f;
         private const int ListRows = 7;
@@ -86,7 +86,7 @@ namespace Oxide.Plugins.BelroRaGame
             }
             catch (Exception ex)
             {
-                game.Host.Fail(EvlatiaLang.PBugs, ex);
+                game.Host.Fail(EvlatiaLang.WhereBugs, ex);
             }
             // The command is claimed even when handling threw, so it does not fall through as
             // unknown.
@@ -138,130 +138,130 @@ namespace Oxide.Plugins.BelroRaGame
             }
             catch (Exception ex)
             {
-                if (game.Host != null) game.Host.Fail(EvlatiaLang.PBugUi, ex);
+                if (game.Host != null) game.Host.Fail(EvlatiaLang.WhereBugUi, ex);
             }
         }
 
-        private void Handle(BasePlayer b, View v, string a, string rest)
+        private void Handle(BasePlayer player, View view, string action, string rest)
         {
             var core = Core;
-            if (core == null || !core.BugsEnabled) { Close(b); return; }
-            var s = core.CurrentBugSettings;
-            if (a == EvlatiaTokens.ActClose)
-                Close(b);
-            else if (a == EvlatiaTokens.ActTab)
+            if (core == null || !core.BugsEnabled) { Close(player); return; }
+            var settings = core.CurrentBugSettings;
+            if (action == EvlatiaTokens.ActClose)
+                Close(player);
+            else if (action == EvlatiaTokens.ActTab)
             {
                 // Any value other than the "your" tab falls back to the new-report tab.
-                v.Tab = rest == EvlatiaTokens.BugTabYour ? EvlatiaTokens.BugTabYour : EvlatiaTokens.BugTabNew;
-                v.Open = 0;
-                PaintTabs(b, v);
-                PaintBody(b, v);
+                view.Tab = rest == EvlatiaTokens.BugTabYour ? EvlatiaTokens.BugTabYour : EvlatiaTokens.BugTabNew;
+                view.Open = 0;
+                PaintTabs(player, view);
+                PaintBody(player, view);
             }
-            else if (a == EvlatiaTokens.ActCat)
+            else if (action == EvlatiaTokens.ActCat)
             {
                 int i;
                 // NumberStyles.None rejects signs, spaces and separators. The index must also fall
                 // inside the current category list, which may have changed since the buttons were
                 // painted.
                 if (!int.TryParse(rest, NumberStyles.None, CultureInfo.InvariantCulture, out i)
-                    || i < 0 || i >= s.categories.Count) return;
-                v.Category = s.categories[i];
+                    || i < 0 || i >= settings.categories.Count) return;
+                view.Category = settings.categories[i];
                 // Only the category buttons are rebuilt, and only while the compose pane is shown.
                 // That keeps the typed draft in the input untouched.
-                if (v.Tab == EvlatiaTokens.BugTabNew && v.Open == 0)
+                if (view.Tab == EvlatiaTokens.BugTabNew && view.Open == 0)
                 {
-                    Destroy(b, Cats);
+                    Destroy(player, Cats);
                     var cats = new CuiBuilder();
-                    Categories(cats, v, s);
-                    Add(b, cats);
+                    Categories(cats, view, settings);
+                    Add(player, cats);
                 }
             }
-            else if (a == EvlatiaTokens.ActText)
+            else if (action == EvlatiaTokens.ActText)
             {
                 // Stores the draft clipped to the configured maximum. The client sends the text on
                 // each edit, so this is the only copy the server has when submit is pressed.
-                v.Draft = EvlatiaText.Clip(rest.Trim(), s.maxLength);
-                if (v.Tab == EvlatiaTokens.BugTabNew) Progress(b, v, s);
+                view.Draft = EvlatiaText.Clip(rest.Trim(), settings.maxLength);
+                if (view.Tab == EvlatiaTokens.BugTabNew) Progress(player, view, settings);
             }
-            else if (a == EvlatiaTokens.ActSubmit)
+            else if (action == EvlatiaTokens.ActSubmit)
             {
-                if (v.Tab != EvlatiaTokens.BugTabNew) return;
-                var spot = b.transform.position;
+                if (view.Tab != EvlatiaTokens.BugTabNew) return;
+                var spot = player.transform.position;
                 int id;
-                var error = core.BugSubmit(b.UserIDString, b.displayName, v.Category,
-                    v.Draft, b.IsAdmin, true, spot.x, spot.z, out id);
+                var error = core.BugSubmit(player.UserIDString, player.displayName, view.Category,
+                    view.Draft, player.IsAdmin, true, spot.x, spot.z, out id);
                 // On a rejected submission the draft and category are kept, so the player can
                 // correct them and try again.
-                if (error != null) { ShowNote(b, v, error, Error); return; }
+                if (error != null) { ShowNote(player, view, error, Error); return; }
                 // After a successful submit the form is reset and the new report is opened and
                 // marked seen. Its own creation therefore does not count as news.
-                v.Draft = string.Empty;
-                v.Category = null;
-                v.Tab = EvlatiaTokens.BugTabYour;
-                v.Open = id;
-                core.BugSeen(b.UserIDString, id);
-                PaintTabs(b, v);
-                PaintBody(b, v);
-                b.ChatMessage(Prefix() + EvlatiaLang.BugThanksLead + id + EvlatiaLang.BugThanksTail);
+                view.Draft = string.Empty;
+                view.Category = null;
+                view.Tab = EvlatiaTokens.BugTabYour;
+                view.Open = id;
+                core.BugSeen(player.UserIDString, id);
+                PaintTabs(player, view);
+                PaintBody(player, view);
+                player.ChatMessage(Prefix() + EvlatiaLang.BugThanksLead + id + EvlatiaLang.BugThanksTail);
             }
-            else if (a == EvlatiaTokens.ActRead)
+            else if (action == EvlatiaTokens.ActRead)
             {
                 int id;
                 if (!int.TryParse(rest, NumberStyles.None, CultureInfo.InvariantCulture, out id)
-                    || core.BugOfPlayer(b.UserIDString, id) == null) return;
-                v.Tab = EvlatiaTokens.BugTabYour;
-                v.Open = id;
-                v.Reply = string.Empty;
-                core.BugSeen(b.UserIDString, id);
-                PaintTabs(b, v);
-                PaintBody(b, v);
+                    || core.BugOfPlayer(player.UserIDString, id) == null) return;
+                view.Tab = EvlatiaTokens.BugTabYour;
+                view.Open = id;
+                view.Reply = string.Empty;
+                core.BugSeen(player.UserIDString, id);
+                PaintTabs(player, view);
+                PaintBody(player, view);
             }
-            else if (a == EvlatiaTokens.ActBack)
+            else if (action == EvlatiaTokens.ActBack)
             {
-                v.Open = 0;
-                PaintTabs(b, v);
-                PaintBody(b, v);
+                view.Open = 0;
+                PaintTabs(player, view);
+                PaintBody(player, view);
             }
-            else if (a == EvlatiaTokens.ActReply)
-                v.Reply = EvlatiaText.Clip(rest.Trim(), 900);
-            else if (a == EvlatiaTokens.ActAnswer)
+            else if (action == EvlatiaTokens.ActReply)
+                view.Reply = EvlatiaText.Clip(rest.Trim(), 900);
+            else if (action == EvlatiaTokens.ActAnswer)
             {
                 // Answering needs an open report. From the list or compose pane the press does
                 // nothing.
-                if (v.Open == 0) return;
-                var error = core.BugPlayerReply(b.UserIDString, b.displayName, v.Open, v.Reply);
+                if (view.Open == 0) return;
+                var error = core.BugPlayerReply(player.UserIDString, player.displayName, view.Open, view.Reply);
                 // The typed reply is kept when the core refuses it.
-                if (error != null) { ShowNote(b, v, error, Error); return; }
-                v.Reply = string.Empty;
-                PaintBody(b, v);
+                if (error != null) { ShowNote(player, view, error, Error); return; }
+                view.Reply = string.Empty;
+                PaintBody(player, view);
             }
         }
 
         // Repaints an open window when one of the player's reports changes.
         public void BugChanged(string steamId, int bugId)
         {
-            ulong steam;
-            View v;
-            if (!ulong.TryParse(steamId, out steam) || !views.TryGetValue(steam, out v) || !v.Visible)
+            ulong userId;
+            View view;
+            if (!ulong.TryParse(steamId, out userId) || !views.TryGetValue(userId, out view) || !view.Visible)
                 return;
             var core = Core;
             // A change while the window is switched off is not drawn; the view stays marked
             // visible.
             if (core == null || !core.BugWindowActive) return;
-            var b = BasePlayer.FindByID(steam);
-            if (b == null || !b.IsConnected) return;
-            if (v.Tab == EvlatiaTokens.BugTabYour)
+            var player = BasePlayer.FindByID(userId);
+            if (player == null || !player.IsConnected) return;
+            if (view.Tab == EvlatiaTokens.BugTabYour)
             {
                 // The body is repainted only when it shows the list, or the very report that
                 // changed. Then the change is marked seen at once. Tabs are always repainted so
                 // the news badge count stays current.
-                if (v.Open == 0 || v.Open == bugId)
+                if (view.Open == 0 || view.Open == bugId)
                 {
-                    if (v.Open == bugId) core.BugSeen(steamId, bugId);
-                    PaintBody(b, v);
+                    if (view.Open == bugId) core.BugSeen(steamId, bugId);
+                    PaintBody(player, view);
                 }
             }
-            PaintTabs(b, v);
+            PaintTabs(player, view);
         }
 
         public void Forget(BasePlayer player)
@@ -276,49 +276,49 @@ namespace Oxide.Plugins.BelroRaGame
             foreach (var entry in views)
                 if (entry.Value.Visible)
                 {
-                    var b = BasePlayer.FindByID(entry.Key);
-                    if (b != null && b.IsConnected) Destroy(b, Root);
+                    var player = BasePlayer.FindByID(entry.Key);
+                    if (player != null && player.IsConnected) Destroy(player, Root);
                 }
             views.Clear();
         }
 
         private static string Prefix() { return EvlatiaTheme.Error + EvlatiaLang.Prefix + "</color> "; }
 
-        private static void Add(BasePlayer b, CuiBuilder cui)
+        private static void Add(BasePlayer player, CuiBuilder cui)
         {
             var instance = CommunityEntity.ServerInstance;
-            if (instance == null || b == null || b.net == null || b.net.connection == null) return;
-            instance.ClientRPC(RpcTarget.Player(CuiBuilder.AddUiRpc, b), cui.Json());
+            if (instance == null || player == null || player.net == null || player.net.connection == null) return;
+            instance.ClientRPC(RpcTarget.Player(CuiBuilder.AddUiRpc, player), cui.Json());
         }
 
-        private static void Destroy(BasePlayer b, string panel)
+        private static void Destroy(BasePlayer player, string panel)
         {
             var instance = CommunityEntity.ServerInstance;
-            if (instance == null || b == null || b.net == null || b.net.connection == null) return;
-            instance.ClientRPC(RpcTarget.Player(CuiBuilder.DestroyUiRpc, b), panel);
+            if (instance == null || player == null || player.net == null || player.net.connection == null) return;
+            instance.ClientRPC(RpcTarget.Player(CuiBuilder.DestroyUiRpc, player), panel);
         }
 
-        private void Close(BasePlayer b)
+        private void Close(BasePlayer player)
         {
-            View v;
-            if (views.TryGetValue(b.userID, out v)) v.Visible = false;
-            Destroy(b, Root);
+            View view;
+            if (views.TryGetValue(player.userID, out view)) view.Visible = false;
+            Destroy(player, Root);
         }
 
-        private void Open(BasePlayer b, string tab, int openId = 0)
+        private void Open(BasePlayer player, string tab, int openId = 0)
         {
             var core = Core;
             if (core == null || !core.BugWindowActive) return;
-            View v;
-            if (!views.TryGetValue(b.userID, out v)) views[b.userID] = v = new View();
-            v.Tab = tab;
-            v.Open = openId;
-            v.Visible = true;
-            if (openId != 0) core.BugSeen(b.UserIDString, openId);
+            View view;
+            if (!views.TryGetValue(player.userID, out view)) views[player.userID] = view = new View();
+            view.Tab = tab;
+            view.Open = openId;
+            view.Visible = true;
+            if (openId != 0) core.BugSeen(player.UserIDString, openId);
 
             // The old root is destroyed first, so opening twice never stacks two windows on the
             // client.
-            Destroy(b, Root);
+            Destroy(player, Root);
             var cui = new CuiBuilder();
             cui.Add(Root, EvlatiaTokens.UiLayer, new JObject
             {
@@ -344,18 +344,18 @@ namespace Oxide.Plugins.BelroRaGame
                 [CuiBuilder.OffsetMinKey] = EvlatiaTokens.BugWindowMin,
                 [CuiBuilder.OffsetMaxKey] = EvlatiaTokens.BugWindowMax
             }, CuiBuilder.Outline(BorderSubtle));
-            cui.Panel(EvlatiaTokens.BugHeader, Window, Raised, CuiBuilder.Rect(0, 0, W, 56f));
-            cui.Panel(NextName(), Window, BorderSubtle, CuiBuilder.Rect(0, 56f, W, 1f));
+            cui.Panel(EvlatiaTokens.BugHeader, Window, Raised, CuiBuilder.Rect(0, 0, WindowWidth, 56f));
+            cui.Panel(NextName(), Window, BorderSubtle, CuiBuilder.Rect(0, 56f, WindowWidth, 1f));
             cui.Label(EvlatiaTokens.BugHeader, EvlatiaLang.BugsTitle, 20, TextPrimary, EvlatiaTheme.Display,
                 CuiBuilder.Rect(20f, 0, 400f, 56f), true, null);
             var host = EvlatiaBugs.Escape(EvlatiaText.Clip(ConVar.Server.hostname ?? string.Empty, 60));
             cui.Label(EvlatiaTokens.BugHeader, host, 12, TextTertiary, EvlatiaTheme.Mono,
-                CuiBuilder.Rect(220f, 0, W - 332f, 56f), false, null);
+                CuiBuilder.Rect(220f, 0, WindowWidth - 332f, 56f), false, null);
             cui.Button(EvlatiaTokens.BugHeader, EvlatiaTokens.BugCmdClose, Overlay, EvlatiaLang.ActionClose, 13, TextPrimary,
-                CuiBuilder.Rect(W - 96f, 12f, 80f, 32f), BorderControl);
-            Add(b, cui);
-            PaintTabs(b, v);
-            PaintBody(b, v);
+                CuiBuilder.Rect(WindowWidth - 96f, 12f, 80f, 32f), BorderControl);
+            Add(player, cui);
+            PaintTabs(player, view);
+            PaintBody(player, view);
         }
 
         /// <summary>
@@ -364,14 +364,14 @@ namespace Oxide.Plugins.BelroRaGame
         /// </summary>
         private static string NextName() { return CuiBuilder.NamePrefix + (++nameSerial).ToString(CultureInfo.InvariantCulture); }
 
-        private void PaintTabs(BasePlayer b, View v)
+        private void PaintTabs(BasePlayer player, View view)
         {
-            Destroy(b, Tabs);
+            Destroy(player, Tabs);
             var cui = new CuiBuilder();
-            cui.Panel(Tabs, Window, Clear, CuiBuilder.Rect(Pad, 68f, W - 32f, 32f));
-            var yours = v.Tab == EvlatiaTokens.BugTabYour;
+            cui.Panel(Tabs, Window, Clear, CuiBuilder.Rect(Pad, 68f, WindowWidth - 32f, 32f));
+            var yours = view.Tab == EvlatiaTokens.BugTabYour;
             // The news count also drives the badge drawn over the right edge of the second tab.
-            var news = Core != null ? Core.BugNewsCount(b.UserIDString) : 0;
+            var news = Core != null ? Core.BugNewsCount(player.UserIDString) : 0;
             cui.Button(Tabs, EvlatiaTokens.BugCmdTabNew, yours ? Overlay : AccentFill,
                 EvlatiaLang.BugsTabNew, 13,
                 yours ? TextSecondary : OnFill, CuiBuilder.Rect(0, 0, 160f, 32f),
@@ -385,132 +385,132 @@ namespace Oxide.Plugins.BelroRaGame
                 cui.Label(Count, news.ToString(CultureInfo.InvariantCulture), 10, OnFill,
                     EvlatiaTheme.Compact, CuiBuilder.Fill(), true, null);
             }
-            Add(b, cui);
+            Add(player, cui);
         }
 
-        private void PaintBody(BasePlayer b, View v)
+        private void PaintBody(BasePlayer player, View view)
         {
             // Each pane is destroyed and rebuilt whole. Anything painted inside Body, such as a
             // note, goes with it.
-            Destroy(b, Body);
+            Destroy(player, Body);
             var core = Core;
             if (core == null) return;
             var cui = new CuiBuilder();
-            cui.Panel(Body, Window, Clear, CuiBuilder.Rect(0, BodyTop, W, H - 108f));
-            var s = core.CurrentBugSettings;
-            if (v.Tab == EvlatiaTokens.BugTabNew) Compose(cui, v, s);
-            else if (v.Open != 0)
+            cui.Panel(Body, Window, Clear, CuiBuilder.Rect(0, BodyTop, WindowWidth, WindowHeight - 108f));
+            var settings = core.CurrentBugSettings;
+            if (view.Tab == EvlatiaTokens.BugTabNew) Compose(cui, view, settings);
+            else if (view.Open != 0)
             {
-                var r = core.BugOfPlayer(b.UserIDString, v.Open);
-                if (r == null)
+                var report = core.BugOfPlayer(player.UserIDString, view.Open);
+                if (report == null)
                 {
                     // The open report is no longer available to this player, so fall back to the
                     // list.
-                    v.Open = 0;
-                    List(cui, b, core);
+                    view.Open = 0;
+                    List(cui, player, core);
                 }
-                else Reading(cui, v, r, core);
+                else Reading(cui, view, report, core);
             }
-            else List(cui, b, core);
-            Add(b, cui);
+            else List(cui, player, core);
+            Add(player, cui);
         }
 
-        private void Compose(CuiBuilder cui, View v, BugSettings s)
+        private void Compose(CuiBuilder cui, View view, BugSettings settings)
         {
-            var width = W - 32f;
+            var width = WindowWidth - 32f;
             cui.Label(Body, EvlatiaLang.BugsCategoryHeading, 11, TextTertiary, EvlatiaTheme.Display,
                 CuiBuilder.Rect(Pad, 4f, 300f, 18f), true, null);
-            if (!string.IsNullOrEmpty(s.rewardNotice))
-                cui.Label(Body, EvlatiaBugs.Escape(s.rewardNotice), 11, Ok, EvlatiaTheme.Mono,
-                    CuiBuilder.Rect(316f, 4f, W - 332f, 18f), true, null);
-            Categories(cui, v, s);
+            if (!string.IsNullOrEmpty(settings.rewardNotice))
+                cui.Label(Body, EvlatiaBugs.Escape(settings.rewardNotice), 11, Ok, EvlatiaTheme.Mono,
+                    CuiBuilder.Rect(316f, 4f, WindowWidth - 332f, 18f), true, null);
+            Categories(cui, view, settings);
             // Categories sit three per row, and this rounds up: 7 categories give 3 rows. The text
             // heading then starts at 30 + 3 * 42 + 12 = 168. This formula must match the one in
             // Progress(BasePlayer...) so the counter repaints in the same spot.
-            var rows = (s.categories.Count + 2) / 3;
+            var rows = (settings.categories.Count + 2) / 3;
             float textTop = 30 + rows * 42 + 12;
             cui.Label(Body, EvlatiaLang.BugsTextHeading, 11, TextTertiary, EvlatiaTheme.Display,
                 CuiBuilder.Rect(Pad, textTop, 300f, 18f), true, null);
-            var draftTop = textTop;
+            var headingTop = textTop;
             textTop += 24;
             // The body is 540 - 108 = 432 high. With textTop at 192 the box is 432 - 192 - 92 =
             // 148; with many categories it never drops below 90.
-            var boxHeight = Math.Max(90f, H - 108f - textTop - 92f);
+            var boxHeight = Math.Max(90f, WindowHeight - 108f - textTop - 92f);
             cui.Panel(EvlatiaTokens.BugDraft, Body, Raised, CuiBuilder.Rect(Pad, textTop, width, boxHeight), BorderStrongColor);
-            cui.Input(EvlatiaTokens.BugText, EvlatiaTokens.BugDraft, v.Draft, 14, TextPrimary,
-                s.maxLength, EvlatiaTokens.BugCmdText,
+            cui.Input(EvlatiaTokens.BugText, EvlatiaTokens.BugDraft, view.Draft, 14, TextPrimary,
+                settings.maxLength, EvlatiaTokens.BugCmdText,
                 CuiBuilder.Rect(10f, 8f, width - 20f, boxHeight - 16f), true);
             textTop += boxHeight + 8;
-            cui.Label(Body, EvlatiaBugs.Escape(s.hint), 11, TextTertiary, EvlatiaTheme.Body,
+            cui.Label(Body, EvlatiaBugs.Escape(settings.hint), 11, TextTertiary, EvlatiaTheme.Body,
                 CuiBuilder.Rect(Pad, textTop, width, 30f));
-            cui.Button(Body, EvlatiaTokens.BugCmdSubmit, AccentFill, EvlatiaLang.Actionsubmit, 14, OnFill,
-                CuiBuilder.Rect(W - Pad - 180f, 380f, 180f, 40f));
-            Progress(cui, v, s, draftTop);
+            cui.Button(Body, EvlatiaTokens.BugCmdSubmit, AccentFill, EvlatiaLang.ActionSubmit, 14, OnFill,
+                CuiBuilder.Rect(WindowWidth - Pad - 180f, 380f, 180f, 40f));
+            Progress(cui, view, settings, headingTop);
         }
 
-        private void Categories(CuiBuilder cui, View v, BugSettings s)
+        private void Categories(CuiBuilder cui, View view, BugSettings settings)
         {
-            var width = W - 32f;
-            cui.Panel(Cats, Body, Clear, CuiBuilder.Rect(Pad, 28f, width, ((s.categories.Count + 2) / 3) * 42));
+            var width = WindowWidth - 32f;
+            cui.Panel(Cats, Body, Clear, CuiBuilder.Rect(Pad, 28f, width, ((settings.categories.Count + 2) / 3) * 42));
             var cell = (width - 16f) / 3f;
-            for (var i = 0; i < s.categories.Count; i++)
+            for (var i = 0; i < settings.categories.Count; i++)
             {
-                var chosen = v.Category == s.categories[i];
+                var chosen = view.Category == settings.categories[i];
                 cui.Button(Cats, EvlatiaTokens.BugCmdCat + i.ToString(CultureInfo.InvariantCulture),
                     chosen ? AccentFill : Overlay,
-                    EvlatiaBugs.Escape(s.categories[i]), 13, chosen ? OnFill : TextPrimary,
+                    EvlatiaBugs.Escape(settings.categories[i]), 13, chosen ? OnFill : TextPrimary,
                     CuiBuilder.Rect((i % 3) * (cell + 8f), (i / 3) * 42f, cell, 34f),
                     chosen ? null : BorderSubtle);
             }
         }
 
-        private void Progress(BasePlayer b, View v, BugSettings s)
+        private void Progress(BasePlayer player, View view, BugSettings settings)
         {
-            Destroy(b, EvlatiaTokens.BugProgress);
+            Destroy(player, EvlatiaTokens.BugProgress);
             var cui = new CuiBuilder();
-            var rows = (s.categories.Count + 2) / 3;
+            var rows = (settings.categories.Count + 2) / 3;
             // Repaints only the character counter under its own name, so typing does not rebuild
             // the input the player is typing in.
-            Progress(cui, v, s, 30 + rows * 42 + 12);
-            Add(b, cui);
+            Progress(cui, view, settings, 30 + rows * 42 + 12);
+            Add(player, cui);
         }
 
-        private void Progress(CuiBuilder cui, View v, BugSettings s, float statusTop)
+        private void Progress(CuiBuilder cui, View view, BugSettings settings, float statusTop)
         {
             // The count is taken after sanitizing, so it can differ from the raw draft length
             // shown in the box.
-            var length = EvlatiaBugs.Sanitize(v.Draft, s.maxLength).Length;
+            var length = EvlatiaBugs.Sanitize(view.Draft, settings.maxLength).Length;
             // An empty draft shows the allowed range. Otherwise it shows the current count out of
             // the maximum, and adds how many characters are needed while below the minimum.
             var line = length == 0
-                ? s.minLength.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.BugsCharRange
-                    + s.maxLength.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.BugsCharsAbove
+                ? settings.minLength.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.BugsRangeTo
+                    + settings.maxLength.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.BugsRangeTail
                 : length.ToString(CultureInfo.InvariantCulture)
-                    + EvlatiaLang.BugsRangeTail + s.maxLength.ToString(CultureInfo.InvariantCulture) + (length < s.minLength
-                        ? EvlatiaLang.BugsMoreNeedText + s.minLength.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.BugsAtLeast : string.Empty);
-            cui.Label(Body, line, 11, length > 0 && length < s.minLength ? Info : TextTertiary,
-                EvlatiaTheme.Mono, CuiBuilder.Rect(W - Pad - 300f, statusTop, 300f, 18f), false,
+                    + EvlatiaLang.BugsCountSeparator + settings.maxLength.ToString(CultureInfo.InvariantCulture) + (length < settings.minLength
+                        ? EvlatiaLang.BugsMinimumLead + settings.minLength.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.BugsMinimumTail : string.Empty);
+            cui.Label(Body, line, 11, length > 0 && length < settings.minLength ? Info : TextTertiary,
+                EvlatiaTheme.Mono, CuiBuilder.Rect(WindowWidth - Pad - 300f, statusTop, 300f, 18f), false,
                 EvlatiaTokens.BugProgress);
         }
 
-        private void ShowNote(BasePlayer b, View v, string text, string colour)
+        private void ShowNote(BasePlayer player, View view, string text, string colour)
         {
-            Destroy(b, Note);
+            Destroy(player, Note);
             var cui = new CuiBuilder();
             // A note goes under the heading while a report is open, and otherwise beside the
             // submit button.
-            if (v.Open != 0)
-                cui.Panel(Note, Body, Ground, CuiBuilder.Rect(Pad, 30f, W - 32f, 24f));
+            if (view.Open != 0)
+                cui.Panel(Note, Body, Ground, CuiBuilder.Rect(Pad, 30f, WindowWidth - 32f, 24f));
             else
                 cui.Panel(Note, Body, Clear, CuiBuilder.Rect(Pad, 380f, 492f, 40f));
             cui.Label(Note, EvlatiaBugs.Escape(text), 13, colour, EvlatiaTheme.Display, CuiBuilder.Fill(), true, null);
-            Add(b, cui);
+            Add(player, cui);
         }
 
         /// <summary>
         /// Status colours: any status not listed here shows in the warning colour.
         /// </summary>
-        private static string State(string status)
+        private static string StatusColour(string status)
         {
             if (status == EvlatiaTokens.BugReceived) return Info;
             if (status == EvlatiaTokens.BugResolved) return Ok;
@@ -522,7 +522,7 @@ namespace Oxide.Plugins.BelroRaGame
         private static void Chip(CuiBuilder cui, string panel, string status, float x, float y)
         {
             var holder = NextName();
-            cui.Panel(holder, panel, State(status), CuiBuilder.Rect(x, y, 92f, 22f));
+            cui.Panel(holder, panel, StatusColour(status), CuiBuilder.Rect(x, y, 92f, 22f));
             cui.Label(holder, BugStatuses.Label(status).ToUpperInvariant(), 10,
                 OnFill, EvlatiaTheme.Compact, CuiBuilder.Fill(), true, null);
         }
@@ -538,12 +538,12 @@ namespace Oxide.Plugins.BelroRaGame
             return (diff / 86400L) + EvlatiaLang.BugsDaysAgoShort;
         }
 
-        private void List(CuiBuilder cui, BasePlayer b, EvlatiaCore core)
+        private void List(CuiBuilder cui, BasePlayer player, EvlatiaCore core)
         {
             // Fetches up to 200 reports but draws only the first 7 rows. With 10 reports the
             // footer reports 3 more.
-            var mine = core.BugsOfPlayer(b.UserIDString, 200);
-            var width = W - 32f;
+            var mine = core.BugsOfPlayer(player.UserIDString, 200);
+            var width = WindowWidth - 32f;
             if (mine.Count == 0)
             {
                 cui.Label(Body, EvlatiaLang.NoReports, 16, TextPrimary, EvlatiaTheme.Compact,
@@ -557,23 +557,23 @@ namespace Oxide.Plugins.BelroRaGame
             float y = 28f;
             for (int i = 0; i < mine.Count && i < ListRows; i++)
             {
-                var r = mine[i];
+                var report = mine[i];
                 var row = NextName();
-                cui.Button(Body, EvlatiaTokens.BugCmdRead + r.id.ToString(CultureInfo.InvariantCulture), Raised, null, 0, null,
+                cui.Button(Body, EvlatiaTokens.BugCmdRead + report.id.ToString(CultureInfo.InvariantCulture), Raised, null, 0, null,
                     CuiBuilder.Rect(Pad, y, width, 48f), BorderSubtle, row);
-                var news = r.HasNews();
+                var news = report.HasNews();
                 // A thin warning stripe marks rows with unseen news.
                 if (news) cui.Panel(NextName(), row, Warn, CuiBuilder.Rect(0, 0, 3f, 48f));
-                cui.Label(row, EvlatiaLang.BugReportNo + r.id.ToString(CultureInfo.InvariantCulture), 12,
+                cui.Label(row, EvlatiaLang.BugReportNo + report.id.ToString(CultureInfo.InvariantCulture), 12,
                     TextTertiary, EvlatiaTheme.Display, CuiBuilder.Rect(14f, 0, 50f, 48f), true, null);
-                cui.Label(row, EvlatiaBugs.Escape(r.category), 13, TextPrimary, EvlatiaTheme.Display,
+                cui.Label(row, EvlatiaBugs.Escape(report.category), 13, TextPrimary, EvlatiaTheme.Display,
                     CuiBuilder.Rect(64f, 5f, 380f, 20f), true, null);
-                cui.Label(row, EvlatiaBugs.Escape(EvlatiaText.Clip(r.FirstText(), 80)), 12, TextSecondary,
+                cui.Label(row, EvlatiaBugs.Escape(EvlatiaText.Clip(report.FirstText(), 80)), 12, TextSecondary,
                     EvlatiaTheme.Display, CuiBuilder.Rect(64f, 24f, 440f, 20f));
-                cui.Label(row, (news ? EvlatiaTokens.BugsLinkedMarker : string.Empty) + Age(r.updatedAt),
+                cui.Label(row, (news ? EvlatiaTokens.BugsNewsMarker : string.Empty) + Age(report.updatedAt),
                     11, news ? Warn : TextTertiary, EvlatiaTheme.Mono,
                     CuiBuilder.Rect(width - 330f, 0f, 210f, 48f), news, null);
-                Chip(cui, row, r.status, width - BodyTop, 13f);
+                Chip(cui, row, report.status, width - BodyTop, 13f);
                 y += 54f;
             }
             if (mine.Count > ListRows)
@@ -581,22 +581,22 @@ namespace Oxide.Plugins.BelroRaGame
                     EvlatiaTheme.Compact, CuiBuilder.Rect(Pad, y, width, 18f));
         }
 
-        private void Reading(CuiBuilder cui, View v, BugRecord r, EvlatiaCore core)
+        private void Reading(CuiBuilder cui, View view, BugRecord report, EvlatiaCore core)
         {
-            var width = W - 32f;
-            cui.Button(Body, EvlatiaTokens.BugCmdBack, Overlay, EvlatiaLang.ChatBack, 12, TextPrimary,
+            var width = WindowWidth - 32f;
+            cui.Button(Body, EvlatiaTokens.BugCmdBack, Overlay, EvlatiaLang.ActionBack, 12, TextPrimary,
                 CuiBuilder.Rect(Pad, 0, 72f, 28f), BorderSubtle);
-            cui.Label(Body, EvlatiaLang.BugReportNo + r.id.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.LabelSeparator + EvlatiaBugs.Escape(r.category), 15,
+            cui.Label(Body, EvlatiaLang.BugReportNo + report.id.ToString(CultureInfo.InvariantCulture) + EvlatiaLang.LabelSeparator + EvlatiaBugs.Escape(report.category), 15,
                 TextPrimary, EvlatiaTheme.Display, CuiBuilder.Rect(100f, 0, 420f, 28f), true, null);
-            Chip(cui, Body, r.status, W - Pad - 92f, 3f);
-            cui.Label(Body, EvlatiaBugs.Escape(BugStatuses.PlayerLine(r.status)), 12,
-                State(r.status), EvlatiaTheme.Display, CuiBuilder.Rect(Pad, 32f, width, 20f));
+            Chip(cui, Body, report.status, WindowWidth - Pad - 92f, 3f);
+            cui.Label(Body, EvlatiaBugs.Escape(BugStatuses.PlayerLine(report.status)), 12,
+                StatusColour(report.status), EvlatiaTheme.Display, CuiBuilder.Rect(Pad, 32f, width, 20f));
             // Rejected reports get no reply box, so the answer button is never painted for them.
-            var canReply = r.status != EvlatiaTokens.BugRejected;
+            var canReply = report.status != EvlatiaTokens.BugRejected;
             var threadTop = 58f;
             // The thread panel spans from 58 to 432 - 60 = 372 when a reply box follows, or to 392
             // when the report is rejected and only a hint line follows.
-            var listBottom = H - 108f - (canReply ? 60f : 40f);
+            var listBottom = WindowHeight - 108f - (canReply ? 60f : 40f);
             cui.Panel(EvlatiaTokens.BugThread, Body, Raised, CuiBuilder.Rect(Pad, threadTop, width,
                 listBottom - threadTop), BorderSubtle);
             var cursor = listBottom - threadTop - 8f;
@@ -604,24 +604,24 @@ namespace Oxide.Plugins.BelroRaGame
             // The thread is drawn newest first, from the bottom of the panel upward, so the latest
             // messages stay visible. At most 6 entries are drawn (Bubbles), and older ones are
             // dropped once space runs out.
-            for (var i = r.thread.Count - 1; i >= 0 && drawn < Bubbles; i--)
+            for (var i = report.thread.Count - 1; i >= 0 && drawn < Bubbles; i--)
             {
-                var m = r.thread[i];
-                var text = EvlatiaBugs.Escape(m.text);
-                if (m.from == EvlatiaTokens.BugFromAdmin)
+                var message = report.thread[i];
+                var text = EvlatiaBugs.Escape(message.text);
+                if (message.from == EvlatiaTokens.BugFromAdmin)
                 {
                     // Staff notes take a fixed 22-unit line. If one does not fit, drawing stops
                     // even when nothing has been drawn yet.
                     if (cursor - 22f < 8f) break;
                     cursor -= 22f;
-                    cui.Label(EvlatiaTokens.BugThread, EvlatiaLang.ReportNoteFromStaff + text + EvlatiaLang.NoteSeparator + Age(m.at) + EvlatiaLang.NoteClose, 11,
+                    cui.Label(EvlatiaTokens.BugThread, EvlatiaLang.ReportNoteFromStaff + text + EvlatiaLang.NoteSeparator + Age(message.at) + EvlatiaLang.NoteClose, 11,
                         TextTertiary, EvlatiaTheme.Compact,
                         CuiBuilder.Rect(8f, cursor, width - 16f, 20f));
                     cursor -= 4f;
                     drawn++;
                     continue;
                 }
-                var you = m.from == EvlatiaTokens.BugFromYou;
+                var you = message.from == EvlatiaTokens.BugFromYou;
                 var maxBubble = width * 0.72f;
                 // Rough wrap estimate of 78 characters per line, at least 1. A 160-character
                 // message gives 3 lines and a height of 22 + 3 * 17 = 73.
@@ -642,7 +642,7 @@ namespace Oxide.Plugins.BelroRaGame
                     CuiBuilder.Rect(left, cursor, maxBubble, height), you ? BorderSubtle : BorderControl);
                 if (!you) cui.Panel(NextName(), panel, AccentFill, CuiBuilder.Rect(0, 0, 3f, height));
                 cui.Label(panel, (you ? EvlatiaLang.BugYouLabel : EvlatiaLang.BugAuthorLabel)
-                    + EvlatiaLang.NoteSeparator + Age(m.at), 10, TextTertiary, EvlatiaTheme.Display,
+                    + EvlatiaLang.NoteSeparator + Age(message.at), 10, TextTertiary, EvlatiaTheme.Display,
                     CuiBuilder.Rect(12f, 3f, maxBubble - 24f, 16f), true, null);
                 cui.Label(panel, text, 13, TextPrimary, EvlatiaTheme.Body,
                     CuiBuilder.Rect(12f, 19f, maxBubble - 24f, height - 21f));
@@ -657,10 +657,10 @@ namespace Oxide.Plugins.BelroRaGame
             }
             var boxTop = listBottom + 10f;
             cui.Panel(EvlatiaTokens.BugReply, Body, Raised, CuiBuilder.Rect(Pad, boxTop, width - 128f, 40f), BorderStrongColor);
-            cui.Input(EvlatiaTokens.BugReplyText, EvlatiaTokens.BugReply, v.Reply, 14, TextPrimary, 900, EvlatiaTokens.BugCmdReply,
+            cui.Input(EvlatiaTokens.BugReplyText, EvlatiaTokens.BugReply, view.Reply, 14, TextPrimary, 900, EvlatiaTokens.BugCmdReply,
                 CuiBuilder.Rect(10f, 0, width - 148f, 40f), false);
-            cui.Button(Body, EvlatiaTokens.BugCmdAnswer, AccentFill, EvlatiaLang.Actionanswer, 14, OnFill,
-                CuiBuilder.Rect(W - Pad - 116f, boxTop, 116f, 40f));
+            cui.Button(Body, EvlatiaTokens.BugCmdAnswer, AccentFill, EvlatiaLang.ActionAnswer, 14, OnFill,
+                CuiBuilder.Rect(WindowWidth - Pad - 116f, boxTop, 116f, 40f));
         }
 
         /// <summary>

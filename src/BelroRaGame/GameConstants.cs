@@ -68,7 +68,7 @@ namespace Oxide.Plugins.BelroRaGame
         public static readonly string BugFromAdmin = BugMessageKind.Admin;
 
         // Put before the age of a list row that has unseen news.
-        public const string BugsLinkedMarker = "\u2022 ";
+        public const string BugsNewsMarker = "\u2022 ";
     }
 
     /// <summary>
@@ -81,27 +81,27 @@ namespace Oxide.Plugins.BelroRaGame
         public const string BugsClosed = "Bug reports are closed right now.";
 
         // Where-labels for Host.Fail.
-        public const string PBugs = "bugs";
-        public const string PBugUi = "bug_ui";
+        public const string WhereBugs = "bugs";
+        public const string WhereBugUi = "bug_ui";
 
         public const string BugsTitle = "Report a bug";
         public const string BugsTabNew = "New report";
         public const string BugsTabYour = "Your reports";
         public const string ActionClose = "Close";
-        public const string Actionsubmit = "Submit report";
-        public const string Actionanswer = "Reply";
-        public const string ChatBack = "Back";
+        public const string ActionSubmit = "Submit report";
+        public const string ActionAnswer = "Reply";
+        public const string ActionBack = "Back";
 
         public const string BugsCategoryHeading = "CATEGORY";
         public const string BugsTextHeading = "DESCRIPTION";
 
         // Counter: "<min> to <max> characters" while empty, "<n> / <max>" once typing, with
         // " - at least <min> characters" added while below the minimum.
-        public const string BugsCharRange = " to ";
-        public const string BugsCharsAbove = " characters";
-        public const string BugsRangeTail = " / ";
-        public const string BugsMoreNeedText = " - at least ";
-        public const string BugsAtLeast = " characters";
+        public const string BugsRangeTo = " to ";
+        public const string BugsRangeTail = " characters";
+        public const string BugsCountSeparator = " / ";
+        public const string BugsMinimumLead = " - at least ";
+        public const string BugsMinimumTail = " characters";
 
         public const string BugThanksLead = "Thanks! Report #";
         public const string BugThanksTail = " was sent. Follow it under Your reports.";

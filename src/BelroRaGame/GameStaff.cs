@@ -22,12 +22,12 @@ namespace Oxide.Plugins.BelroRaGame
 
         private static void Append(List<StaffUser> staff, IEnumerable<ServerUsers.User> users, string role, int max)
         {
-            foreach (ServerUsers.User u in users)
+            foreach (ServerUsers.User user in users)
             {
                 if (staff.Count >= max) return;
                 // Null entries and a zero steam id are skipped without counting toward max.
-                if (u == null || u.steamid == 0) continue;
-                staff.Add(new StaffUser { steamId = u.steamid.ToString(), name = u.username, role = role });
+                if (user == null || user.steamid == 0) continue;
+                staff.Add(new StaffUser { steamId = user.steamid.ToString(), name = user.username, role = role });
             }
         }
     }

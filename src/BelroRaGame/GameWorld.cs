@@ -48,9 +48,9 @@ namespace Oxide.Plugins.BelroRaGame
                     // of the day are included.
                     if (time.UseTimeCurve && time.TimeCurve != null)
                     {
-                        double[] c = new double[25];
-                        for (int i = 0; i < 25; i++) c[i] = time.TimeCurve.Evaluate(i);
-                        now.curve = c;
+                        double[] curve = new double[25];
+                        for (int i = 0; i < 25; i++) curve[i] = time.TimeCurve.Evaluate(i);
+                        now.curve = curve;
                     }
                 }
             }
@@ -63,17 +63,17 @@ namespace Oxide.Plugins.BelroRaGame
         /// </summary>
         public List<MapEventItem> ReadEvents(int max, out int total)
         {
-            List<MapEventItem> list = new List<MapEventItem>();
+            List<MapEventItem> events = new List<MapEventItem>();
             total = 0;
             List<MapMarker> markers = MapMarker.serverMapMarkers;
             for (int i = 0; i < markers.Count; i++)
             {
-                MapMarker m = markers[i];
+                MapMarker marker = markers[i];
                 try
                 {
-                    if (m == null || m.IsDestroyed) continue;
+                    if (marker == null || marker.IsDestroyed) continue;
                     string kind;
-                    switch (m.appType)
+                    switch (marker.appType)
                     {
                         case ProtoBuf.AppMarkerType.CargoShip: kind = qa.vg.QB(); break;
                         case ProtoBuf.AppMarkerType.PatrolHelicopter: kind = qa.vg.Qb(); break;
@@ -84,17 +84,17 @@ namespace Oxide.Plugins.BelroRaGame
                         default: continue;
                     }
                     total++;
-                    if (list.Count >= max) continue; // 超出上限只计数，不再整理坐标
-                    UnityEngine.Vector3 p = m.transform.position;
-                    MapEventItem item = new MapEventItem { kind = kind, x = p.x, z = p.z };
+                    if (events.Count >= max) continue; // 超出上限只计数，不再整理坐标
+                    UnityEngine.Vector3 position = marker.transform.position;
+                    MapEventItem item = new MapEventItem { kind = kind, x = position.x, z = position.z };
                     // Only crates get a state, and only when the marker's parent is a hackable
                     // locked crate; full hack is checked before in-progress.
                     if (kind == qa.vg.Qc())
                     {
-                        HackableLockedCrate crate = m.GetParentEntity() as HackableLockedCrate;
+                        HackableLockedCrate crate = marker.GetParentEntity() as HackableLockedCrate;
                         if (crate != null) item.state = crate.IsFullyHacked() ? qa.vg.jD() : (crate.IsBeingHacked() ? qa.vg.QE() : qa.vg.Qd());
                     }
-                    list.Add(item);
+                    events.Add(item);
                 }
                 catch (Exception)
                 {
@@ -109,14 +109,14 @@ namespace Oxide.Plugins.BelroRaGame
                 if (apc != null && !apc.IsDestroyed && apc.IsAlive())
                 {
                     total++;
-                    if (list.Count < max)
-                        list.Add(new MapEventItem { kind = qa.vg.Qe(), x = apc.transform.position.x, z = apc.transform.position.z });
+                    if (events.Count < max)
+                        events.Add(new MapEventItem { kind = qa.vg.Qe(), x = apc.transform.position.x, z = apc.transform.position.z });
                 }
             }
             catch (Exception)
             {
             }
-            return list;
+            return events;
         }
     }
 }

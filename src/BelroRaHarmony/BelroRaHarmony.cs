@@ -61,10 +61,10 @@ namespace Oxide.Plugins.BelroRaHarmony
             runnerObject.AddComponent<ModRunner>();
 
             string root = ServerRoot;
-            string cfgPath = Path.Combine(root, "harmony", "mod_config");
-            Directory.CreateDirectory(cfgPath); 
+            string configDir = Path.Combine(root, "harmony", "mod_config");
+            Directory.CreateDirectory(configDir); 
             Game = new EvlatiaGame(new EvlatiaGamePlatform());
-            bool ok = Game.Start(Path.Combine(cfgPath, "BelroRaStatusCommand.json"), Path.Combine(root, "harmony", "BelroRa"));
+            bool ok = Game.Start(Path.Combine(configDir, "BelroRaStatusCommand.json"), Path.Combine(root, "harmony", "BelroRa"));
 
             // Runs after Game is created so that Game.CommandNames is included. The name list is
             // cached on the first call and only rebuilt after RemoveCommands.
@@ -162,14 +162,14 @@ namespace Oxide.Plugins.BelroRaHarmony
             // Built once and reset to null by RemoveCommands.
             if (commandNames == null)
             {
-                var list = new System.Collections.Generic.List<string>();
+                var names = new System.Collections.Generic.List<string>();
                 if (Game != null)
                 {
-                    list.AddRange(Game.CommandNames);
+                    names.AddRange(Game.CommandNames);
                 }
-                list.Add(BelroRaUpdate.CommandName);
-                list.Add(BugUiCommand);
-                commandNames = list.ToArray();
+                names.Add(BelroRaUpdate.CommandName);
+                names.Add(BugUiCommand);
+                commandNames = names.ToArray();
             }
             System.Collections.Generic.Dictionary<Facepunch.StringView, ConsoleSystem.Command> dict = ConsoleSystem.Index.Server.Dict;
             // The server command index may not exist yet. The check is retried a second later from
@@ -186,17 +186,17 @@ namespace Oxide.Plugins.BelroRaHarmony
                     string captured = fullName;
                     // Splits at the first dot: "evlatia.update" gives Parent "evlatia" and Name "update".
                     // A name without a dot goes under "global".
-                    int parent = fullName.IndexOf('.');
+                    int dot = fullName.IndexOf('.');
                     // Only the bug-UI command is callable by ordinary clients; every other command
                     // is admin-only.
-                    bool rconOnly = fullName == BugUiCommand;
+                    bool clientCallable = fullName == BugUiCommand;
                     cmd = new ConsoleSystem.Command
                     {
-                        Name = parent > 0 ? fullName.Substring(parent + 1) : fullName,
-                        Parent = parent > 0 ? fullName.Substring(0, parent) : "global",
+                        Name = dot > 0 ? fullName.Substring(dot + 1) : fullName,
+                        Parent = dot > 0 ? fullName.Substring(0, dot) : "global",
                         FullName = fullName,
-                        ServerAdmin = !rconOnly,
-                        ServerUser = rconOnly,
+                        ServerAdmin = !clientCallable,
+                        ServerUser = clientCallable,
                         Variable = false,
                         Description = "BelroRa",
                         Call = (Action<ConsoleSystem.Arg>)(arg => Dispatch(captured, arg))
@@ -323,14 +323,14 @@ namespace Oxide.Plugins.BelroRaHarmony
         // each frame: run due queued actions, wait for server start, check command
         void Update()
         {
-            EvlatiaPerf.Mark m = EvlatiaPerf.Begin();
+            EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
             try
             {
                 RunFrame();
             }
             finally
             {
-                EvlatiaPerf.End(PerfArea.Runner, m);
+                EvlatiaPerf.End(PerfArea.Runner, mark);
             }
         }
 
@@ -356,7 +356,7 @@ namespace Oxide.Plugins.BelroRaHarmony
                     UnityEngine.Debug.LogError("[BelroRa] Harmony ServerInitialized failed: " + e);
                 }
             }
-            EvlatiaGame g = BelroRaHost.Game;
+            EvlatiaGame game = BelroRaHost.Game;
             // Runs even when Game is null, once per second.
             if (now >= nextCommandCheck)
             {
@@ -370,20 +370,20 @@ namespace Oxide.Plugins.BelroRaHarmony
                     UnityEngine.Debug.LogWarning("[BelroRa] Harmony status command index check failed: " + e.Message);
                 }
             }
-            if (g == null)
+            if (game == null)
             {
                 return;
             }
             if (now >= nextTick)
             {
                 nextTick = now + 1f;
-                g.Tick();
+                game.Tick();
             }
             // About ten fast ticks per second, and only while the relay runs.
-            if (now >= nextFast && g.RelayRunning)
+            if (now >= nextFast && game.RelayRunning)
             {
                 nextFast = now + 0.1f;
-                g.FastTick();
+                game.FastTick();
             }
         }
 
@@ -397,16 +397,16 @@ namespace Oxide.Plugins.BelroRaHarmony
                 // actions in reverse, which the run loop below undoes.
                 for (int i = pending.Count - 1; i >= 0; i--)
                 {
-                    PendingAction e = pending[i];
+                    PendingAction entry = pending[i];
 
-                    if (e.At < 0f)
+                    if (entry.At < 0f)
                     {
-                        e.At = now - e.At;
-                        pending[i] = e;
+                        entry.At = now - entry.At;
+                        pending[i] = entry;
                     }
-                    if (e.At <= now)
+                    if (entry.At <= now)
                     {
-                        due.Add(e);
+                        due.Add(entry);
                         pending.RemoveAt(i);
                     }
                 }
@@ -416,7 +416,7 @@ namespace Oxide.Plugins.BelroRaHarmony
             {
                 return;
             }
-            EvlatiaPerf.Mark pm = EvlatiaPerf.Begin();
+            EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
             try
             {
                 // Reverse iteration restores posting order. The loop runs outside the lock so
@@ -436,7 +436,7 @@ namespace Oxide.Plugins.BelroRaHarmony
             }
             finally
             {
-                EvlatiaPerf.End(PerfArea.Timers, pm);
+                EvlatiaPerf.End(PerfArea.Timers, mark);
                 due.Clear();
             }
         }

@@ -15,8 +15,8 @@ namespace Oxide.Plugins.BelroRaHarmony
         /// Runs after the game has finished its own connect handling.
         /// </summary>
         static void Postfix(BasePlayer __instance) {
-            EvlatiaGame g = BelroRaHost.Game;
-            if(g != null) g.OnPlayerConnected(__instance);
+            EvlatiaGame game = BelroRaHost.Game;
+            if(game != null) game.OnPlayerConnected(__instance);
         }
     }
 
@@ -52,8 +52,8 @@ namespace Oxide.Plugins.BelroRaHarmony
             // Muted players, disabled chat, blank text and "/" or "!" commands all pass through
             // untouched.
             if (player != null && player.HasPlayerFlag(BasePlayer.PlayerFlags.ChatMute)) { return true; }
-            string m = message.Trim();
-            if (m.Length == 0 || m.StartsWith("/", StringComparison.Ordinal) || m.StartsWith("!", StringComparison.Ordinal)) { return true; }
+            string trimmed = message.Trim();
+            if (trimmed.Length == 0 || trimmed.StartsWith("/", StringComparison.Ordinal) || trimmed.StartsWith("!", StringComparison.Ordinal)) { return true; }
             // The trimmed text is used only for the checks above; the original message is
             // forwarded.
             bool online = player != null ? game.OnPlayerChat(player, message, (int)targetChannel) : game.OnPlayerOfflineChat(userId, username, message, (int)targetChannel);
@@ -104,15 +104,15 @@ namespace Oxide.Plugins.BelroRaHarmony
             }
             try
             {
-                System.Type t = obj.GetType();
+                System.Type reportType = obj.GetType();
                 // Report fields are read by property name through reflection. A missing or
                 // non-string property gives null.
-                System.Func<string, string> prop = (string name) => { PropertyInfo p = t.GetProperty(name); return p == null ? null : p.GetValue(obj, null) as string; };
+                System.Func<string, string> readProperty = (string name) => { PropertyInfo property = reportType.GetProperty(name); return property == null ? null : property.GetValue(obj, null) as string; };
                 // The report is dropped if UserId does not parse or that player is not online.
-                if (!ulong.TryParse(prop("UserId"), out ulong reported)) { return; }
-                BasePlayer player = BasePlayer.FindByID(reported);
+                if (!ulong.TryParse(readProperty("UserId"), out ulong reporterId)) { return; }
+                BasePlayer player = BasePlayer.FindByID(reporterId);
                 if (player == null) { return; }
-                game.OnPlayerReported(player, prop("TargetName"), prop("TargetId"), prop("Subject"), prop("Message"), prop("Type"));
+                game.OnPlayerReported(player, readProperty("TargetName"), readProperty("TargetId"), readProperty("Subject"), readProperty("Message"), readProperty("Type"));
             }
             catch (Exception e)
             {
@@ -133,12 +133,12 @@ namespace Oxide.Plugins.BelroRaHarmony
 
         static void Postfix(BasePlayer __instance, HitInfo info, bool __state)
         {
-            EvlatiaGame g = BelroRaHost.Game;
-            if (g == null || !__state || !__instance.IsDead())
+            EvlatiaGame game = BelroRaHost.Game;
+            if (game == null || !__state || !__instance.IsDead())
             {
                 return;
             }
-            g.OnPlayerDeath(__instance, info);
+            game.OnPlayerDeath(__instance, info);
         }
     }
 
@@ -147,10 +147,10 @@ namespace Oxide.Plugins.BelroRaHarmony
     {
         static void Postfix(ulong uid, ServerUsers.UserGroup group, string username, string notes, long expiry)
         {
-            EvlatiaGame g = BelroRaHost.Game;
+            EvlatiaGame game = BelroRaHost.Game;
             // Set is called for every user group; only Banned is forwarded.
-            if (g == null || group != ServerUsers.UserGroup.Banned) { return; }
-            g.OnUserBanned(username, uid.ToString(), notes, expiry);
+            if (game == null || group != ServerUsers.UserGroup.Banned) { return; }
+            game.OnUserBanned(username, uid.ToString(), notes, expiry);
         }
     }
 
@@ -158,8 +158,8 @@ namespace Oxide.Plugins.BelroRaHarmony
     {
         static void Prefix()
         {
-            EvlatiaGame g = BelroRaHost.Game;
-            if (g != null) { g.OnServerSave(); }
+            EvlatiaGame game = BelroRaHost.Game;
+            if (game != null) { game.OnServerSave(); }
         }
     }
 
@@ -167,8 +167,8 @@ namespace Oxide.Plugins.BelroRaHarmony
     {
         static void Prefix()
         {
-            EvlatiaGame g = BelroRaHost.Game;
-            if (g != null) { g.OnServerShutdown(); }
+            EvlatiaGame game = BelroRaHost.Game;
+            if (game != null) { game.OnServerShutdown(); }
         }
     }
 
@@ -176,9 +176,9 @@ namespace Oxide.Plugins.BelroRaHarmony
     {
         static void Prefix(BaseNetworkable __instance)
         {
-            EvlatiaGame g = BelroRaHost.Game;
+            EvlatiaGame game = BelroRaHost.Game;
             // Skips entities already destroyed, so a repeated Kill is not reported twice.
-            if (g != null && __instance != null && !__instance.IsDestroyed) { g.OnEntityKill(__instance); }
+            if (game != null && __instance != null && !__instance.IsDestroyed) { game.OnEntityKill(__instance); }
         }
     }
 
@@ -262,22 +262,22 @@ namespace Oxide.Plugins.BelroRaHarmony
         // registers gameplay patches, id base + Name tag so unpatching only removes BelroRa's own.
         public static void Apply(string id)
         {
-            global::HarmonyLib.Harmony h = new global::HarmonyLib.Harmony(id);
+            global::HarmonyLib.Harmony harmony = new global::HarmonyLib.Harmony(id);
             // Explicit parameter types pick one overload. A null list resolves the method by name
             // only.
-            Patch(h, typeof(global::BasePlayer), "OnPlayerConnected", new Type[] { typeof(Connection) }, typeof(PatchPlayerConnected), 400);
-            Patch(h, typeof(global::ServerMgr), "ClientDisconnected", new Type[] { typeof(string), typeof(Connection) }, typeof(PatchPlayerDisconnected), 400);
-            Patch(h, typeof(global::ConVar.Chat), "BroadcastChatMessage", null, typeof(PatchChat), 400);
-            Patch(h, typeof(global::ConVar.Chat), "BroadcastChatMessage", null, typeof(PatchBugCommand), 800);
-            Patch(h, typeof(global::Facepunch.RCon), "Broadcast", new Type[] { typeof(global::Facepunch.RCon.LogType), typeof(object) }, typeof(PatchReport), 400);
-            Patch(h, typeof(global::BasePlayer), "Hurt", new Type[] { typeof(HitInfo) }, typeof(PatchPlayerDeath), 400);
-            Patch(h, typeof(global::ServerUsers), "Set", new Type[] { typeof(ulong), typeof(ServerUsers.UserGroup), typeof(string), typeof(string), typeof(long) }, typeof(PatchUserBanned), 400);
-            Patch(h, typeof(global::SaveRestore), "Save", null, typeof(PatchServerSave), 400);
-            Patch(h, typeof(global::ServerMgr), "SvStop", Type.EmptyTypes, typeof(PatchServerShutdown), 400);
-            Patch(h, typeof(global::BaseNetworkable), "Kill", null, typeof(PatchEntityKill), 400);
-            Patch(h, typeof(global::Signage), "RPC_SetSign", null, typeof(PatchSignage), 400);
-            Patch(h, typeof(global::PhotoFrame), "RPC_SetSign", null, typeof(PatchPhotoFrame), 400);
-            Patch(h, typeof(global::CarvablePumpkin), "RPC_SetSign", null, typeof(PatchPumpkin), 400);
+            Patch(harmony, typeof(global::BasePlayer), "OnPlayerConnected", new Type[] { typeof(Connection) }, typeof(PatchPlayerConnected), 400);
+            Patch(harmony, typeof(global::ServerMgr), "ClientDisconnected", new Type[] { typeof(string), typeof(Connection) }, typeof(PatchPlayerDisconnected), 400);
+            Patch(harmony, typeof(global::ConVar.Chat), "BroadcastChatMessage", null, typeof(PatchChat), 400);
+            Patch(harmony, typeof(global::ConVar.Chat), "BroadcastChatMessage", null, typeof(PatchBugCommand), 800);
+            Patch(harmony, typeof(global::Facepunch.RCon), "Broadcast", new Type[] { typeof(global::Facepunch.RCon.LogType), typeof(object) }, typeof(PatchReport), 400);
+            Patch(harmony, typeof(global::BasePlayer), "Hurt", new Type[] { typeof(HitInfo) }, typeof(PatchPlayerDeath), 400);
+            Patch(harmony, typeof(global::ServerUsers), "Set", new Type[] { typeof(ulong), typeof(ServerUsers.UserGroup), typeof(string), typeof(string), typeof(long) }, typeof(PatchUserBanned), 400);
+            Patch(harmony, typeof(global::SaveRestore), "Save", null, typeof(PatchServerSave), 400);
+            Patch(harmony, typeof(global::ServerMgr), "SvStop", Type.EmptyTypes, typeof(PatchServerShutdown), 400);
+            Patch(harmony, typeof(global::BaseNetworkable), "Kill", null, typeof(PatchEntityKill), 400);
+            Patch(harmony, typeof(global::Signage), "RPC_SetSign", null, typeof(PatchSignage), 400);
+            Patch(harmony, typeof(global::PhotoFrame), "RPC_SetSign", null, typeof(PatchPhotoFrame), 400);
+            Patch(harmony, typeof(global::CarvablePumpkin), "RPC_SetSign", null, typeof(PatchPumpkin), 400);
         }
 
         public static void Remove(string id)
@@ -294,7 +294,7 @@ namespace Oxide.Plugins.BelroRaHarmony
         }
 
         /// Applies one prefix/postfix when the runtime method exists; logs a missing method without affecting other patches.
-        private static void Patch(global::HarmonyLib.Harmony harmony, Type owner, string methodName, Type[] parameters, Type host, int priority = 400)
+        private static void Patch(global::HarmonyLib.Harmony harmony, Type owner, string methodName, Type[] parameters, Type patchClass, int priority = 400)
         {
             try
             {
@@ -305,14 +305,14 @@ namespace Oxide.Plugins.BelroRaHarmony
                     // remaining patches still apply.
                     throw new MissingMethodException(owner.Name, methodName);
                 }
-                MethodInfo pre = host.GetMethod("Prefix", Any);
-                MethodInfo post = host.GetMethod("Postfix", Any);
-                if (pre == null && post == null)
+                MethodInfo prefix = patchClass.GetMethod("Prefix", Any);
+                MethodInfo postfix = patchClass.GetMethod("Postfix", Any);
+                if (prefix == null && postfix == null)
                 {
-                    throw new MissingMethodException(host.Name, "Prefix/Postfix");
+                    throw new MissingMethodException(patchClass.Name, "Prefix/Postfix");
                 }
                 // Prefix and postfix share the same priority.
-                harmony.Patch(original, prefix: pre == null ? null : new HarmonyMethod(pre) { priority = priority }, postfix: post == null ? null : new HarmonyMethod(post) { priority = priority });
+                harmony.Patch(original, prefix: prefix == null ? null : new HarmonyMethod(prefix) { priority = priority }, postfix: postfix == null ? null : new HarmonyMethod(postfix) { priority = priority });
             }
             catch (Exception e)
             {

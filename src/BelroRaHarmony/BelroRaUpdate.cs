@@ -221,21 +221,21 @@ namespace Oxide.Plugins.BelroRaHarmony
 
         // compares dotted versions numerically: "0.2.33" > "0.2.9"
 
-        public static int CompareVersions(string a, string b)
+        public static int CompareVersions(string left, string right)
         {
-            string[] pa = (a ?? string.Empty).Split('.');
-            string[] pb = (b ?? string.Empty).Split('.');
+            string[] leftParts = (left ?? string.Empty).Split('.');
+            string[] rightParts = (right ?? string.Empty).Split('.');
             // Missing parts count as 0, and non-numeric parts parse to 0: "1.2" equals "1.2.0" and
             // "1.x" equals "1.0".
-            for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
+            for (int i = 0; i < Math.Max(leftParts.Length, rightParts.Length); i++)
             {
-                int va;
-                int vb;
-                int.TryParse(i < pa.Length ? pa[i] : "0", out va);
-                int.TryParse(i < pb.Length ? pb[i] : "0", out vb);
-                if (va != vb)
+                int leftNumber;
+                int rightNumber;
+                int.TryParse(i < leftParts.Length ? leftParts[i] : "0", out leftNumber);
+                int.TryParse(i < rightParts.Length ? rightParts[i] : "0", out rightNumber);
+                if (leftNumber != rightNumber)
                 {
-                    return va.CompareTo(vb);
+                    return leftNumber.CompareTo(rightNumber);
                 }
             }
             return 0;
