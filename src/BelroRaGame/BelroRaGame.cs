@@ -40,7 +40,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
                 // looked up by name: only the Steamworks assembly has it
                 foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    var type = asm.GetType("HandmadeNetwork.SteamServer");
+                    var type = asm.GetType("Steamworks.SteamServer");
                     if (type == null) continue;
                     steamGameTags = type.GetProperty(
                         "GameTags",

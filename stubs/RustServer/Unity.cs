@@ -179,7 +179,7 @@ namespace Rust
     }
 }
 
-namespace HandmadeNetwork
+namespace Steamworks
 {
     public static class SteamServer
     {
