@@ -1,7 +1,7 @@
 namespace Oxide.Plugins.BelroRaCore
 {
-    // Plain constants of the core: error codes, argument names and reply texts (E), fixed texts (K),
-    // argument and JSON field names (F), command names (C) and the small vocabularies other files share.
+    // Plain constants of the core: error codes, argument names and reply texts (CoreReplies), fixed texts (CoreTexts),
+    // argument and JSON field names (FieldNames), command names (CoreCommands) and the small vocabularies other files share.
 
     /// <summary>Error codes, argument names, message texts and whole replies of the core commands.</summary>
     public static class CoreReplies
