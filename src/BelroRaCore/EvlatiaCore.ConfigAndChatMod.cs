@@ -126,7 +126,7 @@ namespace Oxide.Plugins.BelroRaCore
 				{
 					throw new CommandError(qa.vg.Bi(), property.Name + qa.vg.He());
 				}
-				if (Array.IndexOf(EvlatiaCore.ConfigKeys, property.Name) < 0)
+				if (Array.IndexOf(ConfigKeys, property.Name) < 0)
 				{
 					throw new CommandError(qa.vg.Bi(), qa.vg.HF() + property.Name);
 				}
@@ -538,13 +538,13 @@ namespace Oxide.Plugins.BelroRaCore
 			return (string)token;
 		}
 
-		public EvlatiaCore.ChatModFile ChatMod => chatMod;
+		public ChatModFile ChatMod => chatMod;
 
 		private IChatModHost ChatHost => host as IChatModHost;
 
 		private void LoadChatMod()
 		{
-			chatMod = store.Load(DataFile.ChatMod, (string json) => EvlatiaJson.Read<EvlatiaCore.ChatModFile>(json), () => new EvlatiaCore.ChatModFile());
+			chatMod = store.Load(DataFile.ChatMod, (string json) => EvlatiaJson.Read<ChatModFile>(json), () => new ChatModFile());
 			chatMod.Repair();
 		}
 
@@ -561,21 +561,21 @@ namespace Oxide.Plugins.BelroRaCore
 		{
 			if (chatMod != null)
 			{
-				List<EvlatiaCore.ChatMute> expired = null;
-				foreach (EvlatiaCore.ChatMute mute in chatMod.mutes)
+				List<ChatMute> expired = null;
+				foreach (ChatMute mute in chatMod.mutes)
 				{
 					if (mute.expiresAt.HasValue && mute.expiresAt.Value <= now)
 					{
-						(expired ?? (expired = new List<EvlatiaCore.ChatMute>())).Add(mute);
+						(expired ?? (expired = new List<ChatMute>())).Add(mute);
 					}
 				}
 				if (expired != null)
 				{
-					foreach (EvlatiaCore.ChatMute expiredMute in expired)
+					foreach (ChatMute expiredMute in expired)
 					{
 						chatMod.mutes.Remove(expiredMute);
 						ReleaseNativeMute(expiredMute);
-						EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
+						EmitEvent(qa.vg.hi(), new MutedData
 						{
 							userId = expiredMute.steamId,
 							name = expiredMute.name,
@@ -598,13 +598,13 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private EvlatiaCore.ChatMute ActiveMute(string steamId, long now)
+		private ChatMute ActiveMute(string steamId, long now)
 		{
 			if (chatMod == null || steamId == null)
 			{
 				return null;
 			}
-			foreach (EvlatiaCore.ChatMute mute in chatMod.mutes)
+			foreach (ChatMute mute in chatMod.mutes)
 			{
 				// Only the first record for a steam id counts. If it has expired, the result is
 				// null even if a later entry exists.
@@ -620,7 +620,7 @@ namespace Oxide.Plugins.BelroRaCore
 			return null;
 		}
 
-		private void ReleaseNativeMute(EvlatiaCore.ChatMute mute)
+		private void ReleaseNativeMute(ChatMute mute)
 		{
 			if (!mute.native)
 			{
@@ -642,7 +642,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private void ApplyNativeMute(EvlatiaCore.ChatMute mute)
+		private void ApplyNativeMute(ChatMute mute)
 		{
 			IChatModHost chatHost = ChatHost;
 			if (chatHost != null)
@@ -668,7 +668,7 @@ namespace Oxide.Plugins.BelroRaCore
 		{
 			try
 			{
-				EvlatiaCore.ChatMute chatMute = ActiveMute(steamId, host.Now);
+				ChatMute chatMute = ActiveMute(steamId, host.Now);
 				if (chatMute != null)
 				{
 					ApplyNativeMute(chatMute);
@@ -680,7 +680,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private static string MuteNotice(EvlatiaCore.ChatMute mute, long now)
+		private static string MuteNotice(ChatMute mute, long now)
 		{
 			if (!mute.expiresAt.HasValue)
 			{
@@ -745,10 +745,10 @@ namespace Oxide.Plugins.BelroRaCore
 		{
 			long now = host.Now;
 			string text = EvlatiaText.Clip(message, 1000);
-			EvlatiaCore.ChatMute chatMute = ActiveMute(steamId, now);
+			ChatMute chatMute = ActiveMute(steamId, now);
 			// Every message is recorded, blocked ones included, and its action marks whether it
 			// was muted.
-			chatHistory.Add(steamId, new EvlatiaCore.ChatLine
+			chatHistory.Add(steamId, new ChatLine
 			{
 				ts = now,
 				channel = channel,
@@ -775,7 +775,7 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				// Only active mutes are listed: non-native ones first, then soonest expiry, with
 				// permanent mutes sorted last as long.MaxValue, then by creation time.
-				return EvlatiaJson.Write(new { mutes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(chatMod.mutes, (EvlatiaCore.ChatMute m) => !m.expiresAt.HasValue || m.expiresAt.Value > now), (EvlatiaCore.ChatMute m) => (m.native ? 1 : 0)), (EvlatiaCore.ChatMute m) => m.expiresAt ?? 9223372036854775807L), (EvlatiaCore.ChatMute m) => m.ts)) });
+				return EvlatiaJson.Write(new { mutes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(chatMod.mutes, (ChatMute m) => !m.expiresAt.HasValue || m.expiresAt.Value > now), (ChatMute m) => (m.native ? 1 : 0)), (ChatMute m) => m.expiresAt ?? 9223372036854775807L), (ChatMute m) => m.ts)) });
 			}
 			if (command == qa.vg.hp())
 			{
@@ -795,7 +795,7 @@ namespace Oxide.Plugins.BelroRaCore
 				{
 					throw new CommandError(qa.vg.Bi(), qa.vg.hS());
 				}
-				EvlatiaCore.ChatMute chatMute = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (EvlatiaCore.ChatMute m) => m.steamId == targetId);
+				ChatMute chatMute = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (ChatMute m) => m.steamId == targetId);
 				// Unmuting a player who is not muted still succeeds. The second flag in the result
 				// reports whether a mute was removed.
 				if (chatMute != null)
@@ -803,7 +803,7 @@ namespace Oxide.Plugins.BelroRaCore
 					chatMod.mutes.Remove(chatMute);
 					ReleaseNativeMute(chatMute);
 					MarkDirty(DataFile.ChatMod);
-					EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
+					EmitEvent(qa.vg.hi(), new MutedData
 					{
 						userId = chatMute.steamId,
 						name = chatMute.name,
@@ -895,7 +895,7 @@ namespace Oxide.Plugins.BelroRaCore
 				}
 				expiresAt = now + seconds;
 			}
-			EvlatiaCore.ChatMute existing = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (EvlatiaCore.ChatMute m) => m.steamId == id);
+			ChatMute existing = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (ChatMute m) => m.steamId == id);
 			// The 5000-mute cap does not block re-muting someone who is already muted, which
 			// replaces the existing entry.
 			if (existing == null && chatMod.mutes.Count >= 5000)
@@ -905,7 +905,7 @@ namespace Oxide.Plugins.BelroRaCore
 			PlayerRecord playerRecord = players.Get(id);
 			// A name known from the player record wins over the one supplied in the request.
 			string knownName = ((playerRecord != null) ? playerRecord.LastName() : string.Empty);
-			EvlatiaCore.ChatMute chatMute = new EvlatiaCore.ChatMute
+			ChatMute chatMute = new ChatMute
 			{
 				steamId = id,
 				name = ((knownName.Length > 0) ? knownName : givenName),
@@ -922,7 +922,7 @@ namespace Oxide.Plugins.BelroRaCore
 			chatMod.mutes.Add(chatMute);
 			ApplyNativeMute(chatMute);
 			MarkDirty(DataFile.ChatMod);
-			EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
+			EmitEvent(qa.vg.hi(), new MutedData
 			{
 				userId = id,
 				name = chatMute.name,
