@@ -241,7 +241,7 @@ namespace Oxide.Plugins.BelroRaCore
 
 		private string SubscribePush(JObject body, long now)
 		{
-			string endpoint = ReadString(body, qa.vg.gS(), (string)null);
+			string endpoint = ReadString(body, qa.vg.gS(), null);
 			string reason;
 			if (!WebPush.IsAllowedEndpoint(endpoint, out reason))
 			{
@@ -252,8 +252,8 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.Hq());
 			}
-			string p256dh = ReadString(keys, qa.vg.HR(), (string)null);
-			string auth = ReadString(keys, qa.vg.Hr(), (string)null);
+			string p256dh = ReadString(keys, qa.vg.HR(), null);
+			string auth = ReadString(keys, qa.vg.Hr(), null);
 			try
 			{
 				// The key must decode as a P256 point and auth must be exactly 16 bytes. Format or
@@ -858,7 +858,7 @@ namespace Oxide.Plugins.BelroRaCore
 
 		private string MutePlayer(JObject body, long now)
 		{
-			string id = ReadString(body, qa.vg.hV(), (string)null);
+			string id = ReadString(body, qa.vg.hV(), null);
 			if (!EvlatiaText.IsSteamId64(id))
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.hu());
@@ -873,7 +873,7 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.hW() + 200.ToString() + qa.vg.ht());
 			}
-			string by = ReadString(body, qa.vg.hr(), (string)null);
+			string by = ReadString(body, qa.vg.hr(), null);
 			if (string.IsNullOrEmpty(by) || by.Length > 64)
 			{
 				throw new CommandError(qa.vg.Bi(), qa.vg.hS());
