@@ -83,7 +83,7 @@ namespace Oxide.Plugins.BelroRaCore
             EmitEvent("server.hello", new HelloData
             {
                 version = EvlatiaData.ProtocolVersion,
-                protocol = 1,
+                protocol = EvlatiaInfo.Protocol,
                 framework = host.Framework ?? "oxide",
                 epoch = state.epoch
             });
@@ -292,17 +292,17 @@ namespace Oxide.Plugins.BelroRaCore
             string body;
             switch (alert.kind)
             {
-                case "fps":
+                case Performance.AlertFps:
                     title = "Low server FPS";
                     body = "FPS at " + alert.value.ToString("0.0", CultureInfo.InvariantCulture) + " for " + EvlatiaText.Duration(alert.forSec)
                            + " (threshold " + alert.threshold.ToString("0.0", CultureInfo.InvariantCulture) + ")";
                     break;
-                case "memory":
+                case Performance.AlertMemory:
                     title = "High memory use";
                     body = alert.value.ToString("0", CultureInfo.InvariantCulture) + " MB (limit "
                            + alert.threshold.ToString("0", CultureInfo.InvariantCulture) + ")";
                     break;
-                case "entities":
+                case Performance.AlertEntities:
                     title = "Entity count high";
                     body = alert.value.ToString("0", CultureInfo.InvariantCulture) + " entities (limit "
                            + alert.threshold.ToString("0", CultureInfo.InvariantCulture) + "), consider a cleanup";
@@ -356,7 +356,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Read reports are evicted first, oldest read one first; only when every report is
             // unread does the oldest overall go. This keeps the list at 5000 entries or fewer
             // after each add.
-            while (reports.reports.Count > 5000)
+            while (reports.reports.Count > ReportsFile.MaxReports)
             {
                 int index = reports.reports.FindIndex(r => r.read);
                 reports.reports.RemoveAt(index >= 0 ? index : 0);
