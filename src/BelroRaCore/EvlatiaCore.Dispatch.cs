@@ -93,7 +93,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Replies over 256 KiB (262144 bytes, counted as UTF-8 and not as chars) are swapped
             // for a TooLarge error, so no caller ever gets a body past that cap, whether the
             // command succeeded or failed.
-            if (Encoding.UTF8.GetByteCount(result) > 262144)
+            if (Encoding.UTF8.GetByteCount(result) > EvlatiaInfo.MaxReplyBytes)
                 result = EvlatiaJson.Error(CoreReplies.TooLarge, CoreReplies.ResponseTooLarge);
             return result;
         }
@@ -119,7 +119,7 @@ namespace Oxide.Plugins.BelroRaCore
             else switch (command)
             {
             case CoreCommands.Ping:
-                return EvlatiaJson.Write(new { pong = ReleaseInfo.BelroRa, protocol = 1, framework = host.Framework ?? CoreTexts.Unknown, seq = events.LastSeq, epoch = state.epoch });
+                return EvlatiaJson.Write(new { pong = ReleaseInfo.BelroRa, protocol = EvlatiaInfo.Protocol, framework = host.Framework ?? CoreTexts.Unknown, seq = events.LastSeq, epoch = state.epoch });
             case CoreCommands.Status:
                 return EvlatiaJson.Write(new
                 {
@@ -285,7 +285,7 @@ namespace Oxide.Plugins.BelroRaCore
                     if (text.Length > 2000) throw new CommandError(CoreReplies.TooLarge, CoreReplies.NoteTooLong);
                     PlayerRecord player = players.GetOrCreate(steamId);
                     // At 100 notes any new note is refused instead of evicting the oldest one.
-                    if (player.notes.Count >= 100) throw new CommandError(CoreReplies.TooLarge, CoreReplies.LimitPrefix + 100 + CoreReplies.NotesSuffix);
+                    if (player.notes.Count >= PlayerBook.MaxNotes) throw new CommandError(CoreReplies.TooLarge, CoreReplies.LimitPrefix + PlayerBook.MaxNotes + CoreReplies.NotesSuffix);
                     // Note ids come from a per-player counter that only grows, so an id freed by a
                     // delete is never handed out again.
                     var note = new NoteRecord { id = player.nextNoteId++, ts = now, author = author, text = text };
@@ -481,7 +481,7 @@ namespace Oxide.Plugins.BelroRaCore
                 host.Warn(CoreTexts.SteamLookupFailed + result.SteamId + CoreTexts.DispatchFailedSep + detail);
             }
             // Pruning runs only past 5000 entries, so the cache may briefly go above that size.
-            if (steam.entries.Count > 5000) steam.Prune(at);
+            if (steam.entries.Count > SteamFile.MaxEntries) steam.Prune(at);
             Persist(DataFile.Steam);
         }
 
