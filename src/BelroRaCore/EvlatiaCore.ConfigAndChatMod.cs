@@ -79,9 +79,9 @@ namespace Oxide.Plugins.BelroRaCore
 			audit.entries.Add(auditRecord);
 			// The audit log is capped at 10000 entries, with the oldest removed first. Ids keep
 			// increasing from nextId, so they stay unique after trimming.
-			if (audit.entries.Count > 10000)
+			if (audit.entries.Count > AuditFile.MaxEntries)
 			{
-				audit.entries.RemoveRange(0, audit.entries.Count - 10000);
+				audit.entries.RemoveRange(0, audit.entries.Count - AuditFile.MaxEntries);
 			}
 			MarkDirty(DataFile.Audit);
 			EmitEvent(qa.vg.HD(), new AuditData
@@ -313,9 +313,9 @@ namespace Oxide.Plugins.BelroRaCore
 			PushSubscriptionRecord existing = System.Linq.Enumerable.FirstOrDefault(push.subs, (PushSubscriptionRecord record) => record.endpoint == endpoint);
 			// The 50-subscription cap only applies to new endpoints. Re-subscribing an existing
 			// endpoint replaces it and keeps its original createdAt.
-			if (existing == null && push.subs.Count >= 50)
+			if (existing == null && push.subs.Count >= PushFile.MaxSubscriptions)
 			{
-				throw new CommandError(qa.vg.GG(), qa.vg.Hv() + 50.ToString() + qa.vg.HW());
+				throw new CommandError(qa.vg.GG(), qa.vg.Hv() + PushFile.MaxSubscriptions.ToString() + qa.vg.HW());
 			}
 			if (existing != null)
 			{
@@ -775,7 +775,7 @@ namespace Oxide.Plugins.BelroRaCore
 			{
 				// Only active mutes are listed: non-native ones first, then soonest expiry, with
 				// permanent mutes sorted last as long.MaxValue, then by creation time.
-				return EvlatiaJson.Write(new { mutes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(chatMod.mutes, (ChatMute m) => !m.expiresAt.HasValue || m.expiresAt.Value > now), (ChatMute m) => (m.native ? 1 : 0)), (ChatMute m) => m.expiresAt ?? 9223372036854775807L), (ChatMute m) => m.ts)) });
+				return EvlatiaJson.Write(new { mutes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(chatMod.mutes, (ChatMute m) => !m.expiresAt.HasValue || m.expiresAt.Value > now), (ChatMute m) => (m.native ? 1 : 0)), (ChatMute m) => m.expiresAt ?? long.MaxValue), (ChatMute m) => m.ts)) });
 			}
 			if (command == qa.vg.hp())
 			{
@@ -836,7 +836,7 @@ namespace Oxide.Plugins.BelroRaCore
 						reportId = 0,
 						text = messageText
 					});
-					if (recipient.pending.Count > 20)
+					if (recipient.pending.Count > PerPlayerListLimit)
 					{
 						recipient.pending.RemoveAt(0);
 					}
