@@ -160,7 +160,7 @@ namespace Oxide.Plugins.BelroRaCore
         private void EnforceCaps()
         {
             // Keeps at most 2000 reports. The earliest Fixed report in list order goes first; if
-            // there is none, the report at index 0 goes. Unregister keeps the per-player index in
+            // there is none, the report at index 0 goes. IndexRemove keeps the per-player index in
             // step with the list.
             while (bugs.reports.Count > 2000)
             {

@@ -94,7 +94,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private StateFile state;
         private EvlatiaEventLog events;
-        // Bytes under the data directory, measured off-thread by i().
+        // Bytes under the data directory, measured off-thread by MeasureDataBytes().
         private long dataBytes, dataBytesAt;
         private int dataBytesBusy;
         // Zero, so the first tick samples, checks held digests and prunes at once.
@@ -219,7 +219,7 @@ namespace Oxide.Plugins.BelroRaCore
             push.vapidPrivateRaw = vapid.PrivateKey;
             steam = store.Load(DataFile.Steam, EvlatiaJson.Read<SteamFile>, () => new SteamFile());
             steam.Repair();
-            // AvatarBook repairs its file itself; I() marks the avatars file dirty on each change.
+            // AvatarBook repairs its file itself; MarkAvatarsDirty() marks the avatars file dirty on each change.
             avatars = new AvatarBook(store.Load(DataFile.Avatars, EvlatiaJson.Read<AvatarFile>, () => new AvatarFile()), avatarHttp, MarkAvatarsDirty);
 
             // A missing session file is a clean start. An unreadable one is left alone: sessionsLoaded

@@ -45,7 +45,7 @@ namespace Oxide.Plugins.BelroRaCore
         object RaidsPlayerView(string steamId, RaidsPlayer player, double worldSize, bool withLog)
         {
             PlayerRecord rec = players.Get(steamId);
-            // Remaining is clamped at zero. With limit 3, bonus 1 and 5 used, it shows 0, not -2.
+            // Remaining is clamped at zero. With limit 3, bonus 1 and 5 used, it shows 0, not -1.
             int remaining = Math.Max(0, raids.limit + player.bonus - player.used);
             object log = null;
             if (withLog)

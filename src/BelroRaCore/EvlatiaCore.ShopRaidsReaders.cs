@@ -74,7 +74,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Once the shop is found, scans follow ShopScanEverySec; until then they run every 120
             // seconds.
             shopNextScanAt = now + (shopFound ? ShopScanEverySec : 120);
-            // снимок делается до ухода в пул: дальше ничего на потоке не читает эти словари.
+            // The snapshot is taken before going to the pool: after that nothing on the pool thread reads these dictionaries.
             string root = ServerRoot;
             // The offsets are copied because the background scan must not read shop.files while
             // the main thread replaces it.
