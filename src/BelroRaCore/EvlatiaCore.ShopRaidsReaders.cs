@@ -54,9 +54,8 @@ namespace Oxide.Plugins.BelroRaCore
             shopConsole.Enqueue(text);
         }
 
-        private void TickShop(long at)
+        private void TickShop(long now)
         {
-            var now = at;
             if (shop == null) return;
             string line;
             // At most DefaultBatchSize queued lines are drained per tick, which bounds the work
@@ -184,9 +183,8 @@ namespace Oxide.Plugins.BelroRaCore
             return scan;
         }
 
-        private void ApplyShopScan(ShopScan scan)
+        private void ApplyShopScan(ShopScan result)
         {
-            var result = scan;
             // The busy flag is cleared before the unload check, so the flag is released even when
             // the result is discarded.
             Interlocked.Exchange(ref shopBusy, 0);
