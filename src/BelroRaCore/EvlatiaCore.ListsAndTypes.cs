@@ -85,7 +85,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static readonly string[] WorldCommandNames = { qa.vg.KO(), qa.vg.Ko() };
 
-        private void PostToGameThread(System.Action work)
+        private void PostToGameThread(Action work)
         {
             mainQueue.Enqueue(work);
         }

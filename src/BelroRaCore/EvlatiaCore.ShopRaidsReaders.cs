@@ -18,11 +18,11 @@ namespace Oxide.Plugins.BelroRaCore
         /// throws. The 1e15 bound keeps the value well inside the range a double holds exactly
         /// before the cast to long.
         /// </summary>
-        private static long ReadLong(Newtonsoft.Json.Linq.JToken token, string name)
+        private static long ReadLong(JToken token, string name)
         {
-            if (token.Type == Newtonsoft.Json.Linq.JTokenType.Integer)
+            if (token.Type == JTokenType.Integer)
                 return (long)token;
-            if (token.Type == Newtonsoft.Json.Linq.JTokenType.Float)
+            if (token.Type == JTokenType.Float)
             {
                 var v = (double)token;
                 if (Math.Floor(v) == v && Math.Abs(v) < 1e15) return (long)v;
