@@ -49,7 +49,7 @@ namespace Oxide.Plugins.BelroRaCore
             int remaining = Math.Max(0, raids.limit + player.bonus - player.used);
             object log = null;
             if (withLog)
-                log = player.log.Select(e => new { at = e.at > 0 ? (long?)e.at : null, text = RaidsLogLine(e, worldSize) }).ToList();
+                log = player.log.Select(e => new { at = e.at > 0 ? e.at : null, text = RaidsLogLine(e, worldSize) }).ToList();
             return new
             {
                 steamId,
@@ -58,7 +58,7 @@ namespace Oxide.Plugins.BelroRaCore
                 used = player.used,
                 bonus = player.bonus,
                 remaining,
-                seen = player.log.Count > 0 ? (long?)player.log[0].at : null,
+                seen = player.log.Count > 0 ? player.log[0].at : null,
                 log
             };
         }
@@ -237,7 +237,7 @@ namespace Oxide.Plugins.BelroRaCore
                 return EvlatiaJson.Write(new
                 {
                     startingBalance = economy.startingBalance,
-                    top = economy.balances.OrderByDescending(kv => kv.Value).Take(limit).Select(kv => (object)BalanceView(kv.Key, kv.Value)).ToList()
+                    top = economy.balances.OrderByDescending(kv => kv.Value).Take(limit).Select(kv => BalanceView(kv.Key, kv.Value)).ToList()
                 });
             }
             if (sub == "balance")
@@ -551,7 +551,7 @@ namespace Oxide.Plugins.BelroRaCore
             byte[] data = null;
             // A throwing read is recorded as a null read, so the entry is still settled through
             // ApplyRead.
-            try { data = SignGame.ReadImage((ulong)entry.EntityKey, entry.crc, entry.face, entry.fileType); }
+            try { data = SignGame.ReadImage(entry.EntityKey, entry.crc, entry.face, entry.fileType); }
             catch (Exception e) { host.Warn("Signs: read-through threw: " + e.Message); }
             signBook.ApplyRead(entry, data);
             signsDirty = true;
@@ -615,7 +615,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (SignGame == null) throw new CommandError("busy", "Oxide is not ready to touch signs yet.");
 
             // Clearing validates against the live sign: only a face that still shows the recorded image is cleared.
-            long live = SignGame.CurrentCrc((ulong)found.EntityKey, found.face);
+            long live = SignGame.CurrentCrc(found.EntityKey, found.face);
             if (live == -2) throw new CommandError("busy", "Entity system not ready.");
             if (live == -1)
             {
@@ -634,7 +634,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (found.image == "missing") ReadThrough(found);
 
             // A failed clear is treated as the entity being gone, and the record is marked killed.
-            if (!SignGame.ClearFace((ulong)found.EntityKey, found.face))
+            if (!SignGame.ClearFace(found.EntityKey, found.face))
             {
                 signBook.EntityKilled(found.EntityKey, now);
                 signsDirty = true;
