@@ -97,7 +97,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private void MarkAvatarsDirty()
         {
-            this.MarkDirty(DataFile.Avatars);
+            MarkDirty(DataFile.Avatars);
         }
 
         /// <summary>
@@ -137,12 +137,12 @@ namespace Oxide.Plugins.BelroRaCore
 
         private object RaidsPlayerViewOf(KeyValuePair<string, RaidsPlayer> player)
         {
-            return this.RaidsPlayerView(player.Key, player.Value, 0d, false);
+            return RaidsPlayerView(player.Key, player.Value, 0, false);
         }
 
         private object BalanceViewOf(KeyValuePair<string, double> balance)
         {
-            return this.BalanceView(balance.Key, balance.Value);
+            return BalanceView(balance.Key, balance.Value);
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace Oxide.Plugins.BelroRaCore
                 {
                     throw new CommandError(qa.vg.Bi(), qa.vg.KP());
                 }
-                return this.WorldSnapshotJson(now);
+                return WorldSnapshotJson(now);
             }
             if (command == qa.vg.Ko())
             {
@@ -165,29 +165,29 @@ namespace Oxide.Plugins.BelroRaCore
                 {
                     throw new CommandError(qa.vg.Bi(), qa.vg.Kp());
                 }
-                return this.WorldEventsJson(now);
+                return WorldEventsJson(now);
             }
             return null;
         }
 
         private long CurrentHostSeconds()
         {
-            return this.host.Now;
+            return host.Now;
         }
 
         private void EnqueueForGameThread(Action work)
         {
-            this.mainQueue.Enqueue(work);
+            mainQueue.Enqueue(work);
         }
 
         private void WarnThroughHost(string message)
         {
-            this.host.Warn(message);
+            host.Warn(message);
         }
 
         private void LogThroughHost(string message)
         {
-            this.host.Log(message);
+            host.Log(message);
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace Oxide.Plugins.BelroRaCore
                     {
                         entries[i] = null;
                     }
-                    else if (this.v < 2 || (entry.item == null && entry.kind != qa.vg.Ie()))
+                    else if (v < 2 || (entry.item == null && entry.kind != qa.vg.Ie()))
                     {
                         entries[i] = ParseShopLine(entry.text, entry.at, core != null ? core.ItemName : null);
                         reparsed = true;
@@ -533,9 +533,9 @@ namespace Oxide.Plugins.BelroRaCore
                 {
                     entries.RemoveRange(0, entries.Count - 5000);
                 }
-                bool changed = reparsed || entries.Count != before || this.v != 2;
+                bool changed = reparsed || entries.Count != before || v != 2;
                 // Set after computing changed, so a version upgrade is still reported as a change.
-                this.v = 2;
+                v = 2;
                 return changed;
             }
         }

@@ -42,7 +42,7 @@ namespace Oxide.Plugins.BelroRaCore
                     int cursor = ParseBugId(before);
                     matched = matched.Where(r => r.id < cursor).ToList();
                 }
-                var page = matched.Take(take).Select(this.SummaryOf).ToList();
+                var page = matched.Take(take).Select(SummaryOf).ToList();
                 return EvlatiaJson.Write(new
                 {
                     reports = page,
