@@ -424,7 +424,7 @@ namespace Oxide.Plugins.BelroRaCore
             signsToValidate.Clear();
             foreach (SignEntry entry in signBook.Records)
             {
-                if (entry.state == "active") signsToValidate.Add(entry.id);
+                if (entry.state == Sign.StateAlive) signsToValidate.Add(entry.id);
             }
         }
 
@@ -439,7 +439,7 @@ namespace Oxide.Plugins.BelroRaCore
                     for (int i = 0; i < count; i++)
                     {
                         SignEntry entry = signBook.Find(signsToValidate[i]);
-                        if (entry == null || entry.state != "active") continue;
+                        if (entry == null || entry.state != Sign.StateAlive) continue;
                         long live = SignGame.CurrentCrc(entry.EntityKey, entry.face);
                         // -2 means the game cannot answer yet. The record is dropped from this
                         // pass with no state change.
@@ -451,10 +451,10 @@ namespace Oxide.Plugins.BelroRaCore
                         }
                         else if (live != entry.crc)
                         {
-                            signBook.SetState(entry, "replaced", now);
+                            signBook.SetState(entry, Sign.StateReplaced, now);
                             signsDirty = true;
                         }
-                        else if (entry.image == "missing")
+                        else if (entry.image == Sign.ImageFailed)
                         {
                             signBook.QueueRead(entry);
                         }
@@ -584,7 +584,7 @@ namespace Oxide.Plugins.BelroRaCore
                 SignEntry entry = signBook.Find(id);
                 if (entry == null) throw new CommandError("bad_request", "No sign image with id " + id);
                 if (entry.Data == null) throw new CommandError("bad_request", "That sign has no image (it was never painted, the game did not serve it, or it is too large to store): " +
-                    (entry.image == "shown" ? "missing" : entry.image));
+                    (entry.image == Sign.ImageStored ? Sign.ImageFailed : entry.image));
                 // Chunks are rounded up. With 2500 bytes and a 1000-byte chunk there are 3; empty
                 // data still counts as 1 chunk.
                 int chunks = Math.Max(1, (entry.Data.Length + SignImageChunkBytes - 1) / SignImageChunkBytes);
@@ -609,7 +609,7 @@ namespace Oxide.Plugins.BelroRaCore
             int cid = IntArg(RequiredArg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
             SignEntry found = signBook.Find(cid);
             if (found == null) throw new CommandError("bad_request", "No sign image with id " + cid);
-            if (found.state != "active") throw new CommandError("bad_request", "Sign " + cid + " is already " + found.state);
+            if (found.state != Sign.StateAlive) throw new CommandError("bad_request", "Sign " + cid + " is already " + found.state);
             // Every state check above runs before the game is needed, so those errors come back
             // even when the game is not ready.
             if (SignGame == null) throw new CommandError("busy", "Oxide is not ready to touch signs yet.");
@@ -625,13 +625,13 @@ namespace Oxide.Plugins.BelroRaCore
             }
             if (live != found.crc)
             {
-                signBook.SetState(found, "replaced", now);
+                signBook.SetState(found, Sign.StateReplaced, now);
                 signsDirty = true;
                 throw new CommandError("bad_request", "Sign " + cid + " was painted over since it was recorded; nothing was changed.");
             }
 
             // The painting is about to be destroyed: an image that was never captured is read now, before clearing.
-            if (found.image == "missing") ReadThrough(found);
+            if (found.image == Sign.ImageFailed) ReadThrough(found);
 
             // A failed clear is treated as the entity being gone, and the record is marked killed.
             if (!SignGame.ClearFace(found.EntityKey, found.face))
@@ -640,13 +640,13 @@ namespace Oxide.Plugins.BelroRaCore
                 signsDirty = true;
                 throw new CommandError("bad_request", "Sign " + cid + " no longer exists (it was destroyed).");
             }
-            signBook.SetState(found, "cleared", now);
+            signBook.SetState(found, Sign.StateOrphaned, now);
             found.clearedAt = now;
             found.clearedBy = "admin";
             signsDirty = true;
             LogAudit("admin", "sign " + found.entityId + " face " + found.face + " (evlatia id " + found.id + ") painted by "
                 + found.painterName + "/" + found.painterId + " grid " + found.grid + " was forgotten; prefab and position unchanged", "audit", "signs", null);
-            return EvlatiaJson.Write(new { cleared = true, id = found.id, entityId = found.entityId, state = "cleared" });
+            return EvlatiaJson.Write(new { cleared = true, id = found.id, entityId = found.entityId, state = Sign.StateOrphaned });
         }
 
         // ---- Bugs --------------------------------------------------------------------------------------------------
