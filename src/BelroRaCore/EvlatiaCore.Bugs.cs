@@ -57,7 +57,7 @@ namespace Oxide.Plugins.BelroRaCore
             // kept, so a sixth notice drops the oldest one.
             if (host.SendChat(r.steamId, BugTag(r.id) + rest)) return;
             r.notices.Add(rest);
-            while (r.notices.Count > 5) r.notices.RemoveAt(0);
+            while (r.notices.Count > BugLimits.NoticesPerReport) r.notices.RemoveAt(0);
             // Clearing Cached forces the summary to be rebuilt with the new notice.
             r.Cached = null;
             MarkDirty(DataFile.Bugs);
@@ -96,7 +96,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // Each retention window matches the limit it backs: 86400 s for the submit
                 // cooldown, 10 s for replies, and 60 s for the push throttle.
                 Prune(bugLastSubmit, now, 86400L);
-                Prune(bugLastReply, now, 10L);
+                Prune(bugLastReply, now, BugLimits.ReplyGapSec);
                 Prune(lastBugPush, now, 60L);
                 // ToList takes a snapshot first, because removing from the dictionary while
                 // enumerating it would throw. Entries for which PruneWindow returns true are
@@ -162,7 +162,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Keeps at most 2000 reports. The earliest Fixed report in list order goes first; if
             // there is none, the report at index 0 goes. IndexRemove keeps the per-player index in
             // step with the list.
-            while (bugs.reports.Count > 2000)
+            while (bugs.reports.Count > BugLimits.MaxReports)
             {
                 int i = bugs.reports.FindIndex(delegate(BugRecord r) { return BugStatuses.HasStatus(r.status, BugStatuses.Fixed); });
                 if (i < 0) i = 0;
@@ -313,9 +313,9 @@ namespace Oxide.Plugins.BelroRaCore
                     return "Please wait " + EvlatiaText.Duration(settings.cooldownSec - (now - last)) + " before sending another report.";
                 List<BugRecord> bag;
                 int open = bugIndex.TryGetValue(steamId, out bag) ? bag.Count(delegate(BugRecord r) { return BugStatuses.IsActive(r.status); }) : 0;
-                if (open >= 5) return "You already have " + open.ToString() + " open reports - reply to one or wait for the admin.";
+                if (open >= BugLimits.OpenPerPlayer) return "You already have " + open.ToString() + " open reports - reply to one or wait for the admin.";
                 while (bugRecent.Count > 0 && now - bugRecent.Peek() >= 3600L) bugRecent.Dequeue();
-                if (bugRecent.Count >= 120) return "Server-wide report limit for today has been reached; the admin may still file reports in this chat.";
+                if (bugRecent.Count >= BugLimits.ReportsPerHour) return "Server-wide report limit for today has been reached; the admin may still file reports in this chat.";
             }
             // Runs for privileged callers too, so their reports count toward the server-wide
             // window that other players are checked against.
@@ -330,7 +330,7 @@ namespace Oxide.Plugins.BelroRaCore
                 if (size <= 0 && state != null && state.world != null) size = state.world.size;
                 if (size > 0) grid = MapGrid.Label(x, z, size);
             }
-            string who = EvlatiaBugs.Sanitize(name, 64);
+            string who = EvlatiaBugs.Sanitize(name, BugLimits.NameMax);
             // unread starts at 1 for the player's opening message.
             BugRecord record = new BugRecord { id = bugs.nextId++, steamId = steamId, name = who, category = matchedCategory, createdAt = now, updatedAt = now, grid = grid, unread = 1 };
             record.thread.Add(new BugMessage { id = record.nextMsg++, at = now, from = BugFromPlayer, who = who, text = text });
@@ -351,22 +351,22 @@ namespace Oxide.Plugins.BelroRaCore
             // Another player's id gets the same answer as a missing one
             if (record == null) return "No such bug report for this player.";
             if (record.status == BugStatuses.Fixed) return "This report is closed and no longer accepts replies.";
-            string text = EvlatiaBugs.Sanitize(rawText, 900);
+            string text = EvlatiaBugs.Sanitize(rawText, BugLimits.MessageMax);
             if (text.Length == 0) return "Reply is empty after cleaning.";
             long now = host.Now;
             long last;
             // Replies are limited to one per 10 seconds and 40 per rolling 86400 seconds per
             // player.
-            if (bugLastReply.TryGetValue(steamId, out last) && now - last < 10L) return "Only one reply every 10 seconds.";
+            if (bugLastReply.TryGetValue(steamId, out last) && now - last < BugLimits.ReplyGapSec) return "Only one reply every 10 seconds.";
             Queue<long> sent;
             if (!bugPlayerMessages.TryGetValue(steamId, out sent)) bugPlayerMessages[steamId] = sent = new Queue<long>();
             while (sent.Count > 0 && now - sent.Peek() >= 86400L) sent.Dequeue();
-            if (sent.Count >= 40) return "Daily limit of 40 messages reached; the admin may still reply in this chat.";
+            if (sent.Count >= BugLimits.PlayerMessagesPerDay) return "Daily limit of 40 messages reached; the admin may still reply in this chat.";
             // The timestamp is recorded only after every check has passed, so rejected replies do
             // not use up the quota.
             sent.Enqueue(now);
             bugLastReply[steamId] = now;
-            string who = EvlatiaBugs.Sanitize(name, 64);
+            string who = EvlatiaBugs.Sanitize(name, BugLimits.NameMax);
             // The stored name changes only when the cleaned name is not empty.
             if (who.Length > 0) record.name = who;
             ThreadAdd(record, BugFromPlayer, record.name, text, now);
@@ -425,7 +425,7 @@ namespace Oxide.Plugins.BelroRaCore
             BugSettings settings = bugs.settings;
             if (string.IsNullOrEmpty(settings.webhook)) return;
 			// At most 4 notifications in flight at once
-            if (Interlocked.Increment(ref bugWebhooksInFlight) > 4)
+            if (Interlocked.Increment(ref bugWebhooksInFlight) > BugLimits.WebhooksInFlight)
             {
                 Interlocked.Decrement(ref bugWebhooksInFlight);
                 bugWebhookErrors.Enqueue("too many report notifications, this one did not go out");

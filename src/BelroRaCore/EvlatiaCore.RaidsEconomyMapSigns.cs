@@ -725,13 +725,13 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Message ids come from the record's own counter, so they stay unique even after old
             // messages are trimmed.
-            BugMessage msg = new BugMessage { id = record.nextMsg++, at = now, @from = by, who = EvlatiaText.Clip(who ?? String.Empty, 64), text = text };
+            BugMessage msg = new BugMessage { id = record.nextMsg++, at = now, @from = by, who = EvlatiaText.Clip(who ?? String.Empty, BugLimits.WhoMax), text = text };
             // Messages from the inquirer start as undelivered; other senders leave the default.
             if (by == "inquirer") msg.delivered = false;
             // After adding, the thread is trimmed to 100 by removing index 1, so the first message
             // is always kept.
             record.thread.Add(msg);
-            while (record.thread.Count > 100) record.thread.RemoveAt(1);
+            while (record.thread.Count > BugLimits.MaxMessages) record.thread.RemoveAt(1);
             BugTouch(record, now);
             return msg;
         }

@@ -83,7 +83,7 @@ namespace Oxide.Plugins.BelroRaCore
                 string text = EvlatiaBugs.Sanitize(JsonString(body, qa.vg.gH(), null), 901);
                 if (author.Length == 0 || author.Length > 64) { throw new CommandError(qa.vg.Bi(), qa.vg.gQ()); }
                 if (text.Length == 0) { throw new CommandError(qa.vg.Bi(), qa.vg.jl()); }
-                if (text.Length > 900) { throw new CommandError(qa.vg.GG(), qa.vg.jM() + 900 + qa.vg.ht()); }
+                if (text.Length > BugLimits.MessageMax) { throw new CommandError(qa.vg.GG(), qa.vg.jM() + BugLimits.MessageMax + qa.vg.ht()); }
                 // The ticket lookup is checked only after input validation, so a bad body is
                 // reported before a missing ticket.
                 if (ticket == null) { throw new CommandError(qa.vg.GZ(), qa.vg.jk() + args[0]); }
@@ -109,7 +109,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // The optional reply uses the same 901 cap as a reply body, so an overlong reply
                 // is rejected rather than cut.
                 string reply = args.Length > 2 && !string.IsNullOrEmpty(args[2]) ? EvlatiaBugs.Sanitize(ArgText(args[2], qa.vg.jP()), 901) : string.Empty;
-                if (reply.Length > 900) { throw new CommandError(qa.vg.GG(), qa.vg.jp() + 900 + qa.vg.ht()); }
+                if (reply.Length > BugLimits.MessageMax) { throw new CommandError(qa.vg.GG(), qa.vg.jp() + BugLimits.MessageMax + qa.vg.ht()); }
                 if (args.Length > 3) { throw new CommandError(qa.vg.Bi(), qa.vg.jQ()); }
                 if (ticket == null) { throw new CommandError(qa.vg.GZ(), qa.vg.jk() + args[0]); }
                 LogCommand(qa.vg.jq() + ticket.id + qa.vg.Cq() + status);
@@ -138,7 +138,7 @@ namespace Oxide.Plugins.BelroRaCore
                         // Kept so the player can be told about the status change later.
                         ticket.notices.Add(BugStatuses.PlayerLine(status));
                         // The queue keeps the five newest notices and drops the oldest first.
-                        while (ticket.notices.Count > 5) { ticket.notices.RemoveAt(0); }
+                        while (ticket.notices.Count > BugLimits.NoticesPerReport) { ticket.notices.RemoveAt(0); }
                     }
                     // The cached summary is cleared so the returned and fanned-out views show the
                     // new status.
