@@ -471,7 +471,7 @@ namespace Oxide.Plugins.BelroRaCore
                 }
                 // Index writes are held back to at most one per 10 seconds while changes keep
                 // coming.
-                if (signsDirty && now - signsWrittenAt >= 10) WriteSignIndex(now, false);
+                if (signsDirty && now - signsWrittenAt >= SignLimits.IndexEverySec) WriteSignIndex(now, false);
                 string error;
                 while (signDisk.TryTakeError(out error)) host.Warn("Signs: disk error: " + error);
             }
@@ -534,7 +534,7 @@ namespace Oxide.Plugins.BelroRaCore
             long bytes = 0;
             // The limits are checked before each read, so the last image can push the total past 4
             // MB.
-            while (n < 4 && bytes < 4L * 1048576)
+            while (n < SignLimits.ReadsPerDrain && bytes < SignLimits.BytesPerDrain)
             {
                 SignEntry entry = signBook.NextPending();
                 if (entry == null) break;
@@ -562,7 +562,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             if (sub == "images")
             {
-                int limit = IntArg(Arg(args, 0), "limit", 60, 1, 200);
+                int limit = IntArg(Arg(args, 0), "limit", SignLimits.PageDefault, 1, SignLimits.PageMax);
                 // The default "after" of int.MaxValue starts from the newest. The walk assumes
                 // records are in ascending id order.
                 int after = IntArg(Arg(args, 1), "after", int.MaxValue, 1, int.MaxValue);
