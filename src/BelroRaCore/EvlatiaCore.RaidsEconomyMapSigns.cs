@@ -45,11 +45,11 @@ namespace Oxide.Plugins.BelroRaCore
         object RaidsPlayerView(string steamId, RaidsPlayer player, double worldSize, bool withLog)
         {
             PlayerRecord rec = players.Get(steamId);
-            // Remaining is clamped at zero. With limit 3, bonus 1 and 5 used, it shows 0, not -2.
+            // Remaining is clamped at zero. With limit 3, bonus 1 and 5 used, it shows 0, not -1.
             int remaining = Math.Max(0, raids.limit + player.bonus - player.used);
             object log = null;
             if (withLog)
-                log = player.log.Select(e => new { at = e.at > 0 ? (long?)e.at : null, text = RaidsLogLine(e, worldSize) }).ToList();
+                log = player.log.Select(e => new { at = e.at > 0 ? e.at : null, text = RaidsLogLine(e, worldSize) }).ToList();
             return new
             {
                 steamId,
@@ -58,7 +58,7 @@ namespace Oxide.Plugins.BelroRaCore
                 used = player.used,
                 bonus = player.bonus,
                 remaining,
-                seen = player.log.Count > 0 ? (long?)player.log[0].at : null,
+                seen = player.log.Count > 0 ? player.log[0].at : null,
                 log
             };
         }
@@ -85,7 +85,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // The limit is checked before the upload check, so a bad limit is reported even
                 // when no data has arrived.
                 int limit = IntArg(Arg(args, 0), "limit", 200, 1, 500);
-                if (raids == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
+                if (raids == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
                 // Only players who have used a raid are listed. They are sorted by unclamped
                 // remaining, so the furthest over the limit come first. Ties go to the most
                 // recently seen.
@@ -97,7 +97,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (sub == "player")
             {
                 string id = SteamIdArg(Arg(args, 0));
-                if (raids == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
+                if (raids == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
                 RaidsPlayer player;
                 // An unknown player is shown as an empty record with the full allowance, not as an
                 // error.
@@ -233,17 +233,17 @@ namespace Oxide.Plugins.BelroRaCore
             if (sub == "top")
             {
                 int limit = IntArg(Arg(args, 0), "limit", DefaultBatchSize, 1, 200);
-                if (economy == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
+                if (economy == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
                 return EvlatiaJson.Write(new
                 {
                     startingBalance = economy.startingBalance,
-                    top = economy.balances.OrderByDescending(kv => kv.Value).Take(limit).Select(kv => (object)BalanceView(kv.Key, kv.Value)).ToList()
+                    top = economy.balances.OrderByDescending(kv => kv.Value).Take(limit).Select(kv => BalanceView(kv.Key, kv.Value)).ToList()
                 });
             }
             if (sub == "balance")
             {
                 string id = SteamIdArg(Arg(args, 0));
-                if (economy == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
+                if (economy == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
                 // A player with no account yet gets the starting balance and no place.
                 double balance;
                 bool exists = economy.balances.TryGetValue(id, out balance);
@@ -424,7 +424,7 @@ namespace Oxide.Plugins.BelroRaCore
             signsToValidate.Clear();
             foreach (SignEntry entry in signBook.Records)
             {
-                if (entry.state == "active") signsToValidate.Add(entry.id);
+                if (entry.state == Sign.StateAlive) signsToValidate.Add(entry.id);
             }
         }
 
@@ -439,7 +439,7 @@ namespace Oxide.Plugins.BelroRaCore
                     for (int i = 0; i < count; i++)
                     {
                         SignEntry entry = signBook.Find(signsToValidate[i]);
-                        if (entry == null || entry.state != "active") continue;
+                        if (entry == null || entry.state != Sign.StateAlive) continue;
                         long live = SignGame.CurrentCrc(entry.EntityKey, entry.face);
                         // -2 means the game cannot answer yet. The record is dropped from this
                         // pass with no state change.
@@ -451,10 +451,10 @@ namespace Oxide.Plugins.BelroRaCore
                         }
                         else if (live != entry.crc)
                         {
-                            signBook.SetState(entry, "replaced", now);
+                            signBook.SetState(entry, Sign.StateReplaced, now);
                             signsDirty = true;
                         }
-                        else if (entry.image == "missing")
+                        else if (entry.image == Sign.ImageFailed)
                         {
                             signBook.QueueRead(entry);
                         }
@@ -471,7 +471,7 @@ namespace Oxide.Plugins.BelroRaCore
                 }
                 // Index writes are held back to at most one per 10 seconds while changes keep
                 // coming.
-                if (signsDirty && now - signsWrittenAt >= 10) WriteSignIndex(now, false);
+                if (signsDirty && now - signsWrittenAt >= SignLimits.IndexEverySec) WriteSignIndex(now, false);
                 string error;
                 while (signDisk.TryTakeError(out error)) host.Warn("Signs: disk error: " + error);
             }
@@ -534,7 +534,7 @@ namespace Oxide.Plugins.BelroRaCore
             long bytes = 0;
             // The limits are checked before each read, so the last image can push the total past 4
             // MB.
-            while (n < 4 && bytes < 4L * 1048576)
+            while (n < SignLimits.ReadsPerDrain && bytes < SignLimits.BytesPerDrain)
             {
                 SignEntry entry = signBook.NextPending();
                 if (entry == null) break;
@@ -551,7 +551,7 @@ namespace Oxide.Plugins.BelroRaCore
             byte[] data = null;
             // A throwing read is recorded as a null read, so the entry is still settled through
             // ApplyRead.
-            try { data = SignGame.ReadImage((ulong)entry.EntityKey, entry.crc, entry.face, entry.fileType); }
+            try { data = SignGame.ReadImage(entry.EntityKey, entry.crc, entry.face, entry.fileType); }
             catch (Exception e) { host.Warn("Signs: read-through threw: " + e.Message); }
             signBook.ApplyRead(entry, data);
             signsDirty = true;
@@ -562,7 +562,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             if (sub == "images")
             {
-                int limit = IntArg(Arg(args, 0), "limit", 60, 1, 200);
+                int limit = IntArg(Arg(args, 0), "limit", SignLimits.PageDefault, 1, SignLimits.PageMax);
                 // The default "after" of int.MaxValue starts from the newest. The walk assumes
                 // records are in ascending id order.
                 int after = IntArg(Arg(args, 1), "after", int.MaxValue, 1, int.MaxValue);
@@ -582,9 +582,9 @@ namespace Oxide.Plugins.BelroRaCore
                 int id = IntArg(RequiredArg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
                 int offset = IntArg(Arg(args, 1), "offset", 0, 0, 100000);
                 SignEntry entry = signBook.Find(id);
-                if (entry == null) throw new CommandError("bad_request", "No sign image with id " + id);
-                if (entry.Data == null) throw new CommandError("bad_request", "That sign has no image (it was never painted, the game did not serve it, or it is too large to store): " +
-                    (entry.image == "shown" ? "missing" : entry.image));
+                if (entry == null) throw new CommandError(CoreReplies.BadArgs, "No sign image with id " + id);
+                if (entry.Data == null) throw new CommandError(CoreReplies.BadArgs, "That sign has no image (it was never painted, the game did not serve it, or it is too large to store): " +
+                    (entry.image == Sign.ImageStored ? Sign.ImageFailed : entry.image));
                 // Chunks are rounded up. With 2500 bytes and a 1000-byte chunk there are 3; empty
                 // data still counts as 1 chunk.
                 int chunks = Math.Max(1, (entry.Data.Length + SignImageChunkBytes - 1) / SignImageChunkBytes);
@@ -608,45 +608,45 @@ namespace Oxide.Plugins.BelroRaCore
 
             int cid = IntArg(RequiredArg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
             SignEntry found = signBook.Find(cid);
-            if (found == null) throw new CommandError("bad_request", "No sign image with id " + cid);
-            if (found.state != "active") throw new CommandError("bad_request", "Sign " + cid + " is already " + found.state);
+            if (found == null) throw new CommandError(CoreReplies.BadArgs, "No sign image with id " + cid);
+            if (found.state != Sign.StateAlive) throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " is already " + found.state);
             // Every state check above runs before the game is needed, so those errors come back
             // even when the game is not ready.
             if (SignGame == null) throw new CommandError("busy", "Oxide is not ready to touch signs yet.");
 
             // Clearing validates against the live sign: only a face that still shows the recorded image is cleared.
-            long live = SignGame.CurrentCrc((ulong)found.EntityKey, found.face);
+            long live = SignGame.CurrentCrc(found.EntityKey, found.face);
             if (live == -2) throw new CommandError("busy", "Entity system not ready.");
             if (live == -1)
             {
                 signBook.EntityKilled(found.EntityKey, now);
                 signsDirty = true;
-                throw new CommandError("bad_request", "Sign " + cid + " no longer exists (it was destroyed).");
+                throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " no longer exists (it was destroyed).");
             }
             if (live != found.crc)
             {
-                signBook.SetState(found, "replaced", now);
+                signBook.SetState(found, Sign.StateReplaced, now);
                 signsDirty = true;
-                throw new CommandError("bad_request", "Sign " + cid + " was painted over since it was recorded; nothing was changed.");
+                throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " was painted over since it was recorded; nothing was changed.");
             }
 
             // The painting is about to be destroyed: an image that was never captured is read now, before clearing.
-            if (found.image == "missing") ReadThrough(found);
+            if (found.image == Sign.ImageFailed) ReadThrough(found);
 
             // A failed clear is treated as the entity being gone, and the record is marked killed.
-            if (!SignGame.ClearFace((ulong)found.EntityKey, found.face))
+            if (!SignGame.ClearFace(found.EntityKey, found.face))
             {
                 signBook.EntityKilled(found.EntityKey, now);
                 signsDirty = true;
-                throw new CommandError("bad_request", "Sign " + cid + " no longer exists (it was destroyed).");
+                throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " no longer exists (it was destroyed).");
             }
-            signBook.SetState(found, "cleared", now);
+            signBook.SetState(found, Sign.StateOrphaned, now);
             found.clearedAt = now;
             found.clearedBy = "admin";
             signsDirty = true;
             LogAudit("admin", "sign " + found.entityId + " face " + found.face + " (evlatia id " + found.id + ") painted by "
                 + found.painterName + "/" + found.painterId + " grid " + found.grid + " was forgotten; prefab and position unchanged", "audit", "signs", null);
-            return EvlatiaJson.Write(new { cleared = true, id = found.id, entityId = found.entityId, state = "cleared" });
+            return EvlatiaJson.Write(new { cleared = true, id = found.id, entityId = found.entityId, state = Sign.StateOrphaned });
         }
 
         // ---- Bugs --------------------------------------------------------------------------------------------------
@@ -725,13 +725,13 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Message ids come from the record's own counter, so they stay unique even after old
             // messages are trimmed.
-            BugMessage msg = new BugMessage { id = record.nextMsg++, at = now, @from = by, who = EvlatiaText.Clip(who ?? String.Empty, 64), text = text };
+            BugMessage msg = new BugMessage { id = record.nextMsg++, at = now, @from = by, who = EvlatiaText.Clip(who ?? String.Empty, BugLimits.WhoMax), text = text };
             // Messages from the inquirer start as undelivered; other senders leave the default.
             if (by == "inquirer") msg.delivered = false;
             // After adding, the thread is trimmed to 100 by removing index 1, so the first message
             // is always kept.
             record.thread.Add(msg);
-            while (record.thread.Count > 100) record.thread.RemoveAt(1);
+            while (record.thread.Count > BugLimits.MaxMessages) record.thread.RemoveAt(1);
             BugTouch(record, now);
             return msg;
         }
