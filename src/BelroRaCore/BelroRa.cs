@@ -257,7 +257,7 @@ namespace Oxide.Plugins.BelroRaCore
         static bool Matches(string value, int minLength, int maxLength, System.Func<char, bool> isAllowed)
         {
             // Both length bounds are inclusive, and a null value never matches. An empty string
-            // with i >= 1 fails on length. The loop can only reject characters.
+            // with minLength >= 1 fails on length. The loop can only reject characters.
             if (value == null || value.Length < minLength || value.Length > maxLength) return false;
             foreach (var c in value)
                 if (!isAllowed(c)) return false;
@@ -408,7 +408,7 @@ namespace Oxide.Plugins.BelroRaCore
                 case "host":
                     return args.Count == 0 || (args.Count == 1 && args[0] == "whoami");
                 default:
-                    // An unknown shape reports success with f=false, so the caller can tell "no
+                    // An unknown shape reports success with known=false, so the caller can tell "no
                     // rule" apart from "failed the rule".
                     known = false;
                     return true;
@@ -421,8 +421,8 @@ namespace Oxide.Plugins.BelroRaCore
         }
 
         /// <summary>
-        /// This measures the length the arguments from index e onward would have if rejoined with
-        /// single spaces. For example, ["id","ab","cde"] with e=1 gives 1 separator + 5 characters
+        /// This measures the length the arguments from index start onward would have if rejoined with
+        /// single spaces. For example, ["id","ab","cde"] with start=1 gives 1 separator + 5 characters
         /// = 6. The result must be from 1 to 256.
         /// </summary>
         static bool RemainderFits(System.Collections.Generic.List<string> args, int start)

@@ -234,7 +234,7 @@ namespace Oxide.Plugins.BelroRaCore
                 c.Role = rec.EffectiveRole;
                 c.SignKey = B64Url.Decode(rec.sign);
                 // If the second handshake message cannot be queued, the connection is dropped
-                // without the Violation close frame. The device is not touched.
+                // without CloseConnection's close frame. The device is not touched.
                 if (!Send(c.Id, second)) { conns.Remove(c.Id); return; }
                 devices.Touch(rec.id, host.NowMs);
                 RefreshOnline();
