@@ -14,9 +14,9 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         public const int MaxInboundFrameChars = 512 * 1024;
         public const int MaxPhoneData = 256 * 1024;
-        /// <summary>携帯端末から来る復号済みコマンドの上限。</summary>
+        /// <summary>The upper limit on a decrypted command coming from the phone.</summary>
         public const int MaxPhoneAppMessage = 64 * 1024;
-        /// <summary>プラグインが出すコマンド結果およびプッシュイベントの上限。</summary>
+        /// <summary>The upper limit on the command results and push events the plugin sends.</summary>
         public const int MaxPluginAppMessage = 786000;
         public const long PairedCloseMs = 10000;
         public const int MaxConnections = 40;
@@ -209,7 +209,7 @@ namespace Oxide.Plugins.BelroRaCore
             else ReceiveResumeMessage(c, bytes);
         }
 
-        /// <summary>テスト用の短命鍵。設定されていなければnull。</summary>
+        /// <summary>The ephemeral key for tests, or null when none is set.</summary>
         private byte[] Ephemeral()
         {
             return EphemeralForTest == null ? null : EphemeralForTest();
@@ -409,7 +409,7 @@ namespace Oxide.Plugins.BelroRaCore
             try { ok = Ecdsa256.Verify(c.SignKey, Bytes.Sha256(Utf8.GetBytes(message)), sigBytes); }
             catch (Exception) { ok = false; }
             if (!ok) return "signature mismatch";
-            // 署名がついた要求だけがナンスを消費する。
+            // Only a signed request uses up a nonce.
             RememberBounded(c.Nonces, c.NonceSet, nonce, NonceMemory);
             return null;
         }
@@ -465,7 +465,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // The check is in UTF-8 bytes, done once before fan-out, so every recipient gets the
             // same frame or none does.
-            if (Encoding.UTF8.GetByteCount(json) > MaxPluginAppMessage) return; // 送れない平文は黙って落とす。
+            if (Encoding.UTF8.GetByteCount(json) > MaxPluginAppMessage) return; // Plaintext that cannot be sent is silently dropped.
             foreach (ConnectionState c in conns.Values.Where(c => c.IsSession && (to == null || to(c))).ToList())
             {
                 // One global budget covers all streamed frames. Each recipient takes its own
