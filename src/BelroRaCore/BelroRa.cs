@@ -523,7 +523,7 @@ namespace Oxide.Plugins.BelroRaCore
             bool allowed;
             // Owner wins over everything, including OwnerOnly. OwnerOnly is then checked before
             // any other role rule.
-            if (role == "owner")
+            if (role == Owner)
                 allowed = true;
             else if (ownerOnly)
                 allowed = false;
@@ -618,7 +618,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // The well-formedness check runs first, so no lone surrogate reaches the character
             // loops.
-            if (name == null || name.Length < 1 || name.Length > 32 || !IsWellFormed(name))
+            if (name == null || name.Length < 1 || name.Length > DeviceBook.MaxName || !IsWellFormed(name))
                 return false;
             foreach (var c in name)
                 if (c <= 0x1F || (c >= 0x7F && c <= 0x9F) || c == 0x2028 || c == 0x2029)

@@ -93,7 +93,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (file == null || file.devices == null) return;
             foreach (DeviceRecord d in file.devices)
             {
-                if (Valid(d) && devices.Count < 64 && !devices.Any(x => x.id == d.id))
+                if (Valid(d) && devices.Count < MaxDevices && !devices.Any(x => x.id == d.id))
                     devices.Add(d.Clone());
             }
         }
@@ -115,7 +115,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private static bool IsValidKey(string s)
         {
-            byte[] bytes = RelayIds.DecodeExact(s, 65);
+            byte[] bytes = RelayIds.DecodeExact(s, NoiseResponder.KeyLength);
             if (bytes == null) return false;
             try { P256.Decode(bytes); return true; }
             catch (Exception) { return false; }
@@ -140,7 +140,7 @@ namespace Oxide.Plugins.BelroRaCore
                 if (char.IsSurrogate(c) || c <= 0x1f || (c >= 0x7f && c <= 0x9f) || c == '\u2028' || c == '\u2029') continue;
                 sb.Append(c);
             }
-            string clean = EvlatiaText.Clip(sb.ToString().Trim(), 32).Trim();
+            string clean = EvlatiaText.Clip(sb.ToString().Trim(), MaxName).Trim();
             if (!RelayIds.IsValidName(clean)) return null;
             return clean;
         }

@@ -259,7 +259,7 @@ namespace Oxide.Plugins.BelroRaCore
                 if (client == null || !RelayJson.SafeInt(client["v"], 1, 1, out version)) throw new NoiseException("pair payload");
                 requestedName = RelayJson.Str(client, "name");
                 if (!RelayIds.IsValidName(requestedName)) throw new NoiseException("pair name");
-                signKey = RelayIds.DecodeExact(RelayJson.Str(client, "sign"), 65);
+                signKey = RelayIds.DecodeExact(RelayJson.Str(client, "sign"), NoiseResponder.KeyLength);
                 if (signKey == null) throw new NoiseException("pair sign");
                 P256.Decode(signKey);
                 remoteStatic = c.Handshake.RemoteStatic;
@@ -268,7 +268,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Only a failed read or a bad payload counts against the slot. A slot that is gone
                 // or already consumed does not.
-                if (slots.Fail(c.PairId)) host.Log("pairing failed " + 5 + " times");
+                if (slots.Fail(c.PairId)) host.Log("pairing failed " + PairingSlots.MaxFailures + " times");
                 CloseConnection(c, null);
                 PostSlots();
                 return;
@@ -283,7 +283,7 @@ namespace Oxide.Plugins.BelroRaCore
             catch (Exception) { rec = null; token = null; }
             if (rec == null)
             {
-                host.Log("pairing blocked: limited to " + 64 + " devices");
+                host.Log("pairing blocked: limited to " + DeviceBook.MaxDevices + " devices");
                 CloseConnection(c, null);
                 PostSlots();
                 return;
@@ -458,7 +458,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private static bool Controls(ConnectionState c)
         {
-            return c.Role == "owner" || c.Role == "admin";
+            return c.Role == RelayCommands.Owner || c.Role == "admin";
         }
 
         private void SendSecure(Func<ConnectionState, bool> to, string json, bool stream)
@@ -573,7 +573,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (!ready || version == devicesSent) return;
             JArray hashes = new JArray();
             // At most 64 token hashes are sent to the relay.
-            foreach (KeyValuePair<string, string> pair in devices.TokenHashes().Take(64))
+            foreach (KeyValuePair<string, string> pair in devices.TokenHashes().Take(DeviceBook.MaxDevices))
                 hashes.Add(new JObject { ["id"] = pair.Key, ["h"] = pair.Value });
             JObject frame = new JObject { ["t"] = "hashes", ["hashes"] = hashes };
             if (host.SendFrame(frame.ToString(Formatting.None))) devicesSent = version;
