@@ -14,9 +14,9 @@ namespace Oxide.Plugins.BelroRaCore
         /// </summary>
         public const int MaxInboundFrameChars = 512 * 1024;
         public const int MaxPhoneData = 256 * 1024;
-        /// <summary>携帯端末から来る復号済みコマンドの上限。</summary>
+        /// <summary>The upper limit on a decrypted command coming from the phone.</summary>
         public const int MaxPhoneAppMessage = 64 * 1024;
-        /// <summary>プラグインが出すコマンド結果およびプッシュイベントの上限。</summary>
+        /// <summary>The upper limit on the command results and push events the plugin sends.</summary>
         public const int MaxPluginAppMessage = 786000;
         public const long PairedCloseMs = 10000;
         public const int MaxConnections = 40;
@@ -209,7 +209,7 @@ namespace Oxide.Plugins.BelroRaCore
             else ReceiveResumeMessage(c, bytes);
         }
 
-        /// <summary>テスト用の短命鍵。設定されていなければnull。</summary>
+        /// <summary>The ephemeral key for tests, or null when none is set.</summary>
         private byte[] Ephemeral()
         {
             return EphemeralForTest == null ? null : EphemeralForTest();
@@ -234,7 +234,7 @@ namespace Oxide.Plugins.BelroRaCore
                 c.Role = rec.EffectiveRole;
                 c.SignKey = B64Url.Decode(rec.sign);
                 // If the second handshake message cannot be queued, the connection is dropped
-                // without the Violation close frame. The device is not touched.
+                // without CloseConnection's close frame. The device is not touched.
                 if (!Send(c.Id, second)) { conns.Remove(c.Id); return; }
                 devices.Touch(rec.id, host.NowMs);
                 RefreshOnline();
@@ -259,7 +259,7 @@ namespace Oxide.Plugins.BelroRaCore
                 if (client == null || !RelayJson.SafeInt(client["v"], 1, 1, out version)) throw new NoiseException("pair payload");
                 requestedName = RelayJson.Str(client, "name");
                 if (!RelayIds.IsValidName(requestedName)) throw new NoiseException("pair name");
-                signKey = RelayIds.DecodeExact(RelayJson.Str(client, "sign"), 65);
+                signKey = RelayIds.DecodeExact(RelayJson.Str(client, "sign"), NoiseResponder.KeyLength);
                 if (signKey == null) throw new NoiseException("pair sign");
                 P256.Decode(signKey);
                 remoteStatic = c.Handshake.RemoteStatic;
@@ -268,7 +268,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Only a failed read or a bad payload counts against the slot. A slot that is gone
                 // or already consumed does not.
-                if (slots.Fail(c.PairId)) host.Log("pairing failed " + 5 + " times");
+                if (slots.Fail(c.PairId)) host.Log("pairing failed " + PairingSlots.MaxFailures + " times");
                 CloseConnection(c, null);
                 PostSlots();
                 return;
@@ -283,7 +283,7 @@ namespace Oxide.Plugins.BelroRaCore
             catch (Exception) { rec = null; token = null; }
             if (rec == null)
             {
-                host.Log("pairing blocked: limited to " + 64 + " devices");
+                host.Log("pairing blocked: limited to " + DeviceBook.MaxDevices + " devices");
                 CloseConnection(c, null);
                 PostSlots();
                 return;
@@ -409,7 +409,7 @@ namespace Oxide.Plugins.BelroRaCore
             try { ok = Ecdsa256.Verify(c.SignKey, Bytes.Sha256(Utf8.GetBytes(message)), sigBytes); }
             catch (Exception) { ok = false; }
             if (!ok) return "signature mismatch";
-            // 署名がついた要求だけがナンスを消費する。
+            // Only a signed request uses up a nonce.
             RememberBounded(c.Nonces, c.NonceSet, nonce, NonceMemory);
             return null;
         }
@@ -458,14 +458,14 @@ namespace Oxide.Plugins.BelroRaCore
 
         private static bool Controls(ConnectionState c)
         {
-            return c.Role == "owner" || c.Role == "admin";
+            return c.Role == RelayCommands.Owner || c.Role == "admin";
         }
 
         private void SendSecure(Func<ConnectionState, bool> to, string json, bool stream)
         {
             // The check is in UTF-8 bytes, done once before fan-out, so every recipient gets the
             // same frame or none does.
-            if (Encoding.UTF8.GetByteCount(json) > MaxPluginAppMessage) return; // 送れない平文は黙って落とす。
+            if (Encoding.UTF8.GetByteCount(json) > MaxPluginAppMessage) return; // Plaintext that cannot be sent is silently dropped.
             foreach (ConnectionState c in conns.Values.Where(c => c.IsSession && (to == null || to(c))).ToList())
             {
                 // One global budget covers all streamed frames. Each recipient takes its own
@@ -573,7 +573,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (!ready || version == devicesSent) return;
             JArray hashes = new JArray();
             // At most 64 token hashes are sent to the relay.
-            foreach (KeyValuePair<string, string> pair in devices.TokenHashes().Take(64))
+            foreach (KeyValuePair<string, string> pair in devices.TokenHashes().Take(DeviceBook.MaxDevices))
                 hashes.Add(new JObject { ["id"] = pair.Key, ["h"] = pair.Value });
             JObject frame = new JObject { ["t"] = "hashes", ["hashes"] = hashes };
             if (host.SendFrame(frame.ToString(Formatting.None))) devicesSent = version;
