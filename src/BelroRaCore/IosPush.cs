@@ -17,7 +17,7 @@ namespace Oxide.Plugins.BelroRaCore
         // byte cap -> entire APNs body; leave headroom under 4 KB.
         public const int MaxBytes = 3000;
 
-        static readonly Regex ServerIdPattern = new Regex(ks.yC, System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        static readonly Regex ServerIdPattern = new Regex(ks.yC, RegexOptions.CultureInvariant);
 
         public static bool IsValidServerId(string id) => id != null && ServerIdPattern.IsMatch(id);
 
@@ -202,11 +202,10 @@ namespace Oxide.Plugins.BelroRaCore
             };
             // The summary reports the window total, not just the pending events. For example, 1
             // sent at open plus 4 later gives n = 5.
-            int n = window.total;
             // pending is cleared before dispatch, so a throwing dispatch cannot cause the same
             // summary to be sent again.
             window.pending = 0;
-            try { dispatch(summary, window.key, n); } catch { /* one channel failure never stops the others */ }
+            try { dispatch(summary, window.key, window.total); } catch { /* one channel failure never stops the others */ }
         }
 
         static string Suffix(string text, string prefix)
