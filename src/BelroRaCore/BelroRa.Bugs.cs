@@ -15,7 +15,7 @@ namespace Oxide.Plugins.BelroRaCore
         public static readonly string[] All = { Open, Working, Fixed, WontFix, Closed };
         public static bool IsValid(string status) { return status != null && Array.IndexOf(All, status) >= 0; }
         public static bool IsActive(string status) { return status == Open || status == Working; }
-        /// <summary>List filters: Any is every active report, Founded the new ones.</summary>
+        /// <summary>List filters: Any is every active report, New the new ones.</summary>
         public const string Any = "any", New = Open;
         public static bool HasStatus(string status, string wanted) { return status == wanted; }
 

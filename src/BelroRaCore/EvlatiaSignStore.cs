@@ -301,7 +301,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // The charge is released only once the operation is done: "queued" means everything the
                 // disk has been handed and not yet finished.
                 RunCatching(pending.Value);
-                // Released even when the op threw, because Drain(Action) swallows and records the
+                // Released even when the op threw, because RunCatching swallows and records the
                 // failure.
                 lock (gate) queuedBytes -= pending.Key;
             }
