@@ -286,7 +286,7 @@ namespace Oxide.Plugins.BelroRaCore
             }
             // Online accounts sort ahead of offline ones, then by lastSeen, newest first.
             return hits.OrderByDescending(kv => IsOnline(kv.Key)).ThenByDescending(kv => kv.Value.lastSeen)
-                .Take(limit).Select(kv => (object)Row(kv.Key, kv.Value)).ToList();
+                .Take(limit).Select(kv => Row(kv.Key, kv.Value)).ToList();
         }
 
         // The wire row: id, display name, online, last seen, country.
@@ -295,7 +295,7 @@ namespace Oxide.Plugins.BelroRaCore
         // Online accounts first, then most recently seen, up to limit.
         public List<object> Recent(int limit) =>
             data.players.OrderByDescending(kv => IsOnline(kv.Key)).ThenByDescending(kv => kv.Value.lastSeen)
-                .Take(limit).Select(kv => (object)Row(kv.Key, kv.Value)).ToList();
+                .Take(limit).Select(kv => Row(kv.Key, kv.Value)).ToList();
 
         // Caches a 2-letter country for the account.
         public void SetCountry(string id, string country, long now)
@@ -318,7 +318,7 @@ namespace Oxide.Plugins.BelroRaCore
         // Watched accounts, name + status only: no addresses cross the wire.
         public List<object> WatchList() =>
             data.players.Where(kv => kv.Value.watched).OrderBy(kv => kv.Value.LastName(), StringComparer.OrdinalIgnoreCase)
-                .Select(kv => (object)Row(kv.Key, kv.Value)).ToList();
+                .Select(kv => Row(kv.Key, kv.Value)).ToList();
         public int WatchedCount => data.players.Values.Count(r => r.watched);
     }
 
