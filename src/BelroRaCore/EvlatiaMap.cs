@@ -396,7 +396,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 worldSize = world.worldSize,
                 seed = world.seed,
-                grid = new MapGridDto { cell = 146.28571428571428, cols = cells, rows = cells },
+                grid = new MapGridDto { cell = MapGrid.CellM, cols = cells, rows = cells },
                 monuments = monuments ?? new List<MapMonument>(),
                 render = state,
                 renderError = state == "error" ? renderError : null

@@ -231,7 +231,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // The 64 MiB check is made outside the enqueue lock, so concurrent callers can
                 // slightly exceed it. It only bounds memory held by pending writes.
-                if (queuedBytes + data.Length > 67108864L) return false;
+                if (queuedBytes + data.Length > SignLimits.MaxDiskQueueBytes) return false;
             }
             Run(() =>
             {

@@ -175,7 +175,7 @@ namespace Oxide.Plugins.BelroRaCore
         public int Chunks
         {
             // Ceiling division; e.g. 360001 bytes gives 3 chunks. Throws if Bytes is null.
-            get { return (Bytes.Length + 180000 - 1) / 180000; }
+            get { return (Bytes.Length + EvlatiaMap.ChunkBytes - 1) / EvlatiaMap.ChunkBytes; }
         }
     }
 }

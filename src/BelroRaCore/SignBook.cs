@@ -146,7 +146,7 @@ namespace Oxide.Plugins.BelroRaCore
             // new one, and its image is read again. The now >= ts test rejects a clock that went
             // backwards.
             if (r != null && r.state == Sign.StateAlive && painterId.Length > 0 && r.painterId == painterId
-                && now - r.ts <= 30 && now >= r.ts)
+                && now - r.ts <= SignLimits.CoalesceSec && now >= r.ts)
             {
                 ReleaseTheBytes(r);
                 r.crc = crc; r.ts = now; r.fileType = fileType;
@@ -201,7 +201,7 @@ namespace Oxide.Plugins.BelroRaCore
             foreach (SignEntry e in records) if (e.painterId == painterId) count++;
             // Keeps at most 100 records per painter and drops the lowest ids first. With 103
             // records, three are dropped.
-            for (; count > 100; count--)
+            for (; count > SignLimits.MaxPerPainter; count--)
             {
                 SignEntry oldest = records.First(e => e.painterId == painterId);
                 Forget(oldest);
@@ -210,7 +210,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private void EnforceRetention()
         {
-            while (records.Count > 300)
+            while (records.Count > SignLimits.MaxRecords)
             {
                 // Caps the index at 300 records. The oldest record that is not alive goes first,
                 // and the oldest overall only when every record is alive.
@@ -278,7 +278,7 @@ namespace Oxide.Plugins.BelroRaCore
             // totalBytes.
             r.bytes = data.Length;
             // 2 MiB limit per image.
-            if (data.Length > 2097152) { r.image = Sign.ImageTooLarge; return; }
+            if (data.Length > SignLimits.MaxImageBytes) { r.image = Sign.ImageTooLarge; return; }
 
             // The image kind comes from the bytes themselves.
             SignImageInfo info;
@@ -301,7 +301,7 @@ namespace Oxide.Plugins.BelroRaCore
             // load is ignored.
             if (r == null || r.image != Sign.ImageStored || r.Data != null) return;
             SignImageInfo info;
-            if (data == null || data.Length > 2097152 || !SignImages.Sniff(data, out info))
+            if (data == null || data.Length > SignLimits.MaxImageBytes || !SignImages.Sniff(data, out info))
             {
                 // Disk has nothing there (or the wrong thing). Never serve a guess.
                 totalBytes -= r.bytes;
@@ -322,11 +322,11 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Limit of 48 MiB across stored images. Images of signs that are not alive are evicted
             // first, then alive ones, each pass in id order.
-            if (totalBytes <= 50331648L) return;
+            if (totalBytes <= SignLimits.MaxTotalBytes) return;
             foreach (bool aliveFirst in new[] { false, true })
                 foreach (SignEntry r in records)
                 {
-                    if (totalBytes <= 50331648L) return;
+                    if (totalBytes <= SignLimits.MaxTotalBytes) return;
                     if (r.image != Sign.ImageStored || (r.state == Sign.StateAlive) != aliveFirst) continue;
                     ReleaseTheBytes(r);
                     r.image = Sign.ImageEvicted;
@@ -338,7 +338,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Destroyed records older than a day (86400 s) are dropped. When destroyedAt was never
             // set, the record timestamp is used instead.
-            List<SignEntry> ghosts = records.Where(r => r.state == Sign.StateDestroyed && now - (r.destroyedAt > 0 ? r.destroyedAt : r.ts) > 86400L).ToList();
+            List<SignEntry> ghosts = records.Where(r => r.state == Sign.StateDestroyed && now - (r.destroyedAt > 0 ? r.destroyedAt : r.ts) > SignLimits.DestroyedKeepSec).ToList();
             foreach (SignEntry r in ghosts) Forget(r);
             return ghosts.Count;
         }
