@@ -155,7 +155,7 @@ public sealed class BugsFile
             }
             reports.Sort((a, b) => a.id.CompareTo(b.id));
             // Keeps the 2000 highest ids and drops the oldest, after the sort.
-            if (reports.Count > 2000) reports.RemoveRange(0, reports.Count - 2000);
+            if (reports.Count > BugLimits.MaxReports) reports.RemoveRange(0, reports.Count - BugLimits.MaxReports);
         }
 
     }

@@ -186,13 +186,13 @@ namespace Oxide.Plugins.BelroRaCore
                         : null;
                     if (!EvlatiaText.IsSteamId64(steamId)) continue;
 
-                    var message = Sanitize(StringOrNull(entry["comment"]), 900);
+                    var message = Sanitize(StringOrNull(entry["comment"]), BugLimits.MessageMax);
                     if (message.Length == 0) continue;
 
                     // A missing or bad date falls back to now; future dates are clamped to now.
                     var created = ParseLocalTime(StringOrNull(entry["date"]), zone) ?? now;
                     if (created > now) created = now;
-                    var name = Sanitize(StringOrNull(entry["nick"]), 64);
+                    var name = Sanitize(StringOrNull(entry["nick"]), BugLimits.NameMax);
                     var grid = Sanitize(StringOrNull(entry["custommessage"]), 8);
 
                     var rec = new BugRecord
@@ -203,7 +203,7 @@ namespace Oxide.Plugins.BelroRaCore
                         createdAt = created,
                         updatedAt = created,
                         grid = grid.Length > 0 ? grid : null,
-                        status = now - created <= 30 * 24 * 3600 ? BugStatuses.Open : BugStatuses.Closed,
+                        status = now - created <= BugLimits.ImportOpenSec ? BugStatuses.Open : BugStatuses.Closed,
                     };
                     if (rec.category.Length == 0) rec.category = "Import";
                     // nextMsg increments per message, so the player message gets the first id and
@@ -218,7 +218,7 @@ namespace Oxide.Plugins.BelroRaCore
 
             result = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(result, x => x.createdAt));
             // Keeps only the newest 2000 by creation time after sorting.
-            if (result.Count > 2000) result = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(result, result.Count - 2000));
+            if (result.Count > BugLimits.MaxReports) result = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(result, result.Count - BugLimits.MaxReports));
             return result;
         }
 
