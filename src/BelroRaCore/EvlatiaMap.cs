@@ -204,7 +204,7 @@ namespace Oxide.Plugins.BelroRaCore
             int online;
             // A failing count is treated as "not empty". The check retries after
             // AutoCheckEverySec.
-            try { online = source.OnlineCount(); } catch (System.Exception) { return; }
+            try { online = source.OnlineCount(); } catch (Exception) { return; }
             if (online != 0) return;   // never render while someone is on
             autoArmed = false;
             QueueRender();
@@ -396,7 +396,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 worldSize = world.worldSize,
                 seed = world.seed,
-                grid = new MapGridDto { cell = 146.28571428571428, cols = cells, rows = cells },
+                grid = new MapGridDto { cell = MapGrid.CellM, cols = cells, rows = cells },
                 monuments = monuments ?? new List<MapMonument>(),
                 render = state,
                 renderError = state == "error" ? renderError : null

@@ -231,7 +231,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // The 64 MiB check is made outside the enqueue lock, so concurrent callers can
                 // slightly exceed it. It only bounds memory held by pending writes.
-                if (queuedBytes + data.Length > 67108864L) return false;
+                if (queuedBytes + data.Length > SignLimits.MaxDiskQueueBytes) return false;
             }
             Run(() =>
             {
@@ -301,7 +301,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // The charge is released only once the operation is done: "queued" means everything the
                 // disk has been handed and not yet finished.
                 RunCatching(pending.Value);
-                // Released even when the op threw, because Drain(Action) swallows and records the
+                // Released even when the op threw, because RunCatching swallows and records the
                 // failure.
                 lock (gate) queuedBytes -= pending.Key;
             }
