@@ -4,7 +4,7 @@ using Oxide.Plugins.BelroRaCore;
 namespace Oxide.Plugins.BelroRaGame
 {
     /// <summary>
-    /// IStaffGame 的适配器（调用 ServerUsers）——仅适配不变，原理见 IStaffGame。
+    /// The IStaffGame adapter (calls ServerUsers): it only adapts and changes nothing; see IStaffGame for the reasoning.
     /// </summary>
     public sealed class GameStaff : IStaffGame
     {

@@ -5,7 +5,7 @@ using Oxide.Plugins.BelroRaCore;
 namespace Oxide.Plugins.BelroRaGame
 {
     /// <summary>
-    /// IWorldGame 的适配器（调用 TOD_Sky / SaveRestore / MapMarker）——仅适配不变，原理见 IWorldGame。
+    /// The IWorldGame adapter (calls TOD_Sky / SaveRestore / MapMarker): it only adapts and changes nothing; see IWorldGame for the reasoning.
     /// </summary>
     public sealed class GameWorld : IWorldGame
     {
@@ -15,7 +15,7 @@ namespace Oxide.Plugins.BelroRaGame
             now.map = string.IsNullOrEmpty(ConVar.Server.levelurl) ? ConVar.Server.level : ConVar.Server.levelurl;
             now.seed = World.Seed;
             now.size = World.Size;
-            now.ramMb = UnityEngine.SystemInfo.systemMemorySize; // RAM 容量（MB）
+            now.ramMb = UnityEngine.SystemInfo.systemMemorySize; // RAM size (MB)
             try
             {
                 DateTime created = SaveRestore.SaveCreatedTime;
@@ -30,7 +30,7 @@ namespace Oxide.Plugins.BelroRaGame
                     now.savedAt = (long)(createdUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
                 }
             }
-            catch (Exception) { /* 极少数环境读取失败时忽略 */ }
+            catch (Exception) { /* ignored when reading fails, as it does in a very few environments */ }
             TOD_Sky sky = TOD_Sky.Instance;
             if (sky != null && sky.Cycle != null)
             {
@@ -84,7 +84,7 @@ namespace Oxide.Plugins.BelroRaGame
                         default: continue;
                     }
                     total++;
-                    if (events.Count >= max) continue; // 超出上限只计数，不再整理坐标
+                    if (events.Count >= max) continue; // past max only counted, no position gathered
                     UnityEngine.Vector3 position = marker.transform.position;
                     MapEventItem item = new MapEventItem { kind = kind, x = position.x, z = position.z };
                     // Only crates get a state, and only when the marker's parent is a hackable
