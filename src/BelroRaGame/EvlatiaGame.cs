@@ -177,7 +177,7 @@ namespace Oxide.Plugins.BelroRaGame
             EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
             try
             {
-                // Admins report the staff group; everyone else is sent with no group.
+                // Admins are sent with the admin name colour; everyone else with no colour.
                 return Core.ChatModHook(player.UserIDString, player.displayName, channel, message, player.IsAdmin ? GameHost.AdminNameColor : null);
             }
             catch (Exception exception) { Host.Fail(EvlatiaText.ListenerFailed, exception); return false; }
@@ -211,7 +211,7 @@ namespace Oxide.Plugins.BelroRaGame
             EvlatiaPerf.Mark mark = EvlatiaPerf.Begin();
             try
             {
-                // no group on the offline path
+                // no colour on the offline path
                 return Core.ChatModHook(playerId.ToString(), username, channel, message, null);
             }
             catch (Exception exception) { Host.Fail(EvlatiaText.OfflineChatFailed, exception); return false; }
