@@ -324,7 +324,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
             try
             {
                 // self-inflicted damage has no range
-                if (source != (BaseEntity)victim)
+                if (source != victim)
                     death.distance = System.Math.Round(
                         Vector3.Distance(victim.transform.position, source.transform.position), 1);
             }
@@ -533,7 +533,7 @@ public sealed class GameMapSource : IMapSource
                 mapPlayer.health = player.health;
                 mapPlayer.teamId = player.currentTeam;
                 // A player without a network object gets netId 0.
-                mapPlayer.netId = player.net != null ? (ulong)player.net.ID.Value : 0UL;
+                mapPlayer.netId = player.net != null ? player.net.ID.Value : 0UL;
                 players.Add(mapPlayer);
             }
             catch (Exception) { }
@@ -737,7 +737,7 @@ public sealed class CuiBuilder
         // Components are stored in the order given. Panel and Button always put the graphic before
         // the rect and the outline last.
         JObject element = new JObject { ["name"] = name, ["parent"] = parent, ["components"] = new JArray((object[])components) };
-        elements.Add((JToken)element);
+        elements.Add(element);
         return element;
     }
 

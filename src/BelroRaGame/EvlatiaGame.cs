@@ -24,7 +24,7 @@ namespace Oxide.Plugins.BelroRaGame
         public IGamePlatform Platform { get { return platform; } }
         public bool Running { get { return Core != null; } }
         public bool RelayRunning { get { return Core != null && Core.RelayRunning; } }
-        public IList<string> CommandNames { get { return Core == null ? (IList<string>)new string[0] : Core.CommandNames; } }
+        public IList<string> CommandNames { get { return Core == null ? new string[0] : Core.CommandNames; } }
 
         public bool Start(string configPath, string dataDir)
         {
