@@ -223,7 +223,7 @@ namespace Oxide.Plugins.BelroRaGame
                 PaintBody(player, view);
             }
             else if (action == EvlatiaTokens.ActReply)
-                view.Reply = EvlatiaText.Clip(rest.Trim(), 900);
+                view.Reply = EvlatiaText.Clip(rest.Trim(), BugLimits.MessageMax);
             else if (action == EvlatiaTokens.ActAnswer)
             {
                 // Answering needs an open report. From the list or compose pane the press does
@@ -396,7 +396,7 @@ namespace Oxide.Plugins.BelroRaGame
             var core = Core;
             if (core == null) return;
             var cui = new CuiBuilder();
-            cui.Panel(Body, Window, Clear, CuiBuilder.Rect(0, BodyTop, WindowWidth, WindowHeight - 108f));
+            cui.Panel(Body, Window, Clear, CuiBuilder.Rect(0, BodyTop, WindowWidth, WindowHeight - BodyTop));
             var settings = core.CurrentBugSettings;
             if (view.Tab == EvlatiaTokens.BugTabNew) Compose(cui, view, settings);
             else if (view.Open != 0)
@@ -435,7 +435,7 @@ namespace Oxide.Plugins.BelroRaGame
             textTop += 24;
             // The body is 540 - 108 = 432 high. With textTop at 192 the box is 432 - 192 - 92 =
             // 148; with many categories it never drops below 90.
-            var boxHeight = Math.Max(90f, WindowHeight - 108f - textTop - 92f);
+            var boxHeight = Math.Max(90f, WindowHeight - BodyTop - textTop - 92f);
             cui.Panel(EvlatiaTokens.BugDraft, Body, Raised, CuiBuilder.Rect(Pad, textTop, width, boxHeight), BorderStrongColor);
             cui.Input(EvlatiaTokens.BugText, EvlatiaTokens.BugDraft, view.Draft, 14, TextPrimary,
                 settings.maxLength, EvlatiaTokens.BugCmdText,
@@ -596,7 +596,7 @@ namespace Oxide.Plugins.BelroRaGame
             var threadTop = 58f;
             // The thread panel spans from 58 to 432 - 60 = 372 when a reply box follows, or to 392
             // when the report is rejected and only a hint line follows.
-            var listBottom = WindowHeight - 108f - (canReply ? 60f : 40f);
+            var listBottom = WindowHeight - BodyTop - (canReply ? 60f : 40f);
             cui.Panel(EvlatiaTokens.BugThread, Body, Raised, CuiBuilder.Rect(Pad, threadTop, width,
                 listBottom - threadTop), BorderSubtle);
             var cursor = listBottom - threadTop - 8f;
@@ -657,7 +657,7 @@ namespace Oxide.Plugins.BelroRaGame
             }
             var boxTop = listBottom + 10f;
             cui.Panel(EvlatiaTokens.BugReply, Body, Raised, CuiBuilder.Rect(Pad, boxTop, width - 128f, 40f), BorderStrongColor);
-            cui.Input(EvlatiaTokens.BugReplyText, EvlatiaTokens.BugReply, view.Reply, 14, TextPrimary, 900, EvlatiaTokens.BugCmdReply,
+            cui.Input(EvlatiaTokens.BugReplyText, EvlatiaTokens.BugReply, view.Reply, 14, TextPrimary, BugLimits.MessageMax, EvlatiaTokens.BugCmdReply,
                 CuiBuilder.Rect(10f, 0, width - 148f, 40f), false);
             cui.Button(Body, EvlatiaTokens.BugCmdAnswer, AccentFill, EvlatiaLang.ActionAnswer, 14, OnFill,
                 CuiBuilder.Rect(WindowWidth - Pad - 116f, boxTop, 116f, 40f));
