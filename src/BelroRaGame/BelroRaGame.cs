@@ -401,7 +401,7 @@ public sealed class GameRelayExecutor : IRelayExecutor
         // Relay commands must run on the thread that built this executor, because Capture accepts
         // lines only from that thread. A call from any other thread throws before the capture list
         // is installed.
-        if (Thread.CurrentThread.ManagedThreadId != mainThread) throw new System.InvalidOperationException("relay command off the main thread");
+        if (Thread.CurrentThread.ManagedThreadId != mainThread) throw new InvalidOperationException("relay command off the main thread");
         List<string> lines = new List<string>();
         capture = lines;
         // This is cleared before the run so that an error left by an earlier command is never
