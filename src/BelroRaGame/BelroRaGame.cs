@@ -324,7 +324,7 @@ public sealed class GameHost : IEvlatiaHost, IChatModHost
             try
             {
                 // self-inflicted damage has no range
-                if (source != (BaseEntity)victim)
+                if (source != victim)
                     death.distance = System.Math.Round(
                         Vector3.Distance(victim.transform.position, source.transform.position), 1);
             }
@@ -401,7 +401,7 @@ public sealed class GameRelayExecutor : IRelayExecutor
         // Relay commands must run on the thread that built this executor, because Capture accepts
         // lines only from that thread. A call from any other thread throws before the capture list
         // is installed.
-        if (Thread.CurrentThread.ManagedThreadId != mainThread) throw new System.InvalidOperationException("relay command off the main thread");
+        if (Thread.CurrentThread.ManagedThreadId != mainThread) throw new InvalidOperationException("relay command off the main thread");
         List<string> lines = new List<string>();
         capture = lines;
         // This is cleared before the run so that an error left by an earlier command is never
@@ -533,7 +533,7 @@ public sealed class GameMapSource : IMapSource
                 mapPlayer.health = player.health;
                 mapPlayer.teamId = player.currentTeam;
                 // A player without a network object gets netId 0.
-                mapPlayer.netId = player.net != null ? (ulong)player.net.ID.Value : 0UL;
+                mapPlayer.netId = player.net != null ? player.net.ID.Value : 0UL;
                 players.Add(mapPlayer);
             }
             catch (Exception) { }
@@ -553,7 +553,7 @@ public sealed class GameMapSource : IMapSource
         result.width = width;
         result.height = height;
         result.oceanMargin = oceanMargin;
-        result.mime = "image/png";
+        result.mime = MapImage.PngMime;
         return result;
     }
 }
@@ -712,17 +712,17 @@ public sealed class CuiBuilder
     {
         return new JObject
         {
-            ["type"] = "RectTransform",
-            ["anchormin"] = "0 1",
-            ["anchormax"] = "0 1",
-            ["offsetmin"] = Coord(x) + " " + Coord(-(y + h)),
-            ["offsetmax"] = Coord(x + w) + " " + Coord(-y),
+            ["type"] = UiElement.RectTransform,
+            [AnchorMinKey] = "0 1",
+            [AnchorMaxKey] = "0 1",
+            [OffsetMinKey] = Coord(x) + " " + Coord(-(y + h)),
+            [OffsetMaxKey] = Coord(x + w) + " " + Coord(-y),
         };
     }
 
     public static JObject Fill()
     {
-        return new JObject { ["type"] = "RectTransform", ["anchormin"] = "0 0", ["anchormax"] = "1 1" };
+        return new JObject { ["type"] = UiElement.RectTransform, [AnchorMinKey] = "0 0", [AnchorMaxKey] = "1 1" };
     }
 
     static string Coord(float v)
@@ -737,13 +737,13 @@ public sealed class CuiBuilder
         // Components are stored in the order given. Panel and Button always put the graphic before
         // the rect and the outline last.
         JObject element = new JObject { ["name"] = name, ["parent"] = parent, ["components"] = new JArray((object[])components) };
-        elements.Add((JToken)element);
+        elements.Add(element);
         return element;
     }
 
     public void Panel(string name, string parent, string color, JObject rect, string outline = null)
     {
-        JObject image = new JObject { ["type"] = "UnityEngine.UI.Image", ["color"] = color };
+        JObject image = new JObject { ["type"] = UiElement.Panel, ["color"] = color };
         if (outline == null)
             Add(name, parent, image, rect);
         else
