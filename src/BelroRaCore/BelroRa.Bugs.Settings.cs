@@ -22,7 +22,7 @@ namespace Oxide.Plugins.BelroRaCore
         public int cooldownSec = 120;                 // 0..86400
         public int minLength = 10;                    // 1..500
         public int maxLength = 900;                   // 20..900
-        public string hint = DefaultHint; // <= 200
+        public string hint = BugSettings.DefaultHint; // <= 200
         public string rewardCommand = string.Empty;
         public int rewardAmount = 500;                // 0..1000000
         public string rewardNotice = string.Empty;    // <= 120
@@ -75,7 +75,7 @@ namespace Oxide.Plugins.BelroRaCore
                 dropped.Add(BugNotes.MinAboveMax); minLength = Math.Min(10, maxLength);
             }
             // Null falls back to the default text, but an empty hint stays empty.
-            hint = hint == null ? DefaultHint : EvlatiaBugs.Sanitize(hint, 1000);
+            hint = hint == null ? BugSettings.DefaultHint : EvlatiaBugs.Sanitize(hint, 1000);
             if (hint.Length > 200) { dropped.Add(BugNotes.HintTooLong); hint = EvlatiaText.Clip(hint, 200); }
 
             rewardCommand = (rewardCommand ?? string.Empty).Trim();

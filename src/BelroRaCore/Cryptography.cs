@@ -396,7 +396,7 @@ public sealed class Rfc6979
     {
         var d = Bytes.FromBig(P256.PrivateScalar(privateKey), 32);
         var e = Bytes.FromBig(P256.ModN(Bytes.ToBig(hash)), 32);
-        this.v = Enumerable.Repeat((byte)0x01, 32).ToArray();
+        this.v = System.Linq.Enumerable.Repeat((byte)0x01, 32).ToArray();
         this.k = new byte[32];
         this.k = Hkdf.Hmac(this.k, Bytes.Concat(this.v, new byte[] { 0x00 }, d, e));
         this.v = Hkdf.Hmac(this.k, this.v);

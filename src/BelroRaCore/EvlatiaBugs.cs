@@ -234,7 +234,7 @@ namespace Oxide.Plugins.BelroRaCore
             s = s.Trim();
             // A trailing " UTC" marks the time as UTC; otherwise it is read in the given zone, or
             // the local zone when zone is null.
-            var utc = s.EndsWith(" UTC", StringComparison.Ordinal);
+            var utc = s.EndsWith(" UTC", System.StringComparison.Ordinal);
             if (utc) s = s.Substring(0, s.Length - 4);
             if (!DateTime.TryParseExact(s, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out var parsed)) return null;

@@ -520,7 +520,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Ids longer than 9 characters are rejected before parsing. The accepted range is 1 to
             // int.MaxValue.
-            if (string.IsNullOrEmpty(raw) || raw.Length > 9) throw new CommandError(CoreReplies.BadArgs, "Expected a numeric id.");
+            if (string.IsNullOrEmpty(raw) || raw.Length > 9) throw new CommandError("bad_request", "Expected a numeric id.");
             return ParseInt(raw, "id", 0, 1, int.MaxValue);
         }
     }

@@ -126,7 +126,7 @@ namespace Oxide.Plugins.BelroRaCore
 				{
 					throw new CommandError(qa.vg.Bi(), property.Name + qa.vg.He());
 				}
-				if (Array.IndexOf(ConfigKeys, property.Name) < 0)
+				if (Array.IndexOf(EvlatiaCore.ConfigKeys, property.Name) < 0)
 				{
 					throw new CommandError(qa.vg.Bi(), qa.vg.HF() + property.Name);
 				}
@@ -538,13 +538,13 @@ namespace Oxide.Plugins.BelroRaCore
 			return (string)token;
 		}
 
-		public ChatModFile ChatMod => chatMod;
+		public EvlatiaCore.ChatModFile ChatMod => chatMod;
 
 		private IChatModHost ChatHost => host as IChatModHost;
 
 		private void LoadChatMod()
 		{
-			chatMod = store.Load(DataFile.ChatMod, (string json) => EvlatiaJson.Read<ChatModFile>(json), () => new ChatModFile());
+			chatMod = store.Load(DataFile.ChatMod, (string json) => EvlatiaJson.Read<EvlatiaCore.ChatModFile>(json), () => new EvlatiaCore.ChatModFile());
 			chatMod.Repair();
 		}
 
@@ -561,21 +561,21 @@ namespace Oxide.Plugins.BelroRaCore
 		{
 			if (chatMod != null)
 			{
-				List<ChatMute> expired = null;
-				foreach (ChatMute mute in chatMod.mutes)
+				List<EvlatiaCore.ChatMute> expired = null;
+				foreach (EvlatiaCore.ChatMute mute in chatMod.mutes)
 				{
 					if (mute.expiresAt.HasValue && mute.expiresAt.Value <= now)
 					{
-						(expired ?? (expired = new List<ChatMute>())).Add(mute);
+						(expired ?? (expired = new List<EvlatiaCore.ChatMute>())).Add(mute);
 					}
 				}
 				if (expired != null)
 				{
-					foreach (ChatMute expiredMute in expired)
+					foreach (EvlatiaCore.ChatMute expiredMute in expired)
 					{
 						chatMod.mutes.Remove(expiredMute);
 						ReleaseNativeMute(expiredMute);
-						EmitEvent(qa.vg.hi(), new MutedData
+						EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
 						{
 							userId = expiredMute.steamId,
 							name = expiredMute.name,
@@ -598,13 +598,13 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private ChatMute ActiveMute(string steamId, long now)
+		private EvlatiaCore.ChatMute ActiveMute(string steamId, long now)
 		{
 			if (chatMod == null || steamId == null)
 			{
 				return null;
 			}
-			foreach (ChatMute mute in chatMod.mutes)
+			foreach (EvlatiaCore.ChatMute mute in chatMod.mutes)
 			{
 				// Only the first record for a steam id counts. If it has expired, the result is
 				// null even if a later entry exists.
@@ -620,7 +620,7 @@ namespace Oxide.Plugins.BelroRaCore
 			return null;
 		}
 
-		private void ReleaseNativeMute(ChatMute mute)
+		private void ReleaseNativeMute(EvlatiaCore.ChatMute mute)
 		{
 			if (!mute.native)
 			{
@@ -642,7 +642,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private void ApplyNativeMute(ChatMute mute)
+		private void ApplyNativeMute(EvlatiaCore.ChatMute mute)
 		{
 			IChatModHost chatHost = ChatHost;
 			if (chatHost != null)
@@ -668,7 +668,7 @@ namespace Oxide.Plugins.BelroRaCore
 		{
 			try
 			{
-				ChatMute chatMute = ActiveMute(steamId, host.Now);
+				EvlatiaCore.ChatMute chatMute = ActiveMute(steamId, host.Now);
 				if (chatMute != null)
 				{
 					ApplyNativeMute(chatMute);
@@ -680,7 +680,7 @@ namespace Oxide.Plugins.BelroRaCore
 			}
 		}
 
-		private static string MuteNotice(ChatMute mute, long now)
+		private static string MuteNotice(EvlatiaCore.ChatMute mute, long now)
 		{
 			if (!mute.expiresAt.HasValue)
 			{
@@ -745,10 +745,10 @@ namespace Oxide.Plugins.BelroRaCore
 		{
 			long now = host.Now;
 			string text = EvlatiaText.Clip(message, 1000);
-			ChatMute chatMute = ActiveMute(steamId, now);
+			EvlatiaCore.ChatMute chatMute = ActiveMute(steamId, now);
 			// Every message is recorded, blocked ones included, and its action marks whether it
 			// was muted.
-			chatHistory.Add(steamId, new ChatLine
+			chatHistory.Add(steamId, new EvlatiaCore.ChatLine
 			{
 				ts = now,
 				channel = channel,
@@ -795,7 +795,7 @@ namespace Oxide.Plugins.BelroRaCore
 				{
 					throw new CommandError(qa.vg.Bi(), qa.vg.hS());
 				}
-				ChatMute chatMute = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (ChatMute m) => m.steamId == targetId);
+				EvlatiaCore.ChatMute chatMute = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (EvlatiaCore.ChatMute m) => m.steamId == targetId);
 				// Unmuting a player who is not muted still succeeds. The second flag in the result
 				// reports whether a mute was removed.
 				if (chatMute != null)
@@ -803,7 +803,7 @@ namespace Oxide.Plugins.BelroRaCore
 					chatMod.mutes.Remove(chatMute);
 					ReleaseNativeMute(chatMute);
 					MarkDirty(DataFile.ChatMod);
-					EmitEvent(qa.vg.hi(), new MutedData
+					EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
 					{
 						userId = chatMute.steamId,
 						name = chatMute.name,
@@ -895,7 +895,7 @@ namespace Oxide.Plugins.BelroRaCore
 				}
 				expiresAt = now + seconds;
 			}
-			ChatMute existing = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (ChatMute m) => m.steamId == id);
+			EvlatiaCore.ChatMute existing = System.Linq.Enumerable.FirstOrDefault(chatMod.mutes, (EvlatiaCore.ChatMute m) => m.steamId == id);
 			// The 5000-mute cap does not block re-muting someone who is already muted, which
 			// replaces the existing entry.
 			if (existing == null && chatMod.mutes.Count >= 5000)
@@ -905,7 +905,7 @@ namespace Oxide.Plugins.BelroRaCore
 			PlayerRecord playerRecord = players.Get(id);
 			// A name known from the player record wins over the one supplied in the request.
 			string knownName = ((playerRecord != null) ? playerRecord.LastName() : string.Empty);
-			ChatMute chatMute = new ChatMute
+			EvlatiaCore.ChatMute chatMute = new EvlatiaCore.ChatMute
 			{
 				steamId = id,
 				name = ((knownName.Length > 0) ? knownName : givenName),
@@ -922,7 +922,7 @@ namespace Oxide.Plugins.BelroRaCore
 			chatMod.mutes.Add(chatMute);
 			ApplyNativeMute(chatMute);
 			MarkDirty(DataFile.ChatMod);
-			EmitEvent(qa.vg.hi(), new MutedData
+			EmitEvent(qa.vg.hi(), new EvlatiaCore.MutedData
 			{
 				userId = id,
 				name = chatMute.name,

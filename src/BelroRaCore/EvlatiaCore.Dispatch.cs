@@ -471,7 +471,7 @@ namespace Oxide.Plugins.BelroRaCore
             long at = host.Now;
             if (result.Intel != null)
             {
-                steam.entries[result.SteamId] = new SteamCacheEntry { status = CoreReplies.Ok, fetchedAt = at, expiresAt = at + SteamOkTtlSec, intel = result.Intel };
+                steam.entries[result.SteamId] = new SteamCacheEntry { status = CoreReplies.Ok, fetchedAt = at, expiresAt = at + EvlatiaCore.SteamOkTtlSec, intel = result.Intel };
                 avatars.Learn(result.SteamId, result.Intel.avatar, at); // a whole profile is also a fresh avatar
             }
             else

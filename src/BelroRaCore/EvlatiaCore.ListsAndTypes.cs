@@ -85,7 +85,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         public static readonly string[] WorldCommandNames = { qa.vg.KO(), qa.vg.Ko() };
 
-        private void PostToGameThread(Action work)
+        private void PostToGameThread(System.Action work)
         {
             mainQueue.Enqueue(work);
         }
@@ -97,7 +97,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private void MarkAvatarsDirty()
         {
-            MarkDirty(DataFile.Avatars);
+            this.MarkDirty(DataFile.Avatars);
         }
 
         /// <summary>
@@ -137,12 +137,12 @@ namespace Oxide.Plugins.BelroRaCore
 
         private object RaidsPlayerViewOf(KeyValuePair<string, RaidsPlayer> player)
         {
-            return RaidsPlayerView(player.Key, player.Value, 0, false);
+            return this.RaidsPlayerView(player.Key, player.Value, 0d, false);
         }
 
         private object BalanceViewOf(KeyValuePair<string, double> balance)
         {
-            return BalanceView(balance.Key, balance.Value);
+            return this.BalanceView(balance.Key, balance.Value);
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace Oxide.Plugins.BelroRaCore
                 {
                     throw new CommandError(qa.vg.Bi(), qa.vg.KP());
                 }
-                return WorldSnapshotJson(now);
+                return this.WorldSnapshotJson(now);
             }
             if (command == qa.vg.Ko())
             {
@@ -165,29 +165,29 @@ namespace Oxide.Plugins.BelroRaCore
                 {
                     throw new CommandError(qa.vg.Bi(), qa.vg.Kp());
                 }
-                return WorldEventsJson(now);
+                return this.WorldEventsJson(now);
             }
             return null;
         }
 
         private long CurrentHostSeconds()
         {
-            return host.Now;
+            return this.host.Now;
         }
 
         private void EnqueueForGameThread(Action work)
         {
-            mainQueue.Enqueue(work);
+            this.mainQueue.Enqueue(work);
         }
 
         private void WarnThroughHost(string message)
         {
-            host.Warn(message);
+            this.host.Warn(message);
         }
 
         private void LogThroughHost(string message)
         {
-            host.Log(message);
+            this.host.Log(message);
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace Oxide.Plugins.BelroRaCore
                     {
                         entries[i] = null;
                     }
-                    else if (v < 2 || (entry.item == null && entry.kind != qa.vg.Ie()))
+                    else if (this.v < 2 || (entry.item == null && entry.kind != qa.vg.Ie()))
                     {
                         entries[i] = ParseShopLine(entry.text, entry.at, core != null ? core.ItemName : null);
                         reparsed = true;
@@ -533,9 +533,9 @@ namespace Oxide.Plugins.BelroRaCore
                 {
                     entries.RemoveRange(0, entries.Count - 5000);
                 }
-                bool changed = reparsed || entries.Count != before || v != 2;
+                bool changed = reparsed || entries.Count != before || this.v != 2;
                 // Set after computing changed, so a version upgrade is still reported as a change.
-                v = 2;
+                this.v = 2;
                 return changed;
             }
         }

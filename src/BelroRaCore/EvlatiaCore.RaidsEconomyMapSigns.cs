@@ -85,7 +85,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // The limit is checked before the upload check, so a bad limit is reported even
                 // when no data has arrived.
                 int limit = IntArg(Arg(args, 0), "limit", 200, 1, 500);
-                if (raids == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
+                if (raids == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
                 // Only players who have used a raid are listed. They are sorted by unclamped
                 // remaining, so the furthest over the limit come first. Ties go to the most
                 // recently seen.
@@ -97,7 +97,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (sub == "player")
             {
                 string id = SteamIdArg(Arg(args, 0));
-                if (raids == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
+                if (raids == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
                 RaidsPlayer player;
                 // An unknown player is shown as an empty record with the full allowance, not as an
                 // error.
@@ -233,7 +233,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (sub == "top")
             {
                 int limit = IntArg(Arg(args, 0), "limit", DefaultBatchSize, 1, 200);
-                if (economy == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
+                if (economy == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
                 return EvlatiaJson.Write(new
                 {
                     startingBalance = economy.startingBalance,
@@ -243,7 +243,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (sub == "balance")
             {
                 string id = SteamIdArg(Arg(args, 0));
-                if (economy == null) throw new CommandError(CoreReplies.BadArgs, "No upload has arrived from the game yet.");
+                if (economy == null) throw new CommandError("bad_request", "No upload has arrived from the game yet.");
                 // A player with no account yet gets the starting balance and no place.
                 double balance;
                 bool exists = economy.balances.TryGetValue(id, out balance);
@@ -424,7 +424,7 @@ namespace Oxide.Plugins.BelroRaCore
             signsToValidate.Clear();
             foreach (SignEntry entry in signBook.Records)
             {
-                if (entry.state == Sign.StateAlive) signsToValidate.Add(entry.id);
+                if (entry.state == "active") signsToValidate.Add(entry.id);
             }
         }
 
@@ -439,7 +439,7 @@ namespace Oxide.Plugins.BelroRaCore
                     for (int i = 0; i < count; i++)
                     {
                         SignEntry entry = signBook.Find(signsToValidate[i]);
-                        if (entry == null || entry.state != Sign.StateAlive) continue;
+                        if (entry == null || entry.state != "active") continue;
                         long live = SignGame.CurrentCrc(entry.EntityKey, entry.face);
                         // -2 means the game cannot answer yet. The record is dropped from this
                         // pass with no state change.
@@ -451,10 +451,10 @@ namespace Oxide.Plugins.BelroRaCore
                         }
                         else if (live != entry.crc)
                         {
-                            signBook.SetState(entry, Sign.StateReplaced, now);
+                            signBook.SetState(entry, "replaced", now);
                             signsDirty = true;
                         }
-                        else if (entry.image == Sign.ImageFailed)
+                        else if (entry.image == "missing")
                         {
                             signBook.QueueRead(entry);
                         }
@@ -582,9 +582,9 @@ namespace Oxide.Plugins.BelroRaCore
                 int id = IntArg(RequiredArg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
                 int offset = IntArg(Arg(args, 1), "offset", 0, 0, 100000);
                 SignEntry entry = signBook.Find(id);
-                if (entry == null) throw new CommandError(CoreReplies.BadArgs, "No sign image with id " + id);
-                if (entry.Data == null) throw new CommandError(CoreReplies.BadArgs, "That sign has no image (it was never painted, the game did not serve it, or it is too large to store): " +
-                    (entry.image == Sign.ImageStored ? Sign.ImageFailed : entry.image));
+                if (entry == null) throw new CommandError("bad_request", "No sign image with id " + id);
+                if (entry.Data == null) throw new CommandError("bad_request", "That sign has no image (it was never painted, the game did not serve it, or it is too large to store): " +
+                    (entry.image == "shown" ? "missing" : entry.image));
                 // Chunks are rounded up. With 2500 bytes and a 1000-byte chunk there are 3; empty
                 // data still counts as 1 chunk.
                 int chunks = Math.Max(1, (entry.Data.Length + SignImageChunkBytes - 1) / SignImageChunkBytes);
@@ -608,8 +608,8 @@ namespace Oxide.Plugins.BelroRaCore
 
             int cid = IntArg(RequiredArg(args, 0, "sign id"), "sign id", 0, 1, int.MaxValue);
             SignEntry found = signBook.Find(cid);
-            if (found == null) throw new CommandError(CoreReplies.BadArgs, "No sign image with id " + cid);
-            if (found.state != Sign.StateAlive) throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " is already " + found.state);
+            if (found == null) throw new CommandError("bad_request", "No sign image with id " + cid);
+            if (found.state != "active") throw new CommandError("bad_request", "Sign " + cid + " is already " + found.state);
             // Every state check above runs before the game is needed, so those errors come back
             // even when the game is not ready.
             if (SignGame == null) throw new CommandError("busy", "Oxide is not ready to touch signs yet.");
@@ -621,32 +621,32 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 signBook.EntityKilled(found.EntityKey, now);
                 signsDirty = true;
-                throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " no longer exists (it was destroyed).");
+                throw new CommandError("bad_request", "Sign " + cid + " no longer exists (it was destroyed).");
             }
             if (live != found.crc)
             {
-                signBook.SetState(found, Sign.StateReplaced, now);
+                signBook.SetState(found, "replaced", now);
                 signsDirty = true;
-                throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " was painted over since it was recorded; nothing was changed.");
+                throw new CommandError("bad_request", "Sign " + cid + " was painted over since it was recorded; nothing was changed.");
             }
 
             // The painting is about to be destroyed: an image that was never captured is read now, before clearing.
-            if (found.image == Sign.ImageFailed) ReadThrough(found);
+            if (found.image == "missing") ReadThrough(found);
 
             // A failed clear is treated as the entity being gone, and the record is marked killed.
             if (!SignGame.ClearFace(found.EntityKey, found.face))
             {
                 signBook.EntityKilled(found.EntityKey, now);
                 signsDirty = true;
-                throw new CommandError(CoreReplies.BadArgs, "Sign " + cid + " no longer exists (it was destroyed).");
+                throw new CommandError("bad_request", "Sign " + cid + " no longer exists (it was destroyed).");
             }
-            signBook.SetState(found, Sign.StateOrphaned, now);
+            signBook.SetState(found, "cleared", now);
             found.clearedAt = now;
             found.clearedBy = "admin";
             signsDirty = true;
             LogAudit("admin", "sign " + found.entityId + " face " + found.face + " (evlatia id " + found.id + ") painted by "
                 + found.painterName + "/" + found.painterId + " grid " + found.grid + " was forgotten; prefab and position unchanged", "audit", "signs", null);
-            return EvlatiaJson.Write(new { cleared = true, id = found.id, entityId = found.entityId, state = Sign.StateOrphaned });
+            return EvlatiaJson.Write(new { cleared = true, id = found.id, entityId = found.entityId, state = "cleared" });
         }
 
         // ---- Bugs --------------------------------------------------------------------------------------------------

@@ -42,7 +42,7 @@ namespace Oxide.Plugins.BelroRaCore
                     int cursor = ParseBugId(before);
                     matched = matched.Where(r => r.id < cursor).ToList();
                 }
-                var page = matched.Take(take).Select(SummaryOf).ToList();
+                var page = matched.Take(take).Select(this.SummaryOf).ToList();
                 return EvlatiaJson.Write(new
                 {
                     reports = page,
@@ -240,7 +240,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (uploadToken != null && uploadToken.Type != JTokenType.String) { throw new CommandError(qa.vg.Bi(), qa.vg.KB()); }
             if (patch[qa.vg.Kb()] != null && patch[qa.vg.Kb()].Type != JTokenType.Array) { throw new CommandError(qa.vg.Bi(), qa.vg.KC()); }
             // Branch names may not reuse a ticket status name.
-            if (patch[qa.vg.Kb()] is JArray branches && Enumerable.Any(branches, t => Enumerable.Contains(BugStatuses.All, (string)t))) { throw new CommandError(qa.vg.Bi(), qa.vg.Kc()); }
+            if (patch[qa.vg.Kb()] is JArray branches && System.Linq.Enumerable.Any(branches, t => System.Linq.Enumerable.Contains(BugStatuses.All, (string)t))) { throw new CommandError(qa.vg.Bi(), qa.vg.Kc()); }
             BugSettings before = bugs.settings;
             JObject merged = JObject.FromObject(before, EvlatiaJson.Serializer);
             // Arrays in the patch replace the stored arrays whole, and null values keep the
@@ -375,7 +375,7 @@ namespace Oxide.Plugins.BelroRaCore
                 // Five characters are skipped, which this code takes as the length of the matched
                 // prefix.
                 string sid = entry.source.Substring(5);
-                if (EvlatiaText.IsDigits(sid, PerPlayerListLimit)) { return sid; }
+                if (EvlatiaText.IsDigits(sid, EvlatiaCore.PerPlayerListLimit)) { return sid; }
             }
             if (!EvlatiaText.IsSteamId64(entry.who)) { return null; }
             return entry.who;
@@ -399,7 +399,7 @@ namespace Oxide.Plugins.BelroRaCore
             {
                 // Entries are skipped when invalid or repeated, and the list is capped at 200
                 // members.
-                if (staffUser == null || !EvlatiaText.IsDigits(staffUser.steamId, PerPlayerListLimit) || byId.ContainsKey(staffUser.steamId) || members.Count >= 200) { continue; }
+                if (staffUser == null || !EvlatiaText.IsDigits(staffUser.steamId, EvlatiaCore.PerPlayerListLimit) || byId.ContainsKey(staffUser.steamId) || members.Count >= 200) { continue; }
                 var rec = players.Get(staffUser.steamId);
                 var name = rec != null ? rec.LastName() : string.Empty;
                 bool online = players.IsOnline(staffUser.steamId);

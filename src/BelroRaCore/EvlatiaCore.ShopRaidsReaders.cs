@@ -18,11 +18,11 @@ namespace Oxide.Plugins.BelroRaCore
         /// throws. The 1e15 bound keeps the value well inside the range a double holds exactly
         /// before the cast to long.
         /// </summary>
-        private static long ReadLong(JToken token, string name)
+        private static long ReadLong(Newtonsoft.Json.Linq.JToken token, string name)
         {
-            if (token.Type == JTokenType.Integer)
+            if (token.Type == Newtonsoft.Json.Linq.JTokenType.Integer)
                 return (long)token;
-            if (token.Type == JTokenType.Float)
+            if (token.Type == Newtonsoft.Json.Linq.JTokenType.Float)
             {
                 var v = (double)token;
                 if (Math.Floor(v) == v && Math.Abs(v) < 1e15) return (long)v;
@@ -37,7 +37,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             shop = store.Load(DataFile.Shop, EvlatiaJson.Read<ShopFile>, () => new ShopFile());
             if (shop.Repair(this))
-                MarkDirty(DataFile.Shop);
+                this.MarkDirty(DataFile.Shop);
             if (shop.entries.Count > 0) shopVersion = string.IsNullOrEmpty(shop.version) ? qa.vg.bm() : shop.version;
         }
 
@@ -195,7 +195,7 @@ namespace Oxide.Plugins.BelroRaCore
             if (installed && result.version != shop.version)
             {
                 shop.version = result.version;
-                MarkDirty(DataFile.Shop);
+                this.MarkDirty(DataFile.Shop);
             }
             if (installed) shopVersion = result.version;
             // When the shop first appears, the next scan is pulled forward rather than waiting for
@@ -213,7 +213,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Line times are capped at now, so a file with a future write time cannot produce
             // entries dated in the future.
             foreach (var line in result.lines) ShopAdd(line.Value, Math.Min(now, line.Key));
-            if (changed) MarkDirty(DataFile.Shop);
+            if (changed) this.MarkDirty(DataFile.Shop);
         }
 
         public bool ShopAdd(string raw, long at)
@@ -229,7 +229,7 @@ namespace Oxide.Plugins.BelroRaCore
             shop.entries.Add(entry);
             // History keeps the newest 5000 entries and drops the oldest first.
             if (shop.entries.Count > 5000) shop.entries.RemoveRange(0, shop.entries.Count - 5000);
-            MarkDirty(DataFile.Shop);
+            this.MarkDirty(DataFile.Shop);
             return true;
         }
 
@@ -371,13 +371,13 @@ namespace Oxide.Plugins.BelroRaCore
                 // Requested counts are clamped to the range 1..200 and default to
                 // DefaultBatchSize.
                 var count = ParseInt(Arg(seg, 0), qa.vg.GY(), DefaultBatchSize, 1, 200);
-                return EvlatiaJson.Write(new { list = ShopHistory(null, count) });
+                return EvlatiaJson.Write(new { list = this.ShopHistory(null, count) });
             }
             if (path == qa.vg.Iq())
             {
                 string id = RequireSteamId(Arg(seg, 0));
                 var limit = ParseInt(Arg(seg, 1), qa.vg.GY(), DefaultBatchSize, 1, 200);
-                return EvlatiaJson.Write(new { steamId = id, list = ShopHistory(id, limit) });
+                return EvlatiaJson.Write(new { steamId = id, list = this.ShopHistory(id, limit) });
             }
             return null;
         }

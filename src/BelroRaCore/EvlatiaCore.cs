@@ -292,17 +292,17 @@ namespace Oxide.Plugins.BelroRaCore
             string body;
             switch (alert.kind)
             {
-                case Performance.AlertFps:
+                case "fps":
                     title = "Low server FPS";
                     body = "FPS at " + alert.value.ToString("0.0", CultureInfo.InvariantCulture) + " for " + EvlatiaText.Duration(alert.forSec)
                            + " (threshold " + alert.threshold.ToString("0.0", CultureInfo.InvariantCulture) + ")";
                     break;
-                case Performance.AlertMemory:
+                case "memory":
                     title = "High memory use";
                     body = alert.value.ToString("0", CultureInfo.InvariantCulture) + " MB (limit "
                            + alert.threshold.ToString("0", CultureInfo.InvariantCulture) + ")";
                     break;
-                case Performance.AlertEntities:
+                case "entities":
                     title = "Entity count high";
                     body = alert.value.ToString("0", CultureInfo.InvariantCulture) + " entities (limit "
                            + alert.threshold.ToString("0", CultureInfo.InvariantCulture) + "), consider a cleanup";

@@ -204,7 +204,7 @@ namespace Oxide.Plugins.BelroRaCore
             int online;
             // A failing count is treated as "not empty". The check retries after
             // AutoCheckEverySec.
-            try { online = source.OnlineCount(); } catch (Exception) { return; }
+            try { online = source.OnlineCount(); } catch (System.Exception) { return; }
             if (online != 0) return;   // never render while someone is on
             autoArmed = false;
             QueueRender();

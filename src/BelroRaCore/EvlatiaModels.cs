@@ -603,7 +603,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         public string ToFileJson()
         {
-            return JsonConvert.SerializeObject(this, Formatting.Indented, EvlatiaJson.Settings);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented, EvlatiaJson.Settings);
         }
 
         // Wire form. Never returns the key.

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace Oxide.Plugins.BelroRaCore
 {
-    public sealed class NoiseException : Exception
+    public sealed class NoiseException : System.Exception
     {
         public NoiseException(string message)
             : base(message)

@@ -142,7 +142,7 @@ namespace Oxide.Plugins.BelroRaCore
             byte[] encPayload = ss.EncryptAndHash(payload ?? new byte[0]);
             // The ephemeral private key is wiped after its two DHs, which also clears a
             // caller-supplied array.
-            Array.Clear(ePriv, 0, ePriv.Length);
+            System.Array.Clear(ePriv, 0, ePriv.Length);
             step = 2;
             return Bytes.Concat(ePub, encPayload);
         }

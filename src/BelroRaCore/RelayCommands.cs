@@ -183,8 +183,8 @@ namespace Oxide.Plugins.BelroRaCore
             // Trimming uses the same whitespace set as tokenising, so leading and trailing
             // separators never become tokens.
             int start = 0, end = text.Length;
-            while (start < end && IsJsSpace(text[start])) start++;
-            while (end > start && IsJsSpace(text[end - 1])) end--;
+            while (start < end && RelayCommands.IsJsSpace(text[start])) start++;
+            while (end > start && RelayCommands.IsJsSpace(text[end - 1])) end--;
             return text.Substring(start, end - start);
         }
 
@@ -211,9 +211,9 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // Null input parses as an empty command with no arguments.
             var trimmed = TrimJs(raw ?? string.Empty);
-            var tokens = new List<string>();
+            var tokens = new System.Collections.Generic.List<string>();
 
-            var cur = new StringBuilder();
+            var cur = new System.Text.StringBuilder();
             bool inQuotes = false;
             bool quoted = false;
             foreach (var c in trimmed)
@@ -254,7 +254,7 @@ namespace Oxide.Plugins.BelroRaCore
             return false;
         }
 
-        static bool Matches(string value, int minLength, int maxLength, Func<char, bool> isAllowed)
+        static bool Matches(string value, int minLength, int maxLength, System.Func<char, bool> isAllowed)
         {
             // Both length bounds are inclusive, and a null value never matches. An empty string
             // with minLength >= 1 fails on length. The loop can only reject characters.
@@ -294,7 +294,7 @@ namespace Oxide.Plugins.BelroRaCore
             return Matches(value, 1, 9, IsDigit);
         }
 
-        static bool CheckShape(string key, List<string> args, out bool known)
+        static bool CheckShape(string key, System.Collections.Generic.List<string> args, out bool known)
         {
             known = true;
             switch (key)
@@ -342,7 +342,7 @@ namespace Oxide.Plugins.BelroRaCore
                     return false;
                 case "report":
                     if (args.Count == 2 && Matches(args[0], 1, 9, IsDigit))
-                        return Array.IndexOf(EvlatiaCore.ReportKinds, args[1]) >= 0;
+                        return System.Array.IndexOf(EvlatiaCore.ReportKinds, args[1]) >= 0;
                     return false;
                 case "relay.probe.webrequest":
                     if (args.Count <= 2)
@@ -425,7 +425,7 @@ namespace Oxide.Plugins.BelroRaCore
         /// single spaces. For example, ["id","ab","cde"] with start=1 gives 1 separator + 5 characters
         /// = 6. The result must be from 1 to 256.
         /// </summary>
-        static bool RemainderFits(List<string> args, int start)
+        static bool RemainderFits(System.Collections.Generic.List<string> args, int start)
         {
             if (args.Count <= start) return false;
             var length = args.Count - start - 1;
@@ -438,7 +438,7 @@ namespace Oxide.Plugins.BelroRaCore
             return Matches(value, 17, 17, IsDigit) && value.StartsWith("765", StringComparison.Ordinal);
         }
 
-        public static string Key(RelayParsedCommand parsed, out List<string> rest)
+        public static string Key(RelayParsedCommand parsed, out System.Collections.Generic.List<string> rest)
         {
             // "field <x> ..." is rekeyed as "relay.field.<x>", with the remaining arguments
             // shifted left by one. A bare "field" keeps its own name.
@@ -456,7 +456,7 @@ namespace Oxide.Plugins.BelroRaCore
             // Three digits at most, so int.Parse cannot overflow. "0" and "000" parse to zero and
             // are refused, and the accepted range is 1 to 200.
             if (!Matches(value, 1, 3, IsDigit)) return false;
-            var n = int.Parse(value, CultureInfo.InvariantCulture);
+            var n = int.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             return n >= 1 && n <= 200;
         }
 
@@ -523,7 +523,7 @@ namespace Oxide.Plugins.BelroRaCore
             bool allowed;
             // Owner wins over everything, including OwnerOnly. OwnerOnly is then checked before
             // any other role rule.
-            if (role == Owner)
+            if (role == "owner")
                 allowed = true;
             else if (ownerOnly)
                 allowed = false;
@@ -618,7 +618,7 @@ namespace Oxide.Plugins.BelroRaCore
         {
             // The well-formedness check runs first, so no lone surrogate reaches the character
             // loops.
-            if (name == null || name.Length < 1 || name.Length > DeviceBook.MaxName || !IsWellFormed(name))
+            if (name == null || name.Length < 1 || name.Length > DeviceBook.MaxName || !RelayIds.IsWellFormed(name))
                 return false;
             foreach (var c in name)
                 if (c <= 0x1F || (c >= 0x7F && c <= 0x9F) || c == 0x2028 || c == 0x2029)

@@ -28,7 +28,7 @@ namespace Oxide.Plugins.BelroRaCore
             // disagree about which host this is, and nothing says why.
             serverId = (serverId ?? string.Empty).Trim();
             token = (token ?? string.Empty).Trim();
-            transport = string.IsNullOrWhiteSpace(transport) ? ServerDirect : transport.Trim().ToLowerInvariant();
+            transport = string.IsNullOrWhiteSpace(transport) ? RelayConfig.ServerDirect : transport.Trim().ToLowerInvariant();
         }
 
         public bool autoRegister = true;
@@ -53,14 +53,14 @@ namespace Oxide.Plugins.BelroRaCore
         /// <summary>The transports this plugin advertises.</summary>
         public static readonly string[] Transports = new[] { ServerDirect, RelayTunnel, RelayProxy };
 
-        public JObject ToWire()
+        public Newtonsoft.Json.Linq.JObject ToWire()
         {
-            return new JObject
+            return new Newtonsoft.Json.Linq.JObject
             {
                 [EvlatiaProto.Enabled] = enabled,
                 [EvlatiaProto.Url] = url ?? string.Empty,
                 [EvlatiaProto.ServerId] = serverId ?? string.Empty,
-                [EvlatiaProto.Transport] = transport ?? ServerDirect,
+                [EvlatiaProto.Transport] = transport ?? RelayConfig.ServerDirect,
                 // Never the token itself — status says whether one is held, config set is how it is replaced.
                 [EvlatiaProto.TokenSet] = !string.IsNullOrEmpty(token),
             };
@@ -160,7 +160,7 @@ namespace Oxide.Plugins.BelroRaCore
                     byte[] priv = RelayIds.DecodeExact(stored?.priv, 32);
                     if (priv == null)
                         throw new FormatException(EvlatiaText.RelayIdentityMalformed);
-                    RelayIdentity loaded = FromPrivate(priv);
+                    RelayIdentity loaded = RelayIdentity.FromPrivate(priv);
                     if (stored.pub != loaded.PublicKeyB64)
                         warn(EvlatiaText.RelayIdentityMismatch);
                     return loaded;
@@ -172,7 +172,7 @@ namespace Oxide.Plugins.BelroRaCore
                     warn(EvlatiaText.RelayIdentityUnreadable + ex.Message + EvlatiaText.RelayIdentityFresh + Path.GetFileName(aside) + EvlatiaText.RelayIdentityReset);
                 }
             }
-            var fresh = FromPrivate(P256.NewPrivateKey());
+            var fresh = RelayIdentity.FromPrivate(P256.NewPrivateKey());
             Directory.CreateDirectory(dir);
             AtomicFile.Write(path, EvlatiaJson.Write(new Persisted { priv = B64Url.Encode(fresh.PrivateKey), pub = fresh.PublicKeyB64 }));
             return fresh;

@@ -193,7 +193,7 @@ namespace Oxide.Plugins.BelroRaCore
             byte[] raw = Bytes.Random(32);
             lock (gate)
             {
-                if (devices.Count >= MaxDevices) return null;
+                if (devices.Count >= DeviceBook.MaxDevices) return null;
                 string id;
                 do { id = RelayIds.NewId(); } while (devices.Any(d => d.id == id));
                 // The first device of a bootstrap starts out approved, and an observer has nothing to approve;

@@ -458,7 +458,7 @@ namespace Oxide.Plugins.BelroRaCore
 
         private static bool Controls(ConnectionState c)
         {
-            return c.Role == RelayCommands.Owner || c.Role == "admin";
+            return c.Role == "owner" || c.Role == "admin";
         }
 
         private void SendSecure(Func<ConnectionState, bool> to, string json, bool stream)

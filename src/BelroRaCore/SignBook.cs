@@ -19,8 +19,8 @@ namespace Oxide.Plugins.BelroRaCore
         private long totalBytes;
         public int NextId = 1;
         public readonly SignStats Stats = new SignStats();
-        public Action<SignEntry> WriteFile;
-        public Action<int> DeleteFile;
+        public System.Action<SignEntry> WriteFile;
+        public System.Action<int> DeleteFile;
 
         public IList<SignEntry> Records { get { return records; } }
         public long TotalBytes { get { return totalBytes; } }

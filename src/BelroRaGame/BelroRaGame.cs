@@ -401,7 +401,7 @@ public sealed class GameRelayExecutor : IRelayExecutor
         // Relay commands must run on the thread that built this executor, because Capture accepts
         // lines only from that thread. A call from any other thread throws before the capture list
         // is installed.
-        if (Thread.CurrentThread.ManagedThreadId != mainThread) throw new InvalidOperationException("relay command off the main thread");
+        if (Thread.CurrentThread.ManagedThreadId != mainThread) throw new System.InvalidOperationException("relay command off the main thread");
         List<string> lines = new List<string>();
         capture = lines;
         // This is cleared before the run so that an error left by an earlier command is never
@@ -553,7 +553,7 @@ public sealed class GameMapSource : IMapSource
         result.width = width;
         result.height = height;
         result.oceanMargin = oceanMargin;
-        result.mime = MapImage.PngMime;
+        result.mime = "image/png";
         return result;
     }
 }
@@ -712,17 +712,17 @@ public sealed class CuiBuilder
     {
         return new JObject
         {
-            ["type"] = UiElement.RectTransform,
-            [AnchorMinKey] = "0 1",
-            [AnchorMaxKey] = "0 1",
-            [OffsetMinKey] = Coord(x) + " " + Coord(-(y + h)),
-            [OffsetMaxKey] = Coord(x + w) + " " + Coord(-y),
+            ["type"] = "RectTransform",
+            ["anchormin"] = "0 1",
+            ["anchormax"] = "0 1",
+            ["offsetmin"] = Coord(x) + " " + Coord(-(y + h)),
+            ["offsetmax"] = Coord(x + w) + " " + Coord(-y),
         };
     }
 
     public static JObject Fill()
     {
-        return new JObject { ["type"] = UiElement.RectTransform, [AnchorMinKey] = "0 0", [AnchorMaxKey] = "1 1" };
+        return new JObject { ["type"] = "RectTransform", ["anchormin"] = "0 0", ["anchormax"] = "1 1" };
     }
 
     static string Coord(float v)
@@ -743,7 +743,7 @@ public sealed class CuiBuilder
 
     public void Panel(string name, string parent, string color, JObject rect, string outline = null)
     {
-        JObject image = new JObject { ["type"] = UiElement.Panel, ["color"] = color };
+        JObject image = new JObject { ["type"] = "UnityEngine.UI.Image", ["color"] = color };
         if (outline == null)
             Add(name, parent, image, rect);
         else

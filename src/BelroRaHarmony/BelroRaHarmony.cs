@@ -36,7 +36,7 @@ namespace Oxide.Plugins.BelroRaHarmony
         private static string[] commandNames;
         private static readonly System.Collections.Generic.Dictionary<string, ConsoleSystem.Command> commands = new System.Collections.Generic.Dictionary<string, ConsoleSystem.Command>(StringComparer.Ordinal);
 
-        private const string BugUiCommand = GameBugs.UiCommand;
+        private const string BugUiCommand = "evlatia.bugui";
 
         public static string ServerRoot => Path.GetFullPath(Path.Combine(Application.dataPath, ".."));
 

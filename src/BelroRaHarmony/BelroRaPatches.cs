@@ -104,10 +104,10 @@ namespace Oxide.Plugins.BelroRaHarmony
             }
             try
             {
-                Type reportType = obj.GetType();
+                System.Type reportType = obj.GetType();
                 // Report fields are read by property name through reflection. A missing or
                 // non-string property gives null.
-                Func<string, string> readProperty = (string name) => { PropertyInfo property = reportType.GetProperty(name); return property == null ? null : property.GetValue(obj, null) as string; };
+                System.Func<string, string> readProperty = (string name) => { PropertyInfo property = reportType.GetProperty(name); return property == null ? null : property.GetValue(obj, null) as string; };
                 // The report is dropped if UserId does not parse or that player is not online.
                 if (!ulong.TryParse(readProperty("UserId"), out ulong reporterId)) { return; }
                 BasePlayer player = BasePlayer.FindByID(reporterId);
