@@ -113,7 +113,7 @@ namespace Oxide.Plugins.BelroRaCore
             return EvlatiaJson.Write(new { success = true, sent = SendToOne(payload, endpoint, count) });
         }
 
-        // ---- Command bodies with no earlier implementation -----------------------------------------------------------
+        // ---- Command bodies ---------------------------------------------------------------------------------------
 
         // Drops up to count reports, oldest first; with a filter only reports of that kind.
         private string ReportDismiss(int count, string filter, long now)

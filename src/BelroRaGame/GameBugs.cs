@@ -510,7 +510,7 @@ namespace Oxide.Plugins.BelroRaGame
         /// <summary>
         /// Status colours: any status not listed here shows in the warning colour.
         /// </summary>
-        private static string StatusColour(string status)
+        private static string StatusColor(string status)
         {
             if (status == EvlatiaTokens.BugReceived) return Info;
             if (status == EvlatiaTokens.BugResolved) return Ok;
@@ -522,7 +522,7 @@ namespace Oxide.Plugins.BelroRaGame
         private static void Chip(CuiBuilder cui, string panel, string status, float x, float y)
         {
             var holder = NextName();
-            cui.Panel(holder, panel, StatusColour(status), CuiBuilder.Rect(x, y, 92f, 22f));
+            cui.Panel(holder, panel, StatusColor(status), CuiBuilder.Rect(x, y, 92f, 22f));
             cui.Label(holder, BugStatuses.Label(status).ToUpperInvariant(), 10,
                 OnFill, EvlatiaTheme.Compact, CuiBuilder.Fill(), true, null);
         }
@@ -590,7 +590,7 @@ namespace Oxide.Plugins.BelroRaGame
                 TextPrimary, EvlatiaTheme.Display, CuiBuilder.Rect(100f, 0, 420f, 28f), true, null);
             Chip(cui, Body, report.status, WindowWidth - Pad - 92f, 3f);
             cui.Label(Body, EvlatiaBugs.Escape(BugStatuses.PlayerLine(report.status)), 12,
-                StatusColour(report.status), EvlatiaTheme.Display, CuiBuilder.Rect(Pad, 32f, width, 20f));
+                StatusColor(report.status), EvlatiaTheme.Display, CuiBuilder.Rect(Pad, 32f, width, 20f));
             // Rejected reports get no reply box, so the answer button is never painted for them.
             var canReply = report.status != EvlatiaTokens.BugRejected;
             var threadTop = 58f;

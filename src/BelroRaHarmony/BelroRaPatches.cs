@@ -56,8 +56,8 @@ namespace Oxide.Plugins.BelroRaHarmony
             if (trimmed.Length == 0 || trimmed.StartsWith("/", StringComparison.Ordinal) || trimmed.StartsWith("!", StringComparison.Ordinal)) { return true; }
             // The trimmed text is used only for the checks above; the original message is
             // forwarded.
-            bool online = player != null ? game.OnPlayerChat(player, message, (int)targetChannel) : game.OnPlayerOfflineChat(userId, username, message, (int)targetChannel);
-            if (online)
+            bool handled = player != null ? game.OnPlayerChat(player, message, (int)targetChannel) : game.OnPlayerOfflineChat(userId, username, message, (int)targetChannel);
+            if (handled)
             {
                 __result = new System.Threading.Tasks.ValueTask<bool>(false);
                 return false;
